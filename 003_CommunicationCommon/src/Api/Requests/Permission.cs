@@ -1,0 +1,29 @@
+using System;
+
+namespace Communication.Common.Api.Requests
+{
+    /// <summary>
+    /// The values are ordered by rank, with gaps at 4 and 8. None uses Int32.MaxValue so it sorts
+    /// above every real level.
+    /// </summary>
+    public enum Permission
+    {
+        Everyone = 0,
+
+        Customer = 1,
+
+        CustomerPlus = 2,
+        
+        Expert = 3,
+        
+        Service = 5,
+        
+        ServicePlus = 6,
+
+        Developer = 7,
+
+        Nobody = 9,
+
+        None = Int32.MaxValue
+    }
+}

@@ -1,0 +1,106 @@
+using System.Collections.Generic;
+
+namespace Communication.Common.Api.Requests
+{
+    public static class HeatingCircuitStates
+    {
+        public enum State
+        {
+            Off,
+            Automatic,
+            ExtraHeating,
+            Lowering,
+            PermaLowering,
+            Party,
+            PermaPartyViaFra,
+            HolidayProgram,
+            WarmUpProgramActive,
+            External,
+            ChimneySweepActive,
+            OffViaFra,
+            PermaLoweringViaFra,
+            AutoViaThermostat
+        }
+
+        /// <summary>
+        /// Only the first six states are writable; the rest are reported by the controller but
+        /// cannot be set through this list.
+        /// </summary>
+        public static IReadOnlyList<State> GetWritableStates()
+        {
+            return new List<State>(
+                new[]
+                {
+                    State.Off,
+                    State.Automatic,
+                    State.ExtraHeating,
+                    State.Lowering,
+                    State.PermaLowering,
+                    State.Party,
+                }).AsReadOnly();
+        }
+    }
+
+    public static class BoilerStates
+    {
+        public enum State
+        {
+            Automatic,
+            ExtraLoading,
+            ExtraHeating,
+            HolidayProgram
+        }
+
+        /// <summary>
+        /// HolidayProgram is readable but never offered as a writable boiler state.
+        /// </summary>
+        public static IReadOnlyList<State> GetWritableStates()
+        {
+            // The order here differs from the enum order, so index positions in this list do not
+            // match enum values.
+            return new List<State>(
+                new[]
+                {
+                    State.Automatic,
+                    State.ExtraHeating,
+                    State.ExtraLoading
+                }).AsReadOnly();
+        }
+    }
+
+
+    public class ResponseState : Communicator.Response.ResponseState
+    {
+        /// <summary>
+        /// The base class receives the numeric value of the code, so the enum numbering must stay
+        /// in step with it.
+        /// </summary>
+        public ResponseState(StatusCode code) : base((int)code)
+        {
+            ResponseCode = code;
+        }
+
+        public StatusCode ResponseCode { get; private set; }
+
+        public enum StatusCode
+        {
+            /// <summary>
+            /// Success must stay at 0; all other codes count up from it in declaration order.
+            /// </summary>
+            Success = 0,
+            UnknownError,
+            Timeout,
+            BadRequest,
+            NotSupported,
+            Cancelled,
+            InvalidResponse,
+            ValidationFailed,
+            Unauthorized,
+            ServiceUnavailable,
+            Forbidden,
+            NotFound,
+            SystemLocked,
+            NotImplemented
+        }
+    }
+}

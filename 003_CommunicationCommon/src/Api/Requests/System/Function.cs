@@ -1,0 +1,12 @@
+namespace Communication.Common.Api.Requests.System
+{
+    public enum Function
+    {
+        ExtraHeating = 0,
+        ChimneySweeperNominalLoad = 1,
+        ChimneySweeperPartialLoad = 2,
+        CleaningService = 3,
+        Automatic = 4,
+        Off = 5
+    }
+}

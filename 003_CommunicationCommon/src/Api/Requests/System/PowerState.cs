@@ -1,0 +1,8 @@
+namespace Communication.Common.Api.Requests.System
+{
+    public enum PowerState
+    {
+        Automatic = 0,
+        Off = 1,
+    }
+}

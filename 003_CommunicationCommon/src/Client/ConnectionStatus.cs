@@ -1,0 +1,10 @@
+namespace Communication.Common.Client
+{
+    public enum ConnectionStatus
+    {
+        Disconnected,
+        Connected,
+        ConnectedUnstable,
+        Connecting
+    }
+}

@@ -1,0 +1,33 @@
+namespace Communication.REST.ModelApi.Data.v1_0_1.Generated.UiStructure
+{
+    using System = global::System;
+
+    [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "10.5.2.0 (Newtonsoft.Json v13.0.0.0)")]
+    internal class TimeFrame
+    {
+        [Newtonsoft.Json.JsonProperty("_Id", Required = Newtonsoft.Json.Required.DisallowNull, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+        public string _Id { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("_Type", Required = Newtonsoft.Json.Required.DisallowNull, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+        public string _Type { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("StartTime", Required = Newtonsoft.Json.Required.Always)]
+        [System.ComponentModel.DataAnnotations.Required]
+        public PointOfTime StartTime { get; set; } = new PointOfTime();
+
+        [Newtonsoft.Json.JsonProperty("StopTime", Required = Newtonsoft.Json.Required.Always)]
+        [System.ComponentModel.DataAnnotations.Required]
+        public PointOfTime StopTime { get; set; } = new PointOfTime();
+
+
+        public string ToJson()
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(this, new Newtonsoft.Json.JsonSerializerSettings());
+        }
+
+        public static TimeFrame FromJson(string data)
+        {
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<TimeFrame>(data, new Newtonsoft.Json.JsonSerializerSettings());
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using Newtonsoft.Json;
+
+namespace Communication.REST.ModelApi.Data.v1_1_2.Generated.UiStructure
+{
+    #pragma warning disable // Disable all warnings
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("NJsonSchema", "10.5.2.0 (Newtonsoft.Json v13.0.0.0)")]
+    internal class PossibleValue
+    {
+        [Newtonsoft.Json.JsonProperty("_Id", Required = Newtonsoft.Json.Required.DisallowNull, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+        public string _Id { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("_Type", Required = Newtonsoft.Json.Required.DisallowNull, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+        public string _Type { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("Value", Required = Newtonsoft.Json.Required.AllowNull)]
+        public int Value { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("TextId", Required = Newtonsoft.Json.Required.AllowNull)]
+        [System.ComponentModel.DataAnnotations.Required(AllowEmptyStrings = true)]
+        public string TextId { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("WritePermission", Required = Newtonsoft.Json.Required.DisallowNull, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+        public PossibleValueWritePermission WritePermission { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("IconId", Required = Newtonsoft.Json.Required.DisallowNull, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+        public string IconId { get; set; }
+
+
+        [Newtonsoft.Json.JsonExtensionData]
+        public IDictionary<string, object> AdditionalProperties
+        {
+            get { return _additionalProperties; }
+            set { _additionalProperties = value; }
+        }
+
+        public string ToJson()
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(this, new Newtonsoft.Json.JsonSerializerSettings());
+        }
+
+        public static PossibleValue FromJson(string data)
+        {
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<PossibleValue>(data, new Newtonsoft.Json.JsonSerializerSettings());
+        }
+
+        private IDictionary<string, object> _additionalProperties = new Dictionary<string, object>();
+    }
+}

@@ -1,0 +1,30 @@
+using Newtonsoft.Json;
+using Communication.MessageFramework;
+using System;
+using System.Collections.Generic;
+using int32_t = global::System.Int32;
+using int8_t = global::System.SByte;
+using int16_t = global::System.Int16;
+using int64_t = global::System.Int64;
+using Int32 = global::System.Int32;
+
+#pragma warning disable 1591
+
+namespace Communication.REST.ModelApi.Data.v1_2_3.Generated.Pdb
+{
+    /// <summary>
+    /// Tag "ErrorHistory". The size is sent separately from the entries, and nothing here keeps the
+    /// two consistent.
+    /// </summary>
+    [JsonConverter(typeof(BaseModelJsonConverter))]
+    internal class ErrorHistory : BaseModel
+    {
+        [JsonProperty("ErrorHistorySize")]
+        public uint ErrorHistorySize { get; set; }
+        /// <summary>
+        /// Each entry needs its own "_Type".
+        /// </summary>
+        [JsonProperty("ErrorHistoryEntries")]
+        public List<ErrorHistoryEntry> ErrorHistoryEntries { get; set; }
+    }
+}

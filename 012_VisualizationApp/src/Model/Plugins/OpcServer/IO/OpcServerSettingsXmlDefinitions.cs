@@ -1,0 +1,28 @@
+using System.Runtime.CompilerServices;
+
+namespace Visualization.App.Model.Plugins.OpcServer.IO;
+
+/// <summary>
+/// XML element names for the saved OPC server settings; renaming any of them breaks reading files
+/// already saved.
+/// </summary>
+static class OpcServerSettingsXmlDefinitions {
+    /// <summary>
+    /// Written to the Version element; files carrying another version can be flagged as
+    /// incompatible on import.
+    /// </summary>
+    public const int STATIC_NODE_CONFIGURATION_XML_VERSION = 1;
+    public const string ROOT_ELEMENT_NAME = "OpcServerConfiguration";
+    public const string VERSION_ELEMENT_NAME = "Version";
+    public const string STATIC_NODES_CONFIGURATION_ELEMENT_NAME = "StaticNodesConfiguration";
+
+    public static class NodeElement {
+        public const string ELEMENT_NAME = "StaticNode";
+        public const string POSITION_ELEMENT_NAME = "Position";
+        public const string CAPTION_ELEMENT_NAME = "Caption";
+        public const string ASSIGNED_ID_ELEMENT_NAME = "AssignedId";
+        public const string INSTRUMENT_RANGE_MIN_ELEMENT_NAME = "InstrumentRangeMin";
+        public const string INSTRUMENT_RANGE_MAX_ELEMENT_NAME = "InstrumentRangeMax";
+        public const string UNIT_ELEMENT_NAME = "Unit";
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using Common.Data;
+
+namespace Visualization.App.Model.TrendSystem.Service.Callbacks
+{
+    /// <summary>
+    /// Reports the start or end of a load for the given time range.
+    /// </summary>
+    internal class LoadingEventArgs : EventArgs
+    {
+        public LoadingState State { get; }
+
+        public TimeStampRange Range { get; }
+
+
+        internal LoadingEventArgs(LoadingState state, TimeStampRange range)
+        {
+            State = state;
+            Range = range;
+        }
+
+
+        public enum LoadingState
+        {
+            Loading = 0,
+            Done = 1,
+        }
+    }
+}
