@@ -17,6 +17,17 @@ namespace Logging
         }
 
         /// <summary>
+        /// The form most callers use: <paramref name="created"/> tells whether this call created the directory.
+        /// </summary>
+        public static bool TryCreateDirectoryWithPermissions(string absolutePath, out bool created, bool doSuppressLogging = false)
+        {
+            created = absolutePath != null && !Directory.Exists(absolutePath);
+            var result = TryCreateDirectoryWithPermissions(absolutePath, in doSuppressLogging);
+            created &= Directory.Exists(absolutePath);
+            return result;
+        }
+
+        /// <summary>
         /// Returns false on null input or on any failure; an existing directory counts as success
         /// and its permissions are left unchanged.
         /// </summary>

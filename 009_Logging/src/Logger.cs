@@ -184,7 +184,7 @@ namespace Logging
             {
                 if (DEFAULT_LOGGER_INSTANCE.IsValueCreated)
                 {
-                    DEFAULT_LOGGER_INSTANCE.Value.Error($"Failed to update logger target directory.", e);
+                    DEFAULT_LOGGER_INSTANCE.Value.Error($"Failed to flush and close the buffered file appenders.", e);
                 }
             }
         }

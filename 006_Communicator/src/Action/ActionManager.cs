@@ -47,8 +47,12 @@ namespace Communicator.Action
             return false;
         }
 
+        /// <summary>
+        /// Disposes the removed action (e.g. ends a RequestCommunicator's consumer thread).
+        /// </summary>
         public bool RemoveAction(string tag)
         {
+            if (mActions.TryGetValue(tag, out var action)) (action as IDisposable)?.Dispose();
             return mActions.Remove(tag);
         }
 

@@ -13,7 +13,11 @@ namespace Communicator.Command
         public enum RunType
         {
             NonBlocking,
-            Blocking
+            Blocking,
+            // Spellings used by callers; Initial is the default (first) run type.
+            NON_BLOCKING = NonBlocking,
+            BLOCKING = Blocking,
+            Initial = NonBlocking
         }
 
         private readonly IRequest mRequest;

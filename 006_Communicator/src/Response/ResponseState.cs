@@ -19,7 +19,9 @@ namespace Communicator.Response
             Executed,
             CancelledWithoutExecution,
             CancelledWhileExecutionInProgressResponse,
-            CancelledWhileExecutionDirectResponse
+            CancelledWhileExecutionDirectResponse,
+            // Spelling used by callers for a request that was executed and answered.
+            Ok = Executed
         }
 
         public CompletionType Completion { get; set; } = CompletionType.None;

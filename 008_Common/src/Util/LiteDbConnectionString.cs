@@ -63,8 +63,7 @@ public sealed class LiteDbConnectionString
 
         if (!Directory.Exists(tempDir))
         {
-            bool isInterruptedByUser = false; // not relevant for temp directories since they are user only
-            if (!DirectoryUtil.TryCreateDirectoryWithPermissions(tempDir, ref isInterruptedByUser)
+            if (!DirectoryUtil.TryCreateDirectoryWithPermissions(tempDir)
                 && !Directory.Exists(tempDir))
                 Directory.CreateDirectory(tempDir);
         }

@@ -72,7 +72,7 @@ public static class NetworkUtil
     /// Determines whether the exception indicates a network issue such as no internet,
     /// no route to host, DNS failure, or connectivity loss.
     /// </summary>
-    public static bool IsNetworkException(Exception ex)
+    public static bool IsNetworkException(this Exception ex)
     {
         // TaskCanceledException covers HttpClient timeouts but also matches explicit
         // cancellations.
