@@ -25,8 +25,8 @@ namespace Trend.Db.Dao
             try
             {
                 // The size limit is given in MB and converted to bytes, e.g. 100 MB becomes
-                // 104857600. Live data always starts a new file and overwrites an existing one.
-                dao.Initialize(connectionString, DbFileMode.CreateNew, overwrite: true, maxSizeInMb * 1024 * 1024, sizeLimitReachedHandlerCollection);
+                // 104857600. Live data always starts a new file and builds its indexes.
+                dao.Initialize(connectionString, DbFileMode.CreateNew, createIndex: true, maxSizeInMb * 1024 * 1024, sizeLimitReachedHandlerCollection);
             }
             catch
             {
@@ -52,7 +52,7 @@ namespace Trend.Db.Dao
             {
                 // -1 and a null handler collection are passed for import, so no size-limit
                 // handling is set up.
-                dao.Initialize(connectionString, fileMode, overwrite: true, sizeLimitOfMainFile: -1, sizeLimitReachedHandlerCollection: null);
+                dao.Initialize(connectionString, fileMode, createIndex: true, maxSizeInBytes: -1, sizeLimitReachedHandler: null);
             }
             catch
             {

@@ -25,6 +25,8 @@ public class TrendConnectionEvent : ITrendRecordingEntry
     {
         None = 0,
         ConnectionLost = 1,
-        ConnectionAlive = 2
+        ConnectionAlive = 2,
+        // Name the CSV importer uses.
+        FrameLost = ConnectionLost
     }
 }

@@ -35,7 +35,12 @@ namespace Trend.Db.Poco
         {
             Appeared = 0,
             Resolved = 1,
-            Acknowledged = 2
+            Acknowledged = 2,
+            // Names the importer and the live recorder use; NONE: no event flag was recognised.
+            Arrived = Appeared,
+            OCCURRED = Appeared,
+            DELETED = Resolved,
+            NONE = 3
         }
 
         public enum ErrorType
@@ -43,7 +48,13 @@ namespace Trend.Db.Poco
             Information = 0,
             Warning = 1,
             Error = 2,
-            Alarm = 3
+            Alarm = 3,
+            // Names the importer and the live recorder (controller severities) use.
+            Info = Information,
+            NONE = Information,
+            NON_CRITICAL = Warning,
+            CRITICAL_WAIT = Error,
+            CRITICAL_NO_WAIT = Alarm
         }
     }
 }

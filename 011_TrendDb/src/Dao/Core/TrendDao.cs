@@ -87,12 +87,12 @@ namespace Trend.Db.Dao.Core
 			if (_disposed)
 				return;
 
-			// Existing index definitions are overwritten only in normal mode; import mode keeps
-			// them.
-			_dbValuePages.EnsureIndex(x => x.MinTimestamp, overwrite: !_isImport);
-			_dbValuePages.EnsureIndex(x => x.MaxTimestamp, overwrite: !_isImport);
-			_dbErrorLog.EnsureIndex(x => x.Timestamp, overwrite: false);
-			_dbConnectionEvents.EnsureIndex(x => x.Timestamp, overwrite: false);
+			// LiteDB keeps an existing index of the same expression, so only missing ones are
+			// created.
+			_dbValuePages.EnsureIndex(x => x.MinTimestamp);
+			_dbValuePages.EnsureIndex(x => x.MaxTimestamp);
+			_dbErrorLog.EnsureIndex(x => x.Timestamp);
+			_dbConnectionEvents.EnsureIndex(x => x.Timestamp);
 		}
 
 		public bool UpdateSizeLimit(long sizeInMb)
@@ -1265,8 +1265,9 @@ namespace Trend.Db.Dao.Core
 			// All carried-over values go into one entry at the newest of their timestamps, and
 			// each value keeps its own TimeStampMs.
 			var lastValidValuesEntry = new TrendValuesEntry(lastValidValuesTimestamp, lastValidValues);
-			var page = _dbValuePages.FindOne(x => x.MinTimestamp >= lastValidValuesTimestamp &&
-			                                      x.MaxTimestamp <= lastValidValuesTimestamp);
+			// The page whose range holds the timestamp takes the carried-over entry.
+			var page = _dbValuePages.FindOne(x => x.MinTimestamp <= lastValidValuesTimestamp &&
+			                                      x.MaxTimestamp >= lastValidValuesTimestamp);
 			if (page == null)
 			{
 				_dbValuePages.Insert(new TrendValuesPage()
@@ -1296,8 +1297,9 @@ namespace Trend.Db.Dao.Core
 
 		private void TrimEvents(long maxDeleteTimestamp)
 		{
+			// Rows are picked by their timestamp; _id is an auto number.
 			var conEvents = _dbConnectionEvents
-				.Find(Query.LTE("_id", new BsonValue(maxDeleteTimestamp)))
+				.Find(Query.LTE("timestamp", new BsonValue(maxDeleteTimestamp)))
 				.Select(x => new BsonValue(x.Id))
 				.ToArray();
 
@@ -1314,7 +1316,7 @@ namespace Trend.Db.Dao.Core
 			}
 
 			var bsonIds = _dbErrorLog
-				.Find(Query.LTE("_id", new BsonValue(maxDeleteTimestamp)))
+				.Find(Query.LTE("timestamp", new BsonValue(maxDeleteTimestamp)))
 				.Select(x => new BsonValue(x.Id))
 				.ToArray();
 
