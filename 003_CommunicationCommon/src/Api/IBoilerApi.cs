@@ -100,7 +100,44 @@ namespace Communication.Common.Api
             TriggerFunction,
             SetBoilerReleaseCode,
             GetSystemConfiguration,
-            SetSystemConfiguration
+            SetSystemConfiguration,
+
+            // Features only some controllers offer, named as their clients do
+            Login,
+            NoAuthentication,
+            RegisterTriggers,
+            GetConfigurationCodes,
+            TestWarnings,
+            UserCodeManagement,
+            ZenrovexMachinesAndConfigurations,
+            GetZenrovexMachines,
+            IbnModulePortConfiguration,
+            IbnTimeWindowConfiguration,
+            IbnHeatingCurveValue,
+            IbnInformationValue,
+            IbnSaveConfiguration,
+            IbnProcedureIdValue,
+            IbnHeatingTimes,
+            IbnBoilerType,
+            IBNCheckLogin,
+            GetInstalledPlants,
+            SetInstalledPlants,
+            GetMaxNumberOfProfilesAndHolidaysRequest,
+            GetProfileConfigurationRequest,
+            SetProfileConfigurationRequest,
+            GetHolidaysConfigurationRequest,
+            SetHolidaysConfigurationRequest,
+            GetProfileTemplatesRequest,
+            GetHolidayTemplatesRequest,
+            WifiReset,
+
+            // Other names the parts use for the features above
+            UserCodeLogin = LoginUserCode,
+            ValueForcing = ForceValue,
+            IOForcing = ForceValue,
+            DeviceForcing = ForceValue,
+            ForcingEnabled = EnableForcing,
+            ErrorAcknowledge = AcknowledgeError
         }
     }
 }

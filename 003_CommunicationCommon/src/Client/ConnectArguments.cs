@@ -98,7 +98,14 @@ public abstract class ConnectArguments : ICloneable
         /// <summary>
         ///     Skip entirely.
         /// </summary>
-        NoSync
+        NoSync,
+
+        // Names the app and the REST client use for the options above
+        UploadOnly = JustValidate,
+        Download = SyncTimeOfController,
+        SyncIfSignificantlyDifferent = SyncTimeOfController,
+        SetSystemTime = SyncTimeOfController,
+        DoNothing = NoSync
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Communication.Common.Client
 {
     /// <summary>
-    /// Values are explicit and contiguous from 0 to 29. Keep existing numbers when adding new
+    /// Values are explicit and contiguous from 0 to 48. Keep existing numbers when adding new
     /// codes.
     /// </summary>
     public enum ConnectResultCode
@@ -36,5 +36,46 @@ namespace Communication.Common.Client
         MissingDeviceId = 27,
         PairingFailed = 28,
         InvalidLicenseDueToControllerDateTime = 29,
+        Timeout = 30,
+        VersionIncompatible = 31,
+        InvalidOrExpiredApiKey = 32,
+        WebSocketInitializationFailed = 33,
+        RestClientCertificateInvalid = 34,
+        ClientPairingDenied = 35,
+        ClientPairingTimeout = 36,
+        CloudPairingFailedNewKeyAuthenticationFailed = 37,
+        InvalidFacilityId = 38,
+        InvalidServerFacilityId = 39,
+        InvalidDeviceSerialNumber = 40,
+        MultipleLogin = 41,
+        AccessDenied = 42,
+        ChangePasswordAge = 43,
+        ChangePasswordReset = 44,
+        UserLockedAfterInvalidAttempts = 45,
+        UserLockTimeout = 46,
+        UserInactivityTimeout = 47,
+        UserDeactivated = 48,
+
+        // Names the clients and the connection manager use for the codes above
+        Successful = Success,
+        Error = UnknownError,
+        Failed = UnknownError,
+        FailedUnknown = UnknownError,
+        UnexpectedErrorOccurred = UnknownError,
+        UnknownConnectError = UnknownError,
+        ConnectCanceled = Cancelled,
+        ConnectionEstablishmentCancelled = Cancelled,
+        UserAbortedConnect = Cancelled,
+        FailedWhileConnecting = InterfaceError,
+        ErrorDuringProtocolProcessing = ProtocolError,
+        InvalidUserNameOrPassword = InvalidLoginCredentials,
+        FailedDuringInitialSetup = LanguageFileError,
+        CacheKeyAlreadyInUse = ConflictingCacheKey,
+        AlreadyConnected = ConflictingCacheKey,
+        Duplicate = ConflictingCacheKey,
+        ControllerIdNotLicensed = NoLicense,
+        ControllerIdNotAllowed = NoLicense,
+        OlderVersionRequiredByBoiler = VersionIncompatibleDeviceProtocolOutdated,
+        NewerVersionRequiredByBoiler = VersionIncompatibleVisuUpdateRequired,
     }
 }

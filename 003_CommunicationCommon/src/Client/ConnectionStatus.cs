@@ -5,6 +5,9 @@ namespace Communication.Common.Client
         Disconnected,
         Connected,
         ConnectedUnstable,
-        Connecting
+        Connecting,
+
+        // Name the REST client uses
+        BadQuality = ConnectedUnstable
     }
 }

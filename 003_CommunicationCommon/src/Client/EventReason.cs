@@ -27,6 +27,11 @@ namespace Communication.Common.Client
         /// <summary>
         /// Triggered whenever the boiler/plant changed components
         /// </summary>
-        ComponentsChanged = 4
+        ComponentsChanged = 4,
+
+        // Names the REST client uses for the reasons above
+        ConfigurationReloading = ComponentsChanging,
+        ConfigurationReloadingFailed = ComponentsChangingAborted,
+        ConfigurationReloaded = ComponentsChanged
     }
 }

@@ -39,21 +39,20 @@ namespace Communication.Common.State
 
         public void OnConnectionStatusChangedHandler(object sender, ConnectionStatusChangedEventArgs e)
         {
-            // Ok and Connecting turn the conditional logger on; every other status turns it off.
+            // A stable (Connected) or Connecting status quiets the conditional logger; every other
+            // status turns full logging back on.
             var setIsDisabled = e.Status switch
             {
-                ConnectionStatus.Ok or ConnectionStatus.Connecting  => true,
+                ConnectionStatus.Connected or ConnectionStatus.Connecting  => true,
                 _ => false,
             };
 
-            // Despite its name this holds the current enabled state, so true here means the logger
-            // is currently on.
-            var isDisabled = _backingFieldStableConnectionLogger.IsEnabled;
+            var isDisabled = !_backingFieldStableConnectionLogger.IsEnabled;
             // Only a real change is logged and applied, so repeated events with the same status
             // stay silent.
             if (isDisabled != setIsDisabled)
             {
-                if (isDisabled)
+                if (setIsDisabled)
                 {
                     Logger.Debug($"[{nameof(OnConnectionStatusChangedHandler)}] {e.Status} -> reducing connection logging.");
                 }
@@ -62,7 +61,7 @@ namespace Communication.Common.State
                     Logger.Debug($"[{nameof(OnConnectionStatusChangedHandler)}] {e.Status} -> enabling full connection logging.");
                 }
 
-                _backingFieldStableConnectionLogger.IsEnabled = setIsDisabled;
+                _backingFieldStableConnectionLogger.IsEnabled = !setIsDisabled;
             }
         }
     }

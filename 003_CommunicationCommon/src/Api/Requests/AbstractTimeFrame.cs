@@ -11,6 +11,8 @@ namespace Communication.Common.Api.Requests
     [JsonDerivedType(typeof(TimeFrameLegacy), 1)]
     public abstract class AbstractTimeFrame : IEquatable<AbstractTimeFrame>
     {
+        public const int MINUTES_PER_DAY = 24 * 60;
+
         public int StartTotalMinutes { get; }
         public int EndTotalMinutes { get; }
 

@@ -24,6 +24,31 @@ namespace Communication.Common.Api.Requests
 
         Nobody = 9,
 
-        None = Int32.MaxValue
+        None = Int32.MaxValue,
+
+        // Names the clients and the app use for the levels above
+        All = Everyone,
+        Guest = Everyone,
+        User = Customer,
+        CustomerLogin = Customer,
+        MaintenanceCustomerTemp = Customer,
+        Operator = CustomerPlus,
+        HeatingContractor = CustomerPlus,
+        MaintenanceCustomer = CustomerPlus,
+        ExpertLogin = Expert,
+        GasHeatingOperator = Expert,
+        ExpertForcable = Expert,
+        License = Expert,
+        ForceValues = Expert,
+        ServiceLogin = Service,
+        GasHeatingContractor = Service,
+        Maintenance = ServicePlus,
+        Inspector = ServicePlus,
+        DeveloperLogin = Developer,
+        DeveloperOption = Developer,
+        Programmer = Developer,
+        Factory = Developer,
+        Restricted = Nobody,
+        SwitchUser = Nobody
     }
 }

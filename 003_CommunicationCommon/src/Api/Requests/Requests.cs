@@ -19,7 +19,19 @@ namespace Communication.Common.Api.Requests
             ChimneySweepActive,
             OffViaFra,
             PermaLoweringViaFra,
-            AutoViaThermostat
+            AutoViaThermostat,
+
+            // Names the legacy client uses for the states above
+            Auto = Automatic,
+            EcoTemporär = ExtraHeating,
+            EcoTemporärMitTimer = Lowering,
+            EcoDauerhaft = PermaLowering,
+            PartyDauerhaft = PermaPartyViaFra,
+            Urlaub = HolidayProgram,
+            Vorheizen = WarmUpProgramActive,
+            KaminAKTIV = ChimneySweepActive,
+            OffViaFRA = OffViaFra,
+            AutoMitRaumthermostat = AutoViaThermostat
         }
 
         /// <summary>
@@ -48,7 +60,13 @@ namespace Communication.Common.Api.Requests
             Automatic,
             ExtraLoading,
             ExtraHeating,
-            HolidayProgram
+            HolidayProgram,
+
+            // Names the legacy client uses for the states above
+            Auto = Automatic,
+            EcoTemporär = ExtraLoading,
+            EcoDauerhaft = ExtraHeating,
+            Urlaub = HolidayProgram
         }
 
         /// <summary>
@@ -100,7 +118,47 @@ namespace Communication.Common.Api.Requests
             Forbidden,
             NotFound,
             SystemLocked,
-            NotImplemented
+            NotImplemented,
+            ConnectionClosed,
+            ConnectionProblem,
+            ConnectionError,
+            RequestFailed,
+            UnexpectedError,
+            UnexpectedException,
+            Error,
+            FatalError,
+            ExecutionError,
+            InternalError,
+            InternalServerError,
+            ErrorInternalInconsistencyError,
+            ErrorRequestAborted,
+            OperationAborted,
+            WaitForResponseTimedOut,
+            BusyRetry,
+            NotReady,
+            WrongState,
+            RebootRequired,
+            InvalidCredentials,
+            NotAuthorized,
+            NotLoggedIn,
+            NotPermitted,
+            ForbiddenApi,
+            InsufficientPermissions,
+            LockedByOther,
+            MultipleLogin,
+            LicenseTooBig,
+            RegistrationRequested,
+            RegistrationExpired,
+            ForcingNotEnabled,
+            BadRequestValue,
+            RequestedValueIdsEmpty,
+            IbnError,
+            WindowsVersionOutdated,
+
+            /// <summary>
+            /// Same code as Success (the REST and legacy clients use this name).
+            /// </summary>
+            Ok = Success
         }
     }
 }

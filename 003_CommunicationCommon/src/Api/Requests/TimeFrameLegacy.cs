@@ -7,7 +7,7 @@ namespace Communication.Common.Api.Requests {
 		public bool IsEnabled { get; }
 
 		[JsonConstructor]
-		public TimeFrameLegacy(int startTotalMinutes, int endTotalMinutes, bool isEnabled)
+		public TimeFrameLegacy(int startTotalMinutes, int endTotalMinutes, bool isEnabled = true)
 			: base(startTotalMinutes, endTotalMinutes) {
 			IsEnabled = isEnabled;
 		}

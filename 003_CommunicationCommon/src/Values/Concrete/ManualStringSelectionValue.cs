@@ -82,7 +82,7 @@ public class ManualStringSelectionValue : StringSelectionValue,
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
   private bool EqualsValueMembers(ManualStringSelectionValue other)
   {
-    return this.Value == other.Value && this.ManualValue == other.ManualValue && Equals(this.SelectableValueKeys, other.SelectableValueKeys);
+    return this.Value == other.Value && this.ManualValue == other.ManualValue && System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(this.SelectableValueKeys, other.SelectableValueKeys);
   }
 
   public override bool Equals(object obj)
@@ -105,7 +105,7 @@ public class ManualStringSelectionValue : StringSelectionValue,
     return Equals((ManualStringSelectionValue)obj);
   }
 
-  public override int GetHashCode() => HashCode.Combine(this.SelectableValueKeys);
+  public override int GetHashCode() => System.Collections.StructuralComparisons.StructuralEqualityComparer.GetHashCode(this.SelectableValueKeys);
 
   public static bool operator ==(ManualStringSelectionValue left, ManualStringSelectionValue right) => Equals(left, right);
 

@@ -67,7 +67,7 @@ public class StringSelectionValue : AbstractValue<int>, IEquatable<StringSelecti
   [MethodImpl(MethodImplOptions.AggressiveInlining)]
   private bool EqualsValueMembers(StringSelectionValue other)
   {
-    return this.Value == other.Value && Equals(this.SelectableValueKeys, other.SelectableValueKeys);
+    return this.Value == other.Value && System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(this.SelectableValueKeys, other.SelectableValueKeys);
   }
 
   public override bool Equals(object obj)
@@ -90,7 +90,7 @@ public class StringSelectionValue : AbstractValue<int>, IEquatable<StringSelecti
     return Equals((StringSelectionValue)obj);
   }
 
-  public override int GetHashCode() => HashCode.Combine(this.SelectableValueKeys);
+  public override int GetHashCode() => System.Collections.StructuralComparisons.StructuralEqualityComparer.GetHashCode(this.SelectableValueKeys);
 
   public static bool operator ==(StringSelectionValue left, StringSelectionValue right) => Equals(left, right);
 

@@ -51,4 +51,14 @@ internal class ValueDataServiceSubscription
             if (!_subscribedIds.Contains(i))
                 _subscribedIds.Add(i);
     }
+
+    /// <summary>
+    ///     Remove the specified <paramref name="ids" /> from the subscription.
+    /// </summary>
+    /// <param name="ids">The value ids no longer of interest.</param>
+    public void RemoveIds(IEnumerable<string> ids)
+    {
+        foreach (var i in ids)
+            _subscribedIds.Remove(i);
+    }
 }

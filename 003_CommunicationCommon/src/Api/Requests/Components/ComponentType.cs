@@ -34,6 +34,35 @@ namespace Communication.Common.Api.Requests.Components
         Display = 29,
         RoomDisplay = 30,
         SystemSeparation = 31,
+
+        // Component types only the legacy or REST controllers report
+        NetworkPump = 32,
+        BoilerController = 33,
+        PowerMeter = 34,
+        FlueGasController = 35,
+        FlueGasController3200 = 36,
+        SwitchingValve = 37,
+        SwitchingValve3200 = 38,
+        FuelSupply = 39,
+        EnergyBufferController = 40,
+        FeedTank = 41,
+        DynamicMenu = 42,
+        ListMenu = 43,
+        ListMenuWithClock = 44,
+
+        // Names the clients use for the types above
+        System = SystemInfo,
+        PlusMinusControl = Boiler,
+        DomesticHotWater = HotWaterTank,
+        Dhw = HotWaterTank,
+        DHW = HotWaterTank,
+        BoilerCircuit = HotWaterTank,
+        BufferTank = Buffer,
+        BufferTankDual = BufferDual,
+        DifferenceControl = DifferentialRegulator,
+        Ees = ExternalEnergySource,
+        Ess = ExternalEnergySource,
+        Unknown = Undefined,
         
         /// <summary>
         /// Int32.MaxValue keeps it clear of any real type id.

@@ -25,6 +25,11 @@ namespace Communication.Common.Api.Requests.Errors
 
         // Group for material feed errors
         MaterialFeed = 7,
+
+        // Group for control errors
+        Control = 8,
+
+        Undefined = Unknown,
         
         /// <summary>
         /// These start at 10_001, well above the group ids 0 to 7.

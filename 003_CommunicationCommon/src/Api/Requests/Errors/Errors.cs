@@ -1,9 +1,9 @@
-namespace Communication.Common.Api.Requests.Errors {
-    using System;
-    using System.Collections.Generic;
-    using System.Threading;
-    using Communicator.Response;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Communicator.Response;
 
+namespace Communication.Common.Api.Requests.Errors {
     public sealed class AcknowledgeErrorRequest : AbstractRequest {
         public ErrorEntryKey ErrorKey {
             get;

@@ -1,9 +1,9 @@
-namespace Communication.Common.Api.Requests.Forcing {
-    using System.Threading;
-    using Communication.Common.Api.Requests.Values;
-    using Communication.Common.Values;
-    using Communicator.Response;
+using System.Threading;
+using Communication.Common.Api.Requests.Values;
+using Communication.Common.Values;
+using Communicator.Response;
 
+namespace Communication.Common.Api.Requests.Forcing {
     /// <summary>
     /// The flag may be true or false, so the same request both switches forcing on and switches it
     /// off.

@@ -1,7 +1,7 @@
-namespace Communication.Common.Api.Requests.Info {
-    using System.Threading;
-    using Communicator.Response;
+using System.Threading;
+using Communicator.Response;
 
+namespace Communication.Common.Api.Requests.Info {
     public class BoilerInformation {
         /// <summary>
         /// -1 marks an id the boiler has not reported or the caller does not want to set; real ids

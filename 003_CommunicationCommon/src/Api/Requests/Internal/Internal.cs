@@ -1,8 +1,8 @@
-namespace Communication.Common.Api.Requests.Internal {
-    using System.Collections.Generic;
-    using System.Threading;
-    using Communicator.Response;
+using System.Collections.Generic;
+using System.Threading;
+using Communicator.Response;
 
+namespace Communication.Common.Api.Requests.Internal {
     internal sealed class InternalTaskRequest : AbstractRequest {
         public int TaskId {
             get;

@@ -1,8 +1,8 @@
-namespace Communication.Common.Api.Requests.Lang {
-    using System.Threading;
-    using Communication.Common.Data;
-    using Communicator.Response;
+using System.Threading;
+using Communication.Common.Data;
+using Communicator.Response;
 
+namespace Communication.Common.Api.Requests.Lang {
     /// <summary>
     /// Each request sends itself through ApiClient in Process; CreateResponse builds the failure
     /// response carrying only a status code.

@@ -20,7 +20,13 @@ namespace Communication.Common.Api.Requests.Login
             UserCode = 0,
             UserAndPassword,
             License,
-            ChangePermissionAlreadyLoggedIn
+            ChangePermissionAlreadyLoggedIn,
+            Pairing,
+
+            // Names the REST client and the app use for the kinds above
+            LicenseFile = License,
+            ChangePermissionWithPassword = License,
+            ChangePermissionWithAlreadyLoggedInUser = ChangePermissionAlreadyLoggedIn
         }
 
         public CredentialsType Type { get; }

@@ -4,6 +4,11 @@ namespace Communication.Common.Api.Requests.System
     {
         Inactive = 0,
         ActiveReleased = 1,
-        ActiveNotReleased = 2
+        ActiveNotReleased = 2,
+
+        // Names the legacy client uses for the codes above
+        Unknown = Inactive,
+        ReleaseActiveBoilerReleased = ActiveReleased,
+        ReleaseActiveBoilerNotReleased = ActiveNotReleased
     }
 }

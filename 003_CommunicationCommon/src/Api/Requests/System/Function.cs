@@ -7,6 +7,10 @@ namespace Communication.Common.Api.Requests.System
         ChimneySweeperPartialLoad = 2,
         CleaningService = 3,
         Automatic = 4,
-        Off = 5
+        Off = 5,
+
+        // Names the legacy client uses for the functions above
+        ServiceFunction = CleaningService,
+        Auto = Automatic
     }
 }

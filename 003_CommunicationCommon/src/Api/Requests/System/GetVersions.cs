@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Communication.Common.Data;
 using Communicator.Response;
+using Version = Communication.Common.Data.Version;
 
 namespace Communication.Common.Api.Requests.System
 {

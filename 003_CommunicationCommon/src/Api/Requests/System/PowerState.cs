@@ -4,5 +4,8 @@ namespace Communication.Common.Api.Requests.System
     {
         Automatic = 0,
         Off = 1,
+
+        // Name the legacy client uses
+        Auto = Automatic
     }
 }

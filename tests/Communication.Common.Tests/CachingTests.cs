@@ -1,0 +1,87 @@
+using System.Runtime.Caching;
+using Communication.Common.Api.Requests;
+using Communication.Common.Api.Requests.Components;
+using Communication.Common.Caching;
+using Communication.Common.Caching.FileHandling;
+using Communication.Common.Data.Collections;
+using Communication.Common.Data.Text;
+using Communication.Common.Values;
+using Communication.Common.Values.Descriptor;
+using Xunit;
+
+namespace Communication.Common.Tests
+{
+    /// <summary>
+    /// Component menu trees and other cache objects written to cache files and read back.
+    /// </summary>
+    public class CachingTests : IDisposable
+    {
+        private readonly string _directory = Path.Combine(Path.GetTempPath(), "cc-tests-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            if (Directory.Exists(_directory))
+            {
+                Directory.Delete(_directory, true);
+            }
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("test-pass-phrase")]
+        public void ComponentTreeWithSharedDescriptorsRoundTrips(string encKey)
+        {
+            var shared = new FloatValueDescriptor("temp", 1, -10, 90, 20) { CaptionTextId = new TextId("TXT_TEMP") };
+            var limited = IntValueDescriptor.CreateWithReferencedMinMaxValue("pump", "pumpMin", "pumpMax", 5);
+            var component = new Component("boiler", ComponentType.Boiler, 1, new ConstantTextId("Boiler"));
+            var menu1 = component.Values.AddChild(ValueDescriptorUtils.CreateSimpleMenu(new TextId("TXT_MENU_1")));
+            var menu2 = component.Values.AddChild(ValueDescriptorUtils.CreateSimpleMenu(new TextId("TXT_MENU_2")));
+            menu1.AddChild(shared);
+            menu1.AddChild(limited);
+            menu2.AddChild(shared);
+            var options = JsonCacheFileHandler.CreateSerializerOptionsForComponentMenuTrees(out var context, 2048);
+            var handler = new JsonCacheFileHandler(options, context);
+
+            Assert.True(handler.TrySerialize(_directory, "comp.jcache", new List<Component> { component }, encKey));
+            Assert.True(handler.TryDeserialize(_directory, "comp.jcache", out List<Component> read, encKey));
+
+            var readComponent = Assert.Single(read);
+            Assert.Equal(ComponentType.Boiler, readComponent.Type);
+            Assert.Equal(ValueCategory.GroupingEntry, readComponent.SubMenus[1].Value.ValueCategory);
+            var readShared = Assert.IsType<FloatValueDescriptor>(readComponent.SubMenus[0].Children[0].Value);
+            Assert.Same(readShared, readComponent.SubMenus[1].Children[0].Value);
+            Assert.Same(readComponent.SubMenus[0], readComponent.SubMenus[0].Children[0].Parent);
+            Assert.Equal(new TextId("TXT_TEMP"), readShared.CaptionTextId);
+            Assert.True(readShared.TryGetStaticNumericMaxValue(out var max) && max == 90);
+            readComponent.SubMenus[0].Children[1].Value.GetReferencedMinMaxValueIds(out var minId, out var maxId);
+            Assert.Equal(("pumpMin", "pumpMax"), (minId, maxId));
+            if (encKey != null)
+            {
+                Assert.DoesNotContain("TXT_TEMP", File.ReadAllText(Path.Combine(_directory, "comp.jcache")));
+                Assert.False(handler.TryDeserialize(_directory, "comp.jcache", out List<Component> _, "other-pass-phrase"));
+            }
+        }
+
+        [Fact]
+        public void CacheManagerKeepsItemsInMemoryAndFiles()
+        {
+            var options = JsonCacheFileHandler.CreateDefaultSerializerOptions();
+            var items = new List<IValueDescriptor> { new BooleanValueDescriptor("on", true) };
+            using (var writer = new CacheManager("writer", new CacheItemPolicy(), _directory) { SerializerOptions = options })
+            {
+                Assert.True(writer.Set("items", items));
+                Assert.True(writer.Get("items", out List<IValueDescriptor> fromMemory));
+                Assert.Same(items, fromMemory);
+            }
+
+            using var reader = new CacheManager("reader", new CacheItemPolicy(), _directory) { SerializerOptions = options };
+            Assert.True(reader.Get("items", out List<IValueDescriptor> fromFile));
+            var descriptor = Assert.IsType<BooleanValueDescriptor>(Assert.Single(fromFile));
+            Assert.True(descriptor.HasDefaultValue && descriptor.DefaultValue);
+
+            Assert.True(reader.Remove("items", true));
+            Assert.False(reader.Exists("items"));
+            Assert.False(reader.Get("items", out List<IValueDescriptor> _));
+        }
+    }
+}
