@@ -44,13 +44,15 @@ internal partial class FdbApiClient : IFdbApiClient, IFdbApi, IDisposable
     /// <param name="clientCertificate">The client certificate to use for authentication.</param>
     /// <param name="backend">The backend to use in this particular client.</param>
     /// <param name="disposeClientCertificate">Whether to dispose the client certificate.</param>
+    /// <param name="legacyClientInfo">The client information the mail endpoints send along.</param>
     public FdbApiClient(
         System.Security.Cryptography.X509Certificates.X509Certificate2 clientCertificate,
         FdbBackend backend,
-        bool disposeClientCertificate = false) : this(backend.BaseUrl, CreateHttpClient(clientCertificate))
+        bool disposeClientCertificate = false, LegacyClientInfo? legacyClientInfo = null) : this(backend.BaseUrl, CreateHttpClient(clientCertificate))
     {
         ArgumentNullException.ThrowIfNull(clientCertificate);
 
+        _legacyClientInfo = legacyClientInfo;
         _clientCertificate = clientCertificate;
         _useClientCertificate = true;
         _disposeClientCertificate = disposeClientCertificate;

@@ -115,7 +115,7 @@ public class RequestQueueHelper : Api.IFdbApi, IDisposable
         }
         catch (Exception e)
         {
-            Logger.Default().Warn("[FdbApiClient.PutContentAsync] Failed to extract meta-data.", e);
+            Logger.Default().Warn("[RequestQueueHelper.PutContentAsync] Failed to extract meta-data.", e);
             return new Api.FdbApiUploadResponse(default(HttpStatusCode), Api.UploadResultCode.InvalidFile, "Failed to extract the meta-data.", e);
         }
         return await PutContentAsync(filePath, fileContent, metaData, contentType, checkForDuplicates, cancellation).ConfigureAwait(false);
@@ -203,14 +203,14 @@ public class RequestQueueHelper : Api.IFdbApi, IDisposable
         if (!string.IsNullOrEmpty(customerId))
         {
             strings.Add(new AppResourceTextId("TXT_GEN_HINTS_CUST_NR"));
-            strings.Add(new ConstantTextId(customerId, shouldTranslateContent: true));
+            strings.Add(new ConstantTextId(customerId));
         }
 
         if (!string.IsNullOrEmpty(facilityId))
         {
-            strings.AddIf(new ConstantTextId("\n", shouldTranslateContent: true), strings.Count != 0);
+            strings.AddIf(new ConstantTextId("\n"), strings.Count != 0);
             strings.Add(new AppResourceTextId("TXT_GEN_HINTS_EQUIPMENTNUMBER"));
-            strings.Add(new ConstantTextId(facilityId, shouldTranslateContent: true));
+            strings.Add(new ConstantTextId(facilityId));
         }
 
         if (strings.Count != 0)
@@ -291,7 +291,7 @@ public class RequestQueueHelper : Api.IFdbApi, IDisposable
                 Task.Run(async () =>
                     {
                         // The timeout is passed as 5; its unit is set by NetworkUtil.
-                        var isInternetConnection = await Common.Util.NetworkUtil.HasInternetConnectionAsync(timeout: 5)
+                        var isInternetConnection = await Common.Util.NetworkUtil.HasInternetConnectionAsync(timeoutSec: 5)
                                                                                 .ConfigureAwait(false);
                         if (!isInternetConnection)
                         {

@@ -9,6 +9,11 @@ namespace Common.Util;
 public static class NetworkUtil
 {
     /// <summary>
+    /// The address the internet check asks; a run or test on a closed machine points it at this machine.
+    /// </summary>
+    public static string InternetCheckUrl { get; set; } = "http://www.msftconnecttest.com/";
+
+    /// <summary>
     /// Any HTTP response counts as online, including error status codes, because SendAsync does not
     /// throw on them. Every exception, timeouts included, yields false.
     /// </summary>
@@ -18,7 +23,7 @@ public static class NetworkUtil
         {
             using var httpClient = new HttpClient();
             httpClient.Timeout = TimeSpan.FromSeconds(timeoutSec);
-            using var request = new HttpRequestMessage(HttpMethod.Head, "http://www.msftconnecttest.com/");
+            using var request = new HttpRequestMessage(HttpMethod.Head, InternetCheckUrl);
             using ( await httpClient.SendAsync(request))
             {
                 return true;
@@ -39,7 +44,7 @@ public static class NetworkUtil
         {
             using var httpClient = new HttpClient();
             httpClient.Timeout = TimeSpan.FromSeconds(timeoutSec);
-            using var request = new HttpRequestMessage(HttpMethod.Head, "http://www.msftconnecttest.com/");
+            using var request = new HttpRequestMessage(HttpMethod.Head, InternetCheckUrl);
             using (httpClient.Send(request))
             {
                 return true;
