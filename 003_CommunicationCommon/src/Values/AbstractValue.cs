@@ -28,7 +28,7 @@ public abstract class AbstractValue<T> : IValue
     /// False when the controller reported the value as invalid (e.g. a broken sensor).
     /// </summary>
     [JsonInclude]
-    public bool IsValid { get; internal init; } = true;
+    public bool IsValid { get; internal set; } = true;
 
     public abstract double AsTrendValue { get; }
 

@@ -39,9 +39,9 @@ namespace Communication.Legacy.Caching
 			if (ControllerSoftwareVersion != other.ControllerSoftwareVersion)
 			{
 				log.Append("Controller software version changed: ");
-				log.Append(ControllerSoftwareVersion?.ToString(System.Globalization.CultureInfo.InvariantCulture, controllerType, showEngineeringModifier: true));
+				log.Append(ControllerSoftwareVersion?.ToString(System.Globalization.CultureInfo.InvariantCulture, controllerType));
 				log.Append(" --> ");
-				log.AppendLine(other.ControllerSoftwareVersion?.ToString(System.Globalization.CultureInfo.InvariantCulture, controllerType, showEngineeringModifier: true));
+				log.AppendLine(other.ControllerSoftwareVersion?.ToString(System.Globalization.CultureInfo.InvariantCulture, controllerType));
 				didSoftwareChange = true;
 			}
 

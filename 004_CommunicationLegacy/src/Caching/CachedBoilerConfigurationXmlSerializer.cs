@@ -171,9 +171,9 @@ namespace Communication.Legacy.Caching
 
         private static XElement CreateControllerVersionElement(Common.Data.Version version)
         {
-            // Trailing zero parts are kept so the full version string goes through Version.Parse
+            // All set parts are written (no date) so the version string goes through Version.Parse
             // when read back.
-            XElement controllerVersionElement = new XElement(XNamespace.None + ELEMENT_NAME_SOFTWARE_VERSION) { Value = version.ToString(CultureInfo.InvariantCulture, format: Common.Data.Version.Format.Full, removeTrailingZeroing: false)};
+            XElement controllerVersionElement = new XElement(XNamespace.None + ELEMENT_NAME_SOFTWARE_VERSION) { Value = version.ToString(CultureInfo.InvariantCulture, format: Common.Data.Version.Format.Default, includeDateIfPossible: false)};
             // The BuildDate attribute is written only when a release date exists; the reader
             // treats a missing attribute as no date.
             if (version.ReleaseDate.HasValue)

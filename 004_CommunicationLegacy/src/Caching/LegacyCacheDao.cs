@@ -744,7 +744,7 @@ namespace Communication.Legacy.Caching
             {
                 // The search stops once all five fields are found. Each field keeps the first
                 // match in component order and then in traversal order.
-                components[i].Values.Traverse((descriptor, _) =>
+                components[i].Values.Traverse((descriptor, level) =>
                 {
                     // Descriptors whose id cannot be split into its parts are skipped, and the
                     // search continues.

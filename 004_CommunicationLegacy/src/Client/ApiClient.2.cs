@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Communication.Common.Api;
-using Communication.Legacy.Backup;
 using Communication.Legacy.Caching;
 using Communication.Legacy.InternalApi;
 using Communication.Legacy.ProtocolImpl;
@@ -19,14 +18,13 @@ using Communication.Common.Client;
 using Communication.Common.Data;
 using Communication.Common.Data.Collections;
 using Communication.Common.Data.Text;
-using Communication.Common.TransportMedium;
-using Communication.Common.Util;
 using Communication.Common.Values;
 using Communication.Common.Values.Concrete;
 using Communication.Common.Values.Service;
 using Communication.Common.Connection.Proxy;
 using Communication.Common.Values.Descriptor;
 using Communication.Legacy.Util;
+using Permission = Communication.Common.Api.Requests.Permission;
 
 namespace Communication.Legacy.Client
 {
@@ -489,10 +487,10 @@ namespace Communication.Legacy.Client
                 _context.OnConnectionStatusChangedHandler(sender, args);
             }
 
-            // Only a move from Disconnected or Reconnect to Connected counts as a reconnect. The
+            // Only a move from Disconnected or Connecting to Connected counts as a reconnect. The
             // first such move just clears the initial flag. Later ones schedule a configuration
             // and software version check.
-            if ((before == ConnectionStatus.Disconnected || before == ConnectionStatus.Reconnect) &&
+            if ((before == ConnectionStatus.Disconnected || before == ConnectionStatus.Connecting) &&
                 args.Status == ConnectionStatus.Connected)
             {
                 if (_isInitialConnectedEvent)
@@ -570,7 +568,7 @@ namespace Communication.Legacy.Client
         void IBoilerTriggeredMessageCallback.OnHeatingTimeUpdateReceived(
             HeatingTimeListEntryReply parameterValue)
         {
-            if (_internalApi.ConvertRawValue(parameterValue.Id, MenuEntryDisplayType.TimeSchedule,
+            if (_internalApi.ConvertRawValue(parameterValue.Id, MenuEntryDisplayType.TimeScheduleWindowReserved,
                     parameterValue) is not { } value)
             {
                 _logger.Warn("Failed to convert received heating time update!");

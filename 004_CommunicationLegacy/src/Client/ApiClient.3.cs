@@ -8,24 +8,22 @@ using Communication.Common.Api.Requests.Values;
 using Communication.Common.Client;
 using Communication.Common.Connection.Proxy;
 using Communication.Common.Data;
-using Communication.Common.Tasks;
 using Communication.Common.Values;
 using Communication.Common.Values.Concrete;
+using AnalogOutputValue = Communication.Common.Values.Concrete.AnalogOutputValue;
+using ResponseState = Communication.Common.Api.Requests.ResponseState;
 using Communication.Legacy.Caching;
 using Communication.Legacy.InternalApi;
 using Communication.Legacy.ProtocolImpl;
 using Communication.Legacy.Service;
 using Communication.Legacy.State;
 using Communication.Legacy.Util;
-using Communication.Medium.Settings;
 using Common;
 using Common.Util;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using MessageBuilderDefs = Communication.Legacy.ProtocolImpl.MessageBuilder.Common.MessageBuilderDefs;
-using GetCustomerAndBoilerIdCommand =
-    Communication.Legacy.ProtocolImpl.MessageBuilder.Commands.ReadOnly.System.GetCustomerAndBoilerIdCommand;
 
 namespace Communication.Legacy.Client;
 
@@ -340,7 +338,7 @@ internal sealed partial class ApiClient :
             // reason, even when both changed.
             ConfigurationChangedEventArgs eventArgs = isSwVersionChanged
                 ? new ConfigurationChangedEventArgs(EventReason.SoftwareVersionChanged) { OldSoftwareVersion = swVersion, NewSoftwareVersion = newSoftwareVersion }
-                : new ConfigurationChangedEventArgs(EventReason.ConfigurationChanged);
+                : new ConfigurationChangedEventArgs(EventReason.ConfigurationCodesChanged);
 
             OnConfigurationChanged?.Invoke(this, eventArgs);
         }
@@ -393,7 +391,7 @@ internal sealed partial class ApiClient :
         if (boilerConfiguration.Group != 0)
         {
             _logger.Warn("[GetBoilerType] Passed configuration code for invalid group!");
-            return BoilerType.Unknown;
+            return Communication.Common.Data.BoilerType.Unknown;
         }
 
         uint code = boilerConfiguration.Code;
@@ -406,39 +404,39 @@ internal sealed partial class ApiClient :
             // for such codes.
             if ((code & 0b0000_0000_0000_0011_0000_0000_0000_0000) > 0) // (16 | 17)
             {
-                return BoilerType.ERS;
+                return Communication.Common.Data.BoilerType.ERS;
             }
 
             if ((code & 0b0000_0000_0000_1100_0000_0000_0000_0000) > 0) // (18 | 19)
             {
-                return BoilerType.LTS;
+                return Communication.Common.Data.BoilerType.LTS;
             }
 
             if ((code & 0b0000_0000_0011_0000_0000_0000_0000_0000) > 0) // (20 | 21)
             {
-                return BoilerType.HTS1;
+                return Communication.Common.Data.BoilerType.HTS1;
             }
 
             if ((code & 0b0000_0000_0000_0000_0000_0000_1000_0000) > 0) // 7
             {
-                return BoilerType.HighEfficiency;
+                return Communication.Common.Data.BoilerType.HighEfficiency;
             }
 
             if ((code & 0b0000_0000_0000_0000_0000_0000_0011_1110) > 0) // (1 | 2 | 3 | 4 | 5)
             {
-                return BoilerType.CondensingLow;
+                return Communication.Common.Data.BoilerType.CondensingLow;
             }
 
             if ((code & 0b0000_0000_0000_0000_0000_0000_0000_0001) > 0) // 0
             {
-                return BoilerType.CondensingHigh;
+                return Communication.Common.Data.BoilerType.CondensingHigh;
             }
 
             // Bit 0 was already handled by the CondensingHigh check above, so this branch is
             // reached only through bit 24.
             if ((code & 0b0000_0001_0000_0000_0000_0000_0000_0001) > 0) // (0 | 24)
             {
-                return BoilerType.Modulating;
+                return Communication.Common.Data.BoilerType.Modulating;
             }
 
             // Bit 25 returns CondensingHigh here, so it never reaches the Min check further down;
@@ -446,66 +444,66 @@ internal sealed partial class ApiClient :
             // Modulating.
             if ((code & 0b0000_0010_0000_0000_0000_0000_0000_0000) > 0) // 25
             {
-                return BoilerType.CondensingHigh;
+                return Communication.Common.Data.BoilerType.CondensingHigh;
             }
 
             if ((code & 0b0000_0000_0000_0000_0011_0011_0000_0000) > 0) // (8 | 9 | 12 | 13)
             {
-                return BoilerType.HTS2;
+                return Communication.Common.Data.BoilerType.HTS2;
             }
 
             if ((code & 0b0000_0000_0000_0000_0100_1100_0000_0000) > 0) // (10 | 11 | 14)
             {
-                return BoilerType.HTS3;
+                return Communication.Common.Data.BoilerType.HTS3;
             }
 
             if ((code & 0b0000_0000_0000_0000_0000_0000_0100_0000) > 0) // 6
             {
-                return BoilerType.LNT2;
+                return Communication.Common.Data.BoilerType.LNT2;
             }
 
             if ((code & 0b0001_0000_0000_0000_0000_0000_0000_0000) > 0) // 28
             {
-                return BoilerType.CondensingRelayBoard;
+                return Communication.Common.Data.BoilerType.CondensingRelayBoard;
             }
 
             if ((code & 0b0010_0000_0000_0000_0000_0000_0000_0000) > 0) // 29
             {
-                return BoilerType.ModulatingRelayBoard;
+                return Communication.Common.Data.BoilerType.ModulatingRelayBoard;
             }
 
             if ((code & 0b0000_0000_0000_0000_1000_0000_0000_0000) > 0) // 15
             {
-                return BoilerType.HTS4;
+                return Communication.Common.Data.BoilerType.HTS4;
             }
 
             if ((code & 0b0000_0000_1000_0000_0000_0000_0000_0000) > 0) // 23
             {
-                return BoilerType.CondensingMedium;
+                return Communication.Common.Data.BoilerType.CondensingMedium;
             }
 
             if ((code & 0b0000_1011_0000_0000_0000_0000_0000_0000) > 0) // (24 | 25 | 27)
             {
-                return BoilerType.Min;
+                return Communication.Common.Data.BoilerType.Min;
             }
         }
         else if (controllerType == BoilerControllerType.Ems)
         {
             if ((code & 0b0000_0000_0000_0000_0000_0000_0000_0111) > 0) // (0 | 1 | 2)
             {
-                return BoilerType.EmsSystem;
+                return Communication.Common.Data.BoilerType.EmsSystem;
             }
 
             if ((code & 0b0000_0000_0000_0000_0000_0000_0011_0000) > 0) // (4 | 5)
             {
-                return BoilerType.EmsStandard;
+                return Communication.Common.Data.BoilerType.EmsStandard;
             }
 
             // Bits 4 and 5 are already taken by EmsStandard, so this branch only matches bits 7
             // and 8.
             if ((code & 0b0000_0000_0000_0000_0000_0001_1011_0000) > 0) // (4 | 5 | 7 | 8)
             {
-                return BoilerType.EmsEfficiency;
+                return Communication.Common.Data.BoilerType.EmsEfficiency;
             }
         }
         else
@@ -517,7 +515,7 @@ internal sealed partial class ApiClient :
         }
 
         _logger.Warn($"[GetBoilerType] Unknown boiler type. Controller type is {controllerType}");
-        return BoilerType.Unknown;
+        return Communication.Common.Data.BoilerType.Unknown;
     }
 
     [GeneratedRegex("^[0-9]{1,2}\\:[0-9]{1,2}$")]
@@ -616,7 +614,7 @@ internal sealed partial class ApiClient :
 
         // The controller answers a wrong code with a successful reply that grants NoAccess, so
         // this has to be treated as a login failure here.
-        if (reply.Permission == Permission.NoAccess)
+        if (reply.Permission == Permission.Nobody)
         {
             return new LoginResponse(LoginFailureReason.InvalidCredentials);
         }
@@ -676,7 +674,7 @@ internal sealed partial class ApiClient :
         if (!_cacheDao!.TryGetComponents(out List<Component> components))
         {
             _logger.Error($"Components were unexpectedly not available anymore (GetComponents).");
-            return new GetComponentsResponse(GetComponentsResponse.StatusCode.InternalError);
+            return new GetComponentsResponse(ResponseState.StatusCode.InternalError);
         }
 
         return new GetComponentsResponse(components, null);
@@ -687,7 +685,7 @@ internal sealed partial class ApiClient :
     {
         if (request.ValueIds == null || request.ValueIds.Count == 0)
         {
-            return new GetValuesResponse(GetValuesResponse.StatusCode.RequestedValueIdsEmpty);
+            return new GetValuesResponse(ResponseState.StatusCode.RequestedValueIdsEmpty);
         }
 
         ErrorCode errorCode = _internalApi!.GetValues(request.ValueIds, out IReadOnlyList<IValue> values, request.CancellationToken);

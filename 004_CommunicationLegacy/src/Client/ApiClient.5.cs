@@ -10,16 +10,12 @@ using Communication.Common.Data.Configuration;
 using Communication.Common.Values.Descriptor;
 using Communication.Common.Values.Service;
 using Communication.Legacy.Caching;
-using Communication.Legacy.Common.Api;
-using Communication.Legacy.Common.Api.Requests;
 using Communication.Legacy.Ibn.Data;
-using Communication.Legacy.Ibn.FormatV3;
 using Communication.Legacy.InternalApi;
 using Communication.Legacy.ProtocolImpl;
 using Communication.Legacy.ProtocolImpl.MessageBuilder.Common;
 using Communication.Legacy.Service;
 using Communication.Legacy.State;
-using Communication.Legacy.Terminal;
 using Communication.Legacy.Util;
 using GalaSoft.MvvmLight.Ioc;
 using log4net;
@@ -30,8 +26,9 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.Common.Values;
+using Permission = Communication.Common.Api.Requests.Permission;
 
 namespace Communication.Legacy.Client
 {
@@ -115,7 +112,7 @@ namespace Communication.Legacy.Client
                     // Forcing is switched on here only if it is not already on. wasForcingEnabled
                     // records that this call owns it, so the finally block switches off only what
                     // was switched on here.
-                    if (IsFeatureSupported(ApiFeature.DeviceForcing) && !IsForcingEnabled)
+                    if (IsFeatureSupported(IBoilerApi.ApiFeature.DeviceForcing) && !IsForcingEnabled)
                     {
                         _logger.Info("Enable forcing for sending IBN configuration codes...");
                         var forcingRequest = new EnableForcingRequest(true, request.CancellationToken);
@@ -304,7 +301,7 @@ namespace Communication.Legacy.Client
                 _logger.Info(builder.ToString());
 
                 // Trigger internal check afterwards for config version to start requesting all important values
-                ScheduleCheckForUpdatedConfiguration(triggerImmediate: false, checkStoredConfigVersion: true);
+                ScheduleCheckForUpdatedConfiguration(doEnqueueRequest: true, doCheckVersion: true);
 
                 return new SetSystemConfigurationResponse(StatusCode.Success, sentContent);
             }

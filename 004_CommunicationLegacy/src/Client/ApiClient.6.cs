@@ -6,38 +6,24 @@ using System.Threading.Tasks;
 using Common;
 using ZENROVEX.MVVM.Command;
 using Communication.Common.Api;
-using Communication.Common.Api.Events;
-using Communication.Common.Api.Events.Boiler;
-using Communication.Common.Api.Internal;
-using Communication.Common.Api.Internal.InListing;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Api.Requests.Info;
 using Communication.Common.Caching;
 using Communication.Common.Client;
 using Communication.Common.Data.Collections;
-using Communication.Common.Nls;
 using Communication.Common.Service;
 using Communication.Common.Values;
 using Communication.Common.Values.Concrete;
-using Communication.Common.Values.Converter;
-using Communication.Common.Values.Converter.Concrete;
 using Communication.Common.Values.Descriptor;
-using Communication.Common.Values.Limit;
-using Communication.Common.Values.List;
-using Communication.Medium.Configuration;
 using Communication.Legacy.Caching;
-using Communication.Legacy.Error;
 using Communication.Legacy.Ibn.Data;
 using Communication.Legacy.InternalApi;
 using Communication.Legacy.ProtocolImpl;
-using Communication.Legacy.ProtocolImpl.Primitives.Calendar;
-using Communication.Medium.Port;
 using Communication.Legacy.Service;
 using Communication.Legacy.State;
 using Communication.Legacy.Util;
 using GalaSoft.MvvmLight.Ioc;
-using LogDestination = Communication.Medium.Configuration.LogDestination;
 
 namespace Communication.Legacy.Client
 {
@@ -158,7 +144,7 @@ namespace Communication.Legacy.Client
 					}
 					// Health checks, error-log triggers and routine polling start only after
 					// everything has loaded, so they never run against a partly loaded connection.
-					_internalApi.EnableHealthChecksAndNewErrorLogsTrigger(enabled: true);
+					_internalApi.EnableHealthChecksAndNewErrorLogsTrigger(enable: true);
 					// Waits 2500 ms before the first routine request, then repeats every 2500 ms.
 					_scheduleRoutineRequestsTimer = new Timer(ScheduleRoutineRequest, null, SCHEDULE_ROUTINE_REQUESTS_AFTER_MS, SCHEDULE_ROUTINE_REQUESTS_AFTER_MS);
 					return ConnectResultCode.Success;
@@ -169,7 +155,7 @@ namespace Communication.Legacy.Client
 					// fire-and-forget, so ConnectAsync never waits for the user.
 					if (newIndexBasedCacheCreated2 && arguments.ControllerType == BoilerControllerType.Dev3)
 					{
-						_ = Task.Run(async delegate
+						Task.Run(async delegate
 						{
 							await SimpleIoc.Default.GetInstance<IUserInputService>().ConfirmIndexBasedCacheMismatchAsync(arguments.ConnectionId, arguments.ToConnectionString(true));
 						}).FireAndForgetSafeAsync();
@@ -258,7 +244,7 @@ namespace Communication.Legacy.Client
 			{
 				IValueDescriptor item2 = item.Item1;
 				string item3 = item.Item2;
-				StringValue value = new StringValue(item2.Id, DateTime.Now, item3, isUserModified: true);
+				StringValue value = new StringValue(item2.Id, DateTime.Now, item3, isEditable: true);
 				IValue changedValue;
 				ErrorCode errorCode = _internalApi.SetValue(value, CancellationToken.None, out changedValue);
 				if (errorCode != 0)

@@ -1,30 +1,21 @@
 using System.Diagnostics;
 using Common.Util;
+using Common;
 using Communication.Common.Api;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Components;
-using Communication.Common.Api.Requests.Meta;
-using Communication.Common.Api.Responses;
-using Communication.Common.Api.Responses.Meta;
 using Communication.Common.Client;
 using Communication.Common.Data.Collections;
 using Communication.Common.Data.Text;
 using Communication.Common.Values;
 using Communication.Common.Values.Descriptor;
-using Communication.Common.Values.Editing;
-using Communication.Common.Values.Generic;
-using Communication.Common.Values.Intent;
-using Communication.Common.Values.Notification;
-using Communication.Common.Values.Specific;
-using Communication.Common.Values.Specific.Descriptor;
 using Communication.Legacy.Caching;
-using Communication.Legacy.Configuration;
 using Communication.Legacy.InternalApi;
-using Communication.Legacy.InternalApi.Converter;
 using Communication.Legacy.ProtocolImpl;
 using Communication.Legacy.ProtocolImpl.MessageBuilder.Common;
 using Communication.Legacy.State;
 using Communication.Legacy.Util;
+using Permission = Communication.Common.Api.Requests.Permission;
 using log4net;
 
 namespace Communication.Legacy.Client

@@ -14,6 +14,8 @@ using Communication.Legacy.Caching;
 using Communication.Legacy.Ibn.Data;
 using Communication.Legacy.ProtocolImpl;
 using Communication.Legacy.Util;
+using Permission = Communication.Common.Api.Requests.Permission;
+using AnalogOutputValue = Communication.Common.Values.Concrete.AnalogOutputValue;
 using Logging;
 
 using log4net;

@@ -1,5 +1,4 @@
 using Communication.Common.Client;
-using Communication.Common.IO;
 using Communication.Legacy.ProtocolImpl;
 using Communication.Legacy.ProtocolImpl.MessageBuilder.Common;
 

@@ -66,7 +66,7 @@ namespace Communication.Legacy.InternalApi
 
         DateTimeOffset _lastRoutineRequestsExecutionTime = DateTimeOffset.UnixEpoch;
         public bool IsPeriodicHealthAndNewErrorLogCheckEnabled { get; set; } = false;
-        public Client.ConnectionStatus CurrentConnectionStatus { get; private set; } = Client.ConnectionStatus.Connecting;
+        public ConnectionStatus CurrentConnectionStatus { get; private set; } = ConnectionStatus.Connecting;
 
         /// <summary>
         /// Both arguments are required. The controller type selects a matching parser/builder pair,
@@ -292,22 +292,22 @@ namespace Communication.Legacy.InternalApi
             var avg = _lastStatusErrorCodes.Average(c => c switch { ErrorCode.Success or ErrorCode.Cancellation => 0, _ => 1 });
 
             var healthRatio = 1 - avg;
-            Client.ConnectionStatus newConnectionStatus;
+            ConnectionStatus newConnectionStatus;
 
             // With fewer saved codes a single success gives health 1.0 and counts as Stable here;
             // the reconnect branch below holds that back until the window is full.
             if (healthRatio > CONNECTION_HEALTH_THRESHOLD_UNSTABLE)
             {
-                newConnectionStatus = Client.ConnectionStatus.Stable;
+                newConnectionStatus = ConnectionStatus.Connected;
             }
             else if (healthRatio < 0.1)
             {
-                newConnectionStatus = CurrentConnectionStatus == Client.ConnectionStatus.Connecting ?
-                    Client.ConnectionStatus.Connecting : Client.ConnectionStatus.NoConnection;
+                newConnectionStatus = CurrentConnectionStatus == ConnectionStatus.Connecting ?
+                    ConnectionStatus.Connecting : ConnectionStatus.Disconnected;
             }
             else
             {
-                newConnectionStatus = Client.ConnectionStatus.WeakConnection;
+                newConnectionStatus = ConnectionStatus.ConnectedUnstable;
             }
 
             // After a reconnect the window was cleared. Stable is reported only once four codes
@@ -315,22 +315,22 @@ namespace Communication.Legacy.InternalApi
             // Weak.
             if (_isInReconnect)
             {
-                if (newConnectionStatus == Client.ConnectionStatus.Stable)
+                if (newConnectionStatus == ConnectionStatus.Connected)
                 {
                     if (_lastStatusErrorCodes.Count < ERROR_STATE_MAX_SAVED_STATES)
                     {
-                        newConnectionStatus = Client.ConnectionStatus.WeakConnection;
+                        newConnectionStatus = ConnectionStatus.ConnectedUnstable;
                     }
                     else
                     {
                         _isInReconnect = false;
                     }
                 }
-                else if (newConnectionStatus == Client.ConnectionStatus.WeakConnection)
+                else if (newConnectionStatus == ConnectionStatus.ConnectedUnstable)
                 {
                     if (_lastStatusErrorCodes.Count <= 1)
                     {
-                        newConnectionStatus = Client.ConnectionStatus.Connecting;
+                        newConnectionStatus = ConnectionStatus.Connecting;
 
                     }
                 }
@@ -340,13 +340,13 @@ namespace Communication.Legacy.InternalApi
 
             switch (newConnectionStatus)
             {
-                case Client.ConnectionStatus.NoConnection:
-                case Client.ConnectionStatus.Connecting:
+                case ConnectionStatus.Disconnected:
+                case ConnectionStatus.Connecting:
                 {
                     // This blocks the calling thread for 1500 ms before each reconnect attempt,
                     // and does so on every status update that lands here.
                     Thread.Sleep(RECONNECT_ATTEMPT_BACKOFF_TIME_MS);
-                    UpdateConnectionStatus(Client.ConnectionStatus.Connecting, healthRatio);
+                    UpdateConnectionStatus(ConnectionStatus.Connecting, healthRatio);
 
                     // set the flag BEFORE the reconnect in case reestablishing conn. is async which would lead to wrong health updates
                     // Problem: Connecting -> (success) -> try setting stable -> (connection still not open) -> No connection di
@@ -374,7 +374,7 @@ namespace Communication.Legacy.InternalApi
                             // On failure the status is forced to NoConnection even though
                             // Connecting was just published. The next status update with a failing
                             // code comes back here and tries again.
-                            UpdateConnectionStatus(Client.ConnectionStatus.NoConnection, healthRatio);
+                            UpdateConnectionStatus(ConnectionStatus.Disconnected, healthRatio);
                             break;
                         }
                         default: throw new NotImplementedException();
@@ -384,7 +384,7 @@ namespace Communication.Legacy.InternalApi
             }
         }
 
-        void UpdateConnectionStatus(Client.ConnectionStatus status, double health)
+        void UpdateConnectionStatus(ConnectionStatus status, double health)
         {
             // Repeats are suppressed when the status is unchanged and health moved by less than
             // 0.01. For example, a move from 0.75 to 0.755 raises no event.
@@ -394,24 +394,24 @@ namespace Communication.Legacy.InternalApi
             }
 
             // Stable to Stable never raises an event, even when health changed by more than 0.01.
-            if (status == Client.ConnectionStatus.Stable && CurrentConnectionStatus == Client.ConnectionStatus.Stable)
+            if (status == ConnectionStatus.Connected && CurrentConnectionStatus == ConnectionStatus.Connected)
             {
                 return;
             }
 
-            if (status == Client.ConnectionStatus.WeakConnection && CurrentConnectionStatus != Client.ConnectionStatus.WeakConnection)
+            if (status == ConnectionStatus.ConnectedUnstable && CurrentConnectionStatus != ConnectionStatus.ConnectedUnstable)
             {
                 _loggerStableConn.Warn("Connection is getting unstable. Health=" + health);
             }
-            else if (status == Client.ConnectionStatus.NoConnection && CurrentConnectionStatus != Client.ConnectionStatus.NoConnection)
+            else if (status == ConnectionStatus.Disconnected && CurrentConnectionStatus != ConnectionStatus.Disconnected)
             {
                 _loggerStableConn.Warn("Connection lost. Health=" + health);
             }
-            else if (status == Client.ConnectionStatus.Connecting && CurrentConnectionStatus != Client.ConnectionStatus.Connecting)
+            else if (status == ConnectionStatus.Connecting && CurrentConnectionStatus != ConnectionStatus.Connecting)
             {
                 _loggerStableConn.Info("Connection is being established. Health=" + health);
             }
-            else if (status == Client.ConnectionStatus.Stable)
+            else if (status == ConnectionStatus.Connected)
             {
                 _logger.Info($"Connection established and healthy again. Health=" + health);
             }

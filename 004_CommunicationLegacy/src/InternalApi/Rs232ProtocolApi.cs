@@ -10,12 +10,9 @@ using Communication.Common.Client;
 using Communication.Common.Values;
 using Communication.Common.Values.Concrete;
 using Communication.Common.Values.Descriptor;
-using Communication.Legacy.Exceptions;
 using Communication.Legacy.ProtocolImpl;
 using Communication.Legacy.ProtocolImpl.MessageBuilder.Common;
-using Communication.Legacy.ProtocolImpl.MessageBuilder.Request;
 using Communication.Legacy.ProtocolImpl.MessageParser.Common;
-using Communication.Legacy.ProtocolImpl.Types;
 using Communication.Legacy.State;
 using Communication.Legacy.Util;
 using Communication.Medium;
@@ -379,7 +376,7 @@ internal class Rs232ProtocolApi : IDisposable
         }
 
         const byte CmdFirstByte = (byte) MessageBuilderDefs.CommandId.GetMenuListEntry;
-        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetMenuListEntryNext;
+        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetMenuListEntryNextOrSameAgain;
 
         return RequestList<MenuListEntryReply>((MessageBuilderDefs.CommandId) CmdFirstByte, (MessageBuilderDefs.CommandId) CmdSecondByte, out menuEntries, receivedItemsCountHandler, cancellationToken);
     }
@@ -393,7 +390,7 @@ internal class Rs232ProtocolApi : IDisposable
         }
 
         const byte CmdFirstByte = (byte) MessageBuilderDefs.CommandId.GetParameterListEntry;
-        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetParameterListEntryNext;
+        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetParameterListNextOrSameAgain;
 
         return RequestList<ParameterListEntryReply>((MessageBuilderDefs.CommandId) CmdFirstByte, (MessageBuilderDefs.CommandId) CmdSecondByte, out parameterEntries, receivedItemsCountHandler, cancellation);
     }
@@ -407,7 +404,7 @@ internal class Rs232ProtocolApi : IDisposable
         }
 
         const byte CmdFirstByte = (byte) MessageBuilderDefs.CommandId.GetCurrentValuesListEntry;
-        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetCurrentValuesListEntryNext;
+        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetCurrentValuesListEntryNextOrSameAgain;
 
         return RequestList<CurrentValuesListEntryReply>((MessageBuilderDefs.CommandId) CmdFirstByte, (MessageBuilderDefs.CommandId) CmdSecondByte, out currentValueEntries, receivedItemsCountHandler, cancellation);
     }
@@ -421,7 +418,7 @@ internal class Rs232ProtocolApi : IDisposable
         }
 
         const byte CmdFirstByte = (byte) MessageBuilderDefs.CommandId.GetHeatingTimesListEntry;
-        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetHeatingTimesListEntryNext;
+        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetHeatingTimesListEntryNextOrSameAgain;
 
         return RequestList<HeatingTimeListEntryReply>((MessageBuilderDefs.CommandId) CmdFirstByte, (MessageBuilderDefs.CommandId) CmdSecondByte, out heatingTimeEntries, receivedItemsCountHandler, cancellation);
     }
@@ -435,7 +432,7 @@ internal class Rs232ProtocolApi : IDisposable
         }
 
         const byte CmdFirstByte = (byte) MessageBuilderDefs.CommandId.GetInfoTextsListEntry;
-        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetInfoTextsListEntryNext;
+        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetInfoTextsListEntryNextOrSameAgain;
 
         return RequestList<InfoTextListEntryReply>((MessageBuilderDefs.CommandId) CmdFirstByte, (MessageBuilderDefs.CommandId) CmdSecondByte, out infoTexts, receivedItemsCountHandler, cancellation);
     }
@@ -527,7 +524,7 @@ internal class Rs232ProtocolApi : IDisposable
         }
 
         const byte CmdFirstByte = (byte) MessageBuilderDefs.CommandId.GetParameterTextsListEntry;
-        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetParameterTextsListEntryNext;
+        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetParameterTextsListEntryNextOrSameAgain;
 
         return RequestList<StringParameterTextsListEntryReply>((MessageBuilderDefs.CommandId) CmdFirstByte, (MessageBuilderDefs.CommandId) CmdSecondByte, out parameterTexts, receivedItemsCountHandler, cancellation);
     }
@@ -541,7 +538,7 @@ internal class Rs232ProtocolApi : IDisposable
         }
 
         const byte CmdFirstByte = (byte) MessageBuilderDefs.CommandId.GetUnitTextsListEntry;
-        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetUnitTextsListEntryNext;
+        const byte CmdSecondByte = (byte) MessageBuilderDefs.CommandId.GetUnitTextsListEntryNextOrSameAgain;
 
         return RequestList<UnitTextsListEntryReply>((MessageBuilderDefs.CommandId) CmdFirstByte, (MessageBuilderDefs.CommandId) CmdSecondByte, out unitTexts, receivedItemsCountHandler, cancellation);
     }
@@ -1117,7 +1114,7 @@ internal class Rs232ProtocolApi : IDisposable
             return RequestCurrentValuesById(idsAndTypes, out responseValues, progressAction, cancellationToken);
         }
 
-        if (category == ValueCategory.ParameterValue)
+        if (category == ValueCategory.Parameter)
         {
             return RequestParameterValuesById(idsAndTypes, out responseValues, progressAction, cancellationToken);
         }
@@ -1268,7 +1265,7 @@ internal class Rs232ProtocolApi : IDisposable
             int tmp = Convert.ToInt32(Math.Round(_rawValueScalingUtil.ConvertFromRawValue(RawValueScalingInformation.Category.CurrentValue, rawId, rawValue.Int16Value, RawValueScalingUtil.ValueType.ActualValue)));
             tmp += MessageParserDefs.GetPartySwitchValueOffset(_context.BoilerControllerType, _context.ConnectedBoilerVersion);
 
-            return new IntValue(valueId, timeStamp, tmp);
+            return new IntValue(valueId, timeStamp, tmp, false);
         }
 
         // Signed display types read Int16Value, while the unsigned type below reads UInt16Value
@@ -1281,10 +1278,10 @@ internal class Rs232ProtocolApi : IDisposable
             // on the display type.
             if (isFloatValue)
             {
-                return new FloatValue(valueId, timeStamp, tempValue);
+                return new FloatValue(valueId, timeStamp, tempValue, false);
             }
 
-            return new IntValue(valueId, timeStamp, Convert.ToInt32(Math.Round(tempValue)));
+            return new IntValue(valueId, timeStamp, Convert.ToInt32(Math.Round(tempValue)), false);
         }
 
         if (type.Equals(MenuEntryDisplayType.IntegerUnsignedReadonly))
@@ -1293,7 +1290,7 @@ internal class Rs232ProtocolApi : IDisposable
             double tempValue = _rawValueScalingUtil.ConvertFromRawValue(RawValueScalingInformation.Category.CurrentValue, rawId, rawValue.UInt16Value, RawValueScalingUtil.ValueType.ActualValue);
             if (isFloatValue)
             {
-                return new FloatValue(valueId, timeStamp, tempValue);
+                return new FloatValue(valueId, timeStamp, tempValue, false);
             }
 
             return new UnsignedIntValue(valueId, timeStamp, Convert.ToUInt32(Math.Round(tempValue)));
@@ -1302,7 +1299,7 @@ internal class Rs232ProtocolApi : IDisposable
         if (type.Equals(MenuEntryDisplayType.StringReadonly))
         {
             double tempValue = _rawValueScalingUtil.ConvertFromRawValue(RawValueScalingInformation.Category.CurrentValue, rawId, rawValue.Int16Value, RawValueScalingUtil.ValueType.ActualValue);
-            return new IntValue(valueId, timeStamp, Convert.ToInt32(Math.Round(tempValue)));
+            return new IntValue(valueId, timeStamp, Convert.ToInt32(Math.Round(tempValue)), false);
         }
 
         _logger.Error($"Value interpretation (current value) not implemented for menu entry display type {Common.ToHexString((byte) type)} ({(byte) type}):" +
@@ -1351,9 +1348,9 @@ internal class Rs232ProtocolApi : IDisposable
                 (ushort rawId, MenuEntryDisplayType type) = idsAndTypes[i];
                 ParameterValueRaw rawValue = response.RawValue;
                 ValueCategory category = UniqueIdUtil.GetCategory(type);
-                if (category != ValueCategory.ParameterValue)
+                if (category != ValueCategory.Parameter)
                 {
-                    _logger.Error($"Internal value mapping error while trying to parse a parameter by ID. Expected value category: {ValueCategory.ParameterValue}, Actual: {category}\nMenu entry display type: {type}\nRaw-ID: {rawId}\nRaw-Value: {rawValue}");
+                    _logger.Error($"Internal value mapping error while trying to parse a parameter by ID. Expected value category: {ValueCategory.Parameter}, Actual: {category}\nMenu entry display type: {type}\nRaw-ID: {rawId}\nRaw-Value: {rawValue}");
                     continue;
                 }
 
@@ -1515,7 +1512,7 @@ internal class Rs232ProtocolApi : IDisposable
             ushort outputId = Convert.ToUInt16(response.CircuitNr + 1);
             DateTime timeStamp = GetTimestampNow();
             int rawValue = Convert.ToInt32((byte) response.State);
-            var intValue = new IntValue(UniqueIdUtil.ToUniqueId(outputId, MenuEntryDisplayType.HeatingCircuitOperationMode), timeStamp, rawValue);
+            var intValue = new IntValue(UniqueIdUtil.ToUniqueId(outputId, MenuEntryDisplayType.HeatingCircuitOperationMode), timeStamp, rawValue, false);
             progressAction?.Invoke(intValue);
             resultValues.Add(intValue);
         }
@@ -1569,7 +1566,7 @@ internal class Rs232ProtocolApi : IDisposable
 
             DateTime timeStamp = GetTimestampNow();
             int rawValue = Convert.ToInt32((byte) response.State);
-            var intValue = new IntValue(UniqueIdUtil.ToUniqueId(outputId, MenuEntryDisplayType.ShowOperationalState), timeStamp, rawValue);
+            var intValue = new IntValue(UniqueIdUtil.ToUniqueId(outputId, MenuEntryDisplayType.ShowOperationalState), timeStamp, rawValue, false);
             progressAction?.Invoke(intValue);
             resultValues.Add(intValue);
         }
@@ -2020,7 +2017,7 @@ internal class Rs232ProtocolApi : IDisposable
             return errCode;
         }
 
-        if (category == ValueCategory.ParameterValue)
+        if (category == ValueCategory.Parameter)
         {
             return RequestSetParameterValuesById(valuesForCategory, out responseValues, cancellationToken);
         }
@@ -2355,7 +2352,7 @@ internal class Rs232ProtocolApi : IDisposable
 
             SetCounterMode mode = usesFixedCounterId ? ReservedValueIds.CounterValues.GetModeForFixedIdCounterValue(rawId) : SetCounterMode.CounterArrayValue;
             // Default is not a valid write mode. It marks a fixed ID with no assigned mode.
-            if (mode is SetCounterMode.Default)
+            if (mode is SetCounterMode.Undefined)
             {
                 _logger.Error($"Invalid counter mode for setting a counter value! Value: {counterValue}, Raw ID: {rawId}");
                 responseValues = new List<IValue>(0);
@@ -2507,8 +2504,8 @@ internal class Rs232ProtocolApi : IDisposable
 
             var actualDigitalValueInputValue = new DigitalInputValue
             {
-                IsTurnedOn = castedDigitalValue.Value.isTurnedOn,
-                IsAutomaticMode = castedDigitalValue.Value.valueMode == ValueMode.Automatic
+                IsTurnedOn = castedDigitalValue.Value.IsTurnedOn,
+                IsAutomaticMode = castedDigitalValue.Value.mode == ValueMode.Automatic
             };
 
             var setDigitalInputCall = new SetDigitalInputCall
@@ -2606,8 +2603,8 @@ internal class Rs232ProtocolApi : IDisposable
 
             var actualDigitalValueInputValue = new DigitalOutputValue
             {
-                IsTurnedOn = castedDigitalValue.Value.isTurnedOn,
-                IsAutomaticMode = castedDigitalValue.Value.valueMode == ValueMode.Automatic
+                IsTurnedOn = castedDigitalValue.Value.IsTurnedOn,
+                IsAutomaticMode = castedDigitalValue.Value.mode == ValueMode.Automatic
             };
 
             var setDigitalOutputCall = new SetDigitalOutputCall

@@ -77,5 +77,6 @@ internal enum VisualizationStatusFlag : byte
     /// </summary>
     None = 0x00,
     HasErrors = 0x01,
-    ForcingIsEnabled = 0x80
+    ForcingIsEnabled = 0x80,
+    ReadoutMode = ForcingIsEnabled
 }

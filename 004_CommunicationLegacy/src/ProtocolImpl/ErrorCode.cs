@@ -11,6 +11,7 @@ internal enum ErrorCode
     /// </summary>
     /// <remarks>Success is the default "error code" if no error occurred...</remarks>
     Success = 0,
+    Ok = Success,
     FormatError = 1,
     FormatErrorRequest = 2,
     ChecksumError = 3,

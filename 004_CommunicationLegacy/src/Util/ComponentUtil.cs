@@ -12,6 +12,7 @@ using Communication.Legacy.State;
 using Common;
 using Common.Util;
 using Logging;
+using Permission = Communication.Common.Api.Requests.Permission;
 
 namespace Communication.Legacy.Util
 {

@@ -1,8 +1,8 @@
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Errors;
-using Communication.Common.Api.Requests.HeatingCircuitStates;
+using static Communication.Common.Api.Requests.HeatingCircuitStates;
 using Communication.Common.Api.Requests.Reset;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.Common.Api.Requests.System;
 using Communication.Common.Data;
 using Communication.Legacy.ProtocolImpl;
@@ -10,9 +10,10 @@ using BoilerReleaseCode = Communication.Common.Api.Requests.System.BoilerRelease
 using BoilerState = Communication.Common.Api.Requests.BoilerStates.State;
 using Permission = Communication.Common.Api.Requests.Permission;
 using ResetMethod = Communication.Common.Api.Requests.Reset.ResetMethod;
-using State = Communication.Common.Api.Requests.HeatingCircuitStates.State;
 
 namespace Communication.Legacy.Util;
+
+using State = Communication.Common.Api.Requests.HeatingCircuitStates.State;
 
 internal static class EnumConversionUtil
 {

@@ -8,7 +8,7 @@ namespace Communication.Legacy.Util
         /// <summary>
         /// Copies start, end and enabled flag unchanged; both types count time as total minutes.
         /// </summary>
-        public static TimeFrameLegacy ToCommonType(HeatingTimePhase legacyType)
+        public static TimeFrameLegacy ToCommonType(this HeatingTimePhase legacyType)
         {
             var isEnabled = legacyType.IsEnabled;
             return new TimeFrameLegacy(legacyType.StartTotalMinutes, legacyType.EndTotalMinutes, isEnabled);
@@ -17,7 +17,7 @@ namespace Communication.Legacy.Util
         /// <summary>
         /// The reverse of ToCommonType, so a round trip keeps all three fields.
         /// </summary>
-        public static HeatingTimePhase ToLegacyType(TimeFrameLegacy commonType)
+        public static HeatingTimePhase ToLegacyType(this TimeFrameLegacy commonType)
         {
             return new HeatingTimePhase
                    {

@@ -128,7 +128,7 @@ namespace Communication.Legacy.Util
                 case MenuEntryDisplayType.PumpControllerMode:
                 case MenuEntryDisplayType.StringListSelectionParameter:
                 case MenuEntryDisplayType.SensorConfigurationMenu:
-                    return ValueCategory.ConfigurableWithSelection;
+                    return ValueCategory.Parameter;
                 case MenuEntryDisplayType.IntegerReadonly:
                 case MenuEntryDisplayType.StringReadonly:
                 case MenuEntryDisplayType.StringReadonlyRemoteAdjuster:
@@ -136,17 +136,17 @@ namespace Communication.Legacy.Util
                 // A selection list entry that cannot be changed still counts as plain readonly
                 // here.
                 case MenuEntryDisplayType.StringListSelectionReadonly:
-                    return ValueCategory.ReadonlyWithoutSelection;
+                    return ValueCategory.CurrentValue;
                 case MenuEntryDisplayType.ManualOperationBinaryOutput:
-                    return ValueCategory.SettableWithoutSelection;
+                    return ValueCategory.DigitalManualOperation;
                 case MenuEntryDisplayType.BinaryInputManipulatable:
-                    return ValueCategory.BinaryInputManipulatable;
+                    return ValueCategory.DigitalInput;
                 case MenuEntryDisplayType.BinaryOutputManipulatable:
-                    return ValueCategory.BinaryOutputManipulatable;
+                    return ValueCategory.DigitalOutput;
                 case MenuEntryDisplayType.AnalogOutputManipulatable:
                 // Two-value entries share the analog output category.
                 case MenuEntryDisplayType.TwoValuesEntry:
-                    return ValueCategory.AnalogOutputManipulatable;
+                    return ValueCategory.AnalogOutput;
                 case MenuEntryDisplayType.SelectionMenu:
                 case MenuEntryDisplayType.SelectionMenu2:
                 case MenuEntryDisplayType.SelectionMenu3:
@@ -159,7 +159,7 @@ namespace Communication.Legacy.Util
 
                 case MenuEntryDisplayType.ShowOperationalState:
                 case MenuEntryDisplayType.HeatingCircuitOperationMode:
-                    return ValueCategory.OperationalState;
+                    return ValueCategory.OperationMode;
                 
                 case MenuEntryDisplayType.ConfigurationMenu:
                 case MenuEntryDisplayType.OptionsMenu:
@@ -199,7 +199,7 @@ namespace Communication.Legacy.Util
                     // Unlisted display types fall back to Selection, except raw byte values 222
                     // and 223, which count as actions. Adding a new enum member without a case
                     // here makes it a Selection.
-                    return (byte) displayType is 222 or 223 ? ValueCategory.Action : ValueCategory.Selection;
+                    return (byte) displayType is 222 or 223 ? ValueCategory.HeatingTimes : ValueCategory.Selection;
             }
         }
 

@@ -1,10 +1,8 @@
 using Common;
-using Common.Logging;
 using Common.Util;
 using System.Runtime.CompilerServices;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Components;
-using Communication.Common.Config;
 using Communication.Common.Data.Configuration;
 using Communication.Common.Data.Text;
 using Communication.Common.Values;
@@ -16,6 +14,7 @@ using log4net;
 using Logging;
 using BoilerControllerType = Common.BoilerControllerType;
 using ComponentType = Communication.Common.Api.Requests.Components.ComponentType;
+using Permission = Communication.Common.Api.Requests.Permission;
 
 namespace Communication.Legacy.Util
 {
@@ -68,7 +67,7 @@ namespace Communication.Legacy.Util
                     isReadonly = false;
                     break;
                 case MenuEntryDisplayType.IntegerParameter:
-                    if (parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply? intParamInfo))
+                    if (parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply intParamInfo))
                     {
                         /* NOTE: "ReferenceId" == "ParamId" & DisplayType.IntegerParameter -- see `GetUniqueParameterReferenceIds()` */
                         result = intParamInfo.DecimalPlaces > 0
@@ -85,7 +84,7 @@ namespace Communication.Legacy.Util
                 case MenuEntryDisplayType.IntegerReadonly:
                     /* WARNING: These are "current value" display types. */
                 case MenuEntryDisplayType.IntegerUnsignedReadonly:
-                    if (currentValuesMeta.TryGetValue(rawParamId, out CurrentValuesListEntryReply? meta))
+                    if (currentValuesMeta.TryGetValue(rawParamId, out CurrentValuesListEntryReply meta))
                     {
                         result = meta.DecimalPlaces > 0
                             ? CreateFloatValueDescriptor(valueId, meta) 
@@ -226,7 +225,7 @@ namespace Communication.Legacy.Util
                     break;
 
                 case MenuEntryDisplayType.TimeParameter:
-                    if (parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply? timeParamInfo))
+                    if (parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply timeParamInfo))
                     {
                         result = CreateTimeParameterDescriptor(valueId, timeParamInfo, menuListEntry.DisplayType);
                         isReadonly = false;
@@ -644,7 +643,7 @@ namespace Communication.Legacy.Util
         private static IValueDescriptorWritable? CreateBooleanParameterValueDescriptor(string valueId,
             IReadOnlyDictionary<ushort, ParameterListEntryReply> parameterValuesMeta, ushort rawParamId)
         {
-            if (!parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply? paramInfo))
+            if (!parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply paramInfo))
             {
                 return null;
             }
@@ -709,9 +708,9 @@ namespace Communication.Legacy.Util
 
             // Time limits are turned into minutes; the Unix epoch date only carries the time of
             // day.
-            PointOfTimeValue minValue = new PointOfTimeValue(valueId, DateTime.UnixEpoch, DecodeTimeParameterLimitAndDefaultValue(constMin));
-            PointOfTimeValue maxValue = new PointOfTimeValue(valueId, DateTime.UnixEpoch, DecodeTimeParameterLimitAndDefaultValue(constMax));
-            PointOfTimeValue defaultValue = new PointOfTimeValue(valueId, DateTime.UnixEpoch, DecodeTimeParameterLimitAndDefaultValue(constDefault));
+            PointOfTimeValue minValue = new PointOfTimeValue(valueId, DateTime.UnixEpoch, DecodeTimeParameterLimitAndDefaultValue(constMin), false);
+            PointOfTimeValue maxValue = new PointOfTimeValue(valueId, DateTime.UnixEpoch, DecodeTimeParameterLimitAndDefaultValue(constMax), false);
+            PointOfTimeValue defaultValue = new PointOfTimeValue(valueId, DateTime.UnixEpoch, DecodeTimeParameterLimitAndDefaultValue(constDefault), false);
 
             (string? minRefId, string? maxRefId) = GetUniqueParameterReferenceIds(in paramInfo, in displayType);
 
@@ -790,7 +789,7 @@ namespace Communication.Legacy.Util
             IReadOnlyDictionary<ushort, ParameterListEntryReply> parameterValuesMeta, ushort rawParamId,
             MenuEntryDisplayType displayType, out bool isReadonly, out string additionalErrorInfo)
         {
-            if (!parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply? paramInfo))
+            if (!parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply paramInfo))
             {
                 additionalErrorInfo = "Matching parameter list entry was not found.";
                 isReadonly = true;
@@ -866,7 +865,7 @@ namespace Communication.Legacy.Util
             IReadOnlyDictionary<ushort, ParameterListEntryReply> parameterValuesMeta, ushort rawParamId,
             MenuEntryDisplayType displayType, out string additionalErrorInfo)
         {
-            if (!parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply? paramInfo))
+            if (!parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply paramInfo))
             {
                 additionalErrorInfo = "Matching parameter list entry was not found.";
                 return null;
@@ -998,7 +997,7 @@ namespace Communication.Legacy.Util
             ushort rawValueId,
             out string additionalErrorInfo)
         {
-            if (!currentValuesMeta.TryGetValue(rawValueId, out CurrentValuesListEntryReply? valueInfo))
+            if (!currentValuesMeta.TryGetValue(rawValueId, out CurrentValuesListEntryReply valueInfo))
             {
                 additionalErrorInfo = "Matching current values list entry was not found.";
                 return null;
@@ -1035,7 +1034,7 @@ namespace Communication.Legacy.Util
             IReadOnlyDictionary<ushort, ParameterListEntryReply> parameterValuesMeta, ushort rawParamId,
             MenuEntryDisplayType displayType, out string additionalErrorInfo)
         {
-            if (!parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply? paramInfo))
+            if (!parameterValuesMeta.TryGetValue(rawParamId, out ParameterListEntryReply paramInfo))
             {
                 additionalErrorInfo = "Matching parameter list entry was not found.";
                 return null;

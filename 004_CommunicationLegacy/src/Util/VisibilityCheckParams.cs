@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Communication.Common.Api.Requests;
 using Communication.Legacy.ProtocolImpl;
+using Permission = Communication.Common.Api.Requests.Permission;
 
 namespace Communication.Legacy.Util
 {

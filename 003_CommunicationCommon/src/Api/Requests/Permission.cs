@@ -49,6 +49,15 @@ namespace Communication.Common.Api.Requests
         Programmer = Developer,
         Factory = Developer,
         Restricted = Nobody,
-        SwitchUser = Nobody
+        SwitchUser = Nobody,
+        Extended = Service,
+        Trainee = Service,
+        Support = ServicePlus,
+        SuperUser = Developer,
+        Supplier = Developer,
+        Administrator = Developer,
+        Admin = Developer,
+        Boss = Developer,
+        RestrictedControl = Nobody
     }
 }

@@ -272,8 +272,7 @@ internal class MessageParserUtil
     {
         byte value = bytes[offset];
 
-        // This check tests the value against HeatingCircuitState, not WaterBoilerState.
-        if (Enum.IsDefined(typeof(HeatingCircuitState), value) == false)
+        if (Enum.IsDefined(typeof(WaterBoilerState), value) == false)
         {
             LogWarning($"Invalid value {value.ToHexString()} for enum type {nameof(WaterBoilerState)}!");
             target = WaterBoilerState.Unknown;

@@ -2,6 +2,8 @@
 
 namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Ltc
 {
+	using Common = global::Communication.Common;
+
 	internal static class Ltc3200MessageBuilderDefs
 	{
 		/// <summary>

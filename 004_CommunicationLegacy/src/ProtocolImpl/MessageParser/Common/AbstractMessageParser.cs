@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using Common.Util;
 using Communication.Legacy.Util;
 using Communication.Legacy.State;
+using Communication.Legacy.Resources;
 using Communication.Legacy.ProtocolImpl.MessageParser.Common;
 using Communication.Common.Data;
 using System.Text;
 using System.Runtime.CompilerServices;
-using Communication.Common.Data.State;
 using System.Linq;
 using log4net;
 using Version = Communication.Common.Data.Version;
@@ -454,7 +454,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
         protected bool IsShortListEntry(in byte[] payload)
         {
             var isShortListEntry = payload.Length == 1;
-            if (isShortListEntry && payload.Length != 0 && payload[0] == (byte)NextMessageState.NextAvailable)
+            if (isShortListEntry && payload.Length != 0 && payload[0] == (byte)NextEntry.Yes)
             {
                 LogWarning("Received empty list entry (only one byte) with 'Next' set to true.");
             }

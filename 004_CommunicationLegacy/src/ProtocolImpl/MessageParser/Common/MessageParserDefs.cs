@@ -1,5 +1,6 @@
 using Common;
 using Communication.Common.Data;
+using Version = Communication.Common.Data.Version;
 
 namespace Communication.Legacy.ProtocolImpl.MessageParser.Common;
 
@@ -9,6 +10,11 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common;
 /// </summary>
 internal static class MessageParserDefs
 {
+    /// <summary>
+    /// Third byte of every controller reply (the PC sends 0x00 there).
+    /// </summary>
+    public const byte REPLY_MODE = 0x01;
+
     /// <summary>
     /// Some parties switch one poition to the left.
     /// OR: One data value further to the right.

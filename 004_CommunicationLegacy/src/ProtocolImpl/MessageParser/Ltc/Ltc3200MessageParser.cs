@@ -34,7 +34,7 @@ internal sealed class Ltc3200MessageParser : AbstractMessageParser
     /// <param name="msg">The message id.</param>
     /// <param name="payload">[IN] The frame payload to parse.</param>
     /// <returns>Returns true if the message was parsed and propagated. Otherwise false</returns>
-    protected override (bool handled, bool result) ParseFramePayloadCustom(
+    protected override (bool wasCustomParsed, bool wasParsingSuccessful) ParseFramePayloadCustom(
         MessageParserDefs.MessageId msg,
         byte[] payload)
     {
@@ -79,7 +79,7 @@ internal sealed class Ltc3200MessageParser : AbstractMessageParser
         {
             LogError(
                 "Unexpected payload length.",
-                formatter: $"Expected: {expectedPayloadSize}, "
+                additionalInfo: $"Expected: {expectedPayloadSize}, "
                          + $"Actual: {payload.Length}" );
             // Every failure path still sends the partly filled reply with FormatError before
             // returning false, so the callback gets an answer for every entry.
@@ -197,7 +197,7 @@ internal sealed class Ltc3200MessageParser : AbstractMessageParser
         {
             LogError(
                 "Unexpected payload length.",
-                formatter: $"Expected minimum: {expectedMinSize}, "
+                additionalInfo: $"Expected minimum: {expectedMinSize}, "
                          + $"Actual: {payload.Length}" );
             MessageCallback.Callback(
                 result,
@@ -450,7 +450,7 @@ internal sealed class Ltc3200MessageParser : AbstractMessageParser
         {
             LogError(
                 "Unexpected payload length.",
-                formatter: $"Expected: {8} or {12}, "
+                additionalInfo: $"Expected: {8} or {12}, "
                          + $"Actual: {payload.Length}" );
             MessageCallback.Callback(
                 result,

@@ -1,5 +1,7 @@
 namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 {
+	using Common = global::Communication.Common;
+
 	/// <summary>
 	/// Protocol Defitinion for Ltc3200
 	/// </summary>
