@@ -72,6 +72,9 @@ namespace Communicator.Action
                 {
                     foreach (var item in mRequestsInCall)
                     {
+                        // Releases the consumer even if it had not yet published its blocking wait
+                        // event, since the late answer no longer finds the entry to release it.
+                        item.Value.blockingExecutionResetEvent.Set();
                         // Running requests are answered now; their real response later finds no
                         // entry and raises CancelledRequestCompleted instead.
                         System.Threading.Tasks.Task.Factory.StartNew(() =>
