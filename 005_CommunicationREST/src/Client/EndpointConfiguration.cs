@@ -25,7 +25,7 @@ internal static class EndpointConfiguration
             return requestAddress;
         }
 
-        return TrainingCenterUtil.GetContainerRestApiRoute(GetIpOrHostname(arguments), trainingCenterType, basePath: API_BASE_PATH);
+        return TrainingCenterUtil.GetContainerRestApiRoute(GetIpOrHostname(arguments), trainingCenterType, apiBasePath: API_BASE_PATH);
     }
 
     public static string GetWebsocketEndpoint(ConnectArguments arguments, int port, bool doUseSecureWebSocket, TrainingCenterType trainingCenterType)

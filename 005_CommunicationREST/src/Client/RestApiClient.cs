@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 
 using Communication.Common.Api;
+using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.Forcing;
@@ -38,7 +39,7 @@ namespace Communication.REST.Client;
 /// <summary>
 ///     Class used for communicating with the boiler using the v1.0.0 of the REST API.
 /// </summary>
-public sealed class RestApiClient : IApiClient, IWebSocketReceiveCallback
+public sealed class RestApiClient : IApiClient, IWebSocketReceiveCallback, IDisposable
 {
     private readonly Context _context;
     private readonly ILog _logger;
@@ -169,7 +170,7 @@ public sealed class RestApiClient : IApiClient, IWebSocketReceiveCallback
     }
 
     /// <inheritdoc />
-    public Version? BoilerSoftwareVersion => _context.BoilerSoftwareVersion;
+    public Communication.Common.Data.Version? BoilerSoftwareVersion => _context.BoilerSoftwareVersion;
 
     /// <inheritdoc />
     public BoilerInformation? BoilerInformation => _context.BoilerInformation;
@@ -193,7 +194,7 @@ public sealed class RestApiClient : IApiClient, IWebSocketReceiveCallback
     public BoilerControllerType ConnectedControllerType => BoilerControllerType.Bmu;
 
     /// <inheritdoc />
-    public ConnectionStatus ConnectionStatus => _context.GetConnectionStatus().ConnectionStatus;
+    public ConnectionStatus ConnectionStatus => _context.GetConnectionStatus().status;
 
     /// <inheritdoc />
     public bool IsForcingEnabled => _context.IsForcingEnabled;

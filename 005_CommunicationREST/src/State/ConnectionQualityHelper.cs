@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Communication.Common.Api.Requests;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.REST.State
 {
@@ -101,7 +101,7 @@ namespace Communication.REST.State
             double lastHealth = Health;
             // Only timeouts and unauthorized responses count as bad connection; all other codes,
             // errors included, count as healthy.
-            bool isSuccess = responseCode is not (StatusCode.WaitForResponseTimedOut or StatusCode.NotAuthorized);
+            bool isSuccess = responseCode is not (StatusCode.Timeout or StatusCode.WaitForResponseTimedOut or StatusCode.NotAuthorized);
 
             // lastHealth is read outside the lock, so two calls at once can both compare against
             // the same old value.

@@ -2,7 +2,7 @@ using System;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Info;
 using Communication.Common.Api.Requests.Login;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.Common.Client;
 using Communication.Common.Data;
 using Communication.Common.Values;

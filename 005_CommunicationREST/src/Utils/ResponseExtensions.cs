@@ -1,5 +1,5 @@
 using Communication.Common.Api.Requests;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 
 namespace Communication.REST.Utils

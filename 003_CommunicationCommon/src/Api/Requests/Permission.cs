@@ -58,6 +58,6 @@ namespace Communication.Common.Api.Requests
         Administrator = Developer,
         Admin = Developer,
         Boss = Developer,
-        RestrictedControl = Nobody
+        RestrictedControl = Everyone
     }
 }

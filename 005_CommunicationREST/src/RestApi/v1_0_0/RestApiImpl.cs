@@ -14,12 +14,11 @@ using Common;
 using Common.Localization;
 using Common.Util;
 using Communication.Common.Api;
-using Communication.Common.Api.Config;
 using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.Forcing;
 using Communication.Common.Api.Requests.Lang;
 using Communication.Common.Api.Requests.Login;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.Common.Api.Requests.System;
 using Communication.Common.Api.Requests.Values;
 using Communication.Common.Client;
@@ -34,14 +33,10 @@ using Communication.REST.ModelApi.Data.Shared;
 using Communication.REST.ModelApi.Protocol.Shared.Def;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 using Communication.REST.RestApi.Shared;
-using Communication.REST.RestApi.Shared.Asset;
 using Communication.REST.RestApi.Shared.Requests;
-using Communication.REST.RestApi.Shared.Requests.User;
 using Communication.REST.RestApi.v1_0_0.Generated.Api;
 using Communication.REST.RestApi.v1_0_0.Generated.Client;
 using Communication.REST.RestApi.v1_0_0.Generated.Model;
-using Communication.REST.RestApi.v1_0_0.Message.Request;
-using Communication.REST.RestApi.v1_0_0.Message.Response;
 using Communication.REST.Utils;
 using Communication.REST.WebSocket;
 using GalaSoft.MvvmLight.Ioc;
@@ -964,7 +959,7 @@ namespace Communication.REST.RestApi.v1_0_0
                 DateTime utcTime = setSystemTimeRequest.NewTime.ToUniversalTime();
                 var dateTime = new DateTimeDto(utcTime);
 
-                DateTimeDto responseObj = _systemRestApi.Value.PutDateTimeAsync(dateTime, correlationId: Guid.NewGuid(), cancellationToken: setSystemTimeRequest.CancellationToken).GetAwaiter().GetResult();
+                SuccessRsp responseObj = _systemRestApi.Value.PutDateTimeAsync(dateTime, correlationId: Guid.NewGuid(), cancellationToken: setSystemTimeRequest.CancellationToken).GetAwaiter().GetResult();
 
                 if (responseObj == null)
                 {

@@ -910,7 +910,7 @@ namespace Communication.REST.State.States
 			var deviceId = Context.DeviceId;
 
 			var connectionId = connectionArgs?.ConnectionId;
-			var connectionString = connectionArgs?.ToConnectionString(includePassword: true);
+			var connectionString = connectionArgs?.ToConnectionString(true);
 
 			X509Certificate2 pairingCert = null;
 			var pairingTimestamp = DateTime.MinValue;
@@ -960,7 +960,7 @@ namespace Communication.REST.State.States
 				try
 				{
 					Logger.Warn(
-						$"[{GetType().Name}.{nameof(ConfirmUnpairDeviceAsync)}] Unpairing device '{deviceId}'/'{facilityId}' (connection ID: {connectionId}, connection string: {connectionArgs?.ToConnectionString(includePassword: false)}).");
+						$"[{GetType().Name}.{nameof(ConfirmUnpairDeviceAsync)}] Unpairing device '{deviceId}'/'{facilityId}' (connection ID: {connectionId}, connection string: {connectionArgs?.ToConnectionString(false)}).");
 
 					using var dateDao = Context.GetPairingInfoDao(false);
 					dateDao.DeletePairingInfo(facilityId, deviceId);

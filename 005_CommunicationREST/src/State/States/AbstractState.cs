@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using log4net;
 using Communication.Common.Api.Requests.Components;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.Common.Data;
 using Communication.Common.Data.Text;
 using Communication.Common.Values;

@@ -7,10 +7,8 @@ using Communication.Common.Client;
 using Communication.REST.Exceptions;
 using Communication.REST.ModelApi.Protocol.Shared;
 using Communication.REST.RestApi.Shared.Requests;
-using Communication.REST.RestApi.Shared.Responses;
 using Communication.REST.Service;
 using Common.Util;
-using Communication.Common.Context;
 
 namespace Communication.REST.State.States
 {

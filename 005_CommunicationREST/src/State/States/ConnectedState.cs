@@ -1,16 +1,14 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.Common.Api.Requests.System;
 using Communication.Common.Client;
 using Communication.REST.Exceptions;
 using Communication.REST.ModelApi.Protocol.Shared;
 using Communication.REST.RestApi.Shared.Requests;
 using Common.Util;
-using Communication.Common.Context;
 using Communication.Common.Data.Text;
-using Communication.REST.RestApi.Shared.Responses;
 
 namespace Communication.REST.State.States;
 

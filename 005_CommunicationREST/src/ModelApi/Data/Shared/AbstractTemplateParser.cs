@@ -221,7 +221,7 @@ namespace Communication.REST.ModelApi.Data.Shared
         /// Optional keys that are absent or null yield null; mandatory ones throw
         /// MandatoryValueException naming the key and the calling member.
         /// </summary>
-        protected static object GrabValue(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected static object GrabValue(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             if (!dict.TryGetValue(key, out var value) && isMandatory)
             {
@@ -236,7 +236,7 @@ namespace Communication.REST.ModelApi.Data.Shared
             return value;
         }
 
-        protected static string GrabStringValue(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected static string GrabStringValue(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             var value = GrabValue(dict, key, isMandatory, caller);
             if (value == null)
@@ -260,7 +260,7 @@ namespace Communication.REST.ModelApi.Data.Shared
         /// <param name="isMandatory">Whether the value must be present or can be <b><c>null</c></b></param>
         /// <param name="caller">The name of the caller (optional, but usually set via <see cref="CallerMemberNameAttribute"/> for diagnostic purposes).</param>
         /// <returns>The <see cref="TextId"/> instance or <b><c>null</c></b> if the underlying value was <b><c>null</c></b> and <paramref name="isMandatory"/> was <b><c>false</c></b>.</returns>
-        protected static ITextId GrabTextId(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected static ITextId GrabTextId(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             var value = GrabValue(dict, key, isMandatory, caller);
             if (value == null)
@@ -328,7 +328,7 @@ namespace Communication.REST.ModelApi.Data.Shared
         /// Accepts int, long within the int32 range, or integer strings; for example, 3000000000L
         /// is out of range and throws instead of wrapping.
         /// </summary>
-        protected static int? GrabIntValue(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected static int? GrabIntValue(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             var value = GrabValue(dict, key, isMandatory, caller);
             if (value == null)
@@ -366,7 +366,7 @@ namespace Communication.REST.ModelApi.Data.Shared
             throw new TemplateParserException($"Value for '{key}' was of unexpected type. Expected: 'int32/int64/string', Actual: '{value.GetType().Name}'. Caller: {caller}");
         }
 
-        protected static long? GrabLongValue(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected static long? GrabLongValue(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             var value = GrabValue(dict, key, isMandatory, caller);
             if (value is null)
@@ -401,7 +401,7 @@ namespace Communication.REST.ModelApi.Data.Shared
             throw new TemplateParserException($"Value for '{key}' was of unexpected type. Expected: 'int64/int32/float/double/string', Actual: '{value.GetType().Name}'. Caller: {caller}");
         }
 
-        protected static ulong? GrabUnsignedLongValue(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected static ulong? GrabUnsignedLongValue(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             var value = GrabValue(dict, key, isMandatory, caller);
             if (value is null)
@@ -452,7 +452,7 @@ namespace Communication.REST.ModelApi.Data.Shared
         /// Unlike the other helpers this one is an instance method; strings are parsed with the
         /// invariant culture, so "1.5" parses on every machine.
         /// </summary>
-        protected double? GrabDoubleValue(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected double? GrabDoubleValue(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             var value = GrabValue(dict, key, isMandatory, caller);
             if (value == null)
@@ -497,7 +497,7 @@ namespace Communication.REST.ModelApi.Data.Shared
         /// Numeric values must be exactly 0 or 1; any other number throws instead of being treated
         /// as truthy.
         /// </summary>
-        protected static bool? GrabBoolValue(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected static bool? GrabBoolValue(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             var value = GrabValue(dict, key, isMandatory, caller);
             if (value == null)
@@ -546,7 +546,7 @@ namespace Communication.REST.ModelApi.Data.Shared
             throw new TemplateParserException($"Value for '{key}' was of unexpected type. Expected: 'bool/int32/int64/string', Actual: '{value.GetType().Name}'. Caller: {caller}");
         }
 
-        protected static int[] GrabIntArrayValue(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected static int[] GrabIntArrayValue(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             var value = GrabValue(dict, key, isMandatory, caller);
             if (value == null)
@@ -576,7 +576,7 @@ namespace Communication.REST.ModelApi.Data.Shared
             throw new TemplateParserException($"Value for '{key}' was of unexpected type. Expected: 'int[], JArray', Actual: '{value.GetType().Name}'. Caller: {caller}");
         }
 
-        protected static DateTime? GrabDateTimeValue(IDictionary<string, object> dict, string key, bool isMandatory, [CallerMemberName] string caller = null)
+        protected static DateTime? GrabDateTimeValue(IDictionary<string, object> dict, string key, bool isMandatory = false, [CallerMemberName] string caller = null)
         {
             var value = GrabValue(dict, key, isMandatory, caller);
             if (value == null)

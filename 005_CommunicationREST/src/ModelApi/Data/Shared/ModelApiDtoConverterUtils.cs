@@ -18,7 +18,7 @@ namespace Communication.REST.ModelApi.Data.Shared
         /// <returns>The new instance of type <see cref="T"/>.</returns>
         /// <exception cref="ArgumentNullException">If <paramref name="baseModel"/> is <b><c>null</c></b>...</exception>
         /// <exception cref="ModelApiDataException">If cast failed.</exception>
-        public static T EnsureTypeAndNotNull<T>(IBaseModel baseModel) where T : IBaseModel
+        public static T EnsureTypeAndNotNull<T>(this IBaseModel baseModel) where T : IBaseModel
         {
             // Null is reported separately so that it is not confused with a type mismatch.
             if (baseModel is null)

@@ -14,7 +14,7 @@ internal static class TextIdTokenizer
 
 
     /// <summary>
-    /// Null input gives null, blank input gives a forced constant of the same text, one token gives
+    /// Null input gives null, blank input gives a constant of the same text, one token gives
     /// that token itself, and anything else gives a composite.
     /// </summary>
     public static ITextId Parse(string textId, IReadOnlyDictionary<string, string> placeholderValues = null)
@@ -23,7 +23,7 @@ internal static class TextIdTokenizer
             return null;
 
         if (string.IsNullOrWhiteSpace(textId))
-            return new ConstantTextId(textId, isForced: true);
+            return new ConstantTextId(textId);
 
         ReadOnlySpan<string> tokenStrings = SplitInputString(textId);
 
@@ -223,7 +223,7 @@ internal static class TextIdTokenizer
         token = token.Trim();
 
         if (token.StartsWith(CONST_TEXT_TOKEN_QUOTES) && token.EndsWith(CONST_TEXT_TOKEN_QUOTES))
-            return new ConstantTextId(token.Trim(CONST_TEXT_TOKEN_QUOTES), isForced: true);
+            return new ConstantTextId(token.Trim(CONST_TEXT_TOKEN_QUOTES));
 
         return placeholderValues != null ? new PlaceholderTextId(token, placeholderValues) : new TextId(token);
     }

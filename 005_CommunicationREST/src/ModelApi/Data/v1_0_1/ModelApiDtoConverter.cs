@@ -32,13 +32,14 @@ using Communication.REST.Utils.Json;
 using NJsonSchema.Validation.FormatValidators;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Version = System.Version;
 
 namespace Communication.REST.ModelApi.Data.v1_0_1;
 
 /// <summary>
 ///     Concrete implementation of the model API data converter for version 1.0.1.
 /// </summary>
-internal class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConverter
+internal class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConverter, IProtocolValueIdExchange
 {
     #region Constants
 
@@ -228,10 +229,10 @@ internal class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConver
         // not ArgumentNullException.
         switch (credentials?.Type)
         {
-            case LoginCredentials.CredentialsType.LicenseFile:
+            case LoginCredentials.CredentialsType.License:
                 return BuildLicenseFilePayload(credentials);
 
-            case LoginCredentials.CredentialsType.ChangePermission:
+            case LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn:
                 return BuildChangeUserRolePayload(credentials);
 
             default:
@@ -380,7 +381,7 @@ internal class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConver
 
         if (value is DigitalValue digitalValue)
         {
-            return GetManualValueProperties(dynamicValueId, digitalValue.Value.mode, digitalValue.Value.isOn);
+            return GetManualValueProperties(dynamicValueId, digitalValue.Value.mode, digitalValue.Value.IsTurnedOn);
         }
 
         if (value is TextValue textValue)
@@ -628,7 +629,7 @@ internal class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConver
             Id = GetNewModelId(),
             ErrorId = errorKey.Id,
             ErrorOrigin = errorKey.Path,
-            ErrorGroup = errorKey.Group,
+            ErrorGroup = (Generated.Pdb.ErrorGroup) errorKey.Group,
         };
 
         return new Generated.Pdb.ErrorKeyList
@@ -1478,7 +1479,7 @@ internal class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConver
     {
         // Only value-list menus are supported. Returning null removes this menu and all its
         // children from the tree.
-        if (parsedSubmenu.Type != ModelApiSubMenuType.ValueList)
+        if (parsedSubmenu.Type != Generated.UiStructure.SubmenuType.ValueList)
         {
             Logger.Warn($"[{nameof(ModelApiDtoConverter)}.{nameof(BuildTreeNode)}] Unsupported menu type '{parsedSubmenu.Type}'");
             return null;
@@ -2971,7 +2972,7 @@ internal class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConver
     }
 
     /// <summary>
-    ///     Must not be called for <see cref="LoginCredentials.CredentialsType.ChangePermission" />.
+    ///     Must not be called for <see cref="LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn" />.
     /// </summary>
     private IBaseModel BuildLicenseFilePayload(LoginCredentials credentials)
     {
@@ -3051,11 +3052,11 @@ internal class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConver
     }
 
     /// <summary>
-    ///     Must only be called for <see cref="LoginCredentials.CredentialsType.ChangePermission" />.
+    ///     Must only be called for <see cref="LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn" />.
     /// </summary>
     private static IBaseModel BuildChangeUserRolePayload(LoginCredentials credentials)
     {
-        if (credentials.Type != LoginCredentials.CredentialsType.ChangePermission)
+        if (credentials.Type != LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn)
         {
             throw new InvalidOperationException($"Cannot call this method with credentials of type '{credentials.Type}'!");
         }

@@ -41,13 +41,14 @@ using TimeFrame = Communication.Common.Api.Requests.TimeFrame;
 using ValueCategory = Communication.Common.Values.ValueCategory;
 using ValueItem = Communication.REST.ModelApi.Data.v1_1_2.Generated.UiStructure.ValueItem;
 using Point = Communication.Common.Values.Concrete.Point;
+using Version = System.Version;
 
 namespace Communication.REST.ModelApi.Data.v1_1_2
 {
     /// <summary>
     ///     Takes care of parsing and creating DTOs.
     /// </summary>
-    internal partial class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConverter
+    internal partial class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConverter, IProtocolValueIdExchange
     {
         /// <summary>
         /// These suffixes are matched against the end of customer data value IDs in
@@ -488,7 +489,7 @@ namespace Communication.REST.ModelApi.Data.v1_1_2
                 case LoginCredentials.CredentialsType.License:
                     return BuildLicenseFilePayload(credentials);
 
-                case LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedInCredentials:
+                case LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn:
                     return BuildChangeUserRolePayload(credentials);
 
                 default:
@@ -677,7 +678,7 @@ namespace Communication.REST.ModelApi.Data.v1_1_2
                 case DigitalValue digitalValue:
                     // The inner mode and value of the digital value are sent the same way as the
                     // other manual values.
-                    return GetManualValueProperties(dynamicValueId, digitalValue.Value.Mode, digitalValue.Value.Value);
+                    return GetManualValueProperties(dynamicValueId, digitalValue.Value.mode, digitalValue.Value.IsTurnedOn);
 
                 case TextValue textValue:
                     return new PropertyValue(dynamicValueId, "Value", textValue.Value).Yield();
@@ -928,7 +929,7 @@ namespace Communication.REST.ModelApi.Data.v1_1_2
             var key = new ErrorKey
             {
                 Id = GetNewModelId(),
-                ErrorGroup = errorKey.Group,
+                ErrorGroup = (Generated.Pdb.ErrorGroup) errorKey.Group,
                 ErrorId = errorKey.Id,
                 ErrorOrigin = errorKey.Path
             };
@@ -1249,55 +1250,55 @@ namespace Communication.REST.ModelApi.Data.v1_1_2
             LanguageTypeUI langCode;
             switch (lang)
             {
-                case Common.Data.Language.De:
+                case Common.Data.Language.DE:
                     langCode = LanguageTypeUI.DE;
                     break;
-                case Common.Data.Language.En:
+                case Common.Data.Language.EN:
                     langCode = LanguageTypeUI.EN;
                     break;
-                case Common.Data.Language.Fr:
+                case Common.Data.Language.FR:
                     langCode = LanguageTypeUI.FR;
                     break;
-                case Common.Data.Language.It:
+                case Common.Data.Language.IT:
                     langCode = LanguageTypeUI.IT;
                     break;
-                case Common.Data.Language.Sl:
+                case Common.Data.Language.SL:
                     langCode = LanguageTypeUI.SL;
                     break;
-                case Common.Data.Language.Cs:
+                case Common.Data.Language.CS:
                     langCode = LanguageTypeUI.CS;
                     break;
-                case Common.Data.Language.Pl:
+                case Common.Data.Language.PL:
                     langCode = LanguageTypeUI.PL;
                     break;
-                case Common.Data.Language.Sv:
+                case Common.Data.Language.SV:
                     langCode = LanguageTypeUI.SV;
                     break;
-                case Common.Data.Language.Es:
+                case Common.Data.Language.ES:
                     langCode = LanguageTypeUI.ES;
                     break;
-                case Common.Data.Language.Hu:
+                case Common.Data.Language.HU:
                     langCode = LanguageTypeUI.HU;
                     break;
-                case Common.Data.Language.Fi:
+                case Common.Data.Language.FI:
                     langCode = LanguageTypeUI.FI;
                     break;
-                case Common.Data.Language.Da:
+                case Common.Data.Language.DA:
                     langCode = LanguageTypeUI.DA;
                     break;
-                case Common.Data.Language.Nl:
+                case Common.Data.Language.NL:
                     langCode = LanguageTypeUI.NL;
                     break;
-                case Common.Data.Language.Ru:
+                case Common.Data.Language.RU:
                     langCode = LanguageTypeUI.RU;
                     break;
-                case Common.Data.Language.Sr:
+                case Common.Data.Language.SR:
                     langCode = LanguageTypeUI.SR;
                     break;
-                case Common.Data.Language.Hr:
+                case Common.Data.Language.HR:
                     langCode = LanguageTypeUI.HR;
                     break;
-                case Common.Data.Language.Sk:
+                case Common.Data.Language.SK:
                     langCode = LanguageTypeUI.SK;
                     break;
                 case Common.Data.Language.Unknown:
@@ -1555,7 +1556,7 @@ namespace Communication.REST.ModelApi.Data.v1_1_2
         {
             // This method is private and reached only from ToChangeUserRequestPayload, which
             // already switches on the type.
-            if (credentials.Type != LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedInCredentials)
+            if (credentials.Type != LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn)
             {
                 throw new InvalidOperationException($"Cannot call this method with credentials of type '{credentials.Type}'!");
             }

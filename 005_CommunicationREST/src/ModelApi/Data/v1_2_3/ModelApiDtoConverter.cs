@@ -32,7 +32,7 @@ using Communication.REST.ModelApi.Data.v1_2_3.Generated.Pdb;
 using Communication.REST.ModelApi.Protocol.Shared;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 using Communication.REST.ModelApi.Protocol.v1_0_0.Messages;
-using Communication.REST.Resources;
+using Version = System.Version;
 using Communication.REST.State;
 using Communication.REST.Utils;
 using Communication.REST.Utils.Json;
@@ -57,7 +57,7 @@ namespace Communication.REST.ModelApi.Data.v1_2_3
     /// <summary>
     /// Class for converting the Messages DTOs from and to BOs and for extracting information from these DTOs.
     /// </summary>
-    internal partial class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConverter
+    internal partial class ModelApiDtoConverter : AbstractTemplateParser, IModelApiDtoConverter, IProtocolValueIdExchange
     {
         #region Constants
 
@@ -206,7 +206,7 @@ namespace Communication.REST.ModelApi.Data.v1_2_3
             var errorKeyDto = new ErrorKey
             {
                 Id = GetNewModelId(),
-                ErrorGroup = errorKey.Group,
+                ErrorGroup = (Pdb.ErrorGroup) errorKey.Group,
                 ErrorId = errorKey.Id,
                 ErrorOrigin = errorKey.Path,
             };
@@ -339,10 +339,10 @@ namespace Communication.REST.ModelApi.Data.v1_2_3
             // NotSupportedException, not ArgumentNullException.
             switch (credentials?.Type)
             {
-                case LoginCredentials.CredentialsType.LicenseFile:
+                case LoginCredentials.CredentialsType.License:
                     return BuildLicenseFilePayload(credentials);
 
-                case LoginCredentials.CredentialsType.ChangePermission:
+                case LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn:
                     return BuildChangeUserRolePayload(credentials);
 
                 default:
@@ -1309,7 +1309,7 @@ namespace Communication.REST.ModelApi.Data.v1_2_3
             var component = new Component(parsedComponent._Id, componentType, parsedComponent.ComponentIndex, statusValueDescriptor, captionValueDescriptor);
             var writableComponent = (IValueDescriptorWritable) component;
             writableComponent.ValueCategory = ValueCategory.Menu;
-            writableComponent.ReadPermission = ConvertPermission(parsedComponent.ReadPermission);
+            writableComponent.ReadPermission = ConvertPermission(parsedComponent.ReadPermission.GetValueOrDefault());
             writableComponent.WritePermission = Permission.Nobody;
             writableComponent.IsOverridable = false;
 
@@ -1953,20 +1953,22 @@ namespace Communication.REST.ModelApi.Data.v1_2_3
                 points[i] = new Point(pointDto.X, pointDto.Y);
             }
 
-            var pointArrayValue = new PointArrayValue(id, timestamp, points, isEditable);
-            pointArrayValue.IsValid = isValid;
-            pointArrayValue.XAxisMin = pointArrayDto.XAxisMin;
-            pointArrayValue.XAxisMax = pointArrayDto.XAxisMax;
-            pointArrayValue.XAxisIncrement = pointArrayDto.XAxisIncrement;
-            pointArrayValue.XAxisStepWidth = pointArrayDto.XAxisStepWidth;
-            pointArrayValue.YAxisMin = pointArrayDto.YAxisMin;
-            pointArrayValue.YAxisMax = pointArrayDto.YAxisMax;
-            pointArrayValue.YAxisIncrement = pointArrayDto.YAxisIncrement;
-            pointArrayValue.YAxisStepWidth = pointArrayDto.YAxisStepWidth;
-            pointArrayValue.XMinValue = pointArrayDto.XMinValue;
-            pointArrayValue.XMaxValue = pointArrayDto.XMaxValue;
-            pointArrayValue.YMinValue = pointArrayDto.YMinValue;
-            pointArrayValue.YMaxValue = pointArrayDto.YMaxValue;
+            var pointArrayValue = new PointArrayValue(id, timestamp, points, isEditable)
+            {
+                IsValid = isValid,
+                XAxisMin = pointArrayDto.XAxisMin,
+                XAxisMax = pointArrayDto.XAxisMax,
+                XAxisIncrement = pointArrayDto.XAxisIncrement,
+                XAxisStepWidth = pointArrayDto.XAxisStepWidth,
+                YAxisMin = pointArrayDto.YAxisMin,
+                YAxisMax = pointArrayDto.YAxisMax,
+                YAxisIncrement = pointArrayDto.YAxisIncrement,
+                YAxisStepWidth = pointArrayDto.YAxisStepWidth,
+                XMinValue = pointArrayDto.XMinValue,
+                XMaxValue = pointArrayDto.XMaxValue,
+                YMinValue = pointArrayDto.YMinValue,
+                YMaxValue = pointArrayDto.YMaxValue,
+            };
             return pointArrayValue;
         }
 
@@ -3071,7 +3073,7 @@ namespace Communication.REST.ModelApi.Data.v1_2_3
         {
             // Guards direct calls; the cast below relies on the type matching the credentials
             // class.
-            if (credentials.Type != LoginCredentials.CredentialsType.ChangePermission)
+            if (credentials.Type != LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn)
             {
                 throw new InvalidOperationException($"Cannot call this method with credentials of type '{credentials.Type}'!");
             }

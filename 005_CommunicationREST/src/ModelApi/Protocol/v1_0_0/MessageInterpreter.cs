@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using Common.Util;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Errors;
+using Communication.Common.Api.Requests.Info;
 using Communication.Common.Api.Requests.Login;
 using Communication.Common.Data.Configuration;
 using Communication.Common.Data.Text;
@@ -135,7 +136,7 @@ namespace Communication.REST.ModelApi.Protocol.v1_0_0
             // payload.
             if (IsCustomMessageWithCommandCode(changeUserMessage, ModelApiCommand.LogoutLicenseUser, out var r))
             {
-                user = new User(Permission.LicenseUser);
+                user = new User(Permission.License);
                 failureReason = LoginFailureReason.None;
                 return r;
             }
@@ -242,6 +243,30 @@ namespace Communication.REST.ModelApi.Protocol.v1_0_0
 
             _logger.Fatal($"[{nameof(MessageInterpreter)}.{nameof(VerifySetValuesResponse)}] {errorMsg}");
             throw new ModelApiProtocolException(errorMsg);
+        }
+
+        /// <summary>
+        /// The facility info arrives as file export metadata; its customer data is taken over.
+        /// </summary>
+        public Result GetCustomerInformation(IModelApiMessage responseMessage,
+            out CustomerInformation? customerInformation)
+        {
+            var dc = EnsureModelApiDtoConverter();
+            int expectedCustomMessageCode = dc.GetCommandCode(ModelApiCommand.GetFacilityInfo);
+            EnsureCustomMessage(responseMessage, expectedCustomMessageCode,
+                out var result, out var payload);
+            if (result is null)
+                throw new ModelApiProtocolException("Result property was expected for the facility info response.");
+
+            if (result.ResultCode != ResultCode.Success)
+            {
+                customerInformation = null!;
+                return result;
+            }
+
+            EnsureCustomPayloadSingleItem(payload, out var dataModel);
+            customerInformation = dc.ParseExportMetaData(dataModel.ToJObject()).Customer;
+            return result;
         }
 
         public Result GetErrorLogs(IModelApiMessage errorLogsMessage,

@@ -1,31 +1,7 @@
 using Communication.Common.Data.Text;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 
 namespace Communication.REST.ModelApi.Protocol.Shared.Dto;
-
-/// <summary>
-/// Both enums serialize by member name, so renaming a member changes the JSON written by ToString.
-/// </summary>
-[JsonConverter(typeof(StringEnumConverter))]
-internal enum ResultCode
-{
-    REQUEST_COMPLETED,
-
-    REQUEST_FAILED,
-
-    PARTIALLY_COMPLETED
-}
-
-[JsonConverter(typeof(StringEnumConverter))]
-internal enum ResultType
-{
-    INFORMATION,
-
-    WARNING,
-
-    ERROR
-}
 
 /// <summary>
 /// Used by API requests to store the response state of the own request.

@@ -1,5 +1,6 @@
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 using Communication.REST.ModelApi.Protocol.v1_0_0.Messages;
+using Communication.REST.ModelApi.Protocol.v1_0_0.Messages.Def;
 
 namespace Communication.REST.ModelApi.Protocol.v1_0_0.Json;
 
@@ -16,32 +17,32 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON attribute which contains the result object.
         /// </summary>
-        internal const string RESULT_PROPERTY = "_" + nameof(ResultDto.Result);
+        internal const string RESULT_PROPERTY = "_" + nameof(Result);
 
         /// <summary>
         ///     The JSON attribute which contains the result code of the executed command.
         /// </summary>
-        internal const string RESULT_CODE_PROPERTY = "_" + nameof(ResultDto.ResultCode);
+        internal const string RESULT_CODE_PROPERTY = "_" + nameof(Result.ResultCode);
 
         /// <summary>
         ///     The JSON attribute which contains the result type of the executed command.
         /// </summary>
-        internal const string RESULT_TYPE_PROPERTY = "_" + nameof(ResultDto.ResultType);
+        internal const string RESULT_TYPE_PROPERTY = "_" + nameof(Result.ResultType);
 
         /// <summary>
         ///     The JSON attribute which contains the error code in case of an warning, error or critical issue.
         /// </summary>
-        internal const string RESULT_ERROR_CODE_PROPERTY = "_" + nameof(ResultDto.ErrorCode);
+        internal const string RESULT_ERROR_CODE_PROPERTY = "_" + nameof(Result.ErrorCode);
 
         /// <summary>
         ///     The JSON attribute which contains the result message which is shown to the user.
         /// </summary>
-        internal const string RESULT_MESSAGE_PROPERTY = "_" + nameof(ResultDto.Message);
+        internal const string RESULT_MESSAGE_PROPERTY = "_" + nameof(Result.Message);
 
         /// <summary>
         ///     The JSON attribute which contains the debug result message which is not shown to the user.
         /// </summary>
-        internal const string RESULT_DEBUG_MESSAGE_PROPERTY = "_" + nameof(ResultDto.DebugMessage);
+        internal const string RESULT_DEBUG_MESSAGE_PROPERTY = "_" + nameof(Result.DebugMessage);
 
         /// <summary>
         ///     Converts the integer result code to the enumerator.
@@ -100,17 +101,17 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON attribute which contains the model accessor.
         /// </summary>
-        internal const string ACCESSOR_PROPERTY = "_" + nameof(AccessorDto.Accessor);
+        internal const string ACCESSOR_PROPERTY = "_" + nameof(Accessor);
 
         /// <summary>
         ///     The JSON attribute which contains the property parent id.
         /// </summary>
-        internal const string ACCESSOR_PARENT_ID_PROPERTY = "_" + nameof(AccessorDto.ParentId);
+        internal const string ACCESSOR_PARENT_ID_PROPERTY = "_" + nameof(Accessor.ParentId);
 
         /// <summary>
         ///     The JSON attribute which contains the property member name.
         /// </summary>
-        internal const string ACCESSOR_MEMBER_NAME_PROPERTY = "_" + nameof(AccessorDto.MemberName);
+        internal const string ACCESSOR_MEMBER_NAME_PROPERTY = "_" + nameof(Accessor.MemberName);
     }
 
     /// <summary>
@@ -132,7 +133,7 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON message which indicates a custom message.
         /// </summary>
-        internal const string CUSTOM_PROPERTY = "_" + nameof(CustomMessage.Custom);
+        internal const string CUSTOM_PROPERTY = "_" + nameof(MessageType.Custom);
 
         /// <summary>
         ///     The JSON attribute which contains the custom code.
@@ -153,27 +154,27 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON attribute which contains the message type.
         /// </summary>
-        internal const string MESSAGE_TYPE_PROPERTY = "_" + nameof(MessageHeader.MessageType);
+        internal const string MESSAGE_TYPE_PROPERTY = "_" + nameof(JsonMessageDto.MessageType);
 
         /// <summary>
         ///     The JSON attribute which contains the message code.
         /// </summary>
-        internal const string MESSAGE_CODE_PROPERTY = "_" + nameof(MessageHeader.MessageCode);
+        internal const string MESSAGE_CODE_PROPERTY = "_" + nameof(JsonMessageDto.MessageCode);
 
         /// <summary>
         ///     The JSON attribute which contains the message id.
         /// </summary>
-        internal const string MESSAGE_ID_PROPERTY = "_" + nameof(MessageHeader.MessageId);
+        internal const string MESSAGE_ID_PROPERTY = "_" + nameof(JsonMessageDto.MessageId);
 
         /// <summary>
         ///     The JSON attribute which contains the participant id.
         /// </summary>
-        internal const string PARTICIPANT_ID_PROPERTY = "_" + nameof(MessageHeader.ParticipantId);
+        internal const string PARTICIPANT_ID_PROPERTY = "_" + nameof(JsonMessageDto.ParticipantId);
 
         /// <summary>
         ///     The JSON attribute which contains the correlated id.
         /// </summary>
-        internal const string CORRELATION_ID_PROPERTY = "_" + nameof(MessageHeader.CorrelationId);
+        internal const string CORRELATION_ID_PROPERTY = "_" + nameof(JsonMessageDto.CorrelationId);
 
         /// <summary>
         ///     The JSON attribute which contains the timestamp of the message.
@@ -183,7 +184,7 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON attribute which contains the message body.
         /// </summary>
-        internal const string PAYLOAD_PROPERTY = "_" + nameof(MessageHeader.Payload);
+        internal const string PAYLOAD_PROPERTY = "_" + nameof(JsonMessageDto.Payload);
     }
 
     /// <summary>
@@ -220,7 +221,7 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON attribute which contains a group of model id`s.
         /// </summary>
-        internal const string MODEL_IDS_ARRAY = "_" + nameof(ModelIdsMessage.ModelIds);
+        internal const string MODEL_IDS_ARRAY = "_" + nameof(MessageType.ModelIds);
     }
 
     /// <summary>
@@ -231,12 +232,12 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON attribute which contains a group of model id`s with results.
         /// </summary>
-        internal const string IDS_WITH_RESULTS_ARRAY = "_" + nameof(ModelIdsWithResultsMessage.ModelIdsWithResults);
+        internal const string IDS_WITH_RESULTS_ARRAY = "_" + nameof(MessageType.ModelIdsWithResults);
 
         /// <summary>
         ///     The JSON attribute which contains the model id.
         /// </summary>
-        internal const string MODEL_ID_PROPERTY = "_" + nameof(ModelIdWithResultsDto.ModelId);
+        internal const string MODEL_ID_PROPERTY = "_ModelId";
     }
 
     /// <summary>
@@ -247,7 +248,7 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON attribute which contains a group of models.
         /// </summary>
-        internal const string MODELS_ARRAY = "_" + nameof(ModelsMessage.Models);
+        internal const string MODELS_ARRAY = "_" + nameof(MessageType.Models);
     }
 
     /// <summary>
@@ -258,12 +259,12 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON attribute which contains a group of models with results.
         /// </summary>
-        internal const string MODELS_ARRAY = "_" + nameof(ModelsWithResultsMessage.ModelsWithResults);
+        internal const string MODELS_ARRAY = "_" + nameof(MessageType.ModelsWithResults);
 
         /// <summary>
         ///     The JSON attribute which contains the requested model.
         /// </summary>
-        internal const string MODEL_PROPERTY = "_" + nameof(ModelsWithResultsMessage.ModelWithResults.Model);
+        internal const string MODEL_PROPERTY = "_" + nameof(ModelChangesMessage.ModelChange.Model);
     }
 
     /// <summary>
@@ -279,16 +280,16 @@ internal static class JsonDefs
         /// <summary>
         ///     The JSON attribute which contains the property parent id.
         /// </summary>
-        internal const string PARENT_ID_PROPERTY = "_" + nameof(PropertiesMessage.PropertyWithResult.ParentId);
+        internal const string PARENT_ID_PROPERTY = "_" + nameof(Accessor.ParentId);
 
         /// <summary>
         ///     The JSON attribute which contains the property member name.
         /// </summary>
-        internal const string MEMBER_NAME_PROPERTY = "_" + nameof(PropertiesMessage.PropertyWithResult.MemberName);
+        internal const string MEMBER_NAME_PROPERTY = "_" + nameof(Accessor.MemberName);
 
         /// <summary>
         ///     The JSON attribute which contains the property value.
         /// </summary>
-        internal const string VALUE_PROPERTY = "_" + nameof(PropertiesMessage.PropertyWithResult.Value);
+        internal const string VALUE_PROPERTY = "_" + nameof(Property.Value);
     }
 }

@@ -3,7 +3,6 @@ using log4net;
 using Communication.REST.ModelApi.Protocol.Shared.Def;
 using Communication.REST.ModelApi.Protocol.v1_0_0.Messages;
 using Communication.REST.State;
-using Communication.REST.Utils.CodeAnalysis;
 using Communication.REST.Utils.Json;
 using Newtonsoft.Json.Linq;
 using Logger = Logging.Logger;

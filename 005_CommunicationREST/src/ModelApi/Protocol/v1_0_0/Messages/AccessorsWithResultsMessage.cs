@@ -11,7 +11,7 @@ namespace Communication.REST.ModelApi.Protocol.v1_0_0.Messages
     /// </summary>
     internal class AccessorsWithResultsMessage : AbstractMessage
     {
-        public IReadOnlyList<(Accessor, Result)> AccessorsWithResults { get; }
+        public IReadOnlyList<(Accessor accessor, Result result)> AccessorsWithResults { get; }
 
         public AccessorsWithResultsMessage( MessageCode messageCode
                                           , string messageId

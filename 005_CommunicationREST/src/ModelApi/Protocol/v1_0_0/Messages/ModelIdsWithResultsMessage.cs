@@ -14,7 +14,7 @@ namespace Communication.REST.ModelApi.Protocol.v1_0_0.Messages
         /// Gets a list of pairs from models- and its result. 
         /// The model is represented by its ID.
         /// </summary>
-        public IReadOnlyList<(string ModelId, Result)> ModelIdsAndResults { get; }
+        public IReadOnlyList<(string modelId, Result result)> ModelIdsAndResults { get; }
 
         /// <summary>
         /// Initializes a new <see cref="ModelIdsWithResultsMessage"/> 
@@ -24,7 +24,7 @@ namespace Communication.REST.ModelApi.Protocol.v1_0_0.Messages
                                          , string messageId
                                          , string participantId
                                          , IReadOnlyList<(string ModelId, Result)> modelIdsAndResults )
-        : base( MessageType.ModelsWithResults, messageCode, messageId, participantId )
+        : base( MessageType.ModelIdsWithResults, messageCode, messageId, participantId )
         {
             // A null list is rejected. An empty list is allowed.
             this.ModelIdsAndResults = modelIdsAndResults ?? throw new ArgumentNullException(nameof(modelIdsAndResults));
@@ -40,7 +40,7 @@ namespace Communication.REST.ModelApi.Protocol.v1_0_0.Messages
                                          , string correlationId
                                          , long timestamp
                                          , IReadOnlyList<(string ModelId, Result)> modelIdsAndResults )
-        : base( MessageType.ModelsWithResults, messageCode, messageId, participantId, correlationId, timestamp )
+        : base( MessageType.ModelIdsWithResults, messageCode, messageId, participantId, correlationId, timestamp )
         {
             this.ModelIdsAndResults = modelIdsAndResults ?? throw new ArgumentNullException(nameof(modelIdsAndResults));
         }

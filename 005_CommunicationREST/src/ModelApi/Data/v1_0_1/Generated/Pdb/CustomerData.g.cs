@@ -1,4 +1,3 @@
-using Communication.REST.Api.JsonConverters;
 using Newtonsoft.Json;
 
 namespace Communication.REST.ModelApi.Data.v1_0_1.Generated.Pdb

@@ -181,6 +181,9 @@ namespace Communication.REST.ModelApi.Data.v1_0_1.Generated.UiStructure
         [System.Runtime.Serialization.EnumMember(Value = @"ComponentMenu")]
         ComponentMenu = 1,
 
+        [System.Runtime.Serialization.EnumMember(Value = @"ValueList")]
+        ValueList = 2,
+
         INVALID = int.MaxValue
     }
 

@@ -52,6 +52,9 @@ namespace Communication.REST.ModelApi.Data.v1_1_2.Generated.UiStructure
         [System.Runtime.Serialization.EnumMember(Value = @"ComponentMenu")]
         ComponentMenu = 1,
 
+        [System.Runtime.Serialization.EnumMember(Value = @"FacilityComponentSubmenu")]
+        FacilityComponentSubmenu = 2,
+
         INVALID = 2147483647,
     }
 

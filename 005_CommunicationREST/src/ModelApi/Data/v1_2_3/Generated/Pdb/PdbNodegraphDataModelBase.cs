@@ -1,4 +1,3 @@
-using Communication.MessageFramework;
 using Common;
 using GalaSoft.MvvmLight;
 using Newtonsoft.Json;

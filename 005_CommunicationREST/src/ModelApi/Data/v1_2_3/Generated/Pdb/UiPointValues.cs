@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Communication.MessageFramework;
 using System;
 using System.Collections.Generic;
 using int32_t = global::System.Int32;

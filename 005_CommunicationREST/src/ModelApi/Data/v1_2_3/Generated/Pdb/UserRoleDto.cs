@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Communication.MessageFramework;
 using System;
 using int32_t = global::System.Int32;
 using int8_t = global::System.SByte;

@@ -243,6 +243,9 @@ namespace Communication.REST.ModelApi.Data.v1_2_3.Generated.UiStructure
         [System.Runtime.Serialization.EnumMember(Value = @"ComponentMenu")]
         ComponentMenu = 1,
 
+        [System.Runtime.Serialization.EnumMember(Value = @"Submenu")]
+        Submenu = 2,
+
         INVALID = 2147483647,
     }
 

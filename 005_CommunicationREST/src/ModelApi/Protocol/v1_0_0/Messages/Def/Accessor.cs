@@ -1,4 +1,3 @@
-using Communication.REST.ModelApi.Logging;
 using Newtonsoft.Json;
 
 namespace Communication.REST.ModelApi.Protocol.v1_0_0.Messages.Def
