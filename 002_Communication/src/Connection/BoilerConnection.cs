@@ -433,7 +433,7 @@ public sealed class BoilerConnection : IBoilerConnection, IDisposable, IBoilerCo
         /* Ensure forcing being disabled on connection closed */
         if (StatusInfo.IsForcingEnabled)
         {
-            var enableForcingResponse = (AbstractResponse)_apiClient.ProcessRequest(new EnableForcingRequest());
+            var enableForcingResponse = (AbstractResponse)_apiClient.ProcessRequest(new EnableForcingRequest(false));
             if (!enableForcingResponse.WasSuccessful)
             {
                 _logger.Warn($"[CloseConnectionAsync] Failed to reset forcing.");

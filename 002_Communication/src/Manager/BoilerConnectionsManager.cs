@@ -289,7 +289,7 @@ public sealed class BoilerConnectionsManager : IBoilerConnectionsManager
                 return (ConnectResultCode.FailedUnknown, null);
             }
 
-            var connectionString = arguments.ToConnectionString(withControllerType: true);
+            var connectionString = arguments.ToConnectionString();
             cancellationToken.ThrowIfCancellationRequested();
 
             connection = new BoilerConnection(apiClient, connectionId, connectionString, arguments.InitialRefreshInterval, connectionLogger);
@@ -493,7 +493,7 @@ public sealed class BoilerConnectionsManager : IBoilerConnectionsManager
             _ => arguments.ControllerType.ToString(),
         };
 
-        var connString = arguments.ToConnectionString(withControllerType: false);
+        var connString = arguments.ToConnectionString();
         // The logger name joins the type and the connection string without the type, as "LTC3200|"
         // followed by the connection string.
         return Logging.Logger.UseCase($"{controllerName}|{connString}", false);

@@ -22,7 +22,7 @@ public sealed class DeviceDiscoveryService : IDisposable
 
     public event EventHandler<DiscoveredBoilerControllerDevice> DeviceDiscovered;
 
-    private IServiceDiscovery _serviceDiscovery;
+    private ServiceDiscovery _serviceDiscovery;
 
     /// <summary>
     /// The scan lasts for scanTime. Cancelling ends it early and still returns the devices found so
@@ -327,7 +327,7 @@ public sealed class DeviceDiscoveryService : IDisposable
         return false;
     }
 
-    private void DisposeServiceDiscovery(IServiceDiscovery discovery)
+    private void DisposeServiceDiscovery(ServiceDiscovery discovery)
     {
         if (discovery is null)
             return;

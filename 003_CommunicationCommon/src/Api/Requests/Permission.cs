@@ -51,6 +51,7 @@ namespace Communication.Common.Api.Requests
         Restricted = Nobody,
         SwitchUser = Nobody,
         Extended = Service,
+        Integrator = Service,
         Trainee = Service,
         Support = ServicePlus,
         SuperUser = Developer,

@@ -1,0 +1,14 @@
+using Communication.Common.Caching;
+using Communication.Common.Data;
+using Communication.Common.Data.Text;
+
+namespace Communication;
+
+/// <summary>
+/// Takes the texts a controller delivers while a connection is opened.
+/// </summary>
+public interface ILanguageFileHandler
+{
+    /// <summary>Stores the texts of one controller and language; false rejects them.</summary>
+    bool OnLanguageFileReceived(CacheKey cacheKey, Language language, IReadOnlyDictionary<TextId, string> languageFile);
+}
