@@ -253,6 +253,49 @@ namespace Plugin.OPC.Server
         }
 
         /// <inheritdoc />
+        public async Task StartAsync(ILanguageFileResolver languageFileResolver, IValueConversionUtil valueConversionUtil)
+        {
+            _languageFileResolver = languageFileResolver ?? throw new ArgumentNullException(nameof(languageFileResolver));
+            _valueConversionUtil = valueConversionUtil ?? throw new ArgumentNullException(nameof(valueConversionUtil));
+
+            string baseUrl = OpcPathUtil.GetBaseUrl(_serverSettings.AddressSettings);
+            _logger.Info($"[OpcServerPlugin] StartAsync: {baseUrl}");
+
+            _nodeManager = new NodeManager(ROOT_NODE_NAME);
+            _opcServer = new OpcServer(baseUrl, _nodeManager);
+
+            // With credentials set, only that user may open a session; without, sessions are anonymous.
+            var credentials = _serverSettings.Credentials;
+            _opcServer.Security.AnonymousAcl.IsEnabled = credentials == null;
+            if (credentials != null)
+            {
+                _opcServer.Security.UserNameAcl.AddEntry(credentials.UserName, credentials.Password);
+                _opcServer.Security.UserNameAcl.IsEnabled = true;
+            }
+
+            _opcServer.Configuration.ServerConfiguration.MinSessionTimeout = _serverSettings.SessionTimeoutMinMs;
+            _opcServer.Configuration.ServerConfiguration.MaxSessionTimeout = _serverSettings.SessionTimeoutMaxMs;
+
+            // The helper exists before the first session can activate, so every session is counted.
+            _sessionHelper = new SessionHelper(_opcServer);
+            _opcServer.StateChanged += OnServerStateChanged;
+            SubscribeSessionEvents(_opcServer, true);
+
+            try
+            {
+                _opcServer.Start();
+            }
+            catch
+            {
+                // A failed start (e.g. the port in use) leaves nothing behind, so a later start begins afresh.
+                await StopAsync().ConfigureAwait(false);
+                throw;
+            }
+
+            _machineEventNode = InitMachineEventNode(_nodeManager.GetRootNode());
+        }
+
+        /// <inheritdoc />
         public Task StopAsync(bool doForce = false)
         {
             _logger.Info("[OpcServerPlugin] StopAsync");

@@ -32,6 +32,25 @@ namespace Communication.Common.Client
         // Names the REST client uses for the reasons above
         ConfigurationReloading = ComponentsChanging,
         ConfigurationReloadingFailed = ComponentsChangingAborted,
-        ConfigurationReloaded = ComponentsChanged
+        ConfigurationReloaded = ComponentsChanged,
+
+        // Names the listeners in the OPC plug-in and the app use for a reload of the components
+        Configuration = ComponentsChanged,
+        Overall = ComponentsChanged,
+        Components = ComponentsChanged,
+
+        // Further reasons the listeners handle; no client raises them yet
+        User = 5,
+        Users = User,
+        Unknown = 6,
+        FirstTimeLogin = 7,
+        Periodic = 8,
+        EnforceReload = 9,
+        Added = 10,
+        Removed = 11,
+        Changed = 12,
+        SharedSettings = 13,
+        TrendSchemaSettings = 14,
+        SystemSchemaSettings = 15
     }
 }

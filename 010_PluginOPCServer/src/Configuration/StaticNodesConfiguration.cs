@@ -50,11 +50,11 @@ namespace Plugin.OPC.Server.Configuration
 
             return valueDescriptor.DescriptorType switch
             {
-                DescriptorType.Multivalue => true, // special case - all values are string
-                DescriptorType.Binary => true,
+                DescriptorType.StringSelection => true, // special case - all values are string
+                DescriptorType.Boolean => true,
                 DescriptorType.Digital => true,
-                DescriptorType.Text => true,
-                DescriptorType.Analog => true,
+                DescriptorType.StringValue => true,
+                DescriptorType.FloatValue => true,
                 DescriptorType.ErrorMessage => true,
                 DescriptorType.Counter => true,
                 DescriptorType.PointOfTime => true,

@@ -89,7 +89,7 @@ namespace Plugin.OPC.Server.EventTypes
                 IsAcknowledged = logEntry.Error.IsAcknowledged,
                 IsSolved = logEntry.Error.IsSolved,
             };
-            if (logEntry.ErrorText.TryGet(out var error))
+            if (logEntry.ErrorText.TryGet(out string error))
             {
                 opcError.Message = error;
             }

@@ -486,7 +486,7 @@ internal class OpcConnectionNode : OpcFolderNode, IValueObserver
                     }
                     catch (Exception ex) 
                     {
-                        Logger.Default().Error($"[{nameof(OpcConditionNode)}.{nameof(HandleConfigurationChangedAsync)}] An exception occurred.", ex);
+                        Logger.Default().Error($"[{nameof(OpcConnectionNode)}.{nameof(HandleConfigurationChangedAsync)}] An exception occurred.", ex);
                     }
                 });
                 break;
@@ -504,7 +504,7 @@ internal class OpcConnectionNode : OpcFolderNode, IValueObserver
 
     private async Task HandleConfigurationChangedAsync()
     {
-        Logger.Default().Info($"[{nameof(OpcConditionNode)}.{nameof(HandleConfigurationChangedAsync)}]");
+        Logger.Default().Info($"[{nameof(OpcConnectionNode)}.{nameof(HandleConfigurationChangedAsync)}]");
 
         var components = await GetComponentsAsync().ConfigureAwait(false);
 
@@ -1323,19 +1323,19 @@ internal class OpcConnectionNode : OpcFolderNode, IValueObserver
         // missing.
         var valueStatusCode = e.Status switch
         {
-            ConnectionStatus.Initializing => OpcStatusCode.UncertainNoCommunicationLastUsableValue,
+            ConnectionStatus.Connecting => OpcStatusCode.UncertainNoCommunicationLastUsableValue,
             ConnectionStatus.Connected => OpcStatusCode.Good,
             ConnectionStatus.Disconnected => OpcStatusCode.UncertainNoCommunicationLastUsableValue,
-            ConnectionStatus.Stale => OpcStatusCode.UncertainLastUsableValue,
+            ConnectionStatus.ConnectedUnstable => OpcStatusCode.UncertainLastUsableValue,
             _ => OpcStatusCode.Uncertain
         };
 
         // Nodes without a value are Bad; once connected they only wait for their first value.
         var noValueStatusCode = e.Status switch
         {
-            ConnectionStatus.Initializing => OpcStatusCode.BadNoCommunication,
+            ConnectionStatus.Connecting => OpcStatusCode.BadNoCommunication,
             ConnectionStatus.Disconnected => OpcStatusCode.BadNoCommunication,
-            ConnectionStatus.Stale => OpcStatusCode.BadNoCommunication,
+            ConnectionStatus.ConnectedUnstable => OpcStatusCode.BadNoCommunication,
             ConnectionStatus.Connected => OpcStatusCode.BadWaitingForInitialData,
             _ => OpcStatusCode.Uncertain
         };

@@ -1,6 +1,5 @@
 using Common.Util;
 using Communication.Common.Api.Requests.Components;
-using Communication.Common.Api.Service;
 using Communication.Common.Caching;
 using Communication.Common.Values;
 using Communication.Common.Values.Descriptor;
@@ -22,9 +21,9 @@ namespace Plugin.OPC.Server.Nodes
     {
         private readonly IValueConversionUtil _valueConversionUtil;
         private readonly ILanguageFileResolver _languageFile;
-        private readonly CacheKey? _cacheKey;
+        private readonly CacheKey _cacheKey;
 
-        public OpcNodeFactory(ILanguageFileResolver languageFile, CacheKey? cacheKey,
+        public OpcNodeFactory(ILanguageFileResolver languageFile, CacheKey cacheKey,
             IValueConversionUtil valueConversionUtil)
         {
             _languageFile = languageFile ?? throw new ArgumentNullException(nameof(languageFile));
@@ -41,7 +40,7 @@ namespace Plugin.OPC.Server.Nodes
             #region $ModuleConfiguration
 
             yield return new OpcDataTypeNode<ModuleConfiguration>();
-            yield return new OpcDataTypeNode<ValueMode>();
+            yield return new OpcDataTypeNode<DataTypes.ValueMode>();
             yield return new OpcDataTypeNode<Digital>();
 
             #endregion

@@ -58,6 +58,11 @@ namespace Communication.Common.Api.Requests.Values
     {
         public IReadOnlyList<IValue> Values { get; }
 
+        /// <summary>
+        /// When the answer was received.
+        /// </summary>
+        public DateTime TimeStamp { get; } = DateTime.Now;
+
         public GetValuesResponse(IReadOnlyList<IValue> values)
         {
             Values = values;
