@@ -64,7 +64,8 @@ internal sealed class ControllerState
 
     public uint CustomerNumber { get; set; } = 4711;
     public uint BoilerNumber { get; set; } = 815;
-    public uint EquipmentNumberSap { get; set; } = 42;
+    /// <summary>Each stand-in is a controller of its own, so stand-ins run side by side never share a cache.</summary>
+    public uint EquipmentNumberSap { get; set; } = (uint)Random.Shared.Next(1, 1_000_000);
 
     public byte TextLanguage { get; set; }
     public byte PanelLanguage { get; set; }

@@ -65,7 +65,7 @@ public class ProtocolTests
         Assert.Equal(new byte[] { 0, 1 }, configuration.BoilerConfigurationCodes.Select(x => x.Group));
 
         Assert.Equal(ErrorCode.Success, api.RequestGetCustomerAndBoilerIds(CancellationToken.None, out var ids));
-        Assert.Equal((4711u, 815u, 42u, true), (ids.CustomerNumber, ids.BoilerNumber, ids.EquipmentNumberSap, ids.IncludesEquipmentNumberSap));
+        Assert.Equal((4711u, 815u, standIn.Server.State.EquipmentNumberSap, true), (ids.CustomerNumber, ids.BoilerNumber, ids.EquipmentNumberSap, ids.IncludesEquipmentNumberSap));
 
         Assert.Equal(ErrorCode.Success, api.RequestGetAccessRights(new GetAccessRightsCall { Code = 2222 }, CancellationToken.None, out var rights));
         Assert.Equal(Permission.Service, rights.Permission);

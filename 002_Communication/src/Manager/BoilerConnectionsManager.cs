@@ -405,6 +405,11 @@ public sealed class BoilerConnectionsManager : IBoilerConnectionsManager
         Language language)
     {
         var cachekey = connection.CacheKey;
+        if (!handler.ShouldLoadLanguageFile(cachekey, language))
+        {
+            return true;
+        }
+
         var getFileResponse =
             await connection.GetLanguageFilesAsync(new Common.Api.Requests.Lang.GetLanguageFileRequest(language))
                             .ConfigureAwait(true);

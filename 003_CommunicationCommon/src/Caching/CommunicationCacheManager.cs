@@ -1,3 +1,4 @@
+using Common.Exceptions;
 using System.Runtime.Caching;
 using Communication.Common.Data;
 using log4net;
@@ -30,14 +31,15 @@ namespace Communication.Common.Caching
         /// <summary>
         /// Deletes the chosen parts of a connection's cache directory: the controller data (all
         /// but the trend configurations and the schema), the trend configurations, the schema. The
-        /// directory itself goes once it is empty. False when something could not be deleted.
+        /// directory itself goes once it is empty.
         /// </summary>
-        public static bool DeleteDirectory(CacheKey cacheKey, bool boilerData, bool trendConfiguration, bool schema)
+        /// <exception cref="CacheDeletionException">Something could not be deleted.</exception>
+        public static void DeleteDirectory(CacheKey cacheKey, bool boilerData, bool trendConfiguration, bool schema)
         {
             var directory = CacheDirectoryUtil.GetCacheDirectory(cacheKey);
             if (!Directory.Exists(directory))
             {
-                return true;
+                return;
             }
 
             try
@@ -71,13 +73,11 @@ namespace Communication.Common.Caching
                 {
                     Directory.Delete(directory);
                 }
-
-                return true;
             }
             catch (Exception e)
             {
                 Logger.Default().Error($"[{nameof(CommunicationCacheManager)}] Failed to delete the cache directory '{directory}'.", e);
-                return false;
+                throw new CacheDeletionException(directory, e);
             }
         }
     }

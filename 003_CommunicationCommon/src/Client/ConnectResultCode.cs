@@ -1,7 +1,7 @@
 namespace Communication.Common.Client
 {
     /// <summary>
-    /// Values are explicit and contiguous from 0 to 48. Keep existing numbers when adding new
+    /// Values are explicit and contiguous from 0 to 74. Keep existing numbers when adding new
     /// codes.
     /// </summary>
     public enum ConnectResultCode
@@ -56,6 +56,38 @@ namespace Communication.Common.Client
         UserInactivityTimeout = 47,
         UserDeactivated = 48,
 
+        // Steps of the initial data fetch that failed, a licence that came empty, a direct Ethernet
+        // setup that failed, and licence files bound to another machine or to a hardware watchdog
+        Timeout_FetchComponentProperties = 49,
+        Timeout_FetchComponentVersions = 50,
+        Timeout_FetchVersionItem = 51,
+        SelectionMismatch_FetchVersionUpdate = 52,
+        SelectionMismatch_FetchScheduledVersionUpdate = 53,
+        SelectionMismatch_InformationSync = 54,
+        SelectionMismatch_FetchDaysWithData = 55,
+        ResultDataNotCoherent_FetchVersionUpdate = 56,
+        ResultDataNotCoherent_FetchScheduledVersionUpdate = 57,
+        ResultDataNotCoherent_InformationSync = 58,
+        ResultDataNotCoherent_FetchDaysWithData = 59,
+        EmptyArrayReponse_FetchDaysWithData = 60,
+        FetchHmiSkinFailed = 61,
+        FetchViewsFailed = 62,
+        FetchHmiTranslationsFailed = 63,
+        LicenseIsntEmpty = 64,
+        DirectEthernetError = 65,
+        LicenseFileTargetIsWrong = 66,
+        LicenseFileRequiresHardwareWatchdog = 67,
+        LicenseFileFailsDueToActiveHardwareWatchdog = 68,
+
+        // An action the device cancelled, a step that was not meant to run yet, a network failure below the
+        // connection, a credentials file of the wrong kind, and the missing licence of the app or of the user
+        ActionCancelled = 69,
+        PreconditionFailed = 70,
+        InternetProblem = 71,
+        UnsupportedFile = 72,
+        NoApplicationLicense = 73,
+        NoUserLicense = 74,
+
         // Names the clients and the connection manager use for the codes above
         Successful = Success,
         Error = UnknownError,
@@ -77,5 +109,43 @@ namespace Communication.Common.Client
         ControllerIdNotAllowed = NoLicense,
         OlderVersionRequiredByBoiler = VersionIncompatibleDeviceProtocolOutdated,
         NewerVersionRequiredByBoiler = VersionIncompatibleVisuUpdateRequired,
+
+        // Names the app uses for the codes above
+        None = Init,
+        Unknown = UnknownError,
+        Cancel = Cancelled,
+        CancelledByUser = Cancelled,
+        InvalidCredentials = InvalidLoginCredentials,
+        PermissionError = AccessDenied,
+        PasswordExpired = ChangePasswordAge,
+        InsufficientConnectLicense = NoLicense,
+        InvalidLicenseFile = LoginLicenseInvalidContent,
+        LicenseJsonNotValid = LoginLicenseInvalidContent,
+        LicenseNotYetValid = LoginLicenseNotValidYet,
+        LicenseExpired = LoginLicenseExpired,
+        LicenseRootCACertNotSet = LoginLicenseNoRootCA,
+        LicenseChecksumFailed = LoginLicenseInvalidSignature,
+        LicenseLoadFailed = LoginLicenseLoadFailed,
+        LicenseNotAllowedDomainRestriction = LoginLicenseNotAllowedDomainRestriction,
+        ConnectLicenseFileOutdatedOrFaultyTimeSystem = InvalidLicenseDueToControllerDateTime,
+        InvalidLicenseControllerTime = InvalidLicenseDueToControllerDateTime,
+        UserCancel = Cancelled,
+        ConnectionFailure = ConnectionLost,
+        ConnectionATimeout = Timeout,
+        NoConnection = NotReachable,
+        DeviceNotConnectable = NotReachable,
+        WrongCredentials = InvalidLoginCredentials,
+        AuthenticationFailed = InvalidLoginCredentials,
+        ConflictingConnection = ConflictingCacheKey,
+        ProtocolOutdated = VersionIncompatibleDeviceProtocolOutdated,
+        ServiceToolOutdated = VersionIncompatibleVisuUpdateRequired,
+        LicenseNotValidYet = LoginLicenseNotValidYet,
+        LicenseInvalidContent = LoginLicenseInvalidContent,
+        LicenseInvalidCertificate = LoginLicenseInvalidCertificate,
+        LicenseNoRootCA = LoginLicenseNoRootCA,
+        LicenseInvalidSignature = LoginLicenseInvalidSignature,
+        TooManyLogins = MultipleLogin,
+        UserNotAuthorized = AccessDenied,
+        UserAccountDeactivated = UserDeactivated,
     }
 }

@@ -12,6 +12,16 @@ namespace Communication.Common.Values;
 public static class ValueDescriptorUtils
 {
     /// <summary>
+    ///     The id of the value followed by the ids it refers to.
+    /// </summary>
+    public static IEnumerable<string> GetAllValueIds(this IValueDescriptor valueDescriptor)
+    {
+        return valueDescriptor.ReferencedValueIds == null
+            ? new[] { valueDescriptor.Id }
+            : valueDescriptor.ReferencedValueIds.Prepend(valueDescriptor.Id);
+    }
+
+    /// <summary>
     ///     Sets the <see cref="Component" /> properties serving as a component in a tree hierarchy.
     /// </summary>
     /// <param name="component">The component whos properties shall be set.</param>

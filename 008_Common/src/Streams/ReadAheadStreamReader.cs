@@ -1,10 +1,10 @@
 namespace Common.Streams;
 
 /// <summary>
-/// Reads a <see cref="StreamReader"/> line by line and can look one line ahead. A line handed out by
-/// <c>ReadLine(false)</c> is first reported through <see cref="OnReadLine"/>; a handler may read the lines that follow
-/// with <c>ReadLine(true)</c>, which reports nothing, and may <see cref="Disable"/> the reader, which then acts as if the
-/// stream had ended, the line in hand included.
+/// Reads a <see cref="StreamReader"/> line by line and can look one line ahead. Each line is reported through
+/// <see cref="OnReadLine"/> when it is taken from the stream (by <c>ReadLine(false)</c> or by <see cref="PeekLine"/>);
+/// a handler may read the lines that follow with <c>ReadLine(true)</c>, which reports nothing, and may
+/// <see cref="Disable"/> the reader, which then acts as if the stream had ended, the line in hand included.
 /// </summary>
 public sealed class ReadAheadStreamReader : IDisposable
 {
@@ -19,7 +19,7 @@ public sealed class ReadAheadStreamReader : IDisposable
     }
 
     /// <summary>
-    /// Raised for each line consumed by <c>ReadLine(false)</c>, not for peeked lines.
+    /// Raised once for each line taken from the stream, except those read with <c>ReadLine(true)</c>.
     /// </summary>
     public event Action<string> OnReadLine;
 
@@ -33,28 +33,15 @@ public sealed class ReadAheadStreamReader : IDisposable
             return null;
         }
 
-        string line;
         if (_hasPeekedLine)
         {
-            line = _peekedLine;
+            string peekedLine = _peekedLine;
             _peekedLine = null;
             _hasPeekedLine = false;
-        }
-        else
-        {
-            line = _reader.ReadLine();
+            return peekedLine;
         }
 
-        if (line != null && !suppressEvent)
-        {
-            OnReadLine?.Invoke(line);
-            if (_isDisabled)
-            {
-                return null;
-            }
-        }
-
-        return line;
+        return suppressEvent ? _reader.ReadLine() : TakeLine();
     }
 
     /// <summary>
@@ -69,11 +56,22 @@ public sealed class ReadAheadStreamReader : IDisposable
 
         if (!_hasPeekedLine)
         {
-            _peekedLine = _reader.ReadLine();
-            _hasPeekedLine = true;
+            _peekedLine = TakeLine();
+            _hasPeekedLine = !_isDisabled;
         }
 
         return _peekedLine;
+    }
+
+    private string TakeLine()
+    {
+        string line = _reader.ReadLine();
+        if (line != null)
+        {
+            OnReadLine?.Invoke(line);
+        }
+
+        return _isDisabled ? null : line;
     }
 
     public void Disable()

@@ -22,6 +22,12 @@ public static class DateTimeEx
         return DateTime.UnixEpoch.AddSeconds(unixSeconds);
     }
 
+    /// <summary>The time with milliseconds, e.g. 2024-01-05 08:30:00.125.</summary>
+    public static string ToStringWithMs(this DateTime dateTime)
+    {
+        return dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
+    }
+
     public static long CurrentUnixMs()
     {
         return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -10,6 +10,7 @@ namespace Visualization.App.Migration
     using global::System.Threading.Tasks;
     using global::Common;
     using global::Common.Util;
+    using global::Communication.Legacy;
     using global::Communication.Legacy.ProtocolImpl;
     using global::GalaSoft.MvvmLight.Ioc;
     using global::log4net;

@@ -59,6 +59,30 @@ namespace Communication.Common.Api.Requests
         Administrator = Developer,
         Admin = Developer,
         Boss = Developer,
-        RestrictedControl = Everyone
+        RestrictedControl = Everyone,
+
+        // Names the app uses: the customer and the service levels of the controller families and licence rights,
+        // the installer level that is logged out after a while, the level of a stored history entry and of an
+        // imported component, the fallback read level, and the floor of what a trend recording keeps
+        Ltc5000_Customer = Customer,
+        Ltc5000_ServiceGatewayPro = Service,
+        Ltc5000_ServiceInterface = Service,
+        Airflow_ServiceElectric = Service,
+        TechnicianHybridIsOwner = Expert,
+        Read = Everyone,
+        ReadWrite = Everyone,
+        ReadStandard = Customer,
+        PowerOpenData = Service,
+
+        /// <summary>
+        /// Below every level: a user with it may change nothing.
+        /// </summary>
+        Disabled = -1,
+
+        /// <summary>
+        /// Function rights, not user levels: reading the status information, and updating the controller software.
+        /// </summary>
+        StatusInfo = 10,
+        Upgrade = 11
     }
 }

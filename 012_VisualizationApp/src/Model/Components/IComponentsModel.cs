@@ -56,7 +56,7 @@ interface IComponentsModel {
     /// <summary>
     /// Nullable, so callers must handle sources that have no cache key.
     /// </summary>
-    CacheKey? GetCacheKey(string sourceId);
+    CacheKey GetCacheKey(string sourceId);
 
     void OnControllerConfigurationChanged(Communication.Common.Client.ConfigurationChangedEventArgs e);
 }

@@ -6,13 +6,10 @@ using Communication.Common.Api.Requests.Login;
 using Communication.Common.Values;
 using Communication.Connection;
 using Communication.Manager;
-using Communication.Tmp.Protocol.V3;
-using Communication.Tmp.Protocol.V3.Encoding;
-using Communication.Tmp.Protocol.V3.Extensions;
 using GalaSoft.MvvmLight.Ioc;
 using Logging;
 using Common.Licensing;
-using Credentials = Communication.Common.Api.Requests.Login.Credentials;
+using Credentials = Communication.Common.Api.Requests.Login.LoginCredentials;
 
 namespace Visualization.App.Model.Components;
 

@@ -1,7 +1,7 @@
 namespace Visualization.App.Model.ConnectionEstablishment;
 
 using System;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.Common.Api.Requests.Login;
 using Communication.Common.Api.Requests;
 using Communication.Common.Client;
@@ -100,9 +100,9 @@ internal sealed class ChangeUserResult
             ConnectResultCode.ResultDataNotCoherent_FetchDaysWithData => ChangeUserState.UnknownError,
             ConnectResultCode.EmptyArrayReponse_FetchDaysWithData => ChangeUserState.UnknownError,
             ConnectResultCode.LicenseIsntEmpty => ChangeUserState.LicenseInvalidContent,
-            ConnectResultCode.LicenseJsonNotValid => ChangeUserState.LicenseNotValidYet,
-            ConnectResultCode.LicenseNotYetValid => ChangeUserState.LicenseExpired,
-            ConnectResultCode.LicenseExpired => ChangeUserState.LicenseInvalidCertificate,
+            ConnectResultCode.LicenseJsonNotValid => ChangeUserState.LicenseInvalidContent,
+            ConnectResultCode.LicenseNotYetValid => ChangeUserState.LicenseNotValidYet,
+            ConnectResultCode.LicenseExpired => ChangeUserState.LicenseExpired,
             ConnectResultCode.LicenseRootCACertNotSet => ChangeUserState.LicenseNoRootCA,
             ConnectResultCode.LicenseChecksumFailed => ChangeUserState.LicenseInvalidSignature,
             ConnectResultCode.LicenseLoadFailed => ChangeUserState.LicenseLoadFailed,

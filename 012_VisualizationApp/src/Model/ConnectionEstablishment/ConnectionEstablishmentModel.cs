@@ -1,3 +1,4 @@
+extern alias IPNetwork2;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -5,6 +6,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using IPNetwork = IPNetwork2::System.Net.IPNetwork;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;

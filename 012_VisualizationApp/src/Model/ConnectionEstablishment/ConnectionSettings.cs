@@ -4,7 +4,7 @@ using System.Net;
 using System.Text;
 using Common;
 using Communication.Common.Api.Requests.Login;
-using Communication.Common.Client.ConnectArguments;
+using static Communication.Common.Client.ConnectArguments;
 using Communication.DirectEthernet;
 using Logging;
 using Visualization.App.Model.Connections.Dao;

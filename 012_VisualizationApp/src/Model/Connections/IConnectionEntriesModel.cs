@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Communication.Common.Caching;
 using Visualization.App.Model.Connections.Dao;
+using CacheKey = Communication.Common.Caching.CacheKey;
 
 namespace Visualization.App.Model.Connections;
 

@@ -280,7 +280,7 @@ namespace Visualization.App.Model.Settings
                 _isOpcUaSettingsDirty = false;
                 // UiCulture is derived from UiCultureCode here and in its setter. It has no store
                 // of its own and keeps its initial value until the first load.
-                UiCulture = UiCultureCode.GetCultureInfoByCultureCode();
+                UiCulture = LanguageExtensionMethods.GetCultureInfoByCultureCode(UiCultureCode);
                 return true;
             }
             catch (Exception e)
@@ -651,7 +651,7 @@ namespace Visualization.App.Model.Settings
                 if (Equals(UiCultureCode, value)) return;
                 Settings.Default.general_language = value;
                 _isUiCultureSettingsDirty = true;
-                UiCulture = value.GetCultureInfoByCultureCode();
+                UiCulture = LanguageExtensionMethods.GetCultureInfoByCultureCode(value);
             }
         }
         #endregion

@@ -3,7 +3,6 @@ using Common.Util;
 using Communication.Common.Data.Configuration;
 using Communication.Connection;
 using Communication.Legacy.Ibn.Data;
-using Communication.Legacy.Ibn.Protocol.Requests.System;
 using Communication.Manager;
 using Communication.REST.Data;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;

@@ -40,6 +40,14 @@ namespace Visualization.App.Model.SystemSchema
         }
 
         /// <summary>
+        /// Equal when both the connection and the value id match (ordinal).
+        /// </summary>
+        public bool Equals(ConnectionAndValueKey other)
+        {
+            return _cacheKey.Equals(other._cacheKey) && string.Equals(ValueId, other.ValueId, StringComparison.Ordinal);
+        }
+
+        /// <summary>
         /// Equality method
         /// </summary>
         public override int GetHashCode()

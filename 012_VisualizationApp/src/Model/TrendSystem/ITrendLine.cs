@@ -1,10 +1,8 @@
 using Communication.Common.Caching;
-using Communication.Common.Compare.Values;
 using Communication.Common.Data.Text;
 using Communication.Common.Values;
 using GalaSoft.MvvmLight.Messaging;
 using Visualization.App.Model.Common.Localization;
-using Visualization.App.Model.Common.Values;
 
 namespace Visualization.App.Model.TrendSystem;
 

@@ -9,9 +9,7 @@ using GalaSoft.MvvmLight.Messaging;
 
 using Visualization.App.Model.Common.DataSources;
 using Visualization.App.Model.Common.ImportExport;
-using Visualization.App.Model.Common.Values;
 using Visualization.App.Model.Components;
-using Visualization.App.Model.Datalogger;
 using Visualization.App.Model.TrendSystem.Config.Tabs;
 using Visualization.App.Model.TrendSystem.IO.Export;
 using Visualization.App.Model.TrendSystem.IO.Import;

@@ -31,7 +31,6 @@ using Communication.Common.Api.Requests;
 using Communication.Common.Client;
 using Communication.Common.Values;
 using Communication.Common.Values.Service;
-using Communication.Connection.Core;
 using Trend.Db.Dao;
 using Visualization.App.Model.Components;
 
@@ -726,7 +725,7 @@ namespace Visualization.App.Model.TrendSystem
                     .ExportAsync(settings,
                         dataProviders,
                         configuration,
-                        continueOnCapturedContext: true
+                        overrideIfExists: true
                     )
                     .ConfigureAwait(false);
 
@@ -1011,7 +1010,7 @@ namespace Visualization.App.Model.TrendSystem
                         dateTimeNow.Subtract(ITrendModel.DEFAULT_VISIBLE_RANGE_LIVE),
                         dateTimeNow
                     ),
-                    isForImport: false
+                    doAllowOverride: false
                 );
                 // Continuous update makes the horizontal range keep following the current time.
                 horizontalRange.EnableContinuousUpdateMode(true);
@@ -1032,7 +1031,7 @@ namespace Visualization.App.Model.TrendSystem
 
                 var displayName = importedSource.DataSourceInfo.FileName;
                 var embeddedConfiguration = importedSource.EmbeddedConfiguration;
-                var horizontalRange = new HorizontalRangeConfig(importedSource.AvailableDataRange, isForImport: false);
+                var horizontalRange = new HorizontalRangeConfig(importedSource.AvailableDataRange, doAllowOverride: false);
 
                 configurationModel = TrendTabsConfigurationModel.CreateConfigurationModelForImportedSource(
                     primaryDataSource.ConstantSourceId,

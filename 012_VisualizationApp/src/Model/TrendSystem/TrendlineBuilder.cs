@@ -5,7 +5,6 @@ using ZENROVEX.MVVM.ComponentModel;
 using Communication.Common.Caching;
 using Communication.Common.Values;
 using Communication.Common.Values.Descriptor;
-using Communication.Common.Values.Selection;
 using GalaSoft.MvvmLight.Ioc;
 using OxyPlot;
 using Visualization.App.Model.Common.Localization;
@@ -108,7 +107,7 @@ namespace Visualization.App.Model.TrendSystem
         /// Returns null for a null descriptor, a filtered category or value type, or a blank id;
         /// the caller must expect null.
         /// </summary>
-        public ITrendLine? ConvertDescriptorToTrendline(IValueDescriptor? descriptor, int colorIndex, bool isForImport)
+        public ITrendLine? ConvertDescriptorToTrendline(IValueDescriptor? descriptor, int colorIndex, bool isForImport = false)
         {
             if (descriptor == null)
             {

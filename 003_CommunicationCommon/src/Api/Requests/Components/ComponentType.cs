@@ -62,6 +62,7 @@ namespace Communication.Common.Api.Requests.Components
         DifferenceControl = DifferentialRegulator,
         Ees = ExternalEnergySource,
         Ess = ExternalEnergySource,
+        Run = SystemInfo,
         Unknown = Undefined,
         
         /// <summary>

@@ -26,6 +26,7 @@ namespace Communication.Common.Api.Requests.Errors
         CriticalWait = Error,
         ERROR = Error,
         CriticalNoWait = Alarm,
-        Critical = Alarm
+        Critical = Alarm,
+        Alert = Alarm
     }
 }

@@ -18,6 +18,7 @@ namespace Communication.Common.Api.Requests.Login
         UserLockTimeout = 13,
         UserInactivityTimeout = 14,
         UserDeactivated = 15,
+        LicenseEmpty = 16,
 
         // Names the REST client uses for the reasons above
         IncorrectUserNameOrPassword = InvalidCredentials,
@@ -34,6 +35,12 @@ namespace Communication.Common.Api.Requests.Login
         InvalidLicense = UnknownError,
         InternalError = UnknownError,
         Usb = UnknownError,
-        Unknown = UnknownError
+        Unknown = UnknownError,
+
+        // Names the app uses
+        PasswordInvalid = InvalidCredentials,
+        LicenseCertificateInvalid = LicenseInvalidCertificate,
+        LicenseRootCertificateNotSet = LicenseNoRootCA,
+        LicenseSignatureInvalid = LicenseInvalidSignature
     }
 }

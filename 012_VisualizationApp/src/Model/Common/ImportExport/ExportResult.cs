@@ -28,7 +28,7 @@ namespace Visualization.App.Model.Common.ImportExport
         /// Rejects Success so that a failed result can never report WasSuccessful. The exception
         /// may be null.
         /// </summary>
-        public static ExportResult FromError(ExportResultCode errorCode, Exception exception)
+        public static ExportResult FromError(ExportResultCode errorCode, Exception exception = null)
         {
             if (errorCode == ExportResultCode.Success)
             {

@@ -19,5 +19,10 @@ enum ExportResultCode {
     InvalidFileFormat,
     InsufficientLicense,
     Cancelled,
-    NothingToExport
+    NothingToExport,
+
+    // Names the view models use for the codes above
+    CancelledByUser = Cancelled,
+    OK = Success,
+    Unknown = UnknownError
 }

@@ -71,7 +71,7 @@ internal class ImportResult
     /// </summary>
     /// <param name="errorCode">Specifies the error code of this import result (must NOT be success).</param>
     /// <param name="exception">Specification for the exception which may have caused the issue.</param>
-    public static ImportResult FromError(ImportResultCode errorCode, Exception exception)
+    public static ImportResult FromError(ImportResultCode errorCode, Exception exception = null)
     {
         // Rejecting Success keeps WasSuccessful false for every result built here, so an exception
         // is never reported as a successful import.

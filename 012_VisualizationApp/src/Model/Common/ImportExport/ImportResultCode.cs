@@ -22,5 +22,11 @@ enum ImportResultCode {
     Empty,
     VersionIncompatibleOutdated,
     VersionIncompatibleVisuUpdateRequired,
-    MaxFileSizeExceeded
+    MaxFileSizeExceeded,
+    ServerVersionTooOldForConnect,
+    ServerVersionTooNewForConnect,
+
+    // Names the view models use for the codes above
+    OK = Success,
+    Unknown = UnknownError
 }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
-using Communication.Common.Background;
 using Communication.Common.Caching;
 using Communication.Common.Service;
 using Communication.Common.Values.Service;
@@ -12,6 +11,7 @@ using Common.Licensing;
 using Common.Settings;
 using ZENROVEX.MVVM.Navigation;
 using Common.Localization;
+using Facility.Db.Client.Api;
 using Facility.Db.Client.Queue;
 using GalaSoft.MvvmLight.Ioc;
 using Logging;
@@ -234,6 +234,12 @@ public static class AppInitializer
             IO_C.Register<ILicensedFeaturesHandler>(() => { return new LicensedFeaturesHandler(); }, false);
             ViewFeatureManager.Instance.Initialize(
                 SimpleIoc.Default.GetInstance<ILicensedFeaturesHandler>());
+        }
+
+        // The facility database client reads the connections' login licences through the same handler.
+        if (!IO_C.IsRegistered<IFdbLicenseCredentials>())
+        {
+            IO_C.Register<IFdbLicenseCredentials>(() => (IFdbLicenseCredentials)SimpleIoc.Default.GetInstance<ILicensedFeaturesHandler>(), false);
         }
 
         if (!IO_C.IsRegistered<ISoftwareLicenseHandler>())

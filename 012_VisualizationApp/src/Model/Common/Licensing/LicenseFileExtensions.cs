@@ -73,6 +73,15 @@ namespace Visualization.App.Model.Common.Licensing
       return appVersion <= maxVersion;
     }
 
+    /// <summary>
+    /// The check of a login licence before the connect. No hardware watchdog is attached to this application, so no
+    /// event goes to one and no watchdog result arises: the licence gets the full check of the software licence.
+    /// </summary>
+    public static LicenseResult CheckLicense(this LicenseFile license, bool isValid, DateTime date, bool sendEventToWatchdog)
+    {
+      return license.CheckLicense(isValid, date, true, true);
+    }
+
     public static LicenseResult CheckLicense(this LicenseFile license, bool isValid, DateTime date, bool doCheckDomainRestriction, bool doCheckAppVersionRestriction)
     {
       if (license == null)
@@ -104,7 +113,7 @@ namespace Visualization.App.Model.Common.Licensing
       return LicenseResult.Valid;
     }
 
-    internal static List<LicensedFeatures> GetLicensedFeatures(LicenseFileVisualization4 softwareLicense, bool isDemoMode = false)
+    internal static List<LicensedFeatures> GetLicensedFeatures(this LicenseFileVisualization4 softwareLicense, bool isDemoMode = false)
     {
       var list = new List<LicensedFeatures>();
       // Without a licence, demo mode gets the fixed demo set and normal mode gets nothing.

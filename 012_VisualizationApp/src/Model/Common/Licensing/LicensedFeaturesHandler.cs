@@ -4,6 +4,7 @@ using System.Text;
 using ZENROVEX.MVVM.Command;
 using Common;
 using Common.Licensing;
+using Facility.Db.Client.Api;
 using Facility.Db.Client.Queue;
 using GalaSoft.MvvmLight.Ioc;
 using Logging;
@@ -14,7 +15,7 @@ namespace Visualization.App.Model.Common.Licensing;
 /// <summary>
 /// Implements handling method to get the license status and whether features are available or not
 /// </summary>
-internal sealed class LicensedFeaturesHandler : ILicensedFeaturesHandler, INotifyPropertyChanged
+internal sealed class LicensedFeaturesHandler : ILicensedFeaturesHandler, IFdbLicenseCredentials, INotifyPropertyChanged
 {
     #region Fields
 
@@ -290,6 +291,23 @@ internal sealed class LicensedFeaturesHandler : ILicensedFeaturesHandler, INotif
         }
 
         return TryGetLicense(id, out var licenseFile) ? licenseFile.GetClientCertificate() : null;
+    }
+
+    /// <summary>
+    /// The facility database identifies the sender of a connection's requests by its licence user.
+    /// </summary>
+    public LegacyClientInfo GetLegacyClientInfoForLoginLicense(string id)
+    {
+        string userId = GetUserForLoginLicense(id)?.Id;
+        return string.IsNullOrWhiteSpace(userId) ? null : new LegacyClientInfo(string.Empty, userId, string.Empty);
+    }
+
+    /// <summary>
+    /// The licence files carry no mail address, so the service's answers have none to go to.
+    /// </summary>
+    public string GetLegacyResponseEmailAddress(string id)
+    {
+        return null;
     }
 
     public LicenseFileUser GetLicenseUserForLoginLicense(string id)

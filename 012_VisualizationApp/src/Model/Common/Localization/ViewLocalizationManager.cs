@@ -12,8 +12,6 @@ using Communication.REST;
 
 using Visualization.App.Model.Common.ImportExport;
 using Visualization.App.Model.Diagnosis.Errors;
-using Visualization.App.Model.Diagnosis.Trend.TrendLines;
-using Visualization.App.Model.MainWindow.Settings.CacheSettings.ViewModels;
 
 
 namespace Visualization.App.Model.Common.Localization

@@ -119,7 +119,7 @@ namespace Visualization.App.Model.Components.Source
                     }
 
                     // Yield predicate success with the unwrapped descriptor, to be used as trend source
-                    return new ConvertPredicateResult(success: true, converted: result);
+                    return new ConvertPredicateResult(keepValueDescriptor: true, newValueDescriptor: result);
                 }));
         }
 

@@ -2,11 +2,12 @@ namespace Visualization.App.Model.Connections.Dao
 {
     using System;
 
-    using Common;
+    using global::Common;
 
     using global::Common.Extensions;
     using Communication.Common.Caching;
     using Communication.Common.Data;
+    using Communication.Legacy;
     using Communication.Legacy.ProtocolImpl;
 
     using LiteDB;
@@ -113,7 +114,7 @@ namespace Visualization.App.Model.Connections.Dao
             // and the obsolete version fields, so those fields must still be written and read even
             // though equality should not rely on them.
             if (key.ControllerType == BoilerControllerType.OLD_HOYER_CONTROLLER &&
-                new Version(key.VersionMajor, key.VersionMinor, key.VersionBuild, key.VersionRevision).IsSps4000Pp65())
+                LegacySoftwareVersionDeviceTypesMapping.IsSps4000Pp65(new Version(key.VersionMajor, key.VersionMinor, key.VersionBuild, key.VersionRevision)))
 #pragma warning restore CS0612 // Type or member is obsolete
             {
                 useBoilerId = true;

@@ -6,10 +6,9 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using Communication.Common.Caching;
-using Communication.Contract.Services;
 using log4net;
 using Logging;
-using BoilerControllerType = Communication.Common.Device.BoilerControllerType;
+using BoilerControllerType = Common.BoilerControllerType;
 
 namespace Visualization.App.Model.Connections.Dao
 {
@@ -54,14 +53,14 @@ namespace Visualization.App.Model.Connections.Dao
                     { "Address", ipEndPoint.Address.ToString() },
                     { "Port", ipEndPoint.Port }
                 },
-                bson => new IPEndPoint(IPAddress.Parse(bson["Address"]), bson["Port"].AsInt32));
+                bson => new IPEndPoint(IPAddress.Parse(bson["Address"].AsString), bson["Port"].AsInt32));
 
             BsonMapper.Global.RegisterType(
                 ipAddress => new BsonDocument
                 {
                     { "Address", ipAddress.ToString() }
                 },
-                bson => IPAddress.Parse(bson["Address"]));
+                bson => IPAddress.Parse(bson["Address"].AsString));
 
             BsonMapper.Global.RegisterType(
                 physicalAddress => new BsonDocument
@@ -311,7 +310,7 @@ namespace Visualization.App.Model.Connections.Dao
         /// </summary>
         /// <param name="cacheKey">The cache key.</param>
         /// <returns>The device settings entry if present, otherwise <code>null</code>.</returns>
-        public DeviceSettings GetDeviceSettings(CacheKey cacheKey)
+        public DeviceSettings GetDeviceSettings(Communication.Common.Caching.CacheKey cacheKey)
         {
             // The controller type is filtered in the database first. The full key is then compared
             // in memory, skipping stored keys that cannot be converted. Only the first match is
@@ -321,7 +320,7 @@ namespace Visualization.App.Model.Connections.Dao
                 .FirstOrDefault(
                     x =>
                     {
-                        CacheKey? x1 = Communication.Common.Caching.CacheKey.ToConnectionCacheKey(x.CacheKey);
+                        var x1 = CacheKey.ToConnectionCacheKey(x.CacheKey);
 
                         return x1 != null && x1.Equals(cacheKey);
                     });

@@ -1,6 +1,5 @@
 using ZENROVEX.MVVM;
 using Communication.Common.Caching;
-using Communication.Common.Settings;
 using Communication.Connection;
 
 namespace Visualization.App.Model.Connections.Dao;

@@ -7,7 +7,6 @@ using Visualization.App.Model.Common.DataSources;
 using Visualization.App.Model.Common.DataSources.Info;
 using Visualization.App.Model.Common.ImportExport;
 using Visualization.App.Model.Common.ImportExport.Checksum;
-using Visualization.App.Model.Common.ImportExport.Checksum.ErrorLogs;
 using Visualization.App.Model.Diagnosis.Errors.IO;
 using Visualization.App.Model.Diagnosis.Errors.Source;
 

@@ -1,5 +1,4 @@
 using Communication.Common.Caching;
-using Communication.Common.Values.Proxy;
 using Communication.Common.Values.Service;
 using Communication.Connection;
 using Communication.Manager;
@@ -417,7 +416,7 @@ namespace Visualization.App.Model.Plugins.OpcServer
                 }
 
                 var localizationManager = SimpleIoc.Default.GetInstance<ILanguageManager>();
-                await _opcUaServerPlugin.StartAsync(localizationManager, ValueConversionUtilProxy.Instance()).ConfigureAwait(false);
+                await _opcUaServerPlugin.StartAsync(localizationManager, ValueConversionUtilProxy.Instance).ConfigureAwait(false);
                 // IsRunning becomes true before existing connections are published. From this
                 // point OnDataSourceAddedAsync already forwards new connections while the loop
                 // below runs.

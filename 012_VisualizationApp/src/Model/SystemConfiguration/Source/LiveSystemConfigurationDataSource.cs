@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Communication.Common.Api.Messages;
 using Communication.Common.Api.Requests.System;
 using Communication.Common.Data.Configuration;
 using Communication.Connection;

@@ -1,5 +1,4 @@
 using System;
-using Visualization.App.Model.Pages;
 using Visualization.App.Model.SystemSchema.PageData;
 
 namespace Visualization.App.Model.SystemSchema.Events

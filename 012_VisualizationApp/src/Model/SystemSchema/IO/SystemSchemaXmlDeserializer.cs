@@ -493,9 +493,9 @@ namespace Visualization.App.Model.SystemSchema.IO
                     option.TryGetDouble("Threshold", out double threshold);
 
                     SchemaItemFormatSettings setting = new SchemaItemFormatSettings(
-                        kind: kind,
+                        formatSettingsKind: kind,
                         isEnabled: enabled,
-                        color: color,
+                        colorHex: color,
                         isFlashing: flashing,
                         threshold: threshold);
 
@@ -693,7 +693,7 @@ namespace Visualization.App.Model.SystemSchema.IO
                 // an incomplete element is never accepted as a manufacturer key.
                 if (controllerType == BoilerControllerType.Manufacturer)
                 {
-                    return new CacheKey(BoilerControllerType.Manufacturer, manufacturerId, connectionIsVerified: false);
+                    return new CacheKey(BoilerControllerType.Manufacturer, manufacturerId);
                 }
 
                 // Other items are mapped from the boiler ID and software version to a current
@@ -703,7 +703,7 @@ namespace Visualization.App.Model.SystemSchema.IO
                 {
                     Logger.Default().Warn($"[{nameof(SystemSchemaXmlSerializer)}.{nameof(VersionOneParser)}] Failed to find matching cache key for {boilerId} / {sw}");
 
-                    return new CacheKey(BoilerControllerType.Unknown, -1, connectionIsVerified: false);
+                    return new CacheKey(BoilerControllerType.Unknown, -1);
                 }
 
                 return cacheKey;
@@ -969,9 +969,9 @@ namespace Visualization.App.Model.SystemSchema.IO
                     double threshold = 0;
 
                     SchemaItemFormatSettings setting = new SchemaItemFormatSettings(
-                        kind: formatSettingsKind,
+                        formatSettingsKind: formatSettingsKind,
                         isEnabled: true,
-                        color: fontColorString,
+                        colorHex: fontColorString,
                         isFlashing: isFlashing,
                         threshold: threshold);
 
@@ -1092,7 +1092,7 @@ namespace Visualization.App.Model.SystemSchema.IO
                 if(!CacheKeyMigrationHelper.TryGetCacheKeyForLegacy(boilerId, sw, out var cacheKey))
                 {
                     Logger.Default().Warn($"[{nameof(SystemSchemaXmlSerializer)}.{nameof(VersionZeroParser)}] Failed to find matching cache key for {boilerId} / {sw}");
-                    return new CacheKey(BoilerControllerType.Unknown, -1, connectionIsVerified: false);
+                    return new CacheKey(BoilerControllerType.Unknown, -1);
                 }
 
                 return cacheKey;

@@ -18,14 +18,14 @@ namespace Visualization.App.Model.SystemSchema.PageData
         /// Throws ArgumentNullException for null image data. Sizes and positions are stored
         /// unchecked.
         /// </summary>
-        public SchemaBackground(ISchemaBackground.BackgroundImageType imageType, double width, double height, byte[] imageData, double posX, double posY)
+        public SchemaBackground(ISchemaBackground.BackgroundImageType background, double width, double height, byte[] image, double xCoordinate, double yCoordinate)
         {
-            ImageType = imageType;
+            ImageType = background;
             Width = width;
             Height = height;
-            ImageData = imageData ?? throw new ArgumentNullException(nameof(imageData));
-            PositionX = posX;
-            PositionY = posY;
+            ImageData = image ?? throw new ArgumentNullException(nameof(image));
+            PositionX = xCoordinate;
+            PositionY = yCoordinate;
         }
 
         /// <inheritdoc/>

@@ -70,7 +70,7 @@ namespace Visualization.App.Model.SystemSchema.PageData
         /// Throws ArgumentException for an empty or invalid color. Default settings are always
         /// enabled, whatever isEnabled says.
         /// </summary>
-        public SchemaItemFormatSettings(FormatSettingsKind formatSettingsKind, bool isEnabled, string colorHex, bool isFlashingEnabled, double threshold)
+        public SchemaItemFormatSettings(FormatSettingsKind formatSettingsKind, bool isEnabled, string colorHex, bool isFlashing, double threshold)
         {
             FormatSettingsKind = formatSettingsKind;
             Threshold = threshold;
@@ -79,7 +79,7 @@ namespace Visualization.App.Model.SystemSchema.PageData
             // The color is stored normalized. For example, "#ff00aa" becomes "#FF00AA".
             this.ColorHex = EnsureColorHexString(colorHex);
 
-            IsFlashingEnabled = isFlashingEnabled;
+            IsFlashingEnabled = isFlashing;
             if (formatSettingsKind is FormatSettingsKind.Default)
             {
                 IsEnabled = true;

@@ -18,29 +18,29 @@ namespace Visualization.App.Model.SystemSchema.PageData
 
 
 
-        public SchemaValueItem(string valueId,
-                               CacheKey identifier,
+        public SchemaValueItem(string id,
+                               CacheKey connectionId,
                                string originalCaption,
                                string originalFullQualifiedCaption,
                                IReadOnlyList<SchemaItemFormatSettings> formatSettings,
-                               ValueType type)
+                               ValueType valueType)
         {
             // A default CacheKey is rejected, so every item carries a non-default key.
-            if (identifier == default)
+            if (connectionId == default)
             {
-                throw new ArgumentException($"A valid connection identifier needs to be specified!", nameof(identifier));
+                throw new ArgumentException($"A valid connection identifier needs to be specified!", nameof(connectionId));
             }
 
-            // A null valueId throws ArgumentException rather than ArgumentNullException.
-            ValueId = valueId ?? throw new ArgumentException($"A valid value ID needs to be specified!", nameof(valueId));
+            // A null id throws ArgumentException rather than ArgumentNullException.
+            ValueId = id ?? throw new ArgumentException($"A valid value ID needs to be specified!", nameof(id));
 
-            Identifier      = identifier;
+            Identifier      = connectionId;
             OriginalCaption = originalCaption ?? string.Empty;
             OriginalFullQualifiedCaption = originalFullQualifiedCaption ?? string.Empty;
             // The list is stored as passed, not copied. Later updates swap in a new list instead
             // of changing this one.
             _formatSettings = formatSettings ?? throw new ArgumentNullException(nameof(formatSettings));
-            ValueType       = type;
+            ValueType       = valueType;
         }
 
 

@@ -5,7 +5,6 @@ using Communication.Common.Api.Requests.Components;
 using Communication.Common.Api.Requests.Values;
 using Communication.Common.Caching;
 using Communication.Common.Client;
-using Communication.Common.Util;
 using Communication.Connection;
 using Communication.Manager;
 

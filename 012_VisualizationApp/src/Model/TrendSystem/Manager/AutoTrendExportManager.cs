@@ -166,7 +166,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
 
             // The timer is armed before the initial export and armed again once it ends, because
             // the initial export moves LastAutoExportTimeStamp forward.
-            infos.ScheduleDataAgeTimer(GetDefaultDataAgeScheduleTime(infos), fromFailure: true);
+            infos.ScheduleDataAgeTimer(GetDefaultDataAgeScheduleTime(infos), doOverride: true);
 
             // Initial export.
             if (isTriggeredByUser && IsInitialExportRequired(infos))
@@ -177,7 +177,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
                         await RunInitialExportsAsync(infos)
                             .ConfigureAwait(false);
 
-                        infos.ScheduleDataAgeTimer(GetDefaultDataAgeScheduleTime(infos), fromFailure: true);
+                        infos.ScheduleDataAgeTimer(GetDefaultDataAgeScheduleTime(infos), doOverride: true);
                     })
                     .FireAndForgetSafeAsync(ErrorHandler);
             }
@@ -442,7 +442,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
                 {
                     var endExportOn = DateTime.Now.AddMinutes(settingsModel.AppSettings.TrendSystemSettings
                         .AutoExportOnErrorsIncludeAfter.TotalMinutes);
-                    exportInfo.ScheduleErrorAutoExportTimer(endExportOn, reschedule: true);
+                    exportInfo.ScheduleErrorAutoExportTimer(endExportOn, doOverride: true);
                 }
             }
             else if (isOccurrence)
@@ -624,7 +624,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
 
         /// <summary>
         /// Never schedules sooner than the minimum offset from now: 5 minutes after a failure, 1
-        /// hour otherwise. The timer itself is always armed with fromFailure: true; the flag here
+        /// hour otherwise. The timer itself is always armed with doOverride: true; the flag here
         /// only picks the offset.
         /// </summary>
         private void RescheduleDataAgeTimer(AutoExportInfo associatedExportInfo, DateTime rescheduleTimeStamp,
@@ -645,7 +645,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
             _logger.Info("[OnScheduledAutoExportTimerElapsed] Rescheduling the trend data age timer. Next execution on: " +
                          rescheduleTimeStamp.ToString("G", CultureInfo.InvariantCulture));
 
-            var success = associatedExportInfo.ScheduleDataAgeTimer(rescheduleTimeStamp, fromFailure: true);
+            var success = associatedExportInfo.ScheduleDataAgeTimer(rescheduleTimeStamp, doOverride: true);
             if (!success)
             {
                 _logger.Fatal(
@@ -708,7 +708,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
 
             try
             {
-                exportInfo.ExportState.MarkCurrentlyExporting();
+                exportInfo.ExportState.MarkCurrentlyExporting(true);
                 _logger.Info($"[{nameof(ExportWithRetriesAsync)}] -> " + filePath);
 
                 return await Task.Run(async () =>
@@ -802,7 +802,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
                 }
 
                 backgroundTaskHandle.SetIsRunning(
-                    new Progress.Notification(null, startNotificationMessage));
+                    new Progress.Notification(null, startNotificationMessage, Progress.Notification.Type.Snackbar));
 
                 var expDir = Path.GetDirectoryName(filePath);
                 if (!Directory.Exists(expDir))
@@ -864,7 +864,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
                 }
 
                 backgroundTaskHandle.SetIsFinished(
-                    new Progress.Notification(null, notifyComplete));
+                    new Progress.Notification(null, notifyComplete, Progress.Notification.Type.Snackbar));
             }
             catch (Exception e)
             {
@@ -990,7 +990,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
                 }
 
                 var scheduleTimeStamp = GetDefaultDataAgeScheduleTime(exportInfo);
-                if (!exportInfo.ScheduleDataAgeTimer(scheduleTimeStamp, fromFailure: true))
+                if (!exportInfo.ScheduleDataAgeTimer(scheduleTimeStamp, doOverride: true))
                 {
                     _logger.Fatal("Failed to reschedule data age timer!");
                 }
@@ -1002,7 +1002,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
                         {
                             await RunInitialExportsAsync(exportInfo).ConfigureAwait(false);
                             if (!exportInfo.ScheduleDataAgeTimer(GetDefaultDataAgeScheduleTime(exportInfo),
-                                    fromFailure: true))
+                                    doOverride: true))
                             {
                                 _logger.Fatal(
                                     "Failed to reschedule data age timer after initial export!");

@@ -830,7 +830,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 		var filteredEntries = e
 		                      .ValueUpdates
 		                      .Select(selector: x => x.GetFilteredEntry(
-			                              valueIdsOfInterest: valueIdsOfInterest))
+			                              valueIds: valueIdsOfInterest))
 		                      .Where(predicate: x => x != null && x.Values.Count != 0);
 
 		// Put new events into the cache. This is not the primary data pipeline
@@ -952,7 +952,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 					var newLine = new SegmentedTrendLine(
 						sourceId: sourceId,
 						valueId: valueId);
-					newLine.UpdateRange(range: _trendLinesRange);
+					newLine.UpdateRange(lineRange: _trendLinesRange);
 					// TryAdd keeps an existing line, so an ID that is already subscribed keeps its
 					// data.
 					currentTrendLinesForSource.TryAdd(key: valueId, value: newLine);
@@ -967,7 +967,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 				var newLine = new SegmentedTrendLine(
 					sourceId: sourceId,
 					valueId: valueId);
-				newLine.UpdateRange(range: _trendLinesRange);
+				newLine.UpdateRange(lineRange: _trendLinesRange);
 				currentTrendLinesForSource.TryAdd(key: valueId, value: newLine);
 			}
 
@@ -1239,7 +1239,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 				var v = valueDataOfThisEntry[index: j];
 				if (lines.TryGetValue(key: v.Id, value: out var t))
 				{
-					if (t.Insert(x: v)) dirty = true;
+					if (t.Insert(item: v)) dirty = true;
 				}
 			}
 		}
@@ -1290,7 +1290,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 
 		foreach (var (_, endValue) in lines)
 		{
-			endValue.UpdateEndTimestamp(lastMsTimestamp: lastTimestamp);
+			endValue.UpdateEndTimestamp(timestampMs: lastTimestamp);
 		}
 	}
 
@@ -1364,7 +1364,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 			foreach (var valueData in valuesEntries.SelectMany(selector: x => x.Values))
 			{
 				if (entriesByValueId.TryGetValue(key: valueData.Id, value: out var segments) &&
-				    segments.Insert(x: valueData))
+				    segments.Insert(item: valueData))
 				{
 					retainedDirtyStates = true;
 				}
@@ -1479,7 +1479,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 			{
 				foreach (var (_, line) in segmentedTrendLinesById)
 				{
-					line.UpdateRange(range: lineRange);
+					line.UpdateRange(lineRange: lineRange);
 				}
 
 				// After updating the trend line range, trim the cached loaded range to the new line range to prevent chunk requests partly beyond the range end.
@@ -1714,7 +1714,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 		{
 			foreach (var line in segmentedTrendLines.Values)
 			{
-				line.UpdateRange(range: newLineRange);
+				line.UpdateRange(lineRange: newLineRange);
 			}
 		}
 

@@ -76,10 +76,10 @@ internal class ImportedTrendDataSource : ITrendDataSource, IImportedDataSource
         CacheKey = new CacheKey(ConstantSourceId);
 
         var startTimestampUnix = _trendDao.StartTimestamp;
-        var startTimestamp = startTimestampUnix.FromUnixMs();
+        var startTimestamp = DateTimeEx.FromUnixMs(startTimestampUnix);
 
         var endTimestampUnix = _trendDao.EndTimestamp;
-        var endTimestamp = endTimestampUnix.FromUnixMs();
+        var endTimestamp = DateTimeEx.FromUnixMs(endTimestampUnix);
 
         // A start or end timestamp of zero means the file held no data points. The source is still
         // created, with an empty epoch-based range.

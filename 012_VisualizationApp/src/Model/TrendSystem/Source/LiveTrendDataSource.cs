@@ -9,7 +9,7 @@ using Communication.Common.Caching;
 using Communication.Common.Client;
 using Communication.Common.Data.Collections;
 using Communication.Common.Data.Text;
-using Communication.Common.Util;
+using Visualization.App.Model.Common.DataSources;
 using Communication.Common.Values;
 using Communication.Common.Values.Concrete;
 using Communication.Common.Values.Descriptor;
@@ -27,7 +27,6 @@ using Trend.Db.Dao;
 using Trend.Db.Poco;
 using Visualization.App.Model.Common.DataSources.Info;
 using Visualization.App.Model.Common.Localization;
-using Visualization.App.Model.Common.Statistics;
 using Visualization.App.Model.Components;
 using Visualization.App.Model.TrendSystem.IO;
 using Visualization.App.Model.TrendSystem.Service.Data;
@@ -560,7 +559,7 @@ internal class LiveTrendDataSource : ITrendDataSource, ILiveDataSource, IValueOb
         CacheKey key = _connection.CacheKey;
         TrendlineBuilder trendlineBuilder = new(ConstantSourceId, SimpleIoc.Default.GetInstance<ILanguageManager>(), key);
 
-        IReadOnlyList<Component> components = response.Components;
+        IReadOnlyCollection<Component> components = response.Components;
         List<Component> result = new();
         bool hasSystemComponent = false;
 
@@ -629,7 +628,7 @@ internal class LiveTrendDataSource : ITrendDataSource, ILiveDataSource, IValueOb
     /// </summary>
     private void TryAddSystemStatusValuesToComponent(Component component, TrendlineBuilder trendlineBuilder, ref int sortIndex)
     {
-        LiveBoilerStatusInfo statusInfo = _connection!.StatusInfo;
+        StatusInfo statusInfo = _connection!.StatusInfo;
         IValueDescriptor? boilerStatus = statusInfo.BoilerStatusValue;
         if (boilerStatus is not null)
         {

@@ -20,7 +20,7 @@ internal class CloseResult
     }
 
     /// <exception cref="ArgumentException">Thrown when the error code flags has the success flag.</exception>
-    public static CloseResult FromError(CloseResultCodeFlags errorCodeFlags, Exception? exception)
+    public static CloseResult FromError(CloseResultCodeFlags errorCodeFlags, Exception? exception = null)
     {
         // Error results must never include the success flag, or WasSuccessful and the flags would
         // disagree.

@@ -15,7 +15,7 @@ namespace Visualization.App.Model.Common.ImportExport.Checksum;
 internal class ChecksummingCsvImporter : CsvFileImporter
 {
     private readonly string _checksumHeaderString;
-    private readonly App.Model.Common.ImportExport.Checksum.Checksum _checksum;
+    private readonly Checksum _checksum;
 
     private bool _isChecksumReached;
 
@@ -24,14 +24,14 @@ internal class ChecksummingCsvImporter : CsvFileImporter
     public ChecksummingCsvImporter(string filePath, Configuration configuration = null)
         : base(filePath, configuration)
     {
-        _checksum = new App.Model.Common.ImportExport.Checksum.Checksum();
+        _checksum = new Checksum();
         _checksumHeaderString = CertificateHandling.GetHeaderString(ChecksummingDefinitions.CHECKSUM_REGION_NAME);
     }
 
     public ChecksummingCsvImporter(Stream stream, Configuration configuration = null)
         : base(stream, configuration)
     {
-        _checksum = new App.Model.Common.ImportExport.Checksum.Checksum();
+        _checksum = new Checksum();
         _checksumHeaderString = CertificateHandling.GetHeaderString(ChecksummingDefinitions.CHECKSUM_REGION_NAME);
     }
 
@@ -108,7 +108,7 @@ internal class ChecksummingCsvImporter : CsvFileImporter
         // Reading the hash resets it, so a second verification would compare against an empty
         // state.
         byte[] generatedHash = _checksum.GetHashAndReset();
-        string generatedChecksumString = App.Model.Common.ImportExport.Checksum.Checksum.ProtectHash(generatedHash);
+        string generatedChecksumString = Checksum.ProtectHash(generatedHash);
         // An empty generated checksum never validates, even when the file holds an empty region.
         return !string.IsNullOrEmpty(generatedChecksumString) && generatedChecksumString == foundChecksum;
     }

@@ -8,5 +8,9 @@ public enum FileValidationResult {
     NotFound,
     Invalid,
     Valid,
-    NotSupported
+    NotSupported,
+
+    // Names the exporters use for a file whose checksum was not read (the default, 0)
+    Unknown = NotFound,
+    Unchecked = NotFound
 }

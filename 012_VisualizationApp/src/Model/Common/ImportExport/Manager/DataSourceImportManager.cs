@@ -10,7 +10,6 @@ using Communication;
 using Communication.Common.Caching;
 using Communication.Common.Data;
 using Communication.Common.Data.Text;
-using Communication.Legacy.Unit.Data.Communication;
 using Communication.REST.ModelApi.Protocol;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 using GalaSoft.MvvmLight.Ioc;
@@ -24,7 +23,6 @@ using Visualization.App.Model.Components;
 using Visualization.App.Model.Diagnosis.Errors;
 using Visualization.App.Model.Diagnosis.Errors.IO;
 using Visualization.App.Model.Diagnosis.Errors.Source;
-using Visualization.App.Model.DraftSystem;
 using Visualization.App.Model.SystemConfiguration;
 using Visualization.App.Model.SystemConfiguration.IO;
 using Visualization.App.Model.SystemConfiguration.Source;
@@ -426,15 +424,15 @@ namespace Visualization.App.Model.Common.ImportExport.Manager {
 			// For a single import only one of the three sources can be non-null, so the order of
 			// these checks matters only if that changes.
 			if (trendDataSource != null) {
-				return trendDataSource;
+				return (IImportedDataSource)trendDataSource;
 			}
 
 			if (errorLogsDataSource != null) {
-				return errorLogsDataSource;
+				return (IImportedDataSource)errorLogsDataSource;
 			}
 
 			if (systemConfigurationDataSource != null) {
-				return systemConfigurationDataSource;
+				return (IImportedDataSource)systemConfigurationDataSource;
 			}
 			
 			return null;

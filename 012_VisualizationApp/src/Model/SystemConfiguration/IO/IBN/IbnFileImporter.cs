@@ -7,7 +7,6 @@ using Common.Data.Time;
 
 using Communication.Common.Data.Configuration;
 using Communication.Legacy.Ibn.Data;
-using Communication.Legacy.Ibn.Devices;
 
 using Logging;
 
@@ -20,7 +19,7 @@ namespace Visualization.App.Model.SystemConfiguration.IO.IBN
 {
     internal sealed class IbnFileImporter : AbstractSystemConfigurationCsvImporter
     {
-        protected override (ImportResultCode FileImportResult, ISystemConfiguration ParsedConfiguration) ParseFileContent(
+        protected override (ImportResultCode code, ISystemConfiguration configuration) ParseFileContent(
             ICsvFileImporter csvFileImporter,
             CultureInfo processingCulture,
             FileHeader? parsedFileHeader,
@@ -440,12 +439,12 @@ namespace Visualization.App.Model.SystemConfiguration.IO.IBN
             // failure; the row is still returned, so 0 cannot be told apart from a parsed zero.
             if (!long.TryParse(mcConfigurationCode, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long configurationCode))
             {
-                Logger.Default().Error("Could not parse configuration code: " + mcConfigurationCode);
+                Logging.Logger.Default().Error("Could not parse configuration code: " + mcConfigurationCode);
             }
 
             if (!long.TryParse(mcOptionCode, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long optionCode))
             {
-                Logger.Default().Error("Could not parse option code: " + mcOptionCode);
+                Logging.Logger.Default().Error("Could not parse option code: " + mcOptionCode);
             }
 
             return new IbnFileConfigurationCodeEntry

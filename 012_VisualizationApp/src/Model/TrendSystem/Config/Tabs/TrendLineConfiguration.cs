@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
+using Color = System.Windows.Media.Color;
 using System.Xml.Serialization;
 using Visualization.App.Model.TrendSystem.Config.Util;
 using Visualization.App.Utils;
@@ -87,7 +88,7 @@ public class TrendLineConfiguration : ICloneable, IEquatable<TrendLineConfigurat
     public string LineColorHex
     {
         get => LineColor.ToHexString();
-        set => LineColor = value.SWMColorFromHtml();
+        set => LineColor = ColorConversion.SWMColorFromHtml(value);
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Collections.ObjectModel.RangedObservableCollection;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
@@ -17,14 +16,12 @@ using Common.Util;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Caching;
 using Communication.Common.Client;
-using Communication.Common.DataQuery;
 using Communication.Common.Data.Text;
 using Communication.Common.Values;
 using Communication.Common.Values.Service;
 using Communication.Legacy.Service;
 using Trend.Db.Dao;
 using Trend.Db.Poco;
-using Trend.Historian.Dao;
 
 namespace Visualization.App.Model.TrendSystem.IO.Export
 {

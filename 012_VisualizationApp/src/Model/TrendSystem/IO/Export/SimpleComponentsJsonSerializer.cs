@@ -155,7 +155,7 @@ internal class SimpleComponentsJsonSerializer {
         }
         if (dataService.TryGetCachedValue(captionValueId, out var cached)) {
             var valueAndDescriptor = new ValueAndDescriptor(component.CaptionValueDescriptor, _cacheKey, cached);
-            var formattedValue     = ValueConversionUtil.ToString(valueAndDescriptor);
+            var formattedValue     = ValueConversionUtil.ToString(valueAndDescriptor, ViewLocalizationManager.Instance.UiCulture);
             
             if (!string.IsNullOrWhiteSpace(formattedValue)) {
                 return formattedValue;

@@ -140,7 +140,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Export;
                 return ExportResult.FromError(ExportResultCode.NothingToExport);
             }
 
-            if (settings.Mode == ExportFileMode.MergeSelectedData)
+            if (settings.Mode == ExportSettings.ExportMode.SelectedTrendLines)
             {
                 var exportInfos = dataProviders.Select(dataProvider =>
                 {

@@ -1,6 +1,6 @@
 using Common.Util;
 using Communication.Common.Api.Requests.Components;
-using Communication.Common.Api.Requests.Reading;
+using log4net;
 using Communication.Common.Caching;
 using Communication.Common.Data.Text;
 using Communication.Common.Values;
@@ -20,7 +20,6 @@ using Visualization.App.Model.TrendSystem.IO.Import;
 using Visualization.App.Model.TrendSystem.Service.Data;
 using Visualization.App.Model.TrendSystem.Source;
 using Visualization.App.Model.TrendSystem.Statistics;
-using Visualization.App.Model.Util;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -111,6 +110,7 @@ internal class TrendCsvImporter : AbstractTrendImporter
         CancellationToken cancellationToken)
     {
         TrendTabConfiguration trendConfiguration = null;
+        FileHeader header = null;
         _sourceId = Guid.NewGuid().ToString();
         try
         {
@@ -150,7 +150,7 @@ internal class TrendCsvImporter : AbstractTrendImporter
 
             SetProgressRange(file.TotalLines);
 
-            FileHeader header = CsvHeaderUtil.ParseCsvHeader(file, out int numHeaderLinesRead);
+            header = CsvHeaderUtil.ParseCsvHeader(file, out int numHeaderLinesRead);
             // Header lines read by CsvHeaderUtil count toward progress before format detection
             // starts.
             _processedLines = numHeaderLinesRead;

@@ -55,7 +55,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
 
         /// <inheritdoc />
         /// <exception cref="ArgumentException">The provided result code is <see cref="ImportResultCode.Success"/>.</exception>
-        public static new TrendImportResult FromError(ImportResultCode errorCode, Exception exception)
+        public static new TrendImportResult FromError(ImportResultCode errorCode, Exception exception = null)
         {
             // Success is reserved for FromSuccess, which guarantees a data source info and trend
             // data; an error result must never claim success.

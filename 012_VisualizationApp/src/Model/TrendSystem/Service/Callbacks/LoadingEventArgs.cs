@@ -13,9 +13,9 @@ namespace Visualization.App.Model.TrendSystem.Service.Callbacks
         public TimeStampRange Range { get; }
 
 
-        internal LoadingEventArgs(LoadingState state, TimeStampRange range)
+        internal LoadingEventArgs(LoadingState loadingState, TimeStampRange range)
         {
-            State = state;
+            State = loadingState;
             Range = range;
         }
 

@@ -17,12 +17,12 @@ namespace Visualization.App.Model.TrendSystem.Service.Callbacks
 
 
         internal TrendDataEventArgs(
-            TimeStampRange totalRange,
-            IReadOnlyList<ISegmentedTrendLine> updates,
+            TimeStampRange availableRange,
+            IReadOnlyList<ISegmentedTrendLine> trendLines,
             IReadOnlyDictionary<string, TrendValueStatistics> overallStatistics)
         {
-            TrendLineUpdates = updates;
-            TotalDataRange = totalRange;
+            TrendLineUpdates = trendLines;
+            TotalDataRange = availableRange;
             OverallStatistics = overallStatistics;
         }
     }
