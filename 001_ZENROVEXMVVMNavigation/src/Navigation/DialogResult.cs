@@ -32,9 +32,11 @@ namespace ZENROVEX.MVVM.Navigation
         /// <summary>The dialog was dismissed without a decision.</summary>
         Cancel = 3,
         Negative = Cancel,
-        Skip = Cancel,
 
         /// <summary>Showing the dialog failed.</summary>
         Abort = 4,
+
+        /// <summary>The user chose to go on without giving what the dialog asks.</summary>
+        Skip = 5,
     }
 }

@@ -399,6 +399,37 @@ namespace Visualization.App.ViewModel
 				throw;
 			}
 		} 
+
+		/// <summary>
+		/// Executes the given asynchronous function on the Dispatcher Thread and waits for the task it
+		/// returns. Without this overload an async lambda binds to <see cref="ExecuteOnUiThreadAsync{T}"/>
+		/// with T = Task, whose task completes before the lambda's own work has finished.
+		/// </summary>
+		/// <param name="func">The function to execute. Cannot be null.</param>
+		/// <param name="priority">Optional. The Dispatcher Priority to use.</param>
+		/// <exception cref="ArgumentNullException">If the function is null.</exception>
+		/// <exception cref="Exception">If execution fails.</exception>
+		protected async Task ExecuteOnUiThreadAsync(Func<Task> func, DispatcherPriority priority = DispatcherPriority.Normal)
+		{
+			if (func == null)
+			{
+				Logger.Error($"[{GetType().Name}.{nameof(ExecuteOnUiThreadAsync)}] Passed null function as argument.");
+				throw new ArgumentNullException(nameof(func), "Cannot execute a null function!");
+			}
+
+			try
+			{
+				if (Application.Current.Dispatcher.CheckAccess())
+					await func();
+				else
+					await await Application.Current.Dispatcher.InvokeAsync(func, priority);
+			}
+			catch (Exception ex)
+			{
+				Logger.Error($"[{GetType().Name}.{nameof(ExecuteOnUiThreadAsync)}] Execution on UI thread failed.", ex);
+				throw;
+			}
+		}
 		#endregion
 	}
 }

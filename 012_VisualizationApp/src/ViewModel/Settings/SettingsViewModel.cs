@@ -1778,7 +1778,7 @@ namespace Visualization.App.ViewModel.Settings
 
             foreach (ConnectionEntry entry in connectionEntries)
             {
-                var vm = new ConnectionEntryViewModel(entry);
+                var vm = new ConnectionEntryViewModel(entry, null);
                 // Each new entry is resumed before it becomes visible, and this happens one at a
                 // time, so the reload time grows with the history length.
                 await vm.OnResumeAsync().ConfigureAwait(false);

@@ -337,7 +337,7 @@ internal class StatusBarViewModel :
 
             conn.DataService.UpdateSubscriptionAdd(
                 observer: this,
-                boilerValueIds: ids
+                valueIds: ids
             );
         }
     }

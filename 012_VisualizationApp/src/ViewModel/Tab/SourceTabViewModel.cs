@@ -508,9 +508,9 @@ namespace Visualization.App.ViewModel.Tab
 
             if (wasCreated)
             {
-                // A newly created view model is cached with its timer running at once; the timer
-                // is paused again when the instance is taken from the cache.
-                _subContentViewModelCache.UpsertCachedInstance(viewModel, doStartTimerImmediately: true);
+                // A newly created view model is cached without a timer while it is shown; leaving it
+                // starts the timer (EnableCacheTimerForCurrentSubContentViewModel).
+                _subContentViewModelCache.UpsertCachedInstance(viewModel, doKeepAlive: true);
 
                 // Extended lifecycle
                 if (viewModel is IExtendedLifecycleViewModel extViewModel)
@@ -527,7 +527,7 @@ namespace Visualization.App.ViewModel.Tab
                 return;
             }
 
-            _subContentViewModelCache.UpsertCachedInstance(vm, doStartTimerImmediately: false);
+            _subContentViewModelCache.UpsertCachedInstance(vm, doKeepAlive: false);
         }
 
         private void SetTooltipSourceLocationInfo()
@@ -653,7 +653,7 @@ namespace Visualization.App.ViewModel.Tab
         {
             switch (e.Reason)
             {
-                case EventReason.AboutToChange:
+                case EventReason.ComponentsChanging:
                 {
                     Logger.Info("[SourceTabViewModel.OnConnectionConfigurationChanged] Components configuration is changing.");
 
@@ -667,7 +667,7 @@ namespace Visualization.App.ViewModel.Tab
 
                     break;
                 }
-                case EventReason.AbortedChange:
+                case EventReason.ComponentsChangingAborted:
                 {
                     Logger.Info("[SourceTabViewModel.OnConnectionConfigurationChanged] Components configuration change aborted.");
 
@@ -677,7 +677,7 @@ namespace Visualization.App.ViewModel.Tab
 
                     break;
                 }
-                case EventReason.Changed:
+                case EventReason.ComponentsChanged:
                 {
                     Logger.Info("[SourceTabViewModel.OnConnectionConfigurationChanged] Components configuration has changed.");
 
@@ -727,9 +727,6 @@ namespace Visualization.App.ViewModel.Tab
 
                     break;
                 }
-                case EventReason.AboutToReset:
-                case EventReason.AbortedReset:
-                    break;
                 default:
                     Logger.Error($"[{nameof(SourceTabViewModel)}.{nameof(OnConnectionConfigurationChanged)}] Event not handled: {e.Reason}");
                     break;
@@ -754,7 +751,7 @@ namespace Visualization.App.ViewModel.Tab
         /// </summary>
         private static async Task NotifyModelsControllerConfigurationChangedAsync(ConfigurationChangedEventArgs e)
         {
-            if (e.Reason != EventReason.Changed)
+            if (e.Reason != EventReason.ComponentsChanged)
             {
                 return;
             }
@@ -792,7 +789,7 @@ namespace Visualization.App.ViewModel.Tab
                 {
                     shouldRegister = false;
                 }
-                else if (connection.StatusInfo.CurrentPermission < ClientPermission.Engineer)
+                else if (connection.StatusInfo.CurrentPermission < Communication.Common.Api.Requests.Permission.ForceValues)
                 {
                     shouldRegister = false;
                 }
@@ -1059,12 +1056,12 @@ namespace Visualization.App.ViewModel.Tab
 
         private Task UpdateConnectionStatusBadgeAsync(ConnectionStatusChangedEventArgs e)
         {
-            // Active, missing and warning communication all show the connection badge, orange for
-            // a warning and red otherwise; any other status removes it.
-            bool doAddOrUpdate = e.Status == ConnectionStatus.ActiveCommunication
-                                 || e.Status == ConnectionStatus.NoCommunication
-                                 || e.Status == ConnectionStatus.WarningCommunication;
-            bool isWarning = e.Status == ConnectionStatus.WarningCommunication;
+            // Connecting, disconnected and unstable connections show the connection badge, orange
+            // for an unstable one and red otherwise; a stable connection removes it.
+            bool doAddOrUpdate = e.Status == ConnectionStatus.Connecting
+                                 || e.Status == ConnectionStatus.Disconnected
+                                 || e.Status == ConnectionStatus.ConnectedUnstable;
+            bool isWarning = e.Status == ConnectionStatus.ConnectedUnstable;
 
             return ExecuteOnUiThreadAsync(() =>
             {

@@ -194,7 +194,7 @@ namespace Visualization.App.ViewModel.TitleBar
                 return null;
             }
 
-            return textId.ResolveText();
+            return textId.ResolveText(null);
         }
 
         private void UpdateProperties(SerializedRequest request)

@@ -105,7 +105,7 @@ namespace Visualization.App.ViewModel.TitleBar
             this._requestQueue.OnStateChanged += this.OnRequestQueueStateChanged;
             // The state is read right after subscribing so a change made before the subscription
             // is not missed; any state except Offline counts as connected.
-            this.HasInternet = this._requestQueue.State != RequestQueueState.Offline;
+            this.HasInternet = this._requestQueue.State != RequestQueueState.NoInternet;
             this._requestQueue.OnRequestQueueChanged += this.OnRequestQueueChanged;
             // The first load happens here and not in the constructor, because the queue is only
             // observed while the view-model is active.
@@ -124,7 +124,7 @@ namespace Visualization.App.ViewModel.TitleBar
 
         private void OnRequestQueueStateChanged(object sender, RequestQueueStateChangedEventArgs e)
         {
-            this.HasInternet = e.State != RequestQueueState.Offline;
+            this.HasInternet = e.State != RequestQueueState.NoInternet;
         }
 
         private void OnRequestQueueChanged(object sender, RequestQueueChangedEventArgs e)

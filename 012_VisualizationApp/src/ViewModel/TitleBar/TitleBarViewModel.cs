@@ -26,6 +26,7 @@ using Visualization.App.Model.ConnectionEstablishment;
 using Visualization.App.Model.Plugins.OpcServer;
 using Visualization.App.Model.TrendSystem.Manager;
 using Visualization.App.Properties;
+using Visualization.App.Annotations;
 using Visualization.App.ViewModel.Dialog.Connections;
 using Visualization.App.ViewModel.Dialog.Fdb;
 using Visualization.App.View.Helper.ValueConverters;

@@ -44,13 +44,13 @@ namespace Visualization.App.Model.Common.Services
                     .ShowDialogAsync(dialogViewModel)
                     .ConfigureAwait(false);
 
-                // OK builds the entered values, Cancel is a deliberate skip with a distinct
+                // OK builds the entered values, Skip is a deliberate skip with a distinct
                 // result, and any other outcome returns null.
                 if (dialogResult == ZENROVEX.MVVM.Navigation.DialogResult.OK)
                 {
                     return dialogViewModel.BuildResult();
                 }
-                else if (dialogResult == ZENROVEX.MVVM.Navigation.DialogResult.Cancel)
+                else if (dialogResult == ZENROVEX.MVVM.Navigation.DialogResult.Skip)
                 {
                     return GetCustomerAndBoilerInformationResult.CreateSkippedResult();
                 }

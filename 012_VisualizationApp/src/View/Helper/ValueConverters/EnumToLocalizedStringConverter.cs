@@ -250,7 +250,7 @@ namespace Visualization.App.View.Helper.ValueConverters
             return requestType switch
             {
                 FdbRequestType.PutContent => LOCALIZATION.FDB_REQUEST_TYPE_PUT_CONTENT,
-                FdbRequestType.PutLegacyErrorLog => LOCALIZATION.FDB_REQUEST_TYPE_PUT_LEGACY_ERROR_LOG,
+                FdbRequestType.PutLegacyErrorLogs => LOCALIZATION.FDB_REQUEST_TYPE_PUT_LEGACY_ERROR_LOG,
                 FdbRequestType.PutLegacyIbn => LOCALIZATION.FDB_REQUEST_TYPE_PUT_LEGACY_IBN,
                 FdbRequestType.RequestLastLegacyIbn => LOCALIZATION.FDB_REQUEST_TYPE_REQUEST_LAST_LEGACY_IBN,
                 _ => requestType.ToString(),

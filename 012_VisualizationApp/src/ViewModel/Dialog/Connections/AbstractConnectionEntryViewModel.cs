@@ -3,6 +3,8 @@ using System.Threading.Tasks;
 using Common;
 using Visualization.App.Model.ConnectionEstablishment;
 using Visualization.App.Model.Connections.Dao;
+// the connect settings, not the stored record of the same name in Connections.Dao
+using ConnectionSettings = Visualization.App.Model.ConnectionEstablishment.ConnectionSettings;
 
 namespace Visualization.App.ViewModel.Dialog.Connections
 {

@@ -321,7 +321,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             try
             {
                 IsConnecting = true;
-                ConnectStage = ConnectStage.Idle;
+                ConnectStage = null;
                 ConnectStageCounter = string.Empty;
                 // The clone gives the connection model its own settings object, so later edits to
                 // the dialog's settings (another command, a new credential) do not change an

@@ -20,6 +20,8 @@ using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.ConnectionEstablishment;
 using Visualization.App.Model.Connections;
 using Visualization.App.Model.Connections.Dao;
+// the connect settings, not the stored record of the same name in Connections.Dao
+using ConnectionSettings = Visualization.App.Model.ConnectionEstablishment.ConnectionSettings;
 using Visualization.App.View.Dialog;
 using Visualization.App.View.Helper.ValueConverters;
 using Visualization.App.ViewModel.Dialog.Generic;

@@ -17,6 +17,8 @@ using Visualization.App.Model.Common;
 using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Connections.Dao;
+// the connect settings, not the stored record of the same name in Connections.Dao
+using ConnectionSettings = Visualization.App.Model.ConnectionEstablishment.ConnectionSettings;
 using Visualization.App.Model.ConnectionEstablishment;
 using Visualization.App.View.Dialog;
 using Visualization.App.View.Helper.Validators;

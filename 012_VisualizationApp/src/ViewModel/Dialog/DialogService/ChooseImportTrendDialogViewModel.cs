@@ -67,13 +67,13 @@ namespace Visualization.App.ViewModel.Dialog.DialogService
         {
             // The dialog result carries no choice; the caller reads SelectedOption, which may be
             // null.
-            Completion.TrySetResult(Navigation.DialogResult.Save);
+            Completion.TrySetResult(ZENROVEX.MVVM.Navigation.DialogResult.Save);
         }, this);
 
         private IAsyncCommand? _backingFieldCancelCommand;
         public IAsyncCommand CancelCommand => _backingFieldCancelCommand ??= new AsyncCommand(() =>
         {
-            Completion.TrySetResult(Navigation.DialogResult.Cancel);
+            Completion.TrySetResult(ZENROVEX.MVVM.Navigation.DialogResult.Cancel);
         }, this);
 
 

@@ -8,7 +8,6 @@ using Common.Util;
 
 using Facility.Db.Client;
 using Facility.Db.Client.Api;
-using Facility.Db.Client.Oss;
 using Facility.Db.Client.Queue;
 
 using Model.Common.Localization;

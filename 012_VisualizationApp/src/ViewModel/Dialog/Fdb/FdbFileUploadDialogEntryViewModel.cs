@@ -199,7 +199,7 @@ internal class FdbFileUploadDialogEntryViewModel : BaseViewModel
 
         switch (uploadResponse.ResultCode)
         {
-            case UploadResultCode.Queued:
+            case UploadResultCode.Pending:
                 UploadState  = UploadStates.Pending;
                 ErrorDetails = null;
                 break;
@@ -207,7 +207,7 @@ internal class FdbFileUploadDialogEntryViewModel : BaseViewModel
                 UploadState  = UploadStates.Uploaded;
                 ErrorDetails = null;
                 break;
-            case UploadResultCode.AlreadyExisting:
+            case UploadResultCode.AlreadyExists:
                 // An existing file is treated as Skipped, not Failed, but it still carries an
                 // explanatory message.
                 UploadState  = UploadStates.Skipped;
@@ -217,11 +217,11 @@ internal class FdbFileUploadDialogEntryViewModel : BaseViewModel
                 UploadState  = UploadStates.Failed;
                 ErrorDetails = l.DIAG_UPLOAD_FDB_INVALID_SIGNATURE;
                 break;
-            case UploadResultCode.InsufficientMemory:
+            case UploadResultCode.InvalidFile:
                 UploadState  = UploadStates.Failed;
                 ErrorDetails = l.DIAG_UPLOAD_FDB_INVALID_FILE;
                 break;
-            case UploadResultCode.FileDecodingFailed:
+            case UploadResultCode.UnsupportedType:
                 UploadState  = UploadStates.Failed;
                 ErrorDetails = l.DIAG_UPLOAD_FDB_FILE_NOT_SUPPORTED;
                 break;
@@ -256,7 +256,7 @@ internal class FdbFileUploadDialogEntryViewModel : BaseViewModel
         // Resets a row for a new attempt and clears results from any earlier upload, so a retried
         // row starts from Pending.
         UploadState  = UploadStates.Pending;
-        UploadResult = UploadResultCode.Queued;
+        UploadResult = UploadResultCode.Pending;
         ErrorDetails = null;
     }
 

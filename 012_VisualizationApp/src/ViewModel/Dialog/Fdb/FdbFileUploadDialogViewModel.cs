@@ -88,7 +88,7 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
         private FdbFileUploadDialogViewModel(LocalizedDialogTexts localizedTexts, string connectionId, string? path = null)
         {
             LocalizedTexts = localizedTexts;
-            _supportedFileTypes = _contentExtensions.Concat(_legacyConfigExtension, _legacyErrorLogsExtension);
+            _supportedFileTypes = _contentExtensions.Concat(_legacyConfigExtension).Concat(_legacyErrorLogsExtension).ToArray();
             _connectionId = connectionId;
 
             // The preset file is added through the UI dispatcher because the collection is bound
@@ -202,7 +202,7 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
                         // upload skipped
                         continue;
                     }
-                    else if (uploadResponse.IsSuccess && uploadResponse.ResultCode is UploadResultCode.Success_Completed)
+                    else if (uploadResponse.IsSuccess && uploadResponse.ResultCode is UploadResultCode.Success)
                     {
                         successUploadCount += 1;
                     }
@@ -259,7 +259,7 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
             {
                 // Only content files go through the queue. An abandoned queued request surfaces as
                 // RequestAbandonedException.
-                return UploadFileAsync(uploadFileViewModel, () => fdbApi.PutContentAsync(uploadFileViewModel.Path, contentType, useQueue: true, cancellation));
+                return UploadFileAsync(uploadFileViewModel, () => fdbApi.PutContentAsync(uploadFileViewModel.Path, contentType, checkForDuplicates: true, cancellation));
             }
             else if(IsLegacyConfigurationFile(uploadFileViewModel))
             {
@@ -276,7 +276,7 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
                 Logger.Error($"[{LogTag}.{nameof(UploadFileAsync)}] File extension '{uploadFileViewModel.Extension}' is not supported!");
                 // This response is not null, so the caller treats it as a failure and not as a
                 // skipped upload, even though the entry is marked Skipped.
-                return Task.FromResult<FdbApiUploadResponse?>(new FdbApiUploadResponse(default(HttpStatusCode), UploadResultCode.Failed, "File extension '" + uploadFileViewModel.Extension + "' is not supported!", null));
+                return Task.FromResult<FdbApiUploadResponse?>(new FdbApiUploadResponse(default(HttpStatusCode), UploadResultCode.Error, "File extension '" + uploadFileViewModel.Extension + "' is not supported!", null));
             }
         }
 
@@ -324,7 +324,7 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
             catch (Exception ex)
             {
                 Logger.Error($"[{LogTag}.{nameof(UploadFileAsync)}] Upload failed for '{uploadEntryViewModel.Path}'", ex);
-                response = new FdbApiUploadResponse(default(HttpStatusCode), UploadResultCode.Failed, null, ex);
+                response = new FdbApiUploadResponse(default(HttpStatusCode), UploadResultCode.Error, null, ex);
             }
 
             uploadEntryViewModel.OnUploadResponse(response);
@@ -343,8 +343,8 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
                 {
                     // An invalid file format counts as a success here, matching the server result
                     // code.
-                    case UploadResultCode.Success_SkippedInvalidFileFormat:
-                    case UploadResultCode.Success_Completed:
+                    case UploadResultCode.InvalidFile:
+                    case UploadResultCode.Success:
                         continue; // skip success, only store first real error
                     default:
                         if (!string.IsNullOrWhiteSpace(file.ErrorDetails))
@@ -445,7 +445,7 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
             }
 
             // Any leftover token source from an earlier run is disposed before a new one is used.
-            CancellationTokenSource?.SafeDispose(contextInfo: nameof(UploadCommand));
+            CancellationTokenSource?.SafeDispose(source: nameof(UploadCommand));
 
             if (CancellationTokenSource is null)
             {
@@ -466,7 +466,7 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
             {
                 // The token source is disposed and cleared on every exit path, so the next upload
                 // always creates a fresh one.
-                CancellationTokenSource?.SafeDispose(contextInfo: nameof(UploadCommand));
+                CancellationTokenSource?.SafeDispose(source: nameof(UploadCommand));
                 CancellationTokenSource = null;
                 // The button state is recalculated from the files after every run, and this
                 // overrides the state-based value.

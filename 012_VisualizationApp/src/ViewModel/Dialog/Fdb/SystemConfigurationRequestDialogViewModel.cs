@@ -225,7 +225,7 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
                         {
                             // Wait some seconds before closing the dialog window
                             await Task.Delay(2500);
-                            Completion?.TrySetResult(Navigation.DialogResult.Save);
+                            Completion?.TrySetResult(ZENROVEX.MVVM.Navigation.DialogResult.Save);
                         }
                         else
                         {
@@ -233,7 +233,7 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
                             // meanwhile; otherwise it stays open in Error so the user can retry.
                             if (IsDialogDismissedBeforeFinished)
                             {
-                                Completion?.TrySetResult(Navigation.DialogResult.Cancel);
+                                Completion?.TrySetResult(ZENROVEX.MVVM.Navigation.DialogResult.Cancel);
                             }
                         }
                     }

@@ -5,6 +5,7 @@ using ZENROVEX.MVVM.Command;
 using ZENROVEX.MVVM.Navigation;
 using GalaSoft.MvvmLight.Ioc;
 using Microsoft.Win32;
+using Common.Licensing;
 using Visualization.App.Model.Common.Licensing;
 using Visualization.App.Utils;
 using Visualization.App.View.Dialog;

@@ -18,7 +18,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Visualization.App.View.Dialog;
 using Logger = Logging.Logger;
-using MessageBoxResult = Visualization.App.View.Dialog.MessageBoxResult;
 using SystemMessageBoxResult = System.Windows.MessageBoxResult;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Common.Exceptions;
@@ -412,7 +411,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 switch (value)
                 {
                     case DigitalValue v:
-                        mode = v.Value.Mode;
+                        mode = v.Value.mode;
                         break;
 
                     case AnalogOutputValue v:

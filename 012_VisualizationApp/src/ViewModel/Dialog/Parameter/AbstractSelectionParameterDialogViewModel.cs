@@ -49,8 +49,8 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             get => _backingFieldSelectedOption;
             set
             {
-                // Compares references, so only assigning the very same option instance suppresses
-                // the change notification.
+                // Compares by value (key, text, icon, selectability), so assigning an equal option
+                // raises no change notification.
                 if (_backingFieldSelectedOption == value) return;
                 _backingFieldSelectedOption = value;
                 RaisePropertyChanged(nameof(SelectedOption));

@@ -45,7 +45,8 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 return new IntValue(valueId,
                                     DateTime.Now,
-                                    newBooleanValue ? 1 : 0);
+                                    newBooleanValue ? 1 : 0,
+                                    isEditable: true);
             }
             if (originalValueType == typeof(UnsignedIntValue))
             {
@@ -56,7 +57,8 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
 
             return new BooleanValue(valueId,
                                     DateTime.Now,
-                                    newBooleanValue);
+                                    newBooleanValue,
+                                    isEditable: true);
         }
         
         /// <summary>
@@ -97,12 +99,12 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                            SelectionOption<bool>(false,
                                                  GetLocalizedStringForValue(false),
                                                  !defaultOption.Value,
-                                                 isAvailable: true),
+                                                 isSelectable: true),
                            new
                            SelectionOption<bool>(true,
                                                  GetLocalizedStringForValue(true),
                                                  defaultOption.Value,
-                                                 isAvailable: true)
+                                                 isSelectable: true)
                        };
             }
             else
@@ -112,11 +114,11 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                            new SelectionOption<bool>(false,
                                                      GetLocalizedStringForValue(false),
                                                      false,
-                                                     isAvailable: true),
+                                                     isSelectable: true),
                            new SelectionOption<bool>(true,
                                                      GetLocalizedStringForValue(true),
                                                      false,
-                                                     isAvailable: true)
+                                                     isSelectable: true)
                        };
             }
         }

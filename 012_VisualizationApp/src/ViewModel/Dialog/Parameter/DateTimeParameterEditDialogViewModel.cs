@@ -43,7 +43,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 // Developer permission or higher widens only manual input to the full range;
                 // MinValue and MaxValue, which drive the slider, steps and validation, keep the
                 // real limits.
-                if (connection.StatusInfo.CurrentPermission >= EffectivePermission.Developer)
+                if (connection.StatusInfo.CurrentPermission >= Communication.Common.Api.Requests.Permission.Developer)
                 {
                     ManualInputMinValue = DateTime.UnixEpoch;
                     ManualInputMaxValue = DateTime.MaxValue;
@@ -219,7 +219,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 var value = ValueDifference;
                 var unit = DurationUnit.Minute;
-                return value.GetDurationString(in unit,
+                return ValueConversionUtil.GetDurationString(value, in unit,
                                                ConverterCulture);
             }
         }
@@ -321,7 +321,8 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             // ToLocalTime is local time.
             return new DateTimeValue(valueId,
                                      DateTime.Now,
-                                     new DateTimeOffset(EditableValue));
+                                     new DateTimeOffset(EditableValue),
+                                     isEditable: true);
         }
 
         protected override bool VerifyIsInputValid()
@@ -343,13 +344,13 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             var newLowerLimitValue = new DateTimeValue(ValueAndDescriptor.ValueDescriptor.Id,
                                                        DateTime.Now,
                                                        new DateTimeOffset(value),
-                                                       isValid: false);
+                                                       isEditable: false);
 
             var newLowerLimitForValue = new ValueAndDescriptor(ValueAndDescriptor.ValueDescriptor,
                                                                ValueAndDescriptor.CacheKey,
                                                                newLowerLimitValue);
 
-            return newLowerLimitForValue.ToStringWithUnit(ConverterCulture);
+            return ValueConversionUtil.ToStringWithUnit(in newLowerLimitForValue, ConverterCulture);
         }
 
         private static DateTime GetValue(IValue value)

@@ -69,22 +69,22 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
         {
             if (originalValueType == typeof(IntValue))
             {
-                return new IntValue(valueId, DateTime.Now, this.IsEnabled ? 1 : 0, valid: true, IntType.Signed);
+                return new IntValue(valueId, DateTime.Now, this.IsEnabled ? 1 : 0, isEditable: true, IntType.Signed);
             }
 
             if (originalValueType == typeof(UnsignedIntValue))
             {
-                return new UnsignedIntValue(valueId, DateTime.Now, this.IsEnabled ? 1U : 0U, valid: true, UIntType.Unsigned);
+                return new UnsignedIntValue(valueId, DateTime.Now, this.IsEnabled ? 1U : 0U, isEditable: true, UIntType.Unsigned);
             }
 
             if (originalValueType == typeof(ManualOperationValue))
             {
-                return new ManualOperationValue(valueId, DateTime.Now, this.IsEnabled, valid: true);
+                return new ManualOperationValue(valueId, DateTime.Now, this.IsEnabled, isEditable: true);
             }
 
             if (originalValueType == typeof(BooleanValue))
             {
-                return new BooleanValue(valueId, DateTime.Now, this.IsEnabled, valid: true);
+                return new BooleanValue(valueId, DateTime.Now, this.IsEnabled, isEditable: true);
             }
 
             // Default
@@ -94,13 +94,13 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 // carrying the current on/off state.
                 return this.ValueMode switch
                 {
-                    ValueMode.Automatic => DigitalValue.CreateAutomaticValue(valueId, DateTime.Now, doForceUpdate: true),
-                    _ => DigitalValue.CreateManualValue(valueId, DateTime.Now, this.IsEnabled, doForceUpdate: true),
+                    ValueMode.Automatic => DigitalValue.CreateAutomaticValue(valueId, DateTime.Now, isEditable: true),
+                    _ => DigitalValue.CreateManualValue(valueId, DateTime.Now, this.IsEnabled, isEditable: true),
                 };
             }
 
             // Without a value mode the DigitalValue is sent with the enum's default mode.
-            return new DigitalValue(valueId, DateTime.Now, this.IsEnabled, default(ValueMode), valid: true);
+            return new DigitalValue(valueId, DateTime.Now, this.IsEnabled, default(ValueMode), isEditable: true);
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 ManualOperationValueDescriptor manualOperation => manualOperation.DefaultValue,
                 BooleanValueDescriptor boolean => boolean.DefaultValue,
                 IntValueDescriptor integer => Convert.ToBoolean(integer.DefaultValue),
-                DigitalValueDescriptor digital => digital.DefaultValue.Manual,
+                DigitalValueDescriptor digital => digital.DefaultValue.Value,
                 _ => throw new InvalidOperationException("Failed to extract default value for digital parameter dialog. " +
                                                          $"Descriptor type is {valueDescriptor.GetType().Name}")
             };
@@ -138,7 +138,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             IValue? value = valueAndDescriptor.Value;
             if (value is null)
             {
-                Logger.Default().Warn($"[{nameof(DigitalParameterEditDialogViewModel)}] Value was null.");
+                Logging.Logger.Default().Warn($"[{nameof(DigitalParameterEditDialogViewModel)}] Value was null.");
                 return false;
             }
 
@@ -147,7 +147,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 case BooleanValue boolean:
                     return boolean.Value;
                 case DigitalValue digital:
-                    return digital.Value.Manual;
+                    return digital.Value.IsTurnedOn;
                 case IntValue integer:
                     // Convert.ToBoolean treats every non-zero value as true, so -1 and 2 both show
                     // as on.
@@ -158,7 +158,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                     return manualOperation.Value;
             }
 
-            Logger.Default().Warn($"[{nameof(DigitalParameterEditDialogViewModel)}] Value of type {value.GetType().Name}. Mapping not implemented.");
+            Logging.Logger.Default().Warn($"[{nameof(DigitalParameterEditDialogViewModel)}] Value of type {value.GetType().Name}. Mapping not implemented.");
             return false;
         }
     }

@@ -314,8 +314,8 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 // first.
                 return this.ValueMode switch
                 {
-                    ValueMode.Automatic => TargetPositionManualFloatValue.CreateAutomaticValue(valueId, DateTime.Now, doForceUpdate: true),
-                    _ => TargetPositionManualFloatValue.CreateManualValue(valueId, DateTime.Now, this.ManualDirectionMode, this.EditableValue, doForceUpdate: true)
+                    ValueMode.Automatic => TargetPositionManualFloatValue.CreateAutomaticValue(valueId, DateTime.Now, isEditable: true),
+                    _ => TargetPositionManualFloatValue.CreateManualValue(valueId, DateTime.Now, this.ManualDirectionMode, this.EditableValue, isEditable: true)
                 };
             }
 
@@ -323,8 +323,8 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 return this.ValueMode switch
                 {
-                    ValueMode.Automatic => DirectionalManualFloatValue.CreateAutomaticValue(valueId, DateTime.Now, doForceUpdate: true),
-                    _ => DirectionalManualFloatValue.CreateManualValue(valueId, DateTime.Now, this.ManualDirectionMode, doForceUpdate: true)
+                    ValueMode.Automatic => DirectionalManualFloatValue.CreateAutomaticValue(valueId, DateTime.Now, isEditable: true),
+                    _ => DirectionalManualFloatValue.CreateManualValue(valueId, DateTime.Now, this.ManualDirectionMode, isEditable: true)
                 };
             }
 

@@ -238,8 +238,8 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 return this.ValueMode switch
                 {
-                    ValueMode.Automatic => ManualFloatValue.CreateAutomaticValue(valueId, DateTime.Now, doForceUpdate: true),
-                    _ => ManualFloatValue.CreateManualValue(valueId, DateTime.Now, this.EditableValue, doForceUpdate: true)
+                    ValueMode.Automatic => ManualFloatValue.CreateAutomaticValue(valueId, DateTime.Now, isEditable: true),
+                    _ => ManualFloatValue.CreateManualValue(valueId, DateTime.Now, this.EditableValue, isEditable: true)
                 };
             }
 
@@ -250,7 +250,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 return new LimitedFloatValue(valueId,
                                              DateTime.Now,
                                              Math.Round(this.EditableValue, this.Decimals),
-                                             valid: true,
+                                             isEditable: true,
                                              this.MinRefValue,
                                              this.MaxRefValue);
             }
@@ -266,7 +266,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             return new FloatValue(valueId,
                                   DateTime.Now,
                                   Math.Round(this.EditableValue, this.Decimals),
-                                  valid: true);
+                                  isEditable: true);
         }
 
         /// <summary>

@@ -281,8 +281,8 @@ internal class IntegerParameterEditDialogViewModel : AbstractNumericParameterEdi
             // Any mode other than Auto sends the edited number as a manual value; Auto sends no
             // number at all.
             return ValueMode != ValueMode.Auto
-                ? AnalogOutputValue.CreateManualValue(valueId, DateTime.Now, (int)EditableValue, isValid: true)
-                : AnalogOutputValue.CreateAutomaticValue(valueId, DateTime.Now, isValid: true);
+                ? AnalogOutputValue.CreateManualValue(valueId, DateTime.Now, (int)EditableValue, isEditable: true)
+                : AnalogOutputValue.CreateAutomaticValue(valueId, DateTime.Now, isEditable: true);
         }
 
         if (originalValueType == typeof(UnsignedIntValue))
@@ -290,7 +290,7 @@ internal class IntegerParameterEditDialogViewModel : AbstractNumericParameterEdi
             // The new value keeps the width of the original, falling back to UInt32; the cast to
             // ulong assumes the limits have kept EditableValue at or above zero.
             var unsignedDataType = (ValueAndDescriptor.Value as UnsignedIntValue)?.Type ?? UIntType.UInt32;
-            return new UnsignedIntValue(valueId, DateTime.Now, (ulong)EditableValue, isValid: true, type: unsignedDataType);
+            return new UnsignedIntValue(valueId, DateTime.Now, (ulong)EditableValue, isEditable: true, type: unsignedDataType);
         }
 
         // Unknown value types are logged but still written as an IntValue, not rejected.
@@ -301,7 +301,7 @@ internal class IntegerParameterEditDialogViewModel : AbstractNumericParameterEdi
 
         var dataType = (ValueAndDescriptor.Value as IntValue)?.Type ?? IntType.Int32;
 
-        return new IntValue(valueId, DateTime.Now, (long)EditableValue, isValid: true, type: dataType);
+        return new IntValue(valueId, DateTime.Now, (long)EditableValue, isEditable: true, type: dataType);
     }
 
     #endregion

@@ -28,7 +28,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
 
             // The dialog works on a clone, so edits made before saving do not touch the caller's
             // value object.
-            var passedValue = valueAndDescriptor.Clone();
+            var passedValue = (ValueAndDescriptor)valueAndDescriptor.Clone();
 
             // Editing is refused while the value itself, its referenced limits or its referenced
             // values have not been received, because the dialogs would otherwise work with missing
@@ -109,10 +109,9 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             if (valueToCheck.HasReferencedLimits && !valueToCheck.TryGetReferencedLimits(out _, out _))
                 return false;
 
-            // Alternatives are also accepted, so a referenced value counts as received when one of
-            // its alternatives is available.
+            // Every referenced value must have been received.
             if (valueToCheck.HasReferencedValues && !valueToCheck.TryGetReferencedValues(out var referencedValues,
-                                                                                         tryGetAlternatives: true))
+                                                                                         doRequireAllValues: true))
             {
                 return false;
             }

@@ -40,7 +40,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
 
                 // Developers keep the slider within the normal limits but may type any time across
                 // the whole day.
-                if (connection.StatusInfo.CurrentPermission >= Communication.Connection.Message.AccessLevel.Developer)
+                if (connection.StatusInfo.CurrentPermission >= Communication.Common.Api.Requests.Permission.Developer)
                 {
                     ManualInputMinValue = DATA_TYPE_MIN_VALUE;
                     ManualInputMaxValue = DATA_TYPE_MAX_VALUE;

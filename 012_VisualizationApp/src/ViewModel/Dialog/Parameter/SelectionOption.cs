@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Visualization.App.ViewModel.Dialog.Parameter;
 
-internal readonly struct SelectionOption<T> : ISelectionOption, IEquatable<SelectionOption<T>>
+internal sealed class SelectionOption<T> : ISelectionOption, IEquatable<SelectionOption<T>>
 {
     public SelectionOption(T key, string localizedText, bool isDefaultValue = false, bool isSelectable = true, string? iconId = default)
     {
@@ -29,8 +29,13 @@ internal readonly struct SelectionOption<T> : ISelectionOption, IEquatable<Selec
 
     public bool IsSelectable { get; }
 
-    public bool Equals(SelectionOption<T> other)
+    public bool Equals(SelectionOption<T>? other)
     {
+        if (other is null)
+        {
+            return false;
+        }
+
         // IsDefaultValue is left out, so options that differ only in the default flag compare
         // equal. Strings are compared ordinally.
         return EqualityComparer<T>.Default.Equals(Key, other.Key) && LocalizedText == other.LocalizedText && HasIcon == other.HasIcon && IconId == other.IconId && IsSelectable == other.IsSelectable;
@@ -47,13 +52,13 @@ internal readonly struct SelectionOption<T> : ISelectionOption, IEquatable<Selec
         return HashCode.Combine(Key, LocalizedText, HasIcon, IconId, IsSelectable);
     }
 
-    public static bool operator ==(SelectionOption<T> left, SelectionOption<T> right)
+    public static bool operator ==(SelectionOption<T>? left, SelectionOption<T>? right)
     {
-        return left.Equals(right);
+        return left is null ? right is null : left.Equals(right);
     }
 
-    public static bool operator !=(SelectionOption<T> left, SelectionOption<T> right)
+    public static bool operator !=(SelectionOption<T>? left, SelectionOption<T>? right)
     {
-        return !left.Equals(right);
+        return !(left == right);
     }
 }

@@ -1,4 +1,5 @@
 using GalaSoft.MvvmLight.Ioc;
+using Common;
 using Logging;
 
 namespace Visualization.App.ViewModel.Dialog.Parameter
@@ -50,7 +51,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             var newValue = SelectedOption.Key;
 
             if (originalValueType == typeof(BooleanValue))
-                return new BooleanValue(valueId, DateTime.Now , newValue == 1 ? true : false);
+                return new BooleanValue(valueId, DateTime.Now , newValue == 1 ? true : false, isEditable: true);
 
             if (originalValueType == typeof(ManualStringSelectionValue))
             {
@@ -61,14 +62,14 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             }
 
             if (originalValueType == typeof(StringSelectionValue))
-                return new StringSelectionValue(valueId, DateTime.Now, newValue);
+                return new StringSelectionValue(valueId, DateTime.Now, newValue, isEditable: true);
 
             // Negative keys fall through to IntValue, because Convert.ToUInt32 would throw on
             // them.
             if (originalValueType == typeof(UnsignedIntValue) && newValue >= 0)
                 return new UnsignedIntValue(valueId, DateTime.Now, (ulong)Convert.ToUInt32(newValue));
 
-            return new IntValue(valueId, DateTime.Now, newValue);
+            return new IntValue(valueId, DateTime.Now, newValue, isEditable: true);
         }
 
         /// <summary>
@@ -111,7 +112,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             // choose.
             if (availableOptions.Count == 0)
             {
-                Logger.Default().Error($"[{nameof(StringSelectionParameterEditDialogViewModel)}.{nameof(GetAvailableOptions)}] Not a single option was returned!");
+                Logging.Logger.Default().Error($"[{nameof(StringSelectionParameterEditDialogViewModel)}.{nameof(GetAvailableOptions)}] Not a single option was returned!");
             }
 
             return availableOptions;
@@ -169,7 +170,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 // The value may be null here. The null-conditional then gives a null type name, so
                 // the warning is still logged instead of throwing.
                 var type = valueAndDescriptor.Value?.GetType().Name;
-                Logger.Default().Warn($"[{nameof(StringSelectionParameterEditDialogViewModel)}.{nameof(GetAvailableOptions)}] Latest value is of type '{type}'. Filtering for only selectable values not possible.");
+                Logging.Logger.Default().Warn($"[{nameof(StringSelectionParameterEditDialogViewModel)}.{nameof(GetAvailableOptions)}] Latest value is of type '{type}'. Filtering for only selectable values not possible.");
             }
 
             var translationManager = SimpleIoc.Default.GetInstance<ILanguageManager>();
@@ -212,7 +213,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 }
                 else
                 {
-                    Logger.Default().Warn($"[{nameof(StringSelectionParameterEditDialogViewModel)}.{nameof(GetAvailableOptions)}] Current selection not in possible values list.");
+                    Logging.Logger.Default().Warn($"[{nameof(StringSelectionParameterEditDialogViewModel)}.{nameof(GetAvailableOptions)}] Current selection not in possible values list.");
                 }
             }
 
@@ -299,7 +300,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 if (!descriptor.PossibleValues.TryGetValue(selectionOption, out var descriptorValue))
                 {
-                    Logger.Default().Warn("Did not find option for string selection value.");
+                    Logging.Logger.Default().Warn("Did not find option for string selection value.");
                     continue;
                 }
 
@@ -327,7 +328,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 }
                 else
                 {
-                    Logger.Default().Warn($"[{nameof(StringSelectionParameterEditDialogViewModel)}.{nameof(GetAvailableOptionsLegacy)}] Current selection not in possible values list.");
+                    Logging.Logger.Default().Warn($"[{nameof(StringSelectionParameterEditDialogViewModel)}.{nameof(GetAvailableOptionsLegacy)}] Current selection not in possible values list.");
                 }
             }
 

@@ -157,7 +157,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 // unparsed text is sent as a string.
                 if(int.TryParse(Value, NumberStyles.Integer, ConverterCulture, out var integerValue))
                 {
-                    return new IntValue(valueId, DateTime.Now, integerValue);
+                    return new IntValue(valueId, DateTime.Now, integerValue, isEditable: true);
                 }
             }
             else if (originalValueType == typeof(UnsignedIntValue))
@@ -173,7 +173,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 Logger.Warn($"Text parameter dialog with a float value. Trying to convert value to float again");
                 if (float.TryParse(Value, NumberStyles.Float, ConverterCulture, out var floatValue))
                 {
-                    return new FloatValue(valueId, DateTime.Now, floatValue);
+                    return new FloatValue(valueId, DateTime.Now, floatValue, isEditable: true);
                 }
             }
             else if (originalValueType != typeof(StringValue))

@@ -734,7 +734,7 @@ internal class SchemaItemValueSettingsDialogViewModel : AbstractDialogViewModel,
         }
         catch (Exception e)
         {
-            Logger.Default().Error("Failed to convert color hex: " + settingColorHex, e);
+            Logging.Logger.Default().Error("Failed to convert color hex: " + settingColorHex, e);
             return (System.Windows.Media.Color) System.Windows.Media.ColorConverter.ConvertFromString("#222222");
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using Visualization.App.Common;
 using Visualization.App.ViewModel.SubContent.Configuration;
 using Visualization.App.ViewModel.SubContent.InputOutput;
 using Visualization.App.ViewModel.SubContent.Components;

@@ -10,7 +10,7 @@ using ZENROVEX.MVVM.Command;
 using ZENROVEX.MVVM.Navigation;
 using ZENROVEX.MVVM.Utility;
 using Common;
-using Communication.Common.Api.IBoilerApi;
+using static Communication.Common.Api.IBoilerApi;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Caching;
 using Communication.Common.Client;
@@ -620,7 +620,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
                 // The use case follows NavigationState, which this class fixes to Components.
                 // Subclasses that report InputOutputDiagnosis get the diagnosis set.
                 ComponentsUseCase useCase = NavigationState == SubContentNavigationStateEnum.InputOutputDiagnosis
-                                                ? ComponentsUseCase.InputsOutputsDiagnosis
+                                                ? ComponentsUseCase.InputOutputDiagnosisView
                                                 : ComponentsUseCase.Default;
                 ComponentsViewModelFactory factory =
                     new ComponentsViewModelFactory(TabSourceInfo.SourceId, _cacheKey, Logger);

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Visualization.App.Model.Common.DataSources.Info;
 using Visualization.App.Model.Common.Licensing;
-using Visualization.App.Model.Navigation;
 using Visualization.App.ViewModel.Command;
 using Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile;
 using Visualization.App.ViewModel.SubContent.Configuration.FactoryReset;
@@ -320,7 +319,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration
         {
             if (sourceInfo == null)
             {
-                Logger.Default().Error($"[{nameof(HasAnyEnabledMenusForSource)}] Passed null argument.");
+                Logging.Logger.Default().Error($"[{nameof(HasAnyEnabledMenusForSource)}] Passed null argument.");
                 return false;
             }
 
@@ -359,7 +358,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration
                     (sourceInfo as ImportedDataSourceInfo)?.DataSourceCategory;
                 if (!importedFileType.HasValue)
                 {
-                    Logger.Default().Error($"[{nameof(IsConfigurationFileMenuAvailable)}] Unexpected data source info " +
+                    Logging.Logger.Default().Error($"[{nameof(IsConfigurationFileMenuAvailable)}] Unexpected data source info " +
                                     "type for imported file.");
                     return false;
                 }
@@ -378,7 +377,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration
                                                      .GetConnection(sourceInfo.SourceId);
             if (connection == null)
             {
-                Logger.Default().Warn($"[{nameof(IsConfigurationFileMenuAvailable)}] Connection is not available " +
+                Logging.Logger.Default().Warn($"[{nameof(IsConfigurationFileMenuAvailable)}] Connection is not available " +
                                       $"(anymore).");
                 return false;
             }
@@ -412,7 +411,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration
                                                      .GetConnection(sourceInfo.SourceId);
             if (connection == null)
             {
-                Logger.Default().Warn($"[{nameof(IsFactoryResetMenuAvailable)}] Connection is not available "
+                Logging.Logger.Default().Warn($"[{nameof(IsFactoryResetMenuAvailable)}] Connection is not available "
                                       + $"(anymore).");
                 return false;
             }

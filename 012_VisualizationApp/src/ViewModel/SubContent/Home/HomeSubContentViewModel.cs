@@ -463,7 +463,7 @@ namespace Visualization.App.ViewModel.SubContent.Home
                 // straight away. The new page's view model is created by the OnSchemaPageAdded
                 // handler, so it is looked up by ID after AddNewSchemaPage. Example: with 2
                 // existing pages, the new one is named as schema 3.
-                _ = Task.Run(async () => 
+                Task.Run(async () => 
                 {
                     var pageModel = _schemaSource.GetSchema();
                     var pageName = $"{ViewLocalizationManager.Instance.TXT_SCHEMA} {pageModel.GetPages().Count + 1}";
@@ -617,9 +617,9 @@ namespace Visualization.App.ViewModel.SubContent.Home
                                     .Build();
                                 DialogResult result = await DialogController.ShowDialogAsync(confirmationDialog)
                                     .ConfigureAwait(false);
-                                // Only Cancel and Abort stop the deletion; any other result goes
-                                // ahead.
-                                if (result == DialogResult.Cancel || result == DialogResult.Abort)
+                                // Only Yes goes ahead; No, closing the dialog or a failure
+                                // keep the page.
+                                if (result != DialogResult.Yes)
                                 {
                                     return;
                                 }

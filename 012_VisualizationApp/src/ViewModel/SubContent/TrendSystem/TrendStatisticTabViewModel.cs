@@ -23,8 +23,6 @@ using GalaSoft.MvvmLight.Ioc;
 using Logging;
 using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.DataSources;
-using Visualization.App.Model.SystemComponents.Factory;
-using Visualization.App.Model.SystemComponents;
 using Visualization.App.Model.TrendSystem.Config.Events;
 using Visualization.App.Model.TrendSystem.Config.Tabs;
 using Visualization.App.Model.TrendSystem.Config;
@@ -782,7 +780,7 @@ internal sealed class TrendStatisticTabViewModel : BaseViewModel, IDisposable, I
         }
         else
         {
-            Logger.Default().Warn($"Received unexpected item type '{e.Item?.GetType().Name}' for trend line filtering.");
+            Logging.Logger.Default().Warn($"Received unexpected item type '{e.Item?.GetType().Name}' for trend line filtering.");
             // Just remove by default, so there is no crash:
             e.Accepted = false;
         }

@@ -24,11 +24,7 @@ using Common.Settings;
 using Common.Util;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Data.Collections;
-using Communication.Common.Loader.Boiler;
-using Communication.Common.Requests.Constant;
-using Communication.Common.Responses;
 using Communication.Common.Values;
-using Communication.Common.Values.Data;
 using Communication.Connection;
 using Communication.Manager;
 using ZENROVEX.MVVM.Command;
@@ -46,9 +42,7 @@ using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Common.Progress;
 using GalaSoft.MvvmLight.Ioc;
 using log4net;
-using Visualization.App.Model.Common.VersionsInfo;
 using Visualization.App.Model.Settings;
-using Visualization.App.Model.Statistics.Transceiver;
 using Visualization.App.Model.TrendSystem;
 using Visualization.App.Model.TrendSystem.Config;
 using Visualization.App.Model.TrendSystem.Config.Events;
@@ -57,7 +51,6 @@ using Visualization.App.Model.TrendSystem.Config.Util;
 using Visualization.App.Model.TrendSystem.IO.Export;
 using Visualization.App.Model.TrendSystem.Service;
 using Visualization.App.Model.TrendSystem.Service.Callbacks;
-using Visualization.App.Model.TrendSystem.Service.Cursor;
 using Visualization.App.Model.TrendSystem.Service.Subscription;
 using Visualization.App.Model.TrendSystem.Source;
 using Visualization.App.ViewModel.Dialog.Generic;
@@ -1488,7 +1481,7 @@ internal class TrendSystemSubContentViewModel
 
         var settings = new ExportSettings
         {
-            Mode = (ExportSettings.ExportMode)_savedInstance.GetInt(BUNDLE_KEY_TREND_USER_EXPORT_MODE, (int)ExportSettings.ExportMode.Grouped),
+            Mode = (ExportSettings.ExportMode)_savedInstance.GetInt(BUNDLE_KEY_TREND_USER_EXPORT_MODE, (int)ExportSettings.ExportMode.SelectedTrendLines),
             ExportInterval = tsSettings.LastUsedExportInterval,
             FilePaths = new Dictionary<string, string>(),
             ExportRange = _oxyPlotWrapper.GetVisibleHorizontalRange()
@@ -1574,7 +1567,7 @@ internal class TrendSystemSubContentViewModel
 
         // Plot height is only read back when staying on the tab; on a tab change the freshly
         // cleared model has no meaningful height to keep.
-        _oxyPlotWrapper.ReplaceConfiguredTrendLines(configInfo, doReadPlotHeight: !hasTabChanged);
+        _oxyPlotWrapper.ReplaceConfiguredTrendLines(configInfo, doReuseExisting: !hasTabChanged);
 
         if (hasTabChanged)
         {

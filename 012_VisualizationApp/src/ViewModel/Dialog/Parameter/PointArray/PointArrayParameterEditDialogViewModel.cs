@@ -1008,11 +1008,11 @@ namespace Visualization.App.ViewModel.Dialog.Parameter.PointArray
                 {
                     // A double converts to true for any non-zero value, so 0.5 gives true and only
                     // 0 gives false.
-                    return new Communication.Common.Values.Concrete.BooleanValue(valueId, dateTime, Convert.ToBoolean(value));
+                    return new Communication.Common.Values.Concrete.BooleanValue(valueId, dateTime, Convert.ToBoolean(value), isEditable: true);
                 }
                 case Communication.Common.Values.Descriptor.FloatValueDescriptor:
                 {
-                    return new Communication.Common.Values.Concrete.FloatValue(valueId, dateTime, value);
+                    return new Communication.Common.Values.Concrete.FloatValue(valueId, dateTime, value, isEditable: true);
                 }
                 case Communication.Common.Values.Descriptor.IntValueDescriptor:
                 {
@@ -1020,13 +1020,13 @@ namespace Visualization.App.ViewModel.Dialog.Parameter.PointArray
                     // neighbour: 2.5 gives 2 and 3.5 gives 4. Values outside the target range
                     // throw an OverflowException, as a negative value does for the unsigned case
                     // below.
-                    return new Communication.Common.Values.Concrete.IntValue(valueId, dateTime, Convert.ToInt64(value));
+                    return new Communication.Common.Values.Concrete.IntValue(valueId, dateTime, Convert.ToInt64(value), isEditable: true);
                 }
                 case Communication.Common.Values.Descriptor.StringSelectionValueDescriptor:
                 {
                     // The limit value is used as the selection index, rounded in the same way as
                     // above.
-                    return new Communication.Common.Values.Concrete.StringSelectionValue(valueId, dateTime, Convert.ToInt32(value));
+                    return new Communication.Common.Values.Concrete.StringSelectionValue(valueId, dateTime, Convert.ToInt32(value), isEditable: true);
                 }
                 case Communication.Common.Values.Descriptor.UnsignedIntValueDescriptor:
                 {
@@ -1098,7 +1098,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter.PointArray
                 points[i] = new Communication.Common.Values.Concrete.Point(dataPoint.X, dataPoint.Y);
             }
 
-            return new Communication.Common.Values.Concrete.PointArrayValue(descriptor.Id, DateTime.Now, points);
+            return new Communication.Common.Values.Concrete.PointArrayValue(descriptor.Id, DateTime.Now, points, isEditable: true);
         }
 
         #endregion

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Visualization.App.Model.Common.Localization;
 using ZENROVEX.MVVM.Command;
+using Common;
 using Common.Util;
 using Communication.Common;
 using Communication.Common.Api.Requests;

@@ -47,10 +47,12 @@ namespace Visualization.App.ViewModel.SubContent.Components.Factory
         // NOTE: Only re-factored to subclass to be able to replace component-implementation easier for Scheduler use-case.
         protected override IComponentValueViewModel CreateValueViewModelForUseCase(IValueDescriptor descriptor, CacheKey cacheKey, ComponentsUseCase useCase)
         {
-            // Only the two parameter use-cases are supported; any other use-case throws, so each
-            // use-case that reaches this factory must be one of them.
+            // The parameter use-cases and the two the components screens ask for (Default and
+            // the IO diagnosis) are supported; any other use-case throws.
             switch (useCase)
             {
+                case ComponentsUseCase.Default:
+                case ComponentsUseCase.InputOutputDiagnosisView:
                 case ComponentsUseCase.SimpleParameters:
                 case ComponentsUseCase.AdvancedParameters:
                     return CreateValueAndParameterViewModel(descriptor, cacheKey);

@@ -271,7 +271,7 @@ namespace Visualization.App.ViewModel.SubContent.Components.Values
                 IsOverwritten = ValueInfo.Value switch
                 {
                     AnalogOutputValue value => value.ValueMode == ValueMode.ModeForcePattern,
-                    DigitalValue value => value.Value.valueMode == ValueMode.ModeForcePattern,
+                    DigitalValue value => value.Value.mode == ValueMode.ModeForcePattern,
                     ManualFloatValue value => value.Mode == ValueMode.ModeForcePattern,
                     ManualStringSelectionValue value => value.Mode == ValueMode.ModeForcePattern,
                     _ => false,

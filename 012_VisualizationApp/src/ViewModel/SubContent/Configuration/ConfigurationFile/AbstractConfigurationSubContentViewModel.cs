@@ -140,7 +140,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
             using var backgroundTaskHandle = new BackgroundTaskProgressHandle();
             // Starts as Cancelled so early returns and errors before export leave a non-success
             // result.
-            var result = ExportResult.Cancelled;
+            var result = ExportResult.FromError(ExportResultCode.Cancelled);
             var exportedFilePath = string.Empty;
 
             var viewLoc = ViewLocalizationManager.Instance;

@@ -10,14 +10,12 @@ using ZENROVEX.MVVM.Navigation;
 using Communication.Common.Client;
 using Communication.Common.Data.Configuration;
 using Communication.Connection;
-using Communication.Legacy.Conversion.SystemConfiguration;
 using Communication.Legacy.Ibn.Data;
 using Common.Util;
 using ZENROVEX.MVVM.Command;
 using ZENROVEX.MVVM.ViewModel;
 using BoilerControllerType = Common.BoilerControllerType;
 using Communication.Manager;
-using Communication.Legacy.Conversion.DataValue;
 using Visualization.App.Model.Common.ImportExport;
 using Visualization.App.Model.SystemConfiguration;
 using Visualization.App.ViewModel.ViewState.Data;
@@ -223,7 +221,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
         { get { return SubContentNavigationStateEnum.Configuration; } }
 
         /// <inheritdoc />
-        protected override Task<(ISystemConfiguration Data, Visualization.App.Model.Common.ImportExport.FileHeader Header)> GetExportConfigurationAsync()
+        protected override Task<(ISystemConfiguration Configuration, Visualization.App.Model.Common.ImportExport.FileHeader FileHeader)> GetExportConfigurationAsync()
         {
             // Runs on the thread pool so converting every entry does not block the UI thread.
             return Task.Run(async () =>

@@ -22,6 +22,12 @@ internal class OpcSettingsComponentViewModelFactory : AbstractComponentsViewMode
 {
     private readonly IBoilerConnection _connection;
 
+    public OpcSettingsComponentViewModelFactory(IBoilerConnection connection, log4net.ILog? log = null)
+        : base(connection.ConnectionInfo.ConnectionId, connection.CacheKey, log)
+    {
+        _connection = connection;
+    }
+
     /// <inheritdoc />
     protected override async Task<IReadOnlyCollection<Component>?> FetchComponentsAsync(string sourceId,
         ComponentsUseCase useCase)
@@ -47,7 +53,7 @@ internal class OpcSettingsComponentViewModelFactory : AbstractComponentsViewMode
         // are not changed.
         var components = response.Components.Concat(response.HardwareComponents)
             .Select(component =>
-                component.CloneWithPredicate(x => _connection.IsValueVisible(x, Permission.AccessToDevelopment) &&
+                component.CloneWithPredicate(x => _connection.IsValueVisible(x, Permission.Developer) &&
                                                   IsCompatibleValueOrMenu(x))).ToList();
 
         // Status values are inserted before pruning, so a component that has only a status value

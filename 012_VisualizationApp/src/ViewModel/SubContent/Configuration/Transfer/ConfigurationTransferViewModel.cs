@@ -227,7 +227,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.Transfer
 
             if (HasImportedConfiguration && _importedConfigurationCache == null)
             {
-                _importedConfigurationCache = await _configurationModel.GetSystemConfigurationAsync(_importedDataSourceInfo.SourceId);
+                _importedConfigurationCache = await _configurationModel.GetSystemConfigurationAsync(_importedDataSourceInfo.SourceId, default);
             }
 
             return _importedConfigurationCache!;
@@ -510,11 +510,11 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.Transfer
             }
 
             // No progress handler is passed, since a whole-file upload reports no per-entry count.
-            SetSystemConfigurationRequest request = new SetSystemConfigurationRequest(configuration: ibnZipConfiguration, progressHandlerAction: null, cancellationToken: token);
+            SetSystemConfigurationRequest request = new SetSystemConfigurationRequest(configuration: ibnZipConfiguration, progressListener: null, cancellationToken: token);
             SetSystemConfigurationResponse result = await connection.SetSystemConfigurationAsync(request).ConfigureAwait(false);
             string resultMessage = ViewLocalizationManager.Instance.DIAG_TRANSFER_CONFIGURATION_SUCCESS + Environment.NewLine +  ViewLocalizationManager.Instance.DIAG_TRANSFER_CONFIGURATION_SUCCESS_RESTARTING;
             // The success message also says that the controller is restarting.
-            progressDialogVm.ApplyResponse(result, successMessage: resultMessage);
+            progressDialogVm.ApplyResponse(result, successText: resultMessage);
         }
 
         private async Task TransferLegacyIbnConfigurationAsync(IBoilerConnection connection, IbnConfiguration ibnConfig, GenericDialogViewModel progressDialogVm, CancellationToken token)
@@ -694,7 +694,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.Transfer
             try
             {
                 IsUpdatingCompatibleConnections = true;
-                ISystemConfiguration? deviceConfiguration = await _configurationModel.GetSystemConfigurationAsync(_importedDataSourceInfo.SourceId);
+                ISystemConfiguration? deviceConfiguration = await _configurationModel.GetSystemConfigurationAsync(_importedDataSourceInfo.SourceId, default);
                 if (deviceConfiguration == null)
                 {
                     return;
@@ -910,7 +910,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.Transfer
 
             // only single file configurations can be imported (= imported controller configs).
             // configurations that have been exported with this PC Tool, are safe to be imported as they have all been verified previously.
-            MultiImportResults importResult = await _configurationModel.ImportConfigurationAsync(importFilePath, OnImportProgressChanged, cancellationToken, isSafe: true).ConfigureAwait(false);
+            MultiImportResults importResult = await _configurationModel.ImportConfigurationAsync(importFilePath, OnImportProgressChanged, cancellationToken, isJustForTransfer: true).ConfigureAwait(false);
 
             // On a failed import the dialog switches to its final state, with Cancel disabled and
             // OK enabled, because the caller returns without a transfer.

@@ -49,7 +49,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.Transfer
         /// Returns (null, null) when there is no connection or the download fails; callers treat
         /// that as nothing to export.
         /// </summary>
-        protected override async Task<(ISystemConfiguration? ModelConfiguration, FileHeader? FileHeader)> GetExportConfigurationAsync()
+        protected override async Task<(ISystemConfiguration? Configuration, FileHeader? FileHeader)> GetExportConfigurationAsync()
         {
             GetSystemConfigurationResponse response;
             // The busy scope covers only the connection lookup and the request, so the error

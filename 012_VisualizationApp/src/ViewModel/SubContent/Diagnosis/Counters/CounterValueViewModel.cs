@@ -9,7 +9,7 @@ using Communication.Common.Values;
 using Communication.Common.Values.Descriptor;
 using Communication.Connection;
 using Visualization.App.ViewModel.Dialog.Parameter;
-using BoilerControllerType = Visualization.App.Common.BoilerControllerType;
+using BoilerControllerType = global::Common.BoilerControllerType;
 using System.Windows;
 using Visualization.App.Model.Common.Licensing;
 using Visualization.App.Utils;
@@ -211,7 +211,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
 
             // If this parameter has referenced values, referenced values must be sufficient.
             if (_valueInfo.HasReferencedValues
-                && !_valueInfo.TryGetReferencedValues(out _, isRelatedToViewFeatureConstant: false))
+                && !_valueInfo.TryGetReferencedValues(out _, doRequireAllValues: false))
             {
                 IsEditAllowed = false;
                 return;
@@ -253,7 +253,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
             }
 
             // The dialog view model is disposed once the dialog closes.
-            using var dialogViewModel = ParameterEditDialogViewModelFactory.CreateValueEditDialogViewModel(ValueInfo, connection, isStandardDialog: false, param);
+            using var dialogViewModel = ParameterEditDialogViewModelFactory.CreateValueEditDialogViewModel(ValueInfo, connection, doUseForcingRequest: false, param);
                 await DialogController.ShowDialogAsync(dialogViewModel).ConfigureAwait(false);
         }
 

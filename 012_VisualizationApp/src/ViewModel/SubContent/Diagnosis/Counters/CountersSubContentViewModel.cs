@@ -14,13 +14,10 @@ using Communication.Common.Values.Descriptor;
 using Communication.Common.Values.Service;
 using Communication.Connection;
 using Communication.Manager;
-using Communication.Manager.DataProcessing;
 using ZENROVEX.MVVM.Command;
 using GalaSoft.MvvmLight.Ioc;
 using log4net;
 using Visualization.App.Model.Common.DataSources.Info;
-using Visualization.App.Model.Common.Domain.PersistentValues;
-using Visualization.App.Model.Common.Domain.PersistentValues.Traces;
 using Visualization.App.Model.Common.Licensing;
 using Visualization.App.Model.Components;
 using Visualization.App.Utils;
@@ -28,7 +25,7 @@ using Visualization.App.ViewModel.Dialog.Parameter;
 using Visualization.App.ViewModel.Helper;
 using Visualization.App.ViewModel.Operation.Parts;
 using Visualization.App.ViewModel.ViewState.Data;
-using BoilerControllerType = Visualization.App.Common.BoilerControllerType;
+using BoilerControllerType = global::Common.BoilerControllerType;
 
 
 namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters

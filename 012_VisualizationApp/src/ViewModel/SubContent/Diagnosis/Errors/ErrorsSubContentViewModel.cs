@@ -12,9 +12,7 @@ using ZENROVEX.MVVM.Navigation;
 using Common;
 using Communication.Common.Api;
 using Communication.Common.Api.Requests.Errors;
-using Communication.Common.Proxies.Api.IOModules;
 using Communication.Connection;
-using Communication.Legacy.Requests;
 using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;
 using Logging;
@@ -533,7 +531,7 @@ internal class ErrorsSubContentViewModel : TabSubContentViewModel, IExtendedLife
                 }
 
                 SimpleIoc.Default.GetInstance<IBackgroundTaskProgressReporter>().ObserveHandle(handle);
-                handle.SetIsRunning(new Notification(resources.NOTIFY_DIAGNOSIS_EXPORT_STARTED, "", type: Notification.Type.Snackbar));
+                handle.SetIsRunning(new Notification(resources.NOTIFY_DIAGNOSIS_EXPORT_STARTED, "", notificationType: Notification.Type.Snackbar));
                 var filePath = saveFileDialog.FileName;
 
                 List<ErrorEntry> entries;
@@ -593,7 +591,7 @@ internal class ErrorsSubContentViewModel : TabSubContentViewModel, IExtendedLife
 
             if (exportResult.WasSuccessful)
             {
-                handle.SetIsFinished(new Notification(resources.NOTIFY_DIAGNOSIS_EXPORT_FINISHED, "", type: Notification.Type.Snackbar));
+                handle.SetIsFinished(new Notification(resources.NOTIFY_DIAGNOSIS_EXPORT_FINISHED, "", notificationType: Notification.Type.Snackbar));
             }
             else
             {
@@ -601,7 +599,7 @@ internal class ErrorsSubContentViewModel : TabSubContentViewModel, IExtendedLife
                 // A cancelled export result is shown with Info severity; every other failure is
                 // shown with Error severity.
                 var severity = exportResult.ResultCode == ExportResultCode.Cancelled ? DialogSeverity.Info : DialogSeverity.Error;
-                handle.SetIsFailed(new Notification(resources.TXT_DIAG_EXPORT_ERR_TITLE, content, type: Notification.Type.Dialog, severity: severity));
+                handle.SetIsFailed(new Notification(resources.TXT_DIAG_EXPORT_ERR_TITLE, content, notificationType: Notification.Type.Dialog, severity: severity));
             }
         }, this); }
     }

@@ -4,7 +4,6 @@ using System.Net;
 using System.Threading.Tasks;
 using Common;
 using Communication.Manager;
-using Common.Logging;
 using Common.Settings;
 using Common.Util;
 using ZENROVEX.MVVM.Command;

@@ -3,6 +3,7 @@ using ZENROVEX.MVVM.Navigation;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Caching;
 using Communication.Common.Client;
+using Communication.Common.Values;
 using Communication.Connection;
 using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;

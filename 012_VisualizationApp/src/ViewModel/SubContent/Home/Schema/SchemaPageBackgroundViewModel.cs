@@ -4,6 +4,7 @@ using System.Windows;
 using Visualization.App.Model.SystemSchema;
 using Visualization.App.Model.SystemSchema.Events;
 using Visualization.App.Model.SystemSchema.PageData;
+using SizeChangedEventArgs = Visualization.App.Model.SystemSchema.Events.SizeChangedEventArgs;
 
 namespace Visualization.App.ViewModel.SubContent.Home.Schema
 {

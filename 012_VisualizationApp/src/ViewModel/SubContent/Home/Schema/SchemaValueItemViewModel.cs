@@ -13,7 +13,6 @@ using Communication.Common.Values.Service;
 
 using GalaSoft.MvvmLight.Ioc;
 
-using Visualization.App.Dto.Value;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.SystemSchema;
 using Visualization.App.Model.SystemSchema.Events;

@@ -33,6 +33,13 @@ internal class ComponentTrendLineViewModel : AbstractComponentValueViewModel, IC
 
     public delegate void OnTrendLineConfigurationChanged(TrendLineConfiguration oldConfiguration, TrendLineConfiguration newConfiguration);
 
+    public ComponentTrendLineViewModel(ITrendLine trendLine, Communication.Common.Caching.CacheKey cacheKey)
+        : base(trendLine.ValueDescriptor, cacheKey)
+    {
+        TrendLine = trendLine;
+        StatisticViewModel = new TrendLineStatisticViewModel(DialogController, NavigationController, BusyController, trendLine);
+    }
+
     public override Task OnResumeAsync()
     {
         return Task.CompletedTask;

@@ -25,7 +25,6 @@ using Logging.Events;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using Visualization.App.ZenrovexUiEventIds;
 using Visualization.App.Model.Settings;
 using Visualization.App.Model.TrendSystem;
 using Visualization.App.Model.TrendSystem.Config.Tabs;

@@ -206,7 +206,7 @@ internal sealed class TrendLineSeries : LineSeries
         if (TryGetTrackerPointValue(ref trackerPoint, out float unscaledValue, out string? stringValue))
         {
             long unixTimestamp = DateTimeAxis.ToDateTime(trackerPoint.X).ToUnixMs();
-            return new TrendLineValue(timestamp: unixTimestamp, value: unscaledValue, partialBucket: false, stringValue: stringValue);
+            return new TrendLineValue(timestamp: unixTimestamp, value: unscaledValue, isInterpolated: false, stringValue: stringValue);
         }
         else
         {
