@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using ZENROVEX.MVVM;
+using Command = ZENROVEX.MVVM.Command;
 using Logging;
 
 namespace Visualization.App.View.Controls;
@@ -45,7 +46,7 @@ public abstract partial class AbstractNumericUpDown<T> : Control where T : struc
     public static readonly DependencyProperty ValueProperty = DependencyProperty.RegisterAttached("Value",
         typeof(T),
         typeof(AbstractNumericUpDown<T>),
-        new FrameworkPropertyMetadata(default(T)) { BindsTwoWayByDefault = true });
+        new FrameworkPropertyMetadata(default(T), null, CoerceValue) { BindsTwoWayByDefault = true });
 
     /// <summary>
     /// The dependency property representing the upper bound of the value.

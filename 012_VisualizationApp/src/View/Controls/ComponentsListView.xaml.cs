@@ -16,15 +16,15 @@ namespace Visualization.App.View.Controls
         /// <summary>
         /// Default style of the menu tree view.
         /// </summary>
-        private static readonly Style DEFAULT_MENU_TREE_VIEW_STYLE;
+        private static readonly Style DEFAULT_MENU_TREE_VIEW_STYLE = Application.Current.Resources["NonSelectableTreeStyle"] as Style;
         /// <summary>
         /// Default style of the flat list view.
         /// </summary>
-        private static readonly Style DEFAULT_FLAT_LIST_VIEW_STYLE;
+        private static readonly Style DEFAULT_FLAT_LIST_VIEW_STYLE = Application.Current.Resources["FlatComponentValuesListViewStyle"] as Style;
         /// <summary>
         /// Default item container style of the component list.
         /// </summary>
-        private static readonly Style DEFAULT_COMPONENTS_ITEM_CONTAINER_STYLE;
+        private static readonly Style DEFAULT_COMPONENTS_ITEM_CONTAINER_STYLE = Application.Current.Resources["ComponentListViewItemContainerStyle"] as Style;
         /// <summary>
         /// Component list view label dependency property definition
         /// </summary>
@@ -160,14 +160,12 @@ namespace Visualization.App.View.Controls
         /// </summary>
         static ComponentsListView()
         {
-            // The styles are looked up once, when the type is first used, so replacing these
+            // The styles are looked up once, in the field initializers above the dependency
+            // properties that take them as defaults, when the type is first used, so replacing these
             // resources later does not change the fields. This requires Application.Current:
             // without an Application instance the type initializer throws and no
             // ComponentsListView can be created. A missing key, or a resource that is not a Style,
             // gives null through the as cast instead of an exception.
-            DEFAULT_MENU_TREE_VIEW_STYLE             = Application.Current.Resources["NonSelectableTreeStyle"] as Style;
-            DEFAULT_FLAT_LIST_VIEW_STYLE             = Application.Current.Resources["FlatComponentValuesListViewStyle"] as Style;
-            DEFAULT_COMPONENTS_ITEM_CONTAINER_STYLE  = Application.Current.Resources["ComponentListViewItemContainerStyle"] as Style;
         }
         /// <summary>
         /// Initializes a new instance of the <see cref="ComponentsListView"/> class.

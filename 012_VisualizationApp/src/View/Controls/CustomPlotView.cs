@@ -300,9 +300,9 @@ internal sealed class CustomPlotView : PlotView, IDisposable
             timer.IsEnabled = false;
         }
 
-        _mouseMoveSubscription.SafeDispose(cleanupReason: nameof(CleanupTimerAndSubjects));
+        _mouseMoveSubscription.SafeDispose(cause: nameof(CleanupTimerAndSubjects));
         _mouseMoveSubscription = null;
-        _mouseMoveSubject.SafeDispose(cleanupReason: nameof(CleanupTimerAndSubjects));
+        _mouseMoveSubject.SafeDispose(cause: nameof(CleanupTimerAndSubjects));
         _mouseMoveSubject = null;
     }
 

@@ -226,7 +226,7 @@ namespace Visualization.App.View.Controls
 
 			if (_inputTextBoxDay == null || _inputTextBoxMonth == null || _inputTextBoxYear == null)
 			{
-				LogBase logger = Logger.Default();
+				log4net.ILog logger = Logger.Default();
 				logger.Fatal(@"Did not resolved all mandatory parts for date time input control!");
 
 				// Without all three parts no bindings or handlers are attached, leaving only

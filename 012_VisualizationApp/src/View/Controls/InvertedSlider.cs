@@ -21,11 +21,11 @@ namespace Visualization.App.View.Controls
 		/// These are the attached-property accessors. On elements other than an InvertedSlider the
 		/// value is stored, but the change callback ignores it.
 		/// </summary>
-		public static double GetCollapsedHeaderStyle(UIElement element)
+		public static double GetInvertedValue(UIElement element)
 		{
 			return (double)element.GetValue(InvertedValueProperty);
 		}
-		public static void SetCollapsedHeaderStyle(UIElement element, double value)
+		public static void SetInvertedValue(UIElement element, double value)
 		{
 			element?.SetValue(InvertedValueProperty, value);
 		}

@@ -9,7 +9,7 @@ namespace Visualization.App.View.Controls;
 /// <summary>
 /// Interaction logic for TabSideMenu.xaml
 /// </summary>
-public partial class TabSideMenu : UserControl
+internal partial class TabSideMenu : UserControl
 {
     #region Dependency Properties...
     /*=====================================================================*/

@@ -90,9 +90,9 @@ public partial class TimeScheduleControl
     /// </summary>
     public static readonly DependencyProperty HeaderHourValuesProperty = HoursPerDayPropertyKey.DependencyProperty;
 
-    public int HeaderHourValues
+    public IReadOnlyList<int> HeaderHourValues
     {
-        get => (int)GetValue(HeaderHourValuesProperty);
+        get => (IReadOnlyList<int>)GetValue(HeaderHourValuesProperty);
         // Writes go through the private key, so only this class and derived classes can change the
         // value.
         protected set => SetValue(HoursPerDayPropertyKey, value);

@@ -3,7 +3,6 @@ using System;
 using System.ComponentModel;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Visualization.App.Services;
 using ZENROVEX.MVVM.Navigation;
 namespace Visualization.App.View.Dialog
 {

@@ -100,7 +100,7 @@ namespace Visualization.App.View.Helper.DragDrop
         /// <summary>
         /// Sets the element that is used as drag source. This element looses all other drag source functionality.
         /// </summary>
-        public static void SetCustomDragSourceElement(DependencyObject obj, string value)
+        public static void SetCustomDragSourceElement(DependencyObject obj, UIElement value)
         {
             obj?.SetValue(CustomDragSourceElementProperty, value);
         }
@@ -142,7 +142,7 @@ namespace Visualization.App.View.Helper.DragDrop
         /// <summary>
         /// Sets the element that is used as drop target. This element looses all other drop target functionality.
         /// </summary>
-        public static void SetCustomDropTargetElement(DependencyObject obj, string value)
+        public static void SetCustomDropTargetElement(DependencyObject obj, UIElement value)
         {
             obj?.SetValue(CustomDropTargetElementProperty, value);
         }

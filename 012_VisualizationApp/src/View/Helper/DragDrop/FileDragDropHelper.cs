@@ -42,15 +42,15 @@ namespace Visualization.App.View.Helper.DragDrop
         public static readonly DependencyProperty FileDragDropTargetProperty =
             DependencyProperty.RegisterAttached("FileDragDropTarget", typeof(object), typeof(FileDragDropHelper));
 
-        public static bool GetFileDragDropTarget(DependencyObject obj)
+        public static object GetFileDragDropTarget(DependencyObject obj)
         {
             if (obj == null)
-                return false;
+                return null;
 
-            return (bool)obj.GetValue(FileDragDropTargetProperty);
+            return obj.GetValue(FileDragDropTargetProperty);
         }
 
-        public static void SetFileDragDropTarget(DependencyObject obj, bool value)
+        public static void SetFileDragDropTarget(DependencyObject obj, object value)
         {
             obj?.SetValue(FileDragDropTargetProperty, value);
         }
@@ -62,7 +62,12 @@ namespace Visualization.App.View.Helper.DragDrop
 
             // Only a UIElement can raise Drop, so other objects are ignored without error.
             if (d is UIElement element)
-                element.Drop += OnDrop;
+            {
+                // Detached first, so enabling twice subscribes once and disabling unsubscribes.
+                element.Drop -= OnDrop;
+                if (Equals(e.NewValue, true))
+                    element.Drop += OnDrop;
+            }
 
         }
         #endregion

@@ -78,133 +78,75 @@ namespace Visualization.App.View.Helper.ValueConverters
 
 			switch (componentType)
 			{
-				case ComponentType.Kessel:
+				case ComponentType.Boiler:
+				case ComponentType.SecondaryBoiler:
 					return "SYS_Kessel";
 
-				case ComponentType.VL:
+				case ComponentType.Buffer:
+				case ComponentType.BufferDual:
 					return "SYS_Buffer";
 
-				case ComponentType.RL:
-					return "SYS_Buffer";
-
-				case ComponentType.Absperrklappe:
+				case ComponentType.SwitchingValve:
+				case ComponentType.SwitchingValve3200:
 					return "SYS_ToggleMultiple";
 
-				case ComponentType.Pumpe:
+				case ComponentType.CirculationPump:
+				case ComponentType.NetworkPump:
 					return "SYS_CircPump";
 
-				case ComponentType.HydraulikModul:
-					return "SYS_Module";
-
-				case ComponentType.DiffRegler:
+				case ComponentType.DifferentialRegulator:
 					return "SYS_DiffRegulator";
 
-				case ComponentType.Endschalter:
+				case ComponentType.Discharge:
 					return "SYS_Austragung";
 
-				case ComponentType.PWT:
-					return "SYS_PumpCtrl";
-
-				case ComponentType.Heat:
+				case ComponentType.HeatingCircuit:
 					return "SYS_Heat";
 
-				case ComponentType.Warmwasser:
+				case ComponentType.HotWaterTank:
 					return "SYS_Water";
 
-				case ComponentType.SA:
+				case ComponentType.Ignition:
 					return "SYS_SparkPlug";
 
-				case ComponentType.BIO:
-					return "SYS_Kessel";
-
-				case ComponentType.OemRegelung:
+				case ComponentType.Solar:
+				case ComponentType.SolarCircuit:
 					return "SYS_Solar";
 
-				case ComponentType.Sk1:
-				case ComponentType.Sk2:
-					return "SYS_Solar";
-
-				// Status, signal and manual-control types all share the single toggle icon.
-				case ComponentType.Störung:
-				case ComponentType.Globalmeldung:
-				case ComponentType.Tuer:
-				case ComponentType.KesselBereit:
-				case ComponentType.KanRegler:
-				case ComponentType.KesselWarnmeldung:
-				case ComponentType.KesselStoermeldung:
-				case ComponentType.RaumBetrieb:
-				case ComponentType.SolarBetrieb:
-				case ComponentType.PufferBetrieb:
-				case ComponentType.FreigabeZubringer:
-				case ComponentType.HandKesselStart:
-				case ComponentType.HandPuPuStart:
-				case ComponentType.HandSoPuStart:
-				case ComponentType.HandStart:
-				case ComponentType.HandStoppNurKessel:
-				case ComponentType.HandStoppPuPu:
-				case ComponentType.HandStoppSoPu:
-				case ComponentType.PufferkreisPumpeL:
-				case ComponentType.RaumkreisPumpeL:
-				case ComponentType.ReglerFreigabe:
-				case ComponentType.SolarkreisPumpeL:
-				case ComponentType.StbWw:
-				case ComponentType.UmlaufpumpeL:
-				case ComponentType.WarmwasserkreisPumpeL:
-				case ComponentType.Nachlaufpumpe:
-				case ComponentType.Nachlaufpumpe2:
-				case ComponentType.Nachlaufpumpe3:
-				case ComponentType.Nachlaufpumpe4:
-				case ComponentType.Nachlaufpumpe5:
-				case ComponentType.Nachlaufpumpe6:
-				case ComponentType.KesselUeLastTemp:
-				case ComponentType.KesselUeLastZeit:
-				case ComponentType.Solarautomatikbetrieb:
-				case ComponentType.StaticValue:
-				case ComponentType.KritischeKomponente:
-				case ComponentType.Texteingabe:
-					return "SYS_ToggleSingle";
-
-				case ComponentType.Thermostat:
+				case ComponentType.ThermostatController:
 					return "SYS_Thermostat";
 
-				case ComponentType.AutonomerVerbraucher:
+				case ComponentType.AutonomousConsumer:
 					return "SYS_AutonomicLoad";
 
-				case ComponentType.BHQ:
+				case ComponentType.ExternalEnergySource:
 					return "SYS_HeatSource";
 
-				case ComponentType.Ablademodul:
-					return "SYS_Austragung";
-
-				case ComponentType.Pelletsilo:
+				case ComponentType.MaterialStorage:
+				case ComponentType.FeedTank:
 					return "SYS_FillLevel";
 
-				case ComponentType.Druck:
+				case ComponentType.Display:
+				case ComponentType.RoomDisplay:
 					return "SYS_Display";
 
-				case ComponentType.PR:
-					return "SYS_Display";
-
-				case ComponentType.Systemtrennung:
+				case ComponentType.SystemSeparation:
 					return "SYS_SystemSeparation";
 
-				case ComponentType.DrehzahlgeregelteHydraulikModul:
-				case ComponentType.ExterneHydraulikModul:
-				case ComponentType.PwmGeregelteHydraulikModul:
-				case ComponentType.SpwHydraulikmodul:
-				case ComponentType.SsHydraulikModul:
-				case ComponentType.StellmotorHydraulikModul:
-				case ComponentType.VithHydraulikmodul:
-				case ComponentType.ZirkulationsmodulThermostat:
+				case ComponentType.HydraulicModule:
+				case ComponentType.AnalogModule:
+				case ComponentType.CoreModule:
+				case ComponentType.DigitalModule:
+				case ComponentType.HeatingCircuitModule:
+				case ComponentType.PelletModule:
+				case ComponentType.ReturnFlowMixingValveModule:
+				case ComponentType.RoomControlModule:
 					return "SYS_Module";
 
-				case ComponentType.SPS:
-					return "SYS_SPS";
-
-				case ComponentType.Invalid:
-				case ComponentType.UNDEFINED:
-				// Types without a case here, new enum members included, get the single toggle icon
-				// and not the error icon.
+				case ComponentType.None:
+				case ComponentType.Undefined:
+				// Types without a case here (status, signal and manual-control types among them),
+				// new enum members included, get the single toggle icon and not the error icon.
 				default:
 					return "SYS_ToggleSingle";
 			}

@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 using System.Xaml;
 using Logging;
 using Visualization.App.Model.SystemSchema.PageData;
-using Visualization.App.ViewModel.SubContent.Components.Schema.Components;
+using ImageType = Visualization.App.Model.SystemSchema.PageData.ISchemaBackground.BackgroundImageType;
 namespace Visualization.App.View.Helper.ValueConverters
 {
     /// <summary>
