@@ -138,7 +138,9 @@ namespace Visualization.App
                 MainViewModel mainViewModel = new();
                 // EmptyMvvmHandler implements IBusyHandler and INavigationHandler, so passing the
                 // main view model twice makes it fill both roles.
-                AppInitializer.ConfigureMvvmHandlers(mainViewModel, mainViewModel, new DialogHandler(mainViewModel));
+                DialogHandler dialogHandler = new(mainViewModel);
+                AppInitializer.ConfigureMvvmHandlers(mainViewModel, mainViewModel, dialogHandler);
+                SimpleIoc.Default.Register<IErrorHandler>(() => dialogHandler);
 
                 // Full startup passes false. The crash-report path passes true.
                 AppInitializer.InitializeServicesAndModels(false);
@@ -290,7 +292,9 @@ namespace Visualization.App
                 AppInitializer.ConfigureMvvmControllers();
 
                 EmptyMvvmHandler emptyHandler = new();
-                AppInitializer.ConfigureMvvmHandlers(emptyHandler, emptyHandler, new DialogHandler(null));
+                DialogHandler dialogHandler = new(null);
+                AppInitializer.ConfigureMvvmHandlers(emptyHandler, emptyHandler, dialogHandler);
+                SimpleIoc.Default.Register<IErrorHandler>(() => dialogHandler);
 
                 AppInitializer.InitializeServicesAndModels(true);
 
@@ -305,7 +309,7 @@ namespace Visualization.App
 
                 if ((firstQuote is not -1) && (firstQuote != lastQuote))
                 {
-                    value = value.Remove(value.IndexOf('"', StringComparison.InvariantCulture), value.LastIndexOf('"'));
+                    value = value.Substring(firstQuote + 1, lastQuote - firstQuote - 1);
                 }
                 value = value.Replace("%20", " ", StringComparison.InvariantCulture);
                 string serializedException = value.Replace("'", "\"", StringComparison.InvariantCulture);

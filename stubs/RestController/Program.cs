@@ -1,6 +1,7 @@
 // Stand-in for a controller with a REST API and WebSocket push channel (part 005's counterpart).
 // Usage: dotnet run --project stubs/RestController -- --port N   (0 or no port: a free one)
 
+using System.Runtime.InteropServices;
 using Stubs.RestController;
 
 int port = 0;
@@ -20,4 +21,6 @@ Console.CancelKeyPress += (_, e) =>
     e.Cancel = true;
     stop.TrySetResult();
 };
+// The web host takes SIGTERM over (it only stops itself), so SIGTERM ends this program as Ctrl+C does.
+using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => stop.TrySetResult());
 await stop.Task;

@@ -4,10 +4,13 @@ using GalaSoft.MvvmLight.Ioc;
 using Logging;
 using System;
 using System.ComponentModel;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using Visualization.App.View.Helper;
+using Visualization.App.View.Helper.DragDrop;
+using Visualization.App.ViewModel;
 using Visualization.App.Utils;
 using static Logging.Logger;
 
@@ -17,7 +20,7 @@ namespace Visualization.App.View
     /// This is the implementation of the window view interface. There should only be references
     /// to controls in the designer.
     /// </summary>
-    public partial class MainWindow : IWindowInputEventSource
+    public partial class MainWindow : IWindowInputEventSource, IFileDragDropTarget
     {
         public MainWindow(object dataContext)
         {
@@ -128,6 +131,29 @@ namespace Visualization.App.View
         private void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
             OnWindowPreviewKeyDown?.Invoke(sender, e);
+        }
+
+        #endregion
+
+        #region IFileDragDropTarget
+
+        /// <summary>
+        /// Files dropped on the window are imported one after another, each as the main view model opens a file.
+        /// </summary>
+        public void OnFileDrop(string[] filePaths)
+        {
+            if (DataContext is MainViewModel mainViewModel)
+            {
+                TaskUtilities.FireAndForgetSafeAsync(ImportFilesAsync(mainViewModel, filePaths), mainViewModel);
+            }
+        }
+
+        private static async Task ImportFilesAsync(MainViewModel mainViewModel, string[] filePaths)
+        {
+            foreach (string filePath in filePaths)
+            {
+                await mainViewModel.ImportFileAsync(filePath).ConfigureAwait(true);
+            }
         }
 
         #endregion
