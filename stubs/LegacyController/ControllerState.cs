@@ -7,9 +7,10 @@ using Communication.Legacy.ProtocolImpl;
 namespace LegacyController;
 
 /// <summary>
-/// One menu line as the controller lists it.
+/// One menu line as the controller lists it; shown only while a bit of <paramref name="ConfigCode"/> is set in the
+/// configuration code of <paramref name="ConfigGroup"/> (group 0xFF: always).
 /// </summary>
-internal sealed record MenuEntry(MenuEntryDisplayType DisplayType, short CurrentLevel, short NextLevel, ushort ParamId, ushort InfoId, string Caption, byte ImageId = 0);
+internal sealed record MenuEntry(MenuEntryDisplayType DisplayType, short CurrentLevel, short NextLevel, ushort ParamId, ushort InfoId, string Caption, byte ImageId = 0, byte ConfigGroup = 0xFF, uint ConfigCode = 0);
 
 /// <summary>
 /// A writable parameter: raw value with its limits.
@@ -80,7 +81,7 @@ internal sealed class ControllerState
     public List<MenuEntry> Menu { get; } = new()
     {
         new(MenuEntryDisplayType.SelectionMenu, 1, 100, 0, 0, "Boiler"),
-        new(MenuEntryDisplayType.IntegerReadonly, 100, 0, 1, 1, "Boiler temperature"),
+        new(MenuEntryDisplayType.IntegerReadonly, 100, 0, 1, 1, "Boiler temperature", ConfigGroup: 0, ConfigCode: 0x0001_0000),
         new(MenuEntryDisplayType.IntegerParameter, 100, 0, 10, 2, "Flow setpoint"),
         new(MenuEntryDisplayType.StringListSelectionParameter, 100, 0, 11, 0, "Operation mode", ImageId: 20),
         new(MenuEntryDisplayType.BinaryOutputManipulatable, 100, 0, 5, 0, "Boiler pump"),

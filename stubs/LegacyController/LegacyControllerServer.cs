@@ -52,6 +52,37 @@ public sealed class LegacyControllerServer : IDisposable
         }
     }
 
+    /// <summary>
+    /// Sets the configuration code of a group as on the controller's own panel and tells every client with a
+    /// parameter-changed message (naming no menu parameter), on which a client reads the configuration codes again.
+    /// </summary>
+    public void ChangeConfigurationCode(int group, uint code)
+    {
+        lock (State.SyncRoot)
+        {
+            State.ConfigurationCodes[group] = (code, State.ConfigurationCodes[group].Options);
+        }
+
+        var message = Encode((byte)Msg.ParameterValueHasChanged, AddU16(AddU16(new List<byte>(), 0), 0));
+        lock (_clients)
+        {
+            foreach (var client in _clients)
+            {
+                try
+                {
+                    lock (client)
+                    {
+                        client.GetStream().Write(message);
+                    }
+                }
+                catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)
+                {
+                    // the connection was closed
+                }
+            }
+        }
+    }
+
     public void Dispose()
     {
         _stop?.Cancel();
@@ -144,7 +175,10 @@ public sealed class LegacyControllerServer : IDisposable
                             if (reply != null)
                             {
                                 var bytes = Encode(reply.Value.Id, reply.Value.Payload);
-                                stream.Write(bytes);
+                                lock (client)
+                                {
+                                    stream.Write(bytes);
+                                }
                             }
                         }
                     }
@@ -391,8 +425,8 @@ public sealed class LegacyControllerServer : IDisposable
     {
         var o = new List<byte> { 0, (byte)x.DisplayType, x.ImageId };
         AddU16(AddU16(o, (ushort)x.CurrentLevel), (ushort)x.NextLevel);
-        o.Add(0xFF); // configuration group: always visible
-        AddU32(AddU32(AddU32(AddU32(o, 0), 0), 0), 0);
+        o.Add(x.ConfigGroup);
+        AddU32(AddU32(AddU32(AddU32(o, x.ConfigCode), 0), 0), 0);
         o.Add(0); // permission: everybody
         AddU16(AddU16(o, x.ParamId), x.InfoId);
         o.AddRange(Latin1.GetBytes(x.Caption));

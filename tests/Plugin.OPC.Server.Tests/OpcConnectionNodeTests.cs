@@ -107,6 +107,22 @@ public class OpcConnectionNodeTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ConfigurationCodesChangedOnTheController_ReloadTheNodeVisibilities_AndNothingThrowsIntoTheClient()
+    {
+        var temperature = ValueNode("Boiler temperature");
+        Assert.True(await WaitForAsync(() => temperature.Status.Code == OpcStatusCode.Good));
+        // Subscribed after the node: the client calls it only when the node's handler did not throw.
+        var reasons = new System.Collections.Concurrent.ConcurrentQueue<EventReason>();
+        _connection.OnConfigurationChanged += (_, e) => reasons.Enqueue(e.Reason);
+
+        _controller.ChangeConfigurationCode(0, 0x0002_0000);
+
+        Assert.True(await WaitForAsync(() => temperature.Status.Code == OpcStatusCode.BadOutOfService && !reasons.IsEmpty));
+        Assert.Equal(EventReason.ConfigurationCodesChanged, Assert.Single(reasons));
+        Assert.False(((OpcNodeMetaInfo)temperature.Tag).IsVisible);
+    }
+
+    [Fact]
     public void ErrorLogEntries_AreReportedAsEvents()
     {
         var reported = Assert.Single(_nodeManager.ReportedEvents);

@@ -474,10 +474,10 @@ internal class OpcConnectionNode : OpcFolderNode, IValueObserver
         var eventReason = e.Reason;
         switch (eventReason)
         {
-            case EventReason.User:
+            case EventReason.ConfigurationCodesChanged:
                 OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                 break;
-            case EventReason.Configuration:
+            case EventReason.ComponentsChanged:
                 Task.Run(async () =>
                 {
                     try
@@ -490,9 +490,9 @@ internal class OpcConnectionNode : OpcFolderNode, IValueObserver
                     }
                 });
                 break;
-            case EventReason.Unknown:
-            case EventReason.FirstTimeLogin:
-            case EventReason.Periodic:
+            case EventReason.SoftwareVersionChanged:
+            case EventReason.ComponentsChanging:
+            case EventReason.ComponentsChangingAborted:
                 break;
             default:
                 Logger.Default().Fatal($"[{nameof(OpcConnectionNode)}.{nameof(OnComponentsConfigurationChanged)}] Config change type '{eventReason}' not implemented!");

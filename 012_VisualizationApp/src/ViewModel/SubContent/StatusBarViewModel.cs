@@ -257,8 +257,8 @@ internal class StatusBarViewModel :
     /// </summary>
     private void OnConnectionConfigurationChanged(object sender, ConfigurationChangedEventArgs e)
     {
-        // If connected, there is a new version available or information should be updated, update data...
-        if (e.Reason is EventReason.Connected or EventReason.InformationChanged)
+        // If the components or the software version changed, update data...
+        if (e.Reason is EventReason.ComponentsChanged or EventReason.SoftwareVersionChanged)
         {
             var conn = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(e.ConnectionId);
             UpdateConnectionProperties(conn, ViewLocalizationManager.Instance.UiCulture);

@@ -364,8 +364,9 @@ namespace Visualization.App.Model.SystemSchema.Source
         }
 
         /// <summary>
-        /// Only component and user changes affect the available values. The settings reasons are
-        /// ignored. Any other reason throws on the raising thread, so a new EventReason value needs
+        /// Only component and configuration-code changes affect the available values. A software
+        /// version change and a components change in progress or aborted are ignored. Any other
+        /// reason throws on the raising thread, so a new EventReason value needs
         /// a case here.
         /// </summary>
         private void OnComponentsConfigurationChanged(object sender, ConfigurationChangedEventArgs e)
@@ -373,13 +374,13 @@ namespace Visualization.App.Model.SystemSchema.Source
             var type = e.Reason;
             switch (type)
             {
-                case EventReason.Components:
-                case EventReason.Users:
+                case EventReason.ComponentsChanged:
+                case EventReason.ConfigurationCodesChanged:
                     OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                     break;
-                case EventReason.SharedSettings:
-                case EventReason.TrendSchemaSettings:
-                case EventReason.SystemSchemaSettings:
+                case EventReason.SoftwareVersionChanged:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                     // No handling required.
                     break;
                 default:

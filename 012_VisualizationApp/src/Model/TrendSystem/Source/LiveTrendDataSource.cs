@@ -459,18 +459,18 @@ internal class LiveTrendDataSource : ITrendDataSource, ILiveDataSource, IValueOb
     {
         EventReason reason = e.Reason;
 
-        // Only Overall reloads the subscriptions. Partial changes are ignored, and any other
-        // reason throws.
+        // Only ComponentsChanged reloads the subscriptions. The other reasons are ignored, and any
+        // other value throws.
         switch (reason)
         {
-            case EventReason.Overall:
+            case EventReason.ComponentsChanged:
                 OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                 break;
 
-            case EventReason.EnforceReload:
-            case EventReason.Added:
-            case EventReason.Removed:
-            case EventReason.Changed:
+            case EventReason.ConfigurationCodesChanged:
+            case EventReason.SoftwareVersionChanged:
+            case EventReason.ComponentsChanging:
+            case EventReason.ComponentsChangingAborted:
                 break;
 
             default:

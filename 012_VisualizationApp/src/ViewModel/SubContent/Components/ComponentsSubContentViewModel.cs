@@ -480,16 +480,16 @@ namespace Visualization.App.ViewModel.SubContent.Components
             EventReason reason = e.Reason;
             switch (reason)
             {
-                case EventReason.User:
+                case EventReason.ComponentsChanged:
                     OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                     break;
 
-                // These reasons are deliberately ignored here. Only a user change affects which
-                // components are visible.
-                case EventReason.AccessLevel:
-                case EventReason.Firmware:
-                case EventReason.Language:
-                case EventReason.Configuration:
+                // These reasons are deliberately ignored here. Only a component change affects
+                // which components are visible.
+                case EventReason.ConfigurationCodesChanged:
+                case EventReason.SoftwareVersionChanged:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                     break;
 
                 default:

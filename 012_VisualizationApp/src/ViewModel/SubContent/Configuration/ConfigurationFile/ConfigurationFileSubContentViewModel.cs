@@ -297,16 +297,16 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
         {
             switch (e.Reason)
             {
-                // Changes that were rejected or made by others leave the shown data stale; a
-                // passed expert change or user-ready event needs no reload.
-                case EventReason.EXPERT_CHANGE_REJECTED:
-                case EventReason.OTHER_PASSED_CHANGES:
-                case EventReason.OTHER_REJECTED_CHANGES:
+                // Changed components, configuration codes or software version leave the shown data
+                // stale; a components change in progress or aborted needs no reload.
+                case EventReason.ComponentsChanged:
+                case EventReason.ConfigurationCodesChanged:
+                case EventReason.SoftwareVersionChanged:
                     OnReloadRequired();
                     return;
 
-                case EventReason.USER_READY_SUCCESS:
-                case EventReason.EXPERT_CHANGE_PASSED:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                     return;
 
                 default:

@@ -717,12 +717,12 @@ internal class OpcSettingsSubContentViewModel  : TabSubContentViewModel, IMappin
         // IMPORTANT: Attention for future: The event may be fired ValueDescriptor lists are updated - this
         // may clash with _valueMappingItemsLock and _availableComponentsAndValuesLock taken here!
 
-        if (e.Reason is Communication.Common.Client.EventReason.SerializableAdded
-                     or Communication.Common.Client.EventReason.SerializableUpdated)
+        if (e.Reason is Communication.Common.Client.EventReason.ComponentsChanged
+                     or Communication.Common.Client.EventReason.ConfigurationCodesChanged)
             TaskUtilities.FireAndForgetSafeAsync(ReloadAvailableValuesAndMappingAsync(), this);
-        else if (e.Reason is Communication.Common.Client.EventReason.ValueAdded
-                          or Communication.Common.Client.EventReason.ValueUpdated
-                          or Communication.Common.Client.EventReason.SerializableRemoved)
+        else if (e.Reason is Communication.Common.Client.EventReason.SoftwareVersionChanged
+                          or Communication.Common.Client.EventReason.ComponentsChanging
+                          or Communication.Common.Client.EventReason.ComponentsChangingAborted)
         {
             // Nothing to do.
         }

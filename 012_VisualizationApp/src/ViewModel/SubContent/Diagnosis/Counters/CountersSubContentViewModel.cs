@@ -227,15 +227,15 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
         {
             switch (e.Reason)
             {
-                case EventReason.UserChanged:
+                case EventReason.ComponentsChanged:
                     OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                     break;
 
                 // These reasons are acknowledged but deliberately cause no rebuild here.
-                case EventReason.ApplicationChanged:
-                case EventReason.CounterVisibilityRangesChanged:
-                case EventReason.SourceVisibilityRangesChanged:
-                case EventReason.UserGroupCounterRightsChanged:
+                case EventReason.ConfigurationCodesChanged:
+                case EventReason.SoftwareVersionChanged:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                     break;
 
                 // Any new EventReason value throws here until it is listed in one of the cases

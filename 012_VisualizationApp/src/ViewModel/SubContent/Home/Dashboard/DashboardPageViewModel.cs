@@ -202,20 +202,19 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
         }
 
         /// <summary>
-        /// Only a full reload triggers a rebuild; single inserts, updates, deletes and imports are
-        /// ignored here.
+        /// Only a components change triggers a rebuild; the other reasons are ignored here.
         /// </summary>
         private void OnComponentsConfigurationChanged(object sender, ConfigurationChangedEventArgs e)
         {
             switch (e.Reason)
             {
-                case EventReason.Reload:
+                case EventReason.ComponentsChanged:
                     OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                     break;
-                case EventReason.Insert:
-                case EventReason.Update:
-                case EventReason.Delete:
-                case EventReason.Import:
+                case EventReason.ConfigurationCodesChanged:
+                case EventReason.SoftwareVersionChanged:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                     break;
                 // An unknown reason is logged and thrown, so a new enum member cannot be silently
                 // ignored.
