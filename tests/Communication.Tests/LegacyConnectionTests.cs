@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using Common;
+using Communication.Common.Api;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Api.Requests.Errors;
@@ -119,11 +120,34 @@ public class LegacyConnectionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SetValueAsync_WhileLiveValuesAreRead_WritesValuesThatReadBack()
+    {
+        var descriptors = await DescriptorsAsync();
+        var parameter = Parameter(descriptors);
+        var observer = new Observer();
+        _connection.DataService.RequestInterval = TimeSpan.FromMilliseconds(1);
+        _connection.DataService.Register(observer);
+        _connection.DataService.UpdateSubscriptionAdd(observer, new[] { LiveValue(descriptors).Id });
+        Assert.True(observer.WaitFor(x => x.IsValid));
+        var current = ((IntValue)await ReadAsync(parameter.Id)).Value;
+        var other = parameter.TryGetStaticNumericMinValue(out var min) && current <= min ? current + 1 : current - 1;
+
+        foreach (var changed in new[] { other, current, other, current })
+        {
+            var response = await _connection.SetValueAsync(new SetValueRequest(new IntValue(parameter.Id, DateTime.Now, changed, true)));
+
+            Assert.True(response.WasSuccessful);
+            Assert.Equal(changed, ((IntValue)await ReadAsync(parameter.Id)).Value);
+        }
+    }
+
+    [Fact]
     public async Task ErrorLog_IsReadAndAnErrorAcknowledged()
     {
         var logs = await _connection.GetErrorLogsAsync(new GetErrorLogsRequest());
         Assert.True(logs.WasSuccessful);
         var entry = Assert.Single(logs.ErrorLogs);
+        Assert.True(_connection.IsFeatureSupported(IBoilerApi.ApiFeature.ErrorAcknowledge));
 
         var response = await _connection.AcknowledgeErrorAsync(new AcknowledgeErrorRequest(entry.Error.Key));
 

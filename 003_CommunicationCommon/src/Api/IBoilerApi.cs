@@ -132,7 +132,6 @@ namespace Communication.Common.Api
             WifiReset,
 
             // Other names the parts use for the features above
-            UserCodeLogin = LoginUserCode,
             ValueForcing = ForceValue,
             IOForcing = ForceValue,
             DeviceForcing = ForceValue,

@@ -554,7 +554,7 @@ internal sealed partial class ApiClient :
             case IBoilerApi.ApiFeature.NoAuthentication:
                 return ConnectedControllerType == BoilerControllerType.Direct;
 
-            case IBoilerApi.ApiFeature.UserCodeLogin:
+            case IBoilerApi.ApiFeature.ErrorAcknowledge:
                 // These features depend on the commands the connected controller supports, so they
                 // are checked against it on every call instead of being fixed.
                 return _internalApi!.IsCommandSupported(MessageBuilderDefs.CommandId.ExternalSubCommandAckError, false);

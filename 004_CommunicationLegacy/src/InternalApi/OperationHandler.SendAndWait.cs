@@ -15,8 +15,11 @@ namespace Communication.Legacy.InternalApi
         /// <typeparamref name="T"/> (stored by SaveExpectedMessage on the parser thread). Requests
         /// from several threads are served one after the other. The result goes into the health
         /// window, which may reconnect; then, if asked, the routine requests run when due.
+        /// The ID a reply must carry (<paramref name="expectedParamId"/>) is set under the lock with
+        /// the type, so a request waiting for the lock cannot change what the one in flight awaits.
         /// </summary>
-        ErrorCode SendAndWaitForCallback<T>(IReadOnlyList<byte> cmd, out T reply, CancellationToken cancellationToken, int timeoutMs, bool checkForRoutineExecution) where T : struct
+        ErrorCode SendAndWaitForCallback<T>(IReadOnlyList<byte> cmd, out T reply, CancellationToken cancellationToken, int timeoutMs, bool checkForRoutineExecution,
+            int expectedParamId = NO_PARAM_ID_EXPECTED) where T : struct
         {
             reply = default;
             ErrorCode result;
@@ -24,7 +27,6 @@ namespace Communication.Legacy.InternalApi
             {
                 if (_disposedValue)
                 {
-                    _expectedCallbackParamId = NO_PARAM_ID_EXPECTED;
                     return ErrorCode.Cancellation;
                 }
 
@@ -38,6 +40,7 @@ namespace Communication.Legacy.InternalApi
                     _parsedData = null;
                     _waitHandle.Reset();
                     _expectedCallbackType = typeof(T);
+                    _expectedCallbackParamId = expectedParamId;
 
                     Send(cmd);
 

@@ -459,10 +459,9 @@ namespace Communication.Legacy.InternalApi
             }
             // LIST_EXPECTED accepts a list reply whatever its ID, so controller-initiated updates
             // of the same type are taken as the answer while the list is being read.
-            _expectedCallbackParamId = LIST_EXPECTED;
             var cmd = _messageBuilder.Build(commandFirstEntry);
 
-            var error = this.SendAndWaitForCallback(cmd, out entry, cancellation, timeout, checkForRoutineExecution: false);
+            var error = this.SendAndWaitForCallback(cmd, out entry, cancellation, timeout, checkForRoutineExecution: false, expectedParamId: LIST_EXPECTED);
             switch (error)
             {
                 case ErrorCode.Success:
@@ -488,9 +487,8 @@ namespace Communication.Legacy.InternalApi
             // The builder is told to advance to the next entry unless retrySame asks to repeat the
             // current one.
             var cmd = _messageBuilder.BuildNextEntryCommand(commandFurtherEntry, !retrySame);
-            _expectedCallbackParamId = LIST_EXPECTED;
 
-            var error = this.SendAndWaitForCallback(cmd, out entry, cancellation, timeout, checkForRoutineExecution:false);
+            var error = this.SendAndWaitForCallback(cmd, out entry, cancellation, timeout, checkForRoutineExecution:false, expectedParamId: LIST_EXPECTED);
 
             switch (error)
             {
@@ -954,8 +952,7 @@ namespace Communication.Legacy.InternalApi
         public (HeatingTimeListEntryReply, ErrorCode) GetHeatingTimeById(HeatingTimeListEntryByIdCall call, CancellationToken cancellationToken)
         {
             var cmd = _messageBuilder.Build(call);
-            _expectedCallbackParamId = call.Id;
-            var err = this.SendAndWaitForCallback<HeatingTimeListEntryReply>(cmd, out var data, cancellationToken, EXECUTE_ROUTINE_REQUESTS_AFTER_MS, true);
+            var err = this.SendAndWaitForCallback<HeatingTimeListEntryReply>(cmd, out var data, cancellationToken, EXECUTE_ROUTINE_REQUESTS_AFTER_MS, true, expectedParamId: call.Id);
             return (data, err);
         }
 
@@ -1154,26 +1151,23 @@ namespace Communication.Legacy.InternalApi
         public (ParameterListEntryReply, ErrorCode) GetParameterListEntry(ParameterByIdCall call, CancellationToken cancellationToken)
         {
             var cmd = _messageBuilder.Build(call);
-            _expectedCallbackParamId = call.ParamId;
-            var err = this.SendAndWaitForCallback<ParameterListEntryReply>(cmd, out var param, cancellationToken, EXECUTE_ROUTINE_REQUESTS_AFTER_MS, true);
+            var err = this.SendAndWaitForCallback<ParameterListEntryReply>(cmd, out var param, cancellationToken, EXECUTE_ROUTINE_REQUESTS_AFTER_MS, true, expectedParamId: call.ParamId);
             return (param, err);
         }
 
         public (ParameterChangedReply, ErrorCode) SetParameterValue(SetParameterCall payload, CancellationToken cancellationToken)
         {
             var cmd = _messageBuilder.Build(payload);
-            _expectedCallbackParamId = payload.ParamId;
             // use ParameterChangedReply instead of ParameterListEntryReply which would be the correct type:
             // due to Sps4000 compatibility mode, we never receive the ParameterListEntryReply here
-            var err = this.SendAndWaitForCallback<ParameterChangedReply>(cmd, out var param, cancellationToken, EXECUTE_ROUTINE_REQUESTS_AFTER_MS, false);
+            var err = this.SendAndWaitForCallback<ParameterChangedReply>(cmd, out var param, cancellationToken, EXECUTE_ROUTINE_REQUESTS_AFTER_MS, false, expectedParamId: payload.ParamId);
             return (param, err);
         }
 
         public (HeatingTimeListEntryReply, ErrorCode) SetHeatingTime(SetHeatingTimeCall time, CancellationToken cancellationToken)
         {
             var cmd = _messageBuilder.Build(time);
-            _expectedCallbackParamId = time.Id;
-            var err = this.SendAndWaitForCallback<HeatingTimeListEntryReply>(cmd, out var entryData, cancellationToken, EXECUTE_ROUTINE_REQUESTS_AFTER_MS, false);
+            var err = this.SendAndWaitForCallback<HeatingTimeListEntryReply>(cmd, out var entryData, cancellationToken, EXECUTE_ROUTINE_REQUESTS_AFTER_MS, false, expectedParamId: time.Id);
             return (entryData, err);
         }
 

@@ -153,7 +153,7 @@ internal class SystemConfigurationModel : AbstractMultiSourceModel, ISystemConfi
             {
                 ".IBN" => new IbnFileImporter(),
                 ".IBNZ" => new IbnZipArchiveImporter(filePath),
-                _ => throw new NotSupportedException($"File type {nameof(fileEnding)} is not supported!"),
+                _ => throw new NotSupportedException($"File type {fileEnding} is not supported!"),
             };
 
             if (progressEventHandler != null)
