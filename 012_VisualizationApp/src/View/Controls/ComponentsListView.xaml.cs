@@ -299,8 +299,8 @@ namespace Visualization.App.View.Controls
         /// </summary>
         internal IEnumerable ItemsSource
         {
-            // Registered without a change callback and with a default of null; setting it only
-            // stores the value on this control.
+            // Registered without a change callback and with a default of null; the inner list
+            // view reads it through a binding in the XAML.
             get => (IEnumerable)GetValue(ItemsSourceProperty);
             set => SetValue(ItemsSourceProperty, value);
         }

@@ -19,9 +19,11 @@ namespace Visualization.App.View.Helper.DragDrop
     {
         /// <summary>
         /// The payload is stored under this custom format name. Targets check for this name, so
-        /// only drags started by this helper are accepted.
+        /// only drags started by this helper are accepted. A target that takes the drop itself
+        /// reads the payload under <see cref="DATA_FORMAT_NAME"/>.
         /// </summary>
-        private readonly DataFormat _format = DataFormats.GetDataFormat("DragDropHelperDragDropItemsControl");
+        internal const string DATA_FORMAT_NAME = "DragDropHelperDragDropItemsControl";
+        private readonly DataFormat _format = DataFormats.GetDataFormat(DATA_FORMAT_NAME);
 
         public static readonly DependencyProperty IsDragSourceProperty =
             DependencyProperty.RegisterAttached("IsDragSource", typeof(bool), typeof(DragDropHelper), new UIPropertyMetadata(false, IsDragSourceChanged));
