@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Documents;
+using Visualization.App.Model.Common.Localization;
 using Visualization.App.View.Controls;
 using Visualization.App.View.Helper.DragDrop;
 using Visualization.App.View.MainContent;
@@ -60,8 +61,8 @@ namespace Visualization.App.View.SubContent.Home.Schema
                 return;
             }
 
-            var settingsMenuItem = new MenuItem { Header = "Settings", Command = item.OpenItemConfigurationDialogCommand };
-            var removeMenuItem = new MenuItem { Header = "Remove" };
+            var settingsMenuItem = new MenuItem { Header = ViewLocalizationManager.Instance.TXT_EDIT, Command = item.OpenItemConfigurationDialogCommand };
+            var removeMenuItem = new MenuItem { Header = ViewLocalizationManager.Instance.TXT_DELETE_VALUE };
             removeMenuItem.Click += (_, _) => (DataContext as SchemaPageViewModel)?.RemoveValueItem(item);
 
             // A value item has no size of its own, so only its position is taken.
