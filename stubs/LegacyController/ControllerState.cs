@@ -112,6 +112,16 @@ internal sealed class ControllerState
 
     public List<(byte Id, string Text)> UnitTexts { get; } = new() { (1, "°C") };
 
+    /// <summary>
+    /// Heating time windows: id → four phases as (start, end) pairs, each hours * 10 + tens of minutes;
+    /// above 240 a phase is unused.
+    /// </summary>
+    public SortedDictionary<ushort, byte[]> HeatingTimes { get; } = new()
+    {
+        [0] = new byte[] { 60, 220, 241, 241, 241, 241, 241, 241 },
+        [1] = new byte[] { 63, 120, 170, 223, 241, 241, 241, 241 },
+    };
+
     /// <summary>Internal counters: (type id, value).</summary>
     public List<(byte TypeId, ushort Value)> Counters { get; } = new() { (1, 123) };
 

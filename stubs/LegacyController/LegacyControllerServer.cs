@@ -327,6 +327,12 @@ public sealed class LegacyControllerServer : IDisposable
                     }
 
                     return Reply(Msg.SetCounterValue, new List<byte> { 1 });
+                case Cmd.SetHeatingTime:
+                {
+                    var id = ReadU16(p, 0);
+                    s.HeatingTimes[id] = p[2..10];
+                    return Reply(Msg.HeatingTimeChanged, HeatingTimeEntry(new(id, s.HeatingTimes[id])));
+                }
                 case Cmd.GetErrorsNew:
                     return s.NewErrors.TryDequeue(out var newError) ? Reply(Msg.ErrorNew, ErrorEntry(newError, false)) : Reply(Msg.ErrorNew, new List<byte> { 0 });
                 case Cmd.GetErrorsListEntryNextOrSameOrNotifyDuplicates when p.Length == 1 && p[0] == 3:
@@ -358,7 +364,7 @@ public sealed class LegacyControllerServer : IDisposable
             Cmd.GetInfoTextsListEntry => s.InfoTexts.Select(x => TextEntry(AddU16(new List<byte> { 0 }, x.Id), x.Text)).ToList(),
             Cmd.GetUnitTextsListEntry => s.UnitTexts.Select(x => TextEntry(new List<byte> { 0, x.Id }, x.Text)).ToList(),
             Cmd.GetErrorsListEntry => s.ErrorLog.Select(x => ErrorEntry(x, false)).ToList(),
-            Cmd.GetHeatingTimesListEntry => new List<List<byte>>(),
+            Cmd.GetHeatingTimesListEntry => s.HeatingTimes.Select(HeatingTimeEntry).ToList(),
             _ => null,
         };
         if (entries == null)
@@ -426,6 +432,13 @@ public sealed class LegacyControllerServer : IDisposable
     {
         head.AddRange(Latin1.GetBytes(text));
         return head;
+    }
+
+    private static List<byte> HeatingTimeEntry(KeyValuePair<ushort, byte[]> x)
+    {
+        var o = AddU16(new List<byte> { 0 }, x.Key);
+        o.AddRange(x.Value);
+        return o;
     }
 
     private static List<byte> ErrorEntry(ErrorEntry x, bool next)

@@ -101,8 +101,14 @@ public class ProtocolTests
         Assert.Equal(ErrorCode.Success, api.RequestErrorsList(CancellationToken.None, out var errors));
         Assert.Equal(((short)101, "Flame failure", new DateTime(2024, 1, 5, 8, 30, 0)), (errors[0].ErrorNr, errors[0].ErrorText, errors[0].ErrorTimeStamp));
 
-        // an empty list is one byte
         Assert.Equal(ErrorCode.Success, api.RequestHeatingTimesList(CancellationToken.None, out var heatingTimes));
+        Assert.Equal(new ushort[] { 0, 1 }, heatingTimes.Select(x => x.Id));
+        Assert.Equal((true, 17 * 60, 22 * 60 + 30), (heatingTimes[1].Phase2.IsEnabled, heatingTimes[1].Phase2.StartTotalMinutes, heatingTimes[1].Phase2.EndTotalMinutes));
+        Assert.False(heatingTimes[1].Phase3.IsEnabled);
+
+        // an empty list is one byte
+        state.HeatingTimes.Clear();
+        Assert.Equal(ErrorCode.Success, api.RequestHeatingTimesList(CancellationToken.None, out heatingTimes));
         Assert.Empty(heatingTimes);
     }
 

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using Common;
 using Communication.Common.Api.Requests.Components;
+using Communication.Common.Api.Requests.Login;
 using Communication.Common.Client;
 using Communication.Common.Data;
 using Communication.Common.Values;
@@ -23,8 +24,8 @@ public class LiveSourceTests : IDisposable
 
     public void Dispose() => _controller.Dispose();
 
-    internal static ConnectArguments Arguments(int port) =>
-        new IpEndPointConnectArguments(new IPEndPoint(IPAddress.Loopback, port), null, true, BoilerControllerType.LTC3200, false,
+    internal static ConnectArguments Arguments(int port, LoginCredentials? credentials = null) =>
+        new IpEndPointConnectArguments(new IPEndPoint(IPAddress.Loopback, port), credentials, true, BoilerControllerType.LTC3200, false,
             Language.English, ConnectArguments.TimeSyncOption.JustValidate, TimeSpan.FromMilliseconds(200), null);
 
     [Fact]
