@@ -192,7 +192,7 @@ public sealed class DeviceDiscoveryService : IDisposable
         {
             // This is a linear search by host name because the address record gives no instance
             // name.
-            cacheInfo = _discoveredDevicesInfoCache.Values.FirstOrDefault(x => x.Host == addressRecord.CanonicalName);
+            cacheInfo = _discoveredDevicesInfoCache.Values.FirstOrDefault(x => string.Equals(x.Host, addressRecord.CanonicalName, StringComparison.OrdinalIgnoreCase));
         }
 
         if (cacheInfo is null)
