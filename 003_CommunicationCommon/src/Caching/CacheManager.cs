@@ -326,7 +326,15 @@ namespace Communication.Common.Caching
             }
             else
             {
-                success = _memoryCache.Add(cacheItem, _cachingPolicy);
+                try
+                {
+                    success = _memoryCache.Add(cacheItem, _cachingPolicy);
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error($"Failed to add memory cache '{key}'", ex);
+                    return false;
+                }
                 if (success)
                 {
                     _logger.Debug($"Added memory cache '{key}'");
