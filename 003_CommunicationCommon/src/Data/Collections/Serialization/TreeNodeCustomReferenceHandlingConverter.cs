@@ -127,9 +127,9 @@ namespace Communication.Common.Data.Collections.Serialization
                     else if (propertyName == "Value")
                     {
                         reader.Read();
-                        // Simple types are stored inline. Other values carry their own $id or $ref
-                        // inside the Value object.
-                        nodeValue = isSimpleType
+                        // Simple types and null are stored inline. Other values carry their own $id
+                        // or $ref inside the Value object.
+                        nodeValue = isSimpleType || reader.TokenType == JsonTokenType.Null
                             ? JsonSerializer.Deserialize<TValue>(ref reader, options)
                             : ReadNodeValueWithReferences(ref reader, options, referenceResolver);
                     }
