@@ -266,7 +266,7 @@ public class Version : IComparable<Version>, IEquatable<Version>
     {
         if (other == null)
         {
-            return -1;
+            return 1;
         }
 
         if (Major < other.Major)
