@@ -72,9 +72,8 @@ public class DateTimeValue : AbstractValue<DateTimeOffset>, IEquatable<DateTimeV
             return true;
         }
 
-        // Only Value is compared here and Timestamp is not, so this gives the same result as
-        // EqualsIgnoreTimestamp.
-        return Value.Equals(other.Value);
+        // Both Value and Timestamp are compared here, unlike EqualsIgnoreTimestamp.
+        return Value.Equals(other.Value) && Timestamp.Equals(other.Timestamp);
     }
 
     /// <summary>
