@@ -87,7 +87,7 @@ public class ModuleConfigurationValue : AbstractValue<ModulePortConfiguration>, 
     return Equals((ModuleConfigurationValue)obj);
   }
 
-  public override int GetHashCode() => this.Value.GetHashCode();
+  public override int GetHashCode() => this.Value?.GetHashCode() ?? 0;
 
   public static bool operator ==(ModuleConfigurationValue left, ModuleConfigurationValue right) => Equals(left, right);
 
