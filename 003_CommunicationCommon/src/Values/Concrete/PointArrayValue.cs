@@ -167,7 +167,16 @@ public class PointArrayValue : AbstractValue<Point[]>, IEquatable<PointArrayValu
     return this.Equals((PointArrayValue)obj);
   }
 
-  public override int GetHashCode() => this.Value.GetHashCode();
+  public override int GetHashCode()
+  {
+    var hash = new HashCode();
+    foreach (var point in this.Value)
+    {
+      hash.Add(point);
+    }
+
+    return hash.ToHashCode();
+  }
 
   public static bool operator ==(PointArrayValue left, PointArrayValue right) => Equals(left, right);
 
