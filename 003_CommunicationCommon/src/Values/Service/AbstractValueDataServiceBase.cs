@@ -24,8 +24,12 @@ internal abstract class AbstractValueDataServiceBase : IValueDataService
         new(LockRecursionPolicy.SupportsRecursion);
 
     /// <summary>
-    /// Read and written without a lock, so concurrent subscription changes can both see the same
-    /// old state.
+    /// Serializes rebuilds of the values of interest list and the enable state.
+    /// </summary>
+    private readonly object _rebuildLock = new();
+
+    /// <summary>
+    /// Read and written only while holding the rebuild lock.
     /// </summary>
     private bool _isEnabled;
     private ConnectionStatusChangedEventArgs? _lastConnectionStatusChangedEventArgs;
@@ -211,53 +215,56 @@ internal abstract class AbstractValueDataServiceBase : IValueDataService
     /// </summary>
     private void RebuildValuesOfInterestList()
     {
-        List<string>? newList = null;
-        List<string>? oldList;
-
-        var uniqueValueIds = new HashSet<string>();
-        using (_subscriptionsLock.EnterReadLockDisposable())
+        lock (_rebuildLock)
         {
-            // Determine unique value ids
-            foreach (var id in _subscriptions.SelectMany(info => info.SubscribedIds)) uniqueValueIds.Add(id);
-        }
+            List<string>? newList = null;
+            List<string>? oldList;
+
+            var uniqueValueIds = new HashSet<string>();
+            using (_subscriptionsLock.EnterReadLockDisposable())
+            {
+                // Determine unique value ids
+                foreach (var id in _subscriptions.SelectMany(info => info.SubscribedIds)) uniqueValueIds.Add(id);
+            }
 
 
-        // Update values of interest list
-        lock (_subscribedValueIdsLock)
-        {
-            // Backup
-            oldList = _subscribedValueIds.ToList();
+            // Update values of interest list
+            lock (_subscribedValueIdsLock)
+            {
+                // Backup
+                oldList = _subscribedValueIds.ToList();
 
-            // Clear old values and set new ones
-            _subscribedValueIds.Clear();
-            // The HashSet gives no fixed order, so the same ids in a new order can count as a
-            // change and trigger OnSubscriptionsChanged.
-            _subscribedValueIds.AddRange(uniqueValueIds);
-            _subscribedValueIds.TrimExcess();
+                // Clear old values and set new ones
+                _subscribedValueIds.Clear();
+                // The HashSet gives no fixed order, so the same ids in a new order can count as a
+                // change and trigger OnSubscriptionsChanged.
+                _subscribedValueIds.AddRange(uniqueValueIds);
+                _subscribedValueIds.TrimExcess();
 
-            // Check whether the list has changed
-            if (!oldList.SequenceEqual(_subscribedValueIds)) newList = _subscribedValueIds.ToList();
-        }
+                // Check whether the list has changed
+                if (!oldList.SequenceEqual(_subscribedValueIds)) newList = _subscribedValueIds.ToList();
+            }
 
-        var hasAtLeastOneValue = uniqueValueIds.Count > 0;
-        // Enable runs before the change callback and disable after it, so implementations only see
-        // id changes while enabled.
-        if (hasAtLeastOneValue && !_isEnabled)
-        {
-            if (_doLogEnableDisable)
-                Logger.Debug("Enabling value data service...");
-            _isEnabled = true;
-            OnEnable();
-        }
+            var hasAtLeastOneValue = uniqueValueIds.Count > 0;
+            // Enable runs before the change callback and disable after it, so implementations only see
+            // id changes while enabled.
+            if (hasAtLeastOneValue && !_isEnabled)
+            {
+                if (_doLogEnableDisable)
+                    Logger.Debug("Enabling value data service...");
+                _isEnabled = true;
+                OnEnable();
+            }
 
-        if (newList != null) OnSubscriptionsChanged(oldList, newList);
+            if (newList != null) OnSubscriptionsChanged(oldList, newList);
 
-        if (!hasAtLeastOneValue && _isEnabled)
-        {
-            if (_doLogEnableDisable)
-                Logger.Debug("Disabling value data service...");
-            _isEnabled = false;
-            OnDisable();
+            if (!hasAtLeastOneValue && _isEnabled)
+            {
+                if (_doLogEnableDisable)
+                    Logger.Debug("Disabling value data service...");
+                _isEnabled = false;
+                OnDisable();
+            }
         }
     }
 
