@@ -276,9 +276,11 @@ public class ValueAndDescriptor : ICloneable
     /// </summary>
     public void ResetValues()
     {
-        // The own value is cleared outside the lock, so a concurrent UpdateValue may set it again
-        // straight away.
-        Value = default;
+        lock (_referencedValuesMapLock)
+        {
+            Value = default;
+        }
+
         if (!_hasReferencedValues && !_hasReferencedMinMax) return;
 
         lock (_referencedValuesMapLock)
@@ -303,11 +305,15 @@ public class ValueAndDescriptor : ICloneable
         // Check if value is new to descriptor
         if (ValueDescriptor.Id.Equals(value.Id, StringComparison.Ordinal))
         {
-            // Check whether no value is cached (null) or timestamp is newer
-            if (Value == null || Value.Timestamp <= value.Timestamp)
+            lock (_referencedValuesMapLock)
             {
-                Value = value;
-                return true;
+                // Check whether no value is cached (null) or timestamp is newer
+                var current = Value;
+                if (current == null || current.Timestamp <= value.Timestamp)
+                {
+                    Value = value;
+                    return true;
+                }
             }
 
             return false;
@@ -385,15 +391,18 @@ public class ValueAndDescriptor : ICloneable
         else
         {
             var id = ValueDescriptor.Id;
-            foreach (var value in values)
-                if (value != null && id.Equals(value.Id, StringComparison.Ordinal))
-                {
-                    if (Value == null || Value.Timestamp <= value.Timestamp)
+            lock (_referencedValuesMapLock)
+            {
+                foreach (var value in values)
+                    if (value != null && id.Equals(value.Id, StringComparison.Ordinal))
                     {
-                        Value = value;
-                        hasUpdate = true;
+                        if (Value == null || Value.Timestamp <= value.Timestamp)
+                        {
+                            Value = value;
+                            hasUpdate = true;
+                        }
                     }
-                }
+            }
         }
 
         return hasUpdate;
