@@ -29,7 +29,7 @@ namespace Communication.Legacy.Caching
 				changeLog = "Other configuration was null.";
 				didSoftwareChange = true;
 				didConfigCodesChange = false;
-				return true;
+				return false;
 			}
 			
 			didSoftwareChange = false;
@@ -167,7 +167,13 @@ namespace Communication.Legacy.Caching
 
 		public override int GetHashCode()
 		{
-			return HashCode.Combine(ControllerSoftwareVersion, ConfigurationCodes);
+			var hash = new HashCode();
+			hash.Add(ControllerSoftwareVersion);
+			foreach (var entry in ConfigurationCodes)
+			{
+				hash.Add(entry);
+			}
+			return hash.ToHashCode();
 		}
 
 		public static bool operator ==(CachedBoilerConfiguration left, CachedBoilerConfiguration right)
