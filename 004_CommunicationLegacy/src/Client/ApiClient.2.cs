@@ -317,9 +317,9 @@ namespace Communication.Legacy.Client
                 }
             }
 
-            // A double selection reports both choices as an IntTupleValue. Both items are looked
-            // up in PossibleValues of the descriptor. The name is built as "first, second", so
-            // options 3 and 7 with texts "A" and "B" give "A, B".
+            // A double selection reports both choices as an IntTupleValue. The first item is looked
+            // up in PossibleValues of the descriptor, the second in SecondPossibleValues. The name
+            // is built as "first, second", so options 3 and 7 with texts "A" and "B" give "A, B".
             if (value is IntTupleValue tupleValue &&
                 plantNameValueDescriptor is DoubleStringSelectionValueDescriptor doubleStringSelectionValueDescriptor)
             {
@@ -327,7 +327,7 @@ namespace Communication.Legacy.Client
                     doubleStringSelectionValueDescriptor;
                 if (!stringSelectionValueDescriptor2.PossibleValues.TryGetValue(tupleValue.Value.Item1,
                         out StringSelectionOption firstOption) ||
-                    !stringSelectionValueDescriptor2.PossibleValues.TryGetValue(tupleValue.Value.Item2,
+                    !doubleStringSelectionValueDescriptor.SecondPossibleValues.TryGetValue(tupleValue.Value.Item2,
                         out StringSelectionOption secondOption) ||
                     !GetLanguageFileTexts(out Dictionary<TextId, string> tupleLanguageTexts))
                 {
