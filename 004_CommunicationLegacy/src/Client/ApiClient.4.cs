@@ -365,7 +365,7 @@ internal sealed partial class ApiClient : IApiClient
             throw new ArgumentException($"Error key was null or key was outside the range [{ushort.MinValue}-{ushort.MaxValue}]!");
         }
 
-        AcknowledgeErrorCall call = new AcknowledgeErrorCall { ErrorId = Convert.ToInt16(request.ErrorKey.Id) };
+        AcknowledgeErrorCall call = new AcknowledgeErrorCall { ErrorId = unchecked((short)(ushort)request.ErrorKey.Id) };
 
         ErrorCode requestResult = _internalApi.RequestAcknowledgeError(call, request.CancellationToken, out AcknowledgeErrorReply reply);
         if (requestResult != ErrorCode.Ok)
