@@ -1218,9 +1218,9 @@ internal class Rs232ProtocolApi : IDisposable
             (ushort id, MenuEntryDisplayType type) = request.IdsAndTypes[i];
             CurrentValueRaw rawCurrentValue = response.RawValues[i];
             ValueCategory category = UniqueIdUtil.GetCategory(type);
-            // An ID whose display type maps to StaticValue passes the category check in
-            // GetValuesForCategory but is skipped here.
-            if (category != ValueCategory.CurrentValue)
+            // IDs whose display type maps to StaticValue share this request with current values
+            // and are accepted here as well.
+            if (category != ValueCategory.CurrentValue && category != ValueCategory.StaticValue)
             {
                 _logger.Error($"Internal value mapping error while parsing 'current values response'. Expected value category: {ValueCategory.CurrentValue}, Actual: {category}");
                 continue;
