@@ -192,7 +192,7 @@ internal sealed class Ltc3200MessageParser : AbstractMessageParser
     {
         var result = new ParameterListEntryReply();
 
-        int expectedMinSize = 8;
+        int expectedMinSize = 9;
         if (expectedMinSize > payload.Length)
         {
             LogError(
