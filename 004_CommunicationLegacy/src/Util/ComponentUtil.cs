@@ -35,7 +35,7 @@ namespace Communication.Legacy.Util
         {
             // RestructureTreeAsComponents moves nodes around, so it works on a copy of the root to
             // keep the caller's tree unchanged.
-            rootNode = rootNode.ShallowCopy();
+            rootNode = CopyTree(rootNode);
             RestructureTreeAsComponents(rootNode, type);
             var resultComponents = new List<Component>();
             var unassignedNodeBuffer = new List<TreeNode<IValueDescriptor>>();
@@ -313,6 +313,17 @@ namespace Communication.Legacy.Util
                 wrongEntry.Parent.RemoveChild(wrongEntry);
                 fullTree.AddChild(wrongEntry);
             }
+        }
+
+        private static TreeNode<ValueDescriptorLegacyWrapper> CopyTree(IReadOnlyTreeNode<ValueDescriptorLegacyWrapper> node)
+        {
+            var copy = new TreeNode<ValueDescriptorLegacyWrapper>(node.Value);
+            foreach (var child in node.Children)
+            {
+                copy.AddChild(CopyTree(child));
+            }
+
+            return copy;
         }
         
 
