@@ -241,7 +241,7 @@ namespace Communication.Legacy.Util
                     result = type == BoilerControllerType.SingleBoiler
                         ? CreateTimeScheduleParameterDescriptor(valueId, menuListEntry, ref additionalErrorInfo)
                         : CreateStringValueDescriptor(valueId);
-                    isReadonly = false;
+                    isReadonly = type != BoilerControllerType.SingleBoiler;
                     if (!string.IsNullOrEmpty(additionalErrorInfo))
                     {
                         logAsWarningInsteadOfError = true;
