@@ -43,9 +43,9 @@ public class ModelApiDtoConverterFactory : ITemplateParserFactory
             throw new ArgumentNullException(nameof(version));
         }
 
-        // ToString(3) needs Build to be set; a Version built from major and minor only, such as
-        // 1.1, throws here.
-        var reqVersion = version.ToString(3);
+        // ToString(3) needs Build to be set, so a Version built from major and minor only, such as
+        // 1.1, is formatted with two parts.
+        var reqVersion = version.ToString(version.Build >= 0 ? 3 : 2);
         context.Logger.Debug($"[{nameof(ModelApiDtoConverterFactory)}.{nameof(GetConverterAsync)}] Requesting template parser version {reqVersion}");
 
         IModelApiDtoConverter? dtoConverterImpl = null;
@@ -83,7 +83,7 @@ public class ModelApiDtoConverterFactory : ITemplateParserFactory
 
         // The converter's own Version is logged, and it can differ from the requested one in its
         // patch number.
-        context.Logger.Info($"[{nameof(ModelApiDtoConverterFactory)}.{nameof(GetConverterAsync)}] Using template parser version {dtoConverterImpl.Version.ToString(3)}");
+        context.Logger.Info($"[{nameof(ModelApiDtoConverterFactory)}.{nameof(GetConverterAsync)}] Using template parser version {dtoConverterImpl.Version.ToString(dtoConverterImpl.Version.Build >= 0 ? 3 : 2)}");
 
         return dtoConverterImpl;
     }
