@@ -17,12 +17,10 @@ namespace Communication.REST.ModelApi.Data.v1_0_1.Generated.UiStructure
 
         [Newtonsoft.Json.JsonProperty("Severity", Required = Newtonsoft.Json.Required.Always)]
         [System.ComponentModel.DataAnnotations.Required(AllowEmptyStrings = true)]
-        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public FacilityErrorItemSeverity Severity { get; set; }
 
         [Newtonsoft.Json.JsonProperty("State", Required = Newtonsoft.Json.Required.Always)]
         [System.ComponentModel.DataAnnotations.Required(AllowEmptyStrings = true)]
-        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public FacilityErrorItemState State { get; set; }
 
         [Newtonsoft.Json.JsonProperty("Acknowledged", Required = Newtonsoft.Json.Required.Always)]
