@@ -22,7 +22,7 @@ namespace Communication.REST.ModelApi.Data.v1_1_2.Generated.UiStructure
         [System.ComponentModel.DataAnnotations.Required(AllowEmptyStrings = true)]
         public string Type { get; set; }
 
-        [Newtonsoft.Json.JsonProperty("ComponentIndex", Required = Newtonsoft.Json.Required.AllowNull)]
+        [Newtonsoft.Json.JsonProperty("ComponentIndex", Required = Newtonsoft.Json.Required.AllowNull, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
         public int ComponentIndex { get; set; }
 
         [Newtonsoft.Json.JsonProperty("ComponentMenu", Required = Newtonsoft.Json.Required.DisallowNull, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
