@@ -65,10 +65,6 @@ namespace Communication.REST.State
                 _logger.Error($"[{nameof(SessionManager)}.{nameof(InitAsync)}] Expected at least one message to process. Actual count was 0.");
             }
 
-            // The queue worker starts only after the initial connect has finished, so events
-            // posted during it wait in the queue until then.
-            _processingQueueTask = ProcessQueueMessages(_processingQueueCancellationTokenSource.Token);
-
             var resultCode = initialState.ResultCode;         
             if (resultCode is not ConnectResultCode.Success)
             {
@@ -78,6 +74,10 @@ namespace Communication.REST.State
 
                 await ChangeStateAsync(closedState).ConfigureAwait(continueOnCapturedContext: false);
             }
+
+            // The queue worker starts only after the initial connect has finished, so events
+            // posted during it wait in the queue until then.
+            _processingQueueTask = ProcessQueueMessages(_processingQueueCancellationTokenSource.Token);
 
             return resultCode;
         }
@@ -93,6 +93,11 @@ namespace Communication.REST.State
                 // CloseRequested clears pending events and completes adding, so the worker
                 // processes the close and then ends once the queue is empty.
                 PostEvent(Event.CloseRequested);
+            }
+            else
+            {
+                // Already Closed: completing adding lets the worker drain the queue and end.
+                _processingQueue.CompleteAdding();
             }
 
             if (_processingQueueTask != null)
