@@ -59,6 +59,7 @@ namespace Communication.REST.State.States
             try
             {
                 bool shouldRetry;
+                bool retriedAfterInvalidKey = false;
                 // Runs at most twice in practice: a retry is only requested after a failed new-key
                 // pairing that the user agreed to unpair, or after the first InvalidKeyException.
                 do
@@ -78,13 +79,14 @@ namespace Communication.REST.State.States
                     catch (Org.BouncyCastle.Security.InvalidKeyException e)
                     {
                         Logger.Fatal($"[{nameof(InitialConnectState)}.{nameof(OnEnterAsync)}] Invalid API key.", e);
-                        if (shouldRetry)
+                        if (retriedAfterInvalidKey)
                         {
                             throw;
                         }
 
                         Logger.Info($"[{nameof(InitialConnectState)}.{nameof(OnEnterAsync)}] Retry with a new pairing run.");
                         shouldRetry = true;
+                        retriedAfterInvalidKey = true;
                     }
                 }
                 while (shouldRetry);
