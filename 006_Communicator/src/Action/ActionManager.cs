@@ -25,13 +25,16 @@ namespace Communicator.Action
         public IAction GetAction(string tag = "default")
         {
             tag = tag ?? "default";
-            if (!mActions.ContainsKey(tag))
+            lock (mActions)
             {
-                // The default type must have a public parameterless constructor, checked in
-                // SetDefaultActionType.
-                mActions.Add(tag, (IAction) Activator.CreateInstance(mDefaultAction));
+                if (!mActions.ContainsKey(tag))
+                {
+                    // The default type must have a public parameterless constructor, checked in
+                    // SetDefaultActionType.
+                    mActions.Add(tag, (IAction) Activator.CreateInstance(mDefaultAction));
+                }
+                return mActions[tag];
             }
-            return mActions[tag];
         }
 
         /// <summary>
@@ -52,8 +55,14 @@ namespace Communicator.Action
         /// </summary>
         public bool RemoveAction(string tag)
         {
-            if (mActions.TryGetValue(tag, out var action)) (action as IDisposable)?.Dispose();
-            return mActions.Remove(tag);
+            IAction action;
+            bool removed;
+            lock (mActions)
+            {
+                removed = mActions.Remove(tag, out action);
+            }
+            (action as IDisposable)?.Dispose();
+            return removed;
         }
 
         /// <summary>
