@@ -117,7 +117,7 @@ namespace Communicator.Action
                 var requestAction = request.GetActionDelegate();
                 // The closure keys DoReceive by this request so the response can be matched to
                 // mRequestsInCall.
-                request.SetActionDelegate(response => { DoReceive(request, response); });
+                request.SetActionDelegate(response => { request.SetActionDelegate(requestAction); DoReceive(request, response); });
                 var blockingExecutionResetEvent = new ManualResetEvent(false);
                 var waitCompletedResetEvent = new ManualResetEvent(false);
                 new Thread(() =>
@@ -153,17 +153,21 @@ namespace Communicator.Action
 
         private void DoReceive(IRequest request, IResponse response)
         {
+            (System.Action<IResponse> callback, ManualResetEvent blockingExecutionResetEvent, ManualResetEvent waitCompletedResetEvent) requestState;
+            bool inCall;
             lock (mRequestsInCall)
             {
-                if (mRequestsInCall.TryGetValue(request, out var requestState))
+                // Taking the entry out here keeps Cancel from answering this request as well.
+                inCall = mRequestsInCall.TryGetValue(request, out requestState) && mRequestsInCall.Remove(request);
+            }
+            {
+                if (inCall)
                 {
                     response.State.Completion = ResponseState.CompletionType.Executed;
                     requestState.callback?.Invoke(response);
                     requestState.blockingExecutionResetEvent.Set();
-                    // Waits for the consumer to pass its blocking stage so the entry is not
-                    // removed too early.
+                    // Waits for the consumer to pass its blocking stage before returning.
                     requestState.waitCompletedResetEvent.WaitOne();
-                    mRequestsInCall.Remove(request);
                 }
                 else
                 {
