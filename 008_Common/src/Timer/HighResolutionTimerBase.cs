@@ -35,7 +35,7 @@ public abstract class HighResolutionTimerBase
 
     private void ExecuteTimer()
     {
-        var nextTargetTime = 0f;
+        var nextTargetTime = 0d;
         var lastElapsedTotalMilliSeconds = 0d;
 
         var stopwatch = new Stopwatch();
