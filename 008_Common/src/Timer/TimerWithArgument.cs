@@ -39,7 +39,8 @@ public sealed class TimerWithArgument : IDisposable
     public bool StartOrUpdate(TimeSpan dueTime, TimeSpan interval)
     {
         _requestStop = false;
-        return _timer!.Change(dueTime, interval);
+        var timer = _timer ??= new System.Threading.Timer(ElapsedWrapperWithParam);
+        return timer.Change(dueTime, interval);
     }
 
     private void ElapsedWrapperWithParam(object? state)
