@@ -665,6 +665,10 @@ internal class OpcConnectionNode : OpcFolderNode, IValueObserver
 
         // Compare time stamps to ignore values received from background update
         var doUpdate = opcNode.Timestamp == null || opcNode.Timestamp <= value.Timestamp;
+        if (!doUpdate)
+        {
+            return;
+        }
 
         OpcStatusCode status;
 
