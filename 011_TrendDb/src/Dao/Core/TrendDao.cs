@@ -784,6 +784,12 @@ namespace Trend.Db.Dao.Core
 					merged = true;
 				}
 			}
+
+			if (!merged)
+			{
+				_memoryCache.Insert(0, toMergeEntry);
+				UpdateAvailableRangeTimestamps(toMergeEntry);
+			}
 		}
 
 		private void HandleLiteExceptionOnInsert(LiteException liteException)
@@ -1449,7 +1455,6 @@ namespace Trend.Db.Dao.Core
 		{
 			if (_disposed)
 				return;
-			_disposed = true;
 
 			// For a file that is deleted on dispose, the cache is dropped instead of flushed.
 			if (!DeleteOnDispose)
@@ -1470,6 +1475,8 @@ namespace Trend.Db.Dao.Core
 					_memoryCache.Clear();
 				}
 			}
+
+			_disposed = true;
 
 			if (_serializationUtil != null)
 				_serializationUtil.OnUnknownInternalIdCallback = null;
