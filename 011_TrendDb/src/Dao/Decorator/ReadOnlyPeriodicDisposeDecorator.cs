@@ -97,10 +97,9 @@ namespace Trend.Db.Dao.Decorator
                         else
                         {
                             Logger.Default().Fatal($"[{nameof(PeriodicDisposeDecorator)}.{nameof(OnTimerCallback)}] Cannot re-open the database file anymore.", exc);
-                            // After the tenth failure the exception leaves the callback; the
-                            // finally block still reschedules a retry after 2000 ms unless the
-                            // instance was disposed.
-                            throw;
+                            // After the tenth failure the loop ends; the finally block
+                            // reschedules a retry after 2000 ms unless the instance was disposed.
+                            break;
                         }
                     }
                 }
@@ -155,9 +154,9 @@ namespace Trend.Db.Dao.Decorator
             }
             finally
             {
-                // Permits are released only if some were taken; after disposal the semaphore is
-                // already disposed and is not touched.
-                if (!_isDisposed && lockCount > 0)
+                // Permits are released only if some were taken; Dispose waits for them before the
+                // semaphore is disposed.
+                if (lockCount > 0)
                 {
                     // Releases exactly the number taken, which also covers an early return or a
                     // failure part way through.
@@ -304,6 +303,15 @@ namespace Trend.Db.Dao.Decorator
             // disposed semaphore.
             _reopenDatabaseTimer.Change(Timeout.Infinite, Timeout.Infinite);
             _reopenDatabaseTimer.Dispose();
+
+            // Waits for a running reopen and for every running access before the semaphore goes.
+            lock (_callbackLock)
+            {
+                for (int i = 0; i < ALLOWED_ACCESS_MAX; i++)
+                {
+                    AccessSemaphore.Wait();
+                }
+            }
 
             AccessSemaphore.Dispose();
 
