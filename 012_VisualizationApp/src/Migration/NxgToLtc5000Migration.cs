@@ -176,6 +176,12 @@ internal class NxgToLtc5000Migration
             return;
         }
 
+        DirectoryUtil.TryCreateDirectoryWithPermissions(targetPath, out _);
+        if (!Directory.Exists(targetPath))
+        {
+            throw new DirectoryNotFoundException($"Failed to create directory: {targetPath}");
+        }
+
         //Create all of the directories
         foreach (string dirPath in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))
         {
