@@ -39,7 +39,7 @@ internal abstract class AbstractMultiSourceModel : IAbstractMultiSourceModel, ID
     protected abstract Task<bool> OnSourceRemoveRequestedAsync(AbstractDataSourceInfo sourceInfo);
 
     /// <summary>
-    /// The wrapper reads the live list, so enumerating it later is not covered by the lock.
+    /// Returns a copy taken under the lock, so later changes to the list do not affect it.
     /// </summary>
     public IReadOnlyList<AbstractDataSourceInfo> AvailableSources
     {
@@ -47,7 +47,7 @@ internal abstract class AbstractMultiSourceModel : IAbstractMultiSourceModel, ID
         {
             lock (_sourcesLock)
             {
-                return _sources.AsReadOnly();
+                return _sources.ToList().AsReadOnly();
             }
         }
     }
