@@ -211,6 +211,7 @@ namespace Visualization.App.Model.Common.ImportExport.Manager {
 				".ZIP" => ImportedDataSourceInfo.Category.TrendRecording,
 				".FPR" => ImportedDataSourceInfo.Category.ErrorLog,
 				".IBN" => ImportedDataSourceInfo.Category.ConfigurationIbn,
+				".CFG" => ImportedDataSourceInfo.Category.ConfigurationCfg,
 				".IBNZ" => ImportedDataSourceInfo.Category.MultiDataSourceArchive,
 				_ => throw new NotSupportedException($"Import of {fileExtension} files is not supported!")
 			};
