@@ -361,9 +361,13 @@ namespace Visualization.App.Model.Common.Streaming
                 return false;
             }
 
-            // A relative or malformed Source throws UriFormatException, which is not caught per
-            // entry and fails the whole deserialization.
-            var streamUri = new Uri(sourceUrlElement.Value, UriKind.Absolute);
+            // A relative or malformed Source skips only this entry.
+            if (!Uri.TryCreate(sourceUrlElement.Value, UriKind.Absolute, out Uri streamUri))
+            {
+                _logger.Error($"[{nameof(VideoStreamConfigurationXmlSerializer)}.{nameof(TryDeserializeVersionOneStreamConfigEntry)}] Element 'Source' is not a valid absolute URI.");
+                entry = null;
+                return false;
+            }
 
 
             bool isZoomToFitEnabled = false;
