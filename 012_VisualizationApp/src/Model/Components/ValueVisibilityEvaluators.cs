@@ -157,7 +157,7 @@ internal static class ValueVisibilityEvaluators
         public bool IsValueEditable(IValueDescriptor valueDescriptor)
         {
             // Editable when the current login permission is at least the value's write permission.
-            return _connection.StatusInfo.CurrentPermission >= valueDescriptor.WritePermission;
+            return _connection is not null && _connection.StatusInfo.CurrentPermission >= valueDescriptor.WritePermission;
         }
     }
 
