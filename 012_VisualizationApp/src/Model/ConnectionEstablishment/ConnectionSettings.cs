@@ -220,7 +220,8 @@ internal class ConnectionSettings : IDisposable, ICloneable
             DoIgnoreInvalidCredentials = DoIgnoreInvalidCredentials,
             DoAddFurtherConnection = DoAddFurtherConnection,
             DirectEthernetSettings = (DirectEthernetSettings) DirectEthernetSettings.Clone(),
-            DoContinueOnError = DoContinueOnError
+            DoContinueOnError = DoContinueOnError,
+            TimeSyncOption = TimeSyncOption
         };
 
         // DeviceIpAddress is copied separately because the constructor may have loaded the entry's
