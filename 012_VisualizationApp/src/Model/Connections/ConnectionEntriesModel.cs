@@ -151,6 +151,8 @@ internal class ConnectionEntriesModel : IConnectionEntriesModel
 
                     // Delete as many entries until the maximum amount is reached.
                     var deleteEntriesCount = allEntries.Count - maxNumberEntries;
+                    // Favourite and autostart entries keep their cache keys in use.
+                    var keptEntries = dao.GetAllFavoriteEntries().Concat(dao.GetAllAutostartEntries()).ToList();
                     // Example: with 33 plain entries, 3 are removed, oldest first by LastUsed.
                     for(int i = 0; i < deleteEntriesCount && allEntries.Count > 0; i++)
                     {
@@ -161,17 +163,19 @@ internal class ConnectionEntriesModel : IConnectionEntriesModel
                         
                         Logger.Default().Info($"Auto-removing history entry {removeEntry.DeviceName} " +
                                               $"(last used {removeEntry.LastUsed})");
-                        // A failed delete is only logged, and the abandon check below still runs
-                        // for that entry.
+                        // A failed delete is logged, and the entry then still keeps its cache key
+                        // in use.
                         if (!dao.DeleteEntry(removeEntry))
                         {
                             Logger.Default().Warn("Auto-removal of history entry failed.");
+                            keptEntries.Add(removeEntry);
+                            continue;
                         }
 
-                        // If there is no longer an entry in the history with the same
+                        // If there is no longer a stored entry with the same
                         // cache key, then notify the listeners, that this cache key
                         // is no longer used by the application.
-                        if (!allEntries
+                        if (!allEntries.Concat(keptEntries)
                                 .Where(x => x.CacheKey != null)
                                 .Any(x => x.CacheKey.Equals(removeEntry.CacheKey)))
                         {
