@@ -139,15 +139,11 @@ namespace Visualization.App.Model.Connections.Dao
                 return true;
             }
 
-            // All four version fields take part, so two keys that differ only in software version
-            // are unequal. Any field added here must keep GetHashCode's fields a subset of these.
+            // The version fields do not take part, so two keys that differ only in software version
+            // are equal. Any field added here must keep GetHashCode's fields a subset of these.
             return this.ControllerType == other.ControllerType &&
                    this.BoilerNumber == other.BoilerNumber &&
-                   this.ManufacturerId == other.ManufacturerId &&
-                   this.VersionMajor == other.VersionMajor &&
-                   this.VersionMinor == other.VersionMinor &&
-                   this.VersionBuild == other.VersionBuild &&
-                   this.VersionRevision == other.VersionRevision;
+                   this.ManufacturerId == other.ManufacturerId;
         }
 
         /// <inheritdoc/>
@@ -174,7 +170,7 @@ namespace Visualization.App.Model.Connections.Dao
         }
 
         /// <inheritdoc/>
-        public override int GetHashCode() => HashCode.Combine(this.BoilerNumber, this.VersionMajor, this.VersionMinor, this.VersionBuild, this.VersionRevision);
+        public override int GetHashCode() => HashCode.Combine(this.BoilerNumber);
 
         /// <summary>
         /// Equal operator.
