@@ -365,11 +365,10 @@ internal class ConnectionEntriesModel : IConnectionEntriesModel
                 entry.DeviceSettings.DeviceName = name;
                 // Marks whether the name came from the user rather than from the device.
                 entry.DeviceSettings.IsCustomDeviceName = isCustomName;
-                // A true result means a new entry was inserted, which should not happen for an
-                // entry that was just read by ID. This is logged as an error.
-                if (dao.UpdateOrInsertConnectionEntry(entry))
+                // A false result means the entry could not be stored. This is logged as an error.
+                if (!dao.UpdateOrInsertConnectionEntry(entry))
                 {
-                    Logger.Default().Error($"A new connection entry was created while trying to update the name of an existing one.");
+                    Logger.Default().Error($"Failed to update the name of an existing connection entry.");
                 }                
             }
         }

@@ -169,12 +169,14 @@ namespace Visualization.App.Model.Connections.Dao
                 // Settings are written before the entry so the entry's reference points at a
                 // stored document.
                 this._deviceSettingsCollection.Upsert(entry.DeviceSettings);
-                result = this._connectionHistoryCollection.Upsert(entry);
+                this._connectionHistoryCollection.Upsert(entry);
 
                 if (useTransaction)
                 {
                     this._database.Commit();
                 }
+
+                result = true;
             }
             catch (Exception e)
             {
