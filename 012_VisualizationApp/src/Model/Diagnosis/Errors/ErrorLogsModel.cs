@@ -49,6 +49,7 @@ internal sealed class ErrorLogsModel : AbstractMultiSourceModel, IErrorLogsModel
                 // Add throws on a duplicate source ID, which ends the loop through the catch below
                 // and skips the remaining sources.
                 _dataSources.Add(dataSource.DataSourceInfo.SourceId, dataSource);
+                dataSource.OnNewErrorEntryReceived += DataSourceOnErrorEntryReceived;
             }
         }
         catch (Exception ex)
