@@ -41,11 +41,15 @@ internal class ErrorLogCsvExporter
         // LongRunning gives the file writing its own thread instead of holding a pool thread.
         return Task.Factory.StartNew(() =>
         {
-            // B3 controllers get UTF-8; all others use ISO-8859-1. The field stays changed on this
-            // instance, so later exports also use UTF-8.
+            // B3 controllers get UTF-8; all others use ISO-8859-1. The field is set again on
+            // every export.
             if (metaData?.ControllerType == BoilerControllerType.B3)
             {
                 _encoding = Encoding.UTF8;
+            }
+            else
+            {
+                _encoding = DEFAULT_ENCODING;
             }
             return Export(settings, entries, metaData, overrideIfExists);
 
