@@ -99,6 +99,7 @@ internal class ErrorLogsMailService : IErrorLogsMailService, IDataSourceAsyncEve
                         try
                         {
                             await MessageReportLoopAsync(cancellationToken);
+                            doRestartLoop = false;
                         }
                         catch (Exception e)
                         {
