@@ -65,9 +65,9 @@ public class ErrorLogsMailer
             {
                 // make empty row to simulate left+right border 
                 dataTable += "<tr><td colspan=\"6\" height=\"1\"></td></tr>";
-                // Entry fields, messages included, go into the HTML as is, without encoding.
+                // The message text is HTML-encoded; the other entry fields go into the HTML as is.
                 dataTable +=
-                    $"<tr{GetBgColorForErrorSeverity(entry.Severity)}><td align=\"right\" style=\"padding:2px;\">{entry.Code}</td><td align=\"right\" style=\"padding:2px;\">{entry.Timestamp.ToLocalTime()}</td><td align=\"center\" style=\"padding:2px;\">{localizationManager.GetLocalizedErrorSeverity(entry.Severity)}</td><td align=\"center\" style=\"padding:2px;\">{localizationManager.GetLocalizedErrorState(entry.State)}</td><td align=\"center\" style=\"padding:2px;\">{localizationManager.GetLocalizedErrorGroup(entry.Scope)}</td><td align=\"left\" style=\"padding:2px;\">{entry.Message}</td></tr>";
+                    $"<tr{GetBgColorForErrorSeverity(entry.Severity)}><td align=\"right\" style=\"padding:2px;\">{entry.Code}</td><td align=\"right\" style=\"padding:2px;\">{entry.Timestamp.ToLocalTime()}</td><td align=\"center\" style=\"padding:2px;\">{localizationManager.GetLocalizedErrorSeverity(entry.Severity)}</td><td align=\"center\" style=\"padding:2px;\">{localizationManager.GetLocalizedErrorState(entry.State)}</td><td align=\"center\" style=\"padding:2px;\">{localizationManager.GetLocalizedErrorGroup(entry.Scope)}</td><td align=\"left\" style=\"padding:2px;\">{System.Net.WebUtility.HtmlEncode(entry.Message)}</td></tr>";
             }
         }
 
