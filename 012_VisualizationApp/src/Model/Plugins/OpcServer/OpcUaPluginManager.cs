@@ -439,6 +439,15 @@ namespace Visualization.App.Model.Plugins.OpcServer
             }
             catch (SocketException e)
             {
+                // A plugin that never started is dropped, so the next start reads the current
+                // settings.
+                if (IsRunning == false && _opcUaServerPlugin != null)
+                {
+                    _opcUaServerPlugin.OnConnectedClientsChanged -= ServerPluginOnConnectedClientsChanged;
+                    _opcUaServerPlugin.OnHasStaticConfigurationErrorsChanged -= ServerPluginOnHasStaticConfigurationErrorsChanged;
+                    _opcUaServerPlugin = null;
+                }
+
                 // Only a port clash shows a dialog. Other socket errors end the start with just
                 // the log entries written so far.
                 if (e.SocketErrorCode == SocketError.AddressAlreadyInUse)
