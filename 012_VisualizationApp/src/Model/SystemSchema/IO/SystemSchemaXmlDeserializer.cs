@@ -63,6 +63,20 @@ namespace Visualization.App.Model.SystemSchema.IO
                         }
 
                         parsed = VersionZeroParser.Parse(doc);
+
+                        if (doSaveMigratedFile)
+                        {
+                            SystemSchemaXmlSerializer serializer = new SystemSchemaXmlSerializer();
+                            var result = await serializer.SerializeSchemaPagesAsync(parsed.GetPages(), filePath).ConfigureAwait(continueOnCapturedContext: false);
+                            if (result.WasSuccessful)
+                            {
+                                _logger.Info("Saved migrated schema file: " + filePath);
+                            }
+                            else
+                            {
+                                _logger.Warn("Failed to save migrated schema to file: " + filePath);
+                            }
+                        }
                     }
                     else
                     {
