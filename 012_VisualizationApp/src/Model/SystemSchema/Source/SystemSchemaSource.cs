@@ -358,6 +358,7 @@ namespace Visualization.App.Model.SystemSchema.Source
             lock (_availableValuesCache.SyncRoot)
             {
                 _availableValuesCache.IsDirty = true;
+                _availableValuesCache.Version++;
             }
 
             OnAvailableValuesChanged?.Invoke();
@@ -399,6 +400,12 @@ namespace Visualization.App.Model.SystemSchema.Source
         /// </summary>
         private async Task RefreshAvailableValuesCacheAsync()
         {
+            int startVersion;
+            lock (_availableValuesCache.SyncRoot)
+            {
+                startVersion = _availableValuesCache.Version;
+            }
+
             // Query device components
             var componentsResponse = await _connection.GetComponentsAsync(new GetComponentsRequest()).ConfigureAwait(false);
             // On failure the cache keeps its old content and stays dirty.
@@ -419,7 +426,10 @@ namespace Visualization.App.Model.SystemSchema.Source
             {
                 _availableValuesCache.Components = allComponents;
                 _availableValuesCache.ValueDescriptors = valueDescriptors;
-                _availableValuesCache.IsDirty = false;
+                if (_availableValuesCache.Version == startVersion)
+                {
+                    _availableValuesCache.IsDirty = false;
+                }
             }
         }
 
@@ -617,6 +627,11 @@ namespace Visualization.App.Model.SystemSchema.Source
             /// Indicates whether the cache is dirty and its values need to be updated.
             /// </summary>
             public bool IsDirty { get; set; } = true;
+
+            /// <summary>
+            /// Incremented on every change event, so a refresh can tell whether a change arrived while it ran.
+            /// </summary>
+            public int Version { get; set; }
 
             /// <summary>
             /// Object used for thread synchronization when accessing this cache.
