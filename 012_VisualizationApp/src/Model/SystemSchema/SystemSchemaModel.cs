@@ -165,6 +165,7 @@ internal class SystemSchemaModel : AbstractMultiSourceModel, ISystemSchemaModel
             lock (_availableValuesCacheLock)
             {
                 _isAvailableValuesDirty = true;
+                _availableValuesVersion++;
             }
 
             OnOverallAvailableValuesChanged?.Invoke();
@@ -216,6 +217,7 @@ internal class SystemSchemaModel : AbstractMultiSourceModel, ISystemSchemaModel
         lock (_availableValuesCacheLock)
         {
             _isAvailableValuesDirty = true;
+            _availableValuesVersion++;
         }
 
         OnOverallAvailableValuesChanged?.Invoke();
@@ -254,6 +256,7 @@ internal class SystemSchemaModel : AbstractMultiSourceModel, ISystemSchemaModel
     /// placeholder.
     /// </summary>
     private bool _isAvailableValuesDirty = true;
+    private long _availableValuesVersion;
     private IReadOnlyDictionary<ConnectionAndValueKey, IValueDescriptor> _availableValuesCache = new Dictionary<ConnectionAndValueKey, IValueDescriptor>(capacity: 0);
     private readonly object _availableValuesCacheLock = new object();
 
@@ -264,6 +267,7 @@ internal class SystemSchemaModel : AbstractMultiSourceModel, ISystemSchemaModel
         lock (_availableValuesCacheLock)
         {
             _isAvailableValuesDirty = true;
+            _availableValuesVersion++;
         }
 
         OnOverallAvailableValuesChanged?.Invoke();
@@ -271,6 +275,12 @@ internal class SystemSchemaModel : AbstractMultiSourceModel, ISystemSchemaModel
 
     private async Task<IReadOnlyDictionary<ConnectionAndValueKey, IValueDescriptor>> RefreshAvailableValuesCacheAsync()
     {
+        long version;
+        lock (_availableValuesCacheLock)
+        {
+            version = _availableValuesVersion;
+        }
+
         IReadOnlyList<ISystemSchemaSource> sources;
         lock (_sourcesMapLock)
         {
@@ -297,9 +307,12 @@ internal class SystemSchemaModel : AbstractMultiSourceModel, ISystemSchemaModel
         lock (_availableValuesCacheLock)
         {
             _availableValuesCache = newCache;
-            // A change that arrives while the rebuild is running gets its dirty mark cleared here,
-            // so it waits for the next change before it shows up.
-            _isAvailableValuesDirty = false;
+            // A change that arrives while the rebuild is running keeps the dirty mark, so the next
+            // request rebuilds the cache again.
+            if (_availableValuesVersion == version)
+            {
+                _isAvailableValuesDirty = false;
+            }
         }
 
         return newCache;
