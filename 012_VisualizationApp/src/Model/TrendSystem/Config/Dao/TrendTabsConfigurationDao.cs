@@ -353,15 +353,14 @@ namespace Visualization.App.Model.TrendSystem.Config.Dao
 						lineConfigurations["ValueAt0"] = 0.0;
 						lineConfigurations["ValueAt100"] = 100.0;
 						lineConfigurations["Offset"] = 0.0;
-
-						var updateSuccess = trendTabSource.Update(doc);
-						if (updateSuccess)
-							numberOfUpdatedTabs++;
-						else
-							_logger.Error($"Trendline configuration DAO migration from v{version} to v2 -> Could not update tab configuration.");
+						numberOfLineConfigurations++;
 					}
 
-					numberOfUpdatedTabs++;
+					var updateSuccess = trendTabSource.Update(doc);
+					if (updateSuccess)
+						numberOfUpdatedTabs++;
+					else
+						_logger.Error($"Trendline configuration DAO migration from v{version} to v2 -> Could not update tab configuration.");
 				}
 
 				// Commit and set user version.
@@ -613,15 +612,19 @@ namespace Visualization.App.Model.TrendSystem.Config.Dao
 						if (oldSourceId.StartsWith("src_", StringComparison.Ordinal) &&
 						    !failedToMigrate.Contains(oldSourceId))
 						{
-							if (!CacheKeyMigrationHelper.TryGetCacheKeyForLegacyFromTrendSourceId(oldSourceId, out var cacheKey))
+							if (!oldToNewMap.TryGetValue(oldSourceId, out var newSourceId))
 							{
-								_logger.Warn($"[{nameof(TrendTabsConfigurationDao)}.{nameof(MigrateToVersionFour)}] No matching cache key found for: {oldSourceId}");
-								failedToMigrate.Add(oldSourceId);
-								continue;
+								if (!CacheKeyMigrationHelper.TryGetCacheKeyForLegacyFromTrendSourceId(oldSourceId, out var cacheKey))
+								{
+									_logger.Warn($"[{nameof(TrendTabsConfigurationDao)}.{nameof(MigrateToVersionFour)}] No matching cache key found for: {oldSourceId}");
+									failedToMigrate.Add(oldSourceId);
+									continue;
+								}
+
+								newSourceId = cacheKey.GetIdString();
+								oldToNewMap[oldSourceId] = newSourceId;
 							}
 
-							var newSourceId = cacheKey.GetIdString();
-							oldToNewMap[oldSourceId] = newSourceId;
 							config["src_id"] = newSourceId;
 
 							// Update database.
