@@ -221,8 +221,14 @@ namespace Visualization.App.Model.TrendSystem.IO.Export;
         ExportDataMetaHeader(writer, dataInfoList);
         ExportAllValues(writer, provider.GetRecordingDao(), settings, dataInfoList);
 
+        var lineConfigurations = tabConfiguration?.LineConfigurations.ToList();
         PurgeTrendConfig(tabConfiguration, dataInfoList);
         ExportTrendConfiguration(writer, tabConfiguration);
+        if (lineConfigurations != null)
+        {
+            tabConfiguration.LineConfigurations.Clear();
+            tabConfiguration.LineConfigurations.AddRange(lineConfigurations);
+        }
 
         return ExportResult.FromSuccess();
     }
@@ -487,6 +493,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Export;
             throw new ArgumentException("Cannot export with an interval of 0 milliseconds!", nameof(settings));
 
         var exportStart = currentTimestamp;
+        var pendingValueEntries = new List<ITrendRecordingEntry>();
 
         // Fetches run in blocks of at most EXPORT_FETCH_DATA_BLOCK_SIZE (15 minutes), and rows
         // come out every exportIntervalMs. Rows are not aligned to block edges. exportStart
@@ -533,6 +540,8 @@ namespace Visualization.App.Model.TrendSystem.IO.Export;
             var data = dao.GetTrendData(currentFetchStart, currentFetchEnd, isFirstRow, false, requestedValueIds);
 
             var recordingEntries = new List<ITrendRecordingEntry>();
+            recordingEntries.AddRange(pendingValueEntries);
+            pendingValueEntries.Clear();
             recordingEntries.AddRange(data.Errors);
             recordingEntries.AddRange(data.ConnectionEvents);
             recordingEntries.AddRange(data.Entries);
@@ -582,7 +591,10 @@ namespace Visualization.App.Model.TrendSystem.IO.Export;
                     case ITrendRecordingEntry.EntryType.Values:
                         {
                             var valuesEntry = (TrendValuesEntry)entry;
-                            UpdateCurrentFullEntry(valuesEntry);
+                            if (entry.Timestamp > exportStart)
+                                pendingValueEntries.Add(valuesEntry);
+                            else
+                                UpdateCurrentFullEntry(valuesEntry);
                             break;
                         }
                     default:
