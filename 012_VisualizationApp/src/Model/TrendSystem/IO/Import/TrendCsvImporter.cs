@@ -944,12 +944,16 @@ internal class TrendCsvImporter : AbstractTrendImporter
 
                 // A second change for the same column at the same timestamp removes the pending
                 // one. With 0 at t, then 1 and 0 again at t+1, nothing is written for t+1, and
-                // _lastTrendValues keeps 1.
+                // _lastTrendValues goes back to the last stored value.
                 if (_lastRowTimestamp == timestampMs && _tempValueChanges.Remove(i))
                 {
                     // If we already have a value change to this timestamp it means the value did not changed, but was set multiple times (0-1-0)
                     // Notify about this issue and drop this value change cache
                     logWarnNoIntermediateChangeEntries = true;
+                    if (_beforeChangesCache.TryGetValue(i, out TrendValue storedValue))
+                        _lastTrendValues[i] = storedValue;
+                    else
+                        _lastTrendValues.Remove(i);
                 }
                 else
                 {
