@@ -488,8 +488,8 @@ namespace Visualization.App.Model.TrendSystem.Manager
                 OnErrorExportTimerElapsed(associatedExportInfo);
 
                 // DisableExport cancels the data-age timer here. The export task started just
-                // before reschedules that timer when it finishes, even though export is now
-                // disabled.
+                // before reschedules that timer when it finishes only while export is still
+                // enabled.
                 DisableExport(associatedExportInfo);
             }
         }
@@ -613,10 +613,13 @@ namespace Visualization.App.Model.TrendSystem.Manager
                 }
                 finally
                 {
-                    var rescheduleTimeStamp =
-                        success ? exportEnd.Add(_autoExportAfter) : DateTime.Now.AddMilliseconds(RESCHEDULE_ON_FAILURE_OFFSET_MS);
+                    if (associatedExportInfo.ExportState.IsEnabled)
+                    {
+                        var rescheduleTimeStamp =
+                            success ? exportEnd.Add(_autoExportAfter) : DateTime.Now.AddMilliseconds(RESCHEDULE_ON_FAILURE_OFFSET_MS);
 
-                    RescheduleDataAgeTimer(associatedExportInfo, rescheduleTimeStamp, fromFailure: !success);
+                        RescheduleDataAgeTimer(associatedExportInfo, rescheduleTimeStamp, fromFailure: !success);
+                    }
                 }
             })
             .FireAndForgetSafeAsync(ErrorHandler);
