@@ -42,10 +42,12 @@ namespace Visualization.App.Model.TrendSystem.Statistics
 
 			// Average calculation for the weighted values based on the time
 			var valuesSumWeighted = (double)value.Value;
-			_weightedValuesSum = valuesSumWeighted;
-			// The initial value gets a weight of 1 instead of a duration, because no duration is
-			// known for it yet. The first Update then adds the real time the value was held.
-			_weightsSum = 1;
+			var initialIsNaN = double.IsNaN(valuesSumWeighted);
+			_weightedValuesSum = initialIsNaN ? 0 : valuesSumWeighted;
+			// A defined initial value gets a weight of 1 instead of a duration, because no duration is
+			// known for it yet; an undefined (NaN) one gets no weight. The first Update then adds the
+			// real time the value was held.
+			_weightsSum = initialIsNaN ? 0 : 1;
 		}
 
 		#region Public Functions
@@ -90,12 +92,12 @@ namespace Visualization.App.Model.TrendSystem.Statistics
 
 			// The respective minimum will always be returned if it has a timestamp of 0 (defaulted) or if the new
 			// value has a lower value than the currently highest/lowest recorded one.
-			if (newValue < Minimum.Value || Minimum.Timestamp == 0)
+			if (newValue < Minimum.Value || Minimum.Timestamp == 0 || float.IsNaN(Minimum.Value))
 			{
 				Minimum = trendValue;
 			}
 
-			if (newValue > Maximum.Value || Maximum.Timestamp == 0)
+			if (newValue > Maximum.Value || Maximum.Timestamp == 0 || float.IsNaN(Maximum.Value))
 			{
 				Maximum = trendValue;
 			}
