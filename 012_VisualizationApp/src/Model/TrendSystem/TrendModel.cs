@@ -1215,9 +1215,8 @@ namespace Visualization.App.Model.TrendSystem
             base.Dispose();
             
             // Each disposing handle removes itself from this list through its callback. Removing
-            // items from a list during foreach throws, so handles here must already have dropped
-            // that callback or be removed in another way.
-            foreach (var handle in _handles)
+            // items from a list during foreach throws, so a copy of the list is iterated.
+            foreach (var handle in _handles.ToList())
             {
                 handle.Dispose();
             }
