@@ -1645,8 +1645,10 @@ namespace Visualization.App.Utils
 			{
 				if (timeSpan.TotalHours >= 0.1)
 				{
-					// Unlike the other units, no ", " separator is added here, so text from years
-					// or days runs straight into the hours.
+					if (sb.Length != 0)
+					{
+						sb.Append(", ");
+					}
 					sb.Append(timeSpan.TotalHours.ToString("0.##", culture));
 					var unit = GetDurationUnitString(DurationUnit.Hours, timeSpan.TotalHours >= 0.99 && timeSpan.TotalHours <= 1.01);
 					sb.Append(" ");
