@@ -166,7 +166,7 @@ public abstract partial class AbstractNumericUpDown<T> : Control where T : struc
     protected override void OnGotFocus(RoutedEventArgs e)
     {
             // Forward focus to the input text box.
-        _inputTextBox.Focus();
+        _inputTextBox?.Focus();
         base.OnGotFocus(e);
     }
 
