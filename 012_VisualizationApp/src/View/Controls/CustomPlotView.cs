@@ -274,7 +274,8 @@ internal sealed class CustomPlotView : PlotView, IDisposable
             _mouseMoveSubscription = _mouseMoveSubject
                 .Sample(TimeSpan.FromMilliseconds(MOUSE_MOVE_THROTTLE_MS))
                 .DistinctUntilChanged()
-                .Latest(1)
+                .Replay(1)
+                .RefCount()
                 .SubscribeOn(TaskPoolScheduler.Default)
                 .OnErrorResumeNext(Observable.Return((OxyMouseEventArgs)null))
                 .ObserveOn(new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher))
