@@ -36,7 +36,10 @@ namespace Visualization.App.View.Controls
 		{
 			// Focus entering the control itself is forwarded to the day box, so tabbing into the
 			// control or focusing it from code always starts at the day.
-			_inputTextBoxDay?.Focus();
+			if (ReferenceEquals(e.OriginalSource, this))
+			{
+				_inputTextBoxDay?.Focus();
+			}
 
 			base.OnGotFocus(e);
 		}
@@ -276,8 +279,9 @@ namespace Visualization.App.View.Controls
 				return;
 			}
 
-			// Only handle tab jump when the max length is filled and the caret is at the end of input.
-			if (textBox.MaxLength == textBox.Text.Length && textBox.CaretIndex == textBox.Text.Length)
+			// Only handle tab jump after a digit key when the max length is filled and the caret is at the end of input.
+			bool isDigitKey = (e.Key >= Key.D0 && e.Key <= Key.D9) || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9);
+			if (isDigitKey && textBox.MaxLength == textBox.Text.Length && textBox.CaretIndex == textBox.Text.Length)
 			{
 				e.Handled = true;
 				if (e.OriginalSource is not FrameworkElement focusedControl)
