@@ -353,6 +353,13 @@ internal class MouseOverObservingGrid : Grid
     public MouseOverObservingGrid()
     {
         Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        var isMouseOverDependencyPropertyDescriptor = DependencyPropertyDescriptor.FromProperty(IsMouseOverProperty, typeof(FrameworkElement));
+        isMouseOverDependencyPropertyDescriptor.RemoveValueChanged(this, OnIsMouseOverChanged);
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -360,6 +367,7 @@ internal class MouseOverObservingGrid : Grid
         // Observed through a property descriptor, so every change of the read-only IsMouseOver
         // reaches OnIsMouseOverChanged.
         var isMouseOverDependencyPropertyDescriptor = DependencyPropertyDescriptor.FromProperty(IsMouseOverProperty, typeof(FrameworkElement));
+        isMouseOverDependencyPropertyDescriptor.RemoveValueChanged(this, OnIsMouseOverChanged);
         isMouseOverDependencyPropertyDescriptor.AddValueChanged(this, OnIsMouseOverChanged);
     }
 
