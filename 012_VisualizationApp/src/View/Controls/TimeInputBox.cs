@@ -394,7 +394,7 @@ namespace Visualization.App.View.Controls
         {
             // Focus given to the control itself is forwarded to the hour box, so keyboard entry
             // always starts with hours.
-            _inputTextBoxHour?.Focus();
+            if (ReferenceEquals(e.OriginalSource, this)) _inputTextBoxHour?.Focus();
             base.OnGotFocus(e);
         }
 
@@ -637,7 +637,7 @@ namespace Visualization.App.View.Controls
                 return;
 
             // Update the time separator.
-            var culture = UiCulture;
+            var culture = UiCulture ?? CultureInfo.CurrentUICulture;
             var timeSeparator = culture.DateTimeFormat.TimeSeparator;
             // A blank culture separator falls back to ":" so the hour and minute never run
             // together.
