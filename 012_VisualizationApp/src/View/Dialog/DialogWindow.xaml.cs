@@ -105,7 +105,7 @@ namespace Visualization.App.View.Dialog
                 e.Cancel = true;
             }
 
-            if(DataContext is AbstractDialogViewModel abstractDialogViewModel)
+            if(!e.Cancel && DataContext is AbstractDialogViewModel abstractDialogViewModel)
             {
                 abstractDialogViewModel.OnWindowStateChanged -= OnWindowStateChanged;
             }
