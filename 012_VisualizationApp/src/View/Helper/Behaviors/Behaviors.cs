@@ -83,7 +83,7 @@ namespace Visualization.App.View.Helper.Behaviors
             var treeViewItem = GetTreeViewItem(target, newValue);
             // If the new value has no realized container (this includes null), the tree's current
             // selection is cleared. The view then no longer highlights an item the bound value
-            // doesn't name. A value whose container is found is left as is here.
+            // doesn't name. A value whose container is found is marked selected here.
             if (treeViewItem is null)
             {
                 treeViewItem = GetTreeViewItem(target, target.SelectedItem);
@@ -91,6 +91,10 @@ namespace Visualization.App.View.Helper.Behaviors
                 {
                     treeViewItem.IsSelected = false;
                 }
+            }
+            else
+            {
+                treeViewItem.IsSelected = true;
             }
         }
 
