@@ -46,7 +46,7 @@ namespace Visualization.App.View.Helper.MarkupExtensions
         /// Produces one value/description pair per enum value, in the order Enum.GetValues returns
         /// them, for use as an ItemsSource.
         /// </summary>
-        public override object ProvideValue(IServiceProvider serviceProvider) => System.Enum.GetValues(EnumType)
+        public override object ProvideValue(IServiceProvider serviceProvider) => System.Enum.GetValues(UnderlyingEnumType)
                 .Cast<object>()
                 .Select(enumValue => new EnumerationMember { Value = enumValue, Description = GetDescription(enumValue) })
                 .ToArray();
@@ -58,13 +58,13 @@ namespace Visualization.App.View.Helper.MarkupExtensions
         /// </summary>
         private string GetDescription(object enumValue)
         {
-            if (EnumType.GetField(enumValue.ToString())?.GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault() is DescriptionAttribute attribute)
+            if (UnderlyingEnumType.GetField(enumValue.ToString())?.GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault() is DescriptionAttribute attribute)
             {
                 return attribute.Description;
             }
             // Requires an ILanguageManager registered in SimpleIoc before XAML using this
             // extension is loaded.
-            var str = SimpleIoc.Default.GetInstance<ILanguageManager>().GetString("ENUM_" + EnumType.Name.ToUpperInvariant() + "_" + enumValue.ToString()?.ToUpperInvariant());
+            var str = SimpleIoc.Default.GetInstance<ILanguageManager>().GetString("ENUM_" + UnderlyingEnumType.Name.ToUpperInvariant() + "_" + enumValue.ToString()?.ToUpperInvariant());
             if (!string.IsNullOrEmpty(str))
             {
                 return str;
@@ -72,6 +72,8 @@ namespace Visualization.App.View.Helper.MarkupExtensions
 
             return enumValue.ToString();
         }
+
+        private System.Type UnderlyingEnumType => Nullable.GetUnderlyingType(EnumType) ?? EnumType;
 
         public class EnumerationMember
         {
