@@ -150,6 +150,24 @@ internal class DoubleConverter : IValueConverter
 			return (UInt128)doubleValue;
 		}
 
+		if (targetType == typeof(short))
+		{
+			if (doubleValue > short.MaxValue)
+				return short.MaxValue;
+			if (doubleValue < short.MinValue)
+				return short.MinValue;
+			return System.Convert.ToInt16(doubleValue);
+		}
+
+		if (targetType == typeof(ushort))
+		{
+			if (doubleValue > ushort.MaxValue)
+				return ushort.MaxValue;
+			if (doubleValue < 0.0d)
+				return (ushort)0;
+			return System.Convert.ToUInt16(doubleValue);
+		}
+
 		Logger.Default().Error($"[{nameof(DoubleConverter)}.{nameof(ConvertBack)}] Cannot convert value to target type '{targetType.Name}'");
 		// The boxed int 0 may not match the target type.
 		return 0;
