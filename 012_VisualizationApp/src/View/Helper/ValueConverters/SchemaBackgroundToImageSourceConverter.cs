@@ -121,6 +121,14 @@ namespace Visualization.App.View.Helper.ValueConverters
             {
                 return true;
             }
+            // Types that load images, media, fonts or shaders from a URI are not allowed.
+            if (type == typeof(ImageBrush) || type == typeof(ImageDrawing) || type == typeof(VideoDrawing) ||
+                type == typeof(MediaPlayer) || type == typeof(MediaTimeline) || type == typeof(GlyphTypeface) ||
+                type == typeof(System.Windows.Media.Effects.PixelShader) ||
+                (typeof(ImageSource).IsAssignableFrom(type) && type != typeof(DrawingImage)))
+            {
+                return false;
+            }
             string? ns = type.Namespace;
             // Apart from the above, only types in System.Windows.Media and its sub-namespaces of
             // that assembly are allowed.
