@@ -77,13 +77,20 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             var vm = new ConnectionsMainDialogViewModel(this, this._tabHostTarget, this._commandLineArguments);
 
             // Runs the whole root stage in the background so this method returns at once; the
-            // wizard's own completion is set only after the root stage completes and has been
-            // popped.
+            // wizard's own completion is set after the root stage completes and has been
+            // popped, or with the exception if a stage fails.
             TaskUtilities.FireAndForgetSafeAsync(Task.Run((Func<Task>)(async () => 
                             {
-                                var result = await PushNextStageAsync(vm).ConfigureAwait(true);
+                                try
+                                {
+                                    var result = await PushNextStageAsync(vm).ConfigureAwait(true);
 
-                                this.Completion.TrySetResult(result);
+                                    this.Completion.TrySetResult(result);
+                                }
+                                catch (Exception exc)
+                                {
+                                    this.Completion.TrySetException(exc);
+                                }
                             })));
 
             return Task.CompletedTask;
