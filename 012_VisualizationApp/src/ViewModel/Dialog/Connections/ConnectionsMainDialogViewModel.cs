@@ -414,6 +414,15 @@ internal class ConnectionsMainDialogViewModel : AbstractDialogViewModel, IDispos
             favoriteConnections.Add(connectionEntryViewModel);
         }
 
+        // Entries of the old lists are dropped from the selection, as they are no longer shown.
+        foreach (ConnectionEntryViewModel oldEntry in this._favoriteConnections.Concat(this._recentConnections))
+        {
+            this.SelectedConnections.Remove(oldEntry);
+        }
+
+        this.RaisePropertyChanged(nameof(this.SelectedConnections));
+        this.IsConnectionSelected = this.SelectedConnections.IsNotEmpty();
+
         // Assigning new lists runs the property setters, which resubscribe ListUpdateNeeded on
         // every entry.
         this.FavoriteConnections = favoriteConnections.ToList();
