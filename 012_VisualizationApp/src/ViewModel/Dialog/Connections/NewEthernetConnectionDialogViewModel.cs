@@ -506,18 +506,20 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             {
                 NetworkPortNumber = port;
                 NetworkPortNumberInput = port.ToString(CultureInfo.InvariantCulture);
+                DirectPortNumber = port;
+                DirectPortNumberInput = port.ToString(CultureInfo.InvariantCulture);
             }
 
             switch (ConnectionType)
             {
                 case ConnectionType.LegacyOverEthernet:
                 case ConnectionType.IpOverNetwork:
-                    // The same restored hostname or address goes into whichever field the saved
-                    // mode shows; a hostname wins over the IP address.
+                    // The network field takes the restored hostname, which wins over the IP
+                    // address; the direct field takes only the IP address.
                     NetworkHostnameOrIpAddress = !string.IsNullOrEmpty(hostname) ? hostname : ip?.ToString() ?? string.Empty;
                     break;
                 case ConnectionType.IpDirect:
-                    DirectIpAddress = !string.IsNullOrEmpty(hostname) ? hostname : ip?.ToString() ?? string.Empty;
+                    DirectIpAddress = ip?.ToString() ?? string.Empty;
                     break;
                 default:
                     // Only the three ethernet modes can be restored; any other stored mode throws
@@ -545,14 +547,15 @@ namespace Visualization.App.ViewModel.Dialog.Connections
                             case UriHostNameType.Basic:
                                 return;
                             case UriHostNameType.Dns:
-                                // Only the field matching the input kind is written; the other of
-                                // Hostname and DeviceIpAddress keeps its old value.
+                                // A name writes only Hostname and DeviceIpAddress keeps its old
+                                // value; an address clears Hostname, because
                                 // RestoreSettings prefers Hostname when it is not empty.
                                 _connectionSettings.Hostname = NetworkHostnameOrIpAddress;
                                 break;
                             case UriHostNameType.IPv4:
                             case UriHostNameType.IPv6:
                                 _connectionSettings.DeviceIpAddress = ParseIpAddress(NetworkHostnameOrIpAddress);
+                                _connectionSettings.Hostname = string.Empty;
                                 break;
                             default:
                                 throw new InvalidOperationException($"Address type ({hostnameType}) not supported for serial over ethernet connections!");
