@@ -183,10 +183,12 @@ namespace Visualization.App.ViewModel.Dialog.Fdb
                     break;
             }
 
-            // Recomputed on every validated property, so the flag reflects only the property just
-            // checked plus the CustomerId presence rule; an empty CustomerId is not an error
+            // Recomputed on every validated property, so the flag reflects both fields plus the
+            // CustomerId presence rule; an empty CustomerId is not an error
             // message but still keeps the request disabled.
-            AreAllFieldsValid = areAllFieldsValid && !string.IsNullOrWhiteSpace(CustomerId);
+            AreAllFieldsValid = areAllFieldsValid && !string.IsNullOrWhiteSpace(CustomerId)
+                && long.TryParse(CustomerId, out _)
+                && (string.IsNullOrWhiteSpace(FacilityId) || long.TryParse(FacilityId, out _));
 
             return result;
         }
