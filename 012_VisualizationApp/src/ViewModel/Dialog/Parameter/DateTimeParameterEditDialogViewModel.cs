@@ -318,7 +318,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                                               string valueId)
         {
             // The offset is taken from EditableValue's kind, which for values converted with
-            // ToLocalTime is local time.
+            // LocalDateTime is local time.
             return new DateTimeValue(valueId,
                                      DateTime.Now,
                                      new DateTimeOffset(EditableValue),
@@ -358,7 +358,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             switch (value)
             {
                 case DateTimeValue dateTimeValue:
-                    return dateTimeValue.Value.DateTime.ToLocalTime();
+                    return dateTimeValue.Value.LocalDateTime;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(value),
                                                           $"Value type '{value?.GetType().Name}' not supported or not implemented" +
@@ -377,7 +377,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
 
              return valueDescriptor switch
                         {
-                            DateTimeValueDescriptor dateTimeValueDescriptor => dateTimeValueDescriptor.DefaultValue.Value.DateTime.ToLocalTime(),
+                            DateTimeValueDescriptor dateTimeValueDescriptor => dateTimeValueDescriptor.DefaultValue.Value.LocalDateTime,
                             _ => throw new ArgumentOutOfRangeException(nameof(valueDescriptor),
                                                                        $"Value descriptor type '{valueDescriptor.GetType().Name}' " +
                                                                        $"not supported or not implemented for a point of time value edit dialog."),
@@ -403,12 +403,12 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
 
                         if (dateTimeValueDescriptor.HasStaticMinValue && dateTimeValueDescriptor.MinValue.TryGet(out var minDateTimeValue))
                         {
-                            minValue = minDateTimeValue.Value.DateTime.ToLocalTime();
+                            minValue = minDateTimeValue.Value.LocalDateTime;
                         }
 
                         if (dateTimeValueDescriptor.HasStaticMaxValue && dateTimeValueDescriptor.MaxValue.TryGet(out var maxDateTimeValue))
                         {
-                            maxValue = maxDateTimeValue.Value.DateTime.ToLocalTime();
+                            maxValue = maxDateTimeValue.Value.LocalDateTime;
                         }
                         break;
                     default:
@@ -429,14 +429,14 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             switch (lowerLimitValue)
             {
                 case DateTimeValue lowerDateTimeValue:
-                    minValue = lowerDateTimeValue.Value.DateTime.ToLocalTime();
+                    minValue = lowerDateTimeValue.Value.LocalDateTime;
                     break;
             }
 
             switch (upperLimitValue)
             {
                 case DateTimeValue upperDateTimeValue:
-                    maxValue = upperDateTimeValue.Value.DateTime.ToLocalTime();
+                    maxValue = upperDateTimeValue.Value.LocalDateTime;
                     break;
             }
         }
@@ -474,10 +474,10 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 case nameof(EditableValueTotalMinutes):
                 {
-                    // Checks the time of day alone against the limits' times of day, so a time can
-                    // be refused even on a date strictly between them.
-                    if (!(EditableValueTotalMinutes >= GetTotalMinutes(MinValue) &&
-                          EditableValueTotalMinutes <= GetTotalMinutes(MaxValue)))
+                    // Checks the time of day against a limit's time of day only on that limit's
+                    // date; dates strictly between the limits accept any time.
+                    if ((EditableValue.Date == MinValue.Date && EditableValueTotalMinutes < GetTotalMinutes(MinValue)) ||
+                        (EditableValue.Date == MaxValue.Date && EditableValueTotalMinutes > GetTotalMinutes(MaxValue)))
                     {
                         message = ViewLocalizationManager.Instance.VALIDATION_INVALID_TIME_RANGE;
                     }
