@@ -224,7 +224,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter.PointArray
 
             // Without a point series there is nothing to select or move, so the events are not
             // registered.
-            if (PlotModel.PointSeries == null)
+            if (PlotModel?.PointSeries == null)
             {
                 Logger.Error("[PointArrayParameterEditDialogViewModel.OnResumeAsync] Point series was null.");
                 return;
