@@ -49,6 +49,13 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                     ExtendedManualInputHint = string.Format(CultureInfo.InvariantCulture, text, "00:00 - 24:00");
                 }
             }
+            else
+            {
+                ManualInputMinValue = DATA_TYPE_MIN_VALUE;
+                ManualInputMaxValue = DATA_TYPE_MAX_VALUE;
+                MinValue = DATA_TYPE_MIN_VALUE;
+                MaxValue = DATA_TYPE_MAX_VALUE;
+            }
 
             // CurrentValue is set before EditableValue so the difference computed in the
             // EditableValue setter starts from the received value.
