@@ -238,17 +238,21 @@ internal class SelectableLineSeries : CustomClippingLineSeries
         var lineSeries = _extraLineSeries;
         if (lineSeries == null)
         {
-            // The List built here is what the else branch casts back; if a DataPoint selection
-            // created the series first, ItemsSource is null and that cast fails.
+            // The List built here is what the else branch reuses; if a DataPoint selection
+            // created the series first, ItemsSource is null and a new List is assigned.
             lineSeries = new SelectedLineSeries(this) { ItemsSource = new List<IDataPointProvider>(1) { selectedPoint } };
             plotModel.Series.Add(lineSeries);
             _extraLineSeries = lineSeries;
         }
         else
         {
-            var list = (List<IDataPointProvider>)lineSeries.ItemsSource!;
-            list.Clear();
-            list.Add(selectedPoint);
+            if (lineSeries.ItemsSource is List<IDataPointProvider> list)
+            {
+                list.Clear();
+                list.Add(selectedPoint);
+            }
+            else
+                lineSeries.ItemsSource = new List<IDataPointProvider>(1) { selectedPoint };
         }
 
         plotModel.InvalidatePlot(true);
