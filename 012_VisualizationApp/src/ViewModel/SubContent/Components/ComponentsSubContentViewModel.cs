@@ -698,7 +698,9 @@ namespace Visualization.App.ViewModel.SubContent.Components
                         }
 
                         // Remove subscriptions which are not subscribed by any component.
-                        List<string> removedSubscriptions = unsubscribeValueIds.Except(subscribeToValueIds).Distinct().ToList();
+                        List<string> removedSubscriptions = unsubscribeValueIds.Except(subscribeToValueIds)
+                            .Except(ComponentValuesList.Where(x => x.IsVisible).SelectMany(x => x.ValueDescriptor.GetAllValueIds()))
+                            .Distinct().ToList();
                         if (removedSubscriptions.Count > 0)
                         {
                             _componentsModel.UpdateValueSubscriptionRemove(_sourceId, this, removedSubscriptions);
@@ -740,25 +742,31 @@ namespace Visualization.App.ViewModel.SubContent.Components
 
                 ApplySearchTerm(SearchTerm, items);
 
-                // Unregistering before the swap stops updates for the previous node's ids.
-                // Registration is renewed below only if the new node has ids to watch.
-                _componentsModel.UnregisterFromValueChanges(_sourceId, this);
                 lock (_componentValuesListLock)
                 {
+                    // A rebuild for a node that is no longer selected is dropped.
+                    if (!ReferenceEquals(_selectedSubComponentEntry, selectedMenuNode))
+                    {
+                        return;
+                    }
+
+                    // Unregistering before the swap stops updates for the previous node's ids.
+                    // Registration is renewed below only if the new node has ids to watch.
+                    _componentsModel.UnregisterFromValueChanges(_sourceId, this);
                     ComponentValuesList.ReplaceRange(items);
-                }
 
-                // Writeable and hidden values are not subscribed. Duplicate ids shared by several
-                // values are requested once.
-                List<string> valueIds = items
-                    .Where(x => x.ValueDescriptor.ValueCategory != ValueCategory.Writeable)
-                    .Where(x => x.IsVisible)
-                    .SelectMany(x => x.ValueDescriptor.GetAllValueIds()).Distinct().ToList();
+                    // Writeable and hidden values are not subscribed. Duplicate ids shared by several
+                    // values are requested once.
+                    List<string> valueIds = items
+                        .Where(x => x.ValueDescriptor.ValueCategory != ValueCategory.Writeable)
+                        .Where(x => x.IsVisible)
+                        .SelectMany(x => x.ValueDescriptor.GetAllValueIds()).Distinct().ToList();
 
-                if (valueIds.Count > 0)
-                {
-                    _componentsModel.RegisterForValueChanges(_sourceId, this);
-                    _componentsModel.UpdateValueSubscriptionAdd(_sourceId, this, valueIds);
+                    if (valueIds.Count > 0)
+                    {
+                        _componentsModel.RegisterForValueChanges(_sourceId, this);
+                        _componentsModel.UpdateValueSubscriptionAdd(_sourceId, this, valueIds);
+                    }
                 }
             });
         }
