@@ -601,8 +601,12 @@ internal class SchemaPageViewModel : AbstractPageViewModel, IExtendedLifecycleVi
                 {
                     CreateArtificialMenuForTopLevelValues = true,
                 };
-                collections.Add(await factory.CreateComponentCollectionViewModelAsync(ComponentsUseCase.SchemaItemEditor,
-                    sourceId, dataSourceManager.GetSourceName(sourceId), sourceId == ownSourceId).ConfigureAwait(false));
+                ComponentsCollectionViewModel? collection = await factory.CreateComponentCollectionViewModelAsync(ComponentsUseCase.SchemaItemEditor,
+                    sourceId, dataSourceManager.GetSourceName(sourceId), sourceId == ownSourceId).ConfigureAwait(false);
+                if (collection is not null)
+                {
+                    collections.Add(collection);
+                }
             }
 
             _pageHost.ReplaceAvailableValues(collections, doSaveViewState: true);

@@ -107,6 +107,10 @@ namespace Visualization.App.ViewModel.SubContent.Components.Factory
 
             IReadOnlyList<ComponentRootItemViewModel> viewModels =
                 await CreateComponentViewModelsAsync(useCase).ConfigureAwait(false);
+            if (viewModels == null)
+            {
+                return null;
+            }
 
             var result = new ComponentsCollectionViewModel(sourceId, viewModels, dataSourceName)
             {
