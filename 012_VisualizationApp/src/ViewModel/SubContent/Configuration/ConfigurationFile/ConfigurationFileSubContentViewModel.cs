@@ -46,6 +46,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
         private bool _isDisposed;
 
         private readonly ISystemConfiguration.ConfigurationType _configurationType;
+        private readonly BoilerControllerType _controllerType = BoilerControllerType.K;
         private readonly ConfigurationTransferViewModel _transferViewModel;
 
         private readonly object _configurationEntriesLock = new object();
@@ -178,6 +179,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                 case BoilerControllerType.E:
                     _configurationType = ISystemConfiguration.ConfigurationType.IbnConfiguration;
                     DoesSupportSetConfigurationRequest = false;
+                    _controllerType = BoilerControllerType.E;
                     break;
 
                 case BoilerControllerType.K:
@@ -240,7 +242,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                         { entryFileViewModel.Add(ibnEntry); }
                     }
                 }
-                ISystemConfiguration configuration = new IbnConfiguration(entryFileViewModel, BoilerControllerType.K);
+                ISystemConfiguration configuration = new IbnConfiguration(entryFileViewModel, _controllerType);
                 var fileHeader = await GetFileHeaderInformationAsync(_configurationType).ConfigureAwait(false);
                 return (configuration, fileHeader);
             });
