@@ -302,10 +302,10 @@ namespace Visualization.App.ViewModel.SubContent.Configuration
                 _configurationFileViewModel = null;
             }
 
-            // The OPC settings view model is destroyed but stays referenced, and a later
-            // navigation to it would call its OnCreate again. The operator data view model is
-            // neither destroyed nor cleared here.
+            // The OPC settings view model is destroyed and cleared, so a later navigation to it
+            // creates a new one. The operator data view model is neither destroyed nor cleared here.
             await _opcSettingsViewModel.OnDestroyIfNotNullAsync().ConfigureAwait(false);
+            _opcSettingsViewModel = null;
 
             _factoryResetViewModel = null; // No need to destroy, as it has no purpose outside of this menu
         }
@@ -525,11 +525,13 @@ namespace Visualization.App.ViewModel.SubContent.Configuration
             }
             else
             {
-                _opcSettingsViewModel ??= new(TabSourceInfo, _savedInstanceBundle, NavigationController, BusyController);
-                // This runs on every navigation to this menu, not only when the view model is
-                // first created, so OnCreateIfNotNullAsync is called again on each return to the
-                // OPC settings.
-                await _opcSettingsViewModel.OnCreateIfNotNullAsync().ConfigureAwait(false);
+                // OnCreateIfNotNullAsync runs only when the view model is first created, not on
+                // each return to the OPC settings.
+                if (_opcSettingsViewModel == null)
+                {
+                    _opcSettingsViewModel = new(TabSourceInfo, _savedInstanceBundle, NavigationController, BusyController);
+                    await _opcSettingsViewModel.OnCreateIfNotNullAsync().ConfigureAwait(false);
+                }
 
                 SelectedSubMenuViewModel = _opcSettingsViewModel;
             }
