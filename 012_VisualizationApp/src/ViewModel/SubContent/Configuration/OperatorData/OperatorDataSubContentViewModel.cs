@@ -42,9 +42,10 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.OperatorData
         {
             if (tabSourceInfo.SourceType == DataSourceType.ActiveSource)
             {
-                // May return null if the connection is gone; the constructor then passes that to
-                // the model lookup.
-                return SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(tabSourceInfo.SourceId);
+                // A connection that is gone fails here with a clear error, as the editor cannot be
+                // built without one.
+                return SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(tabSourceInfo.SourceId)
+                    ?? throw new ArgumentException("Could not resolve connection for the given ID!", nameof(tabSourceInfo));
             }
             else
             {
