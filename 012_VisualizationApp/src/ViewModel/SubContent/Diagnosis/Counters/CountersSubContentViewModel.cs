@@ -202,6 +202,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
             }
 
             SimpleIoc.Default.GetInstance<IComponentsModel>().OnComponentsReloaded -= OnComponentsReloaded;
+            _connection.DataService.UnregisterObserver(this);
 
             return Task.CompletedTask;
         }
