@@ -478,9 +478,18 @@ internal class ErrorsSubContentViewModel : TabSubContentViewModel, IExtendedLife
                 {
                     Logger.Info($"[{nameof(AcknowledgeErrorCommand)}] Error: {errorEntry}");
 
-                    var response = await SimpleIoc.Default
+                    var connection = SimpleIoc.Default
                         .GetInstance<IBoilerConnectionsManager>()
-                        .GetConnection(TabSourceInfo.SourceId)
+                        .GetConnection(TabSourceInfo.SourceId);
+                    if (connection == null)
+                    {
+                        Logger.Error($"[{nameof(AcknowledgeErrorCommand)}] No connection available for source.");
+                        okOrCancelDialogVm.ApplyResponse(new AcknowledgeErrorResponse(Communication.Common.Api.Requests.ResponseState.StatusCode.ConnectionClosed) { Severity = Severity.Error },
+                            ViewLocalizationManager.Instance.DIAG_ACKNOWLEDGE_ERROR_SUCCESS);
+                        return;
+                    }
+
+                    var response = await connection
                         .AcknowledgeErrorAsync(new AcknowledgeErrorRequest(errorEntry.Key, ct))
                         .ConfigureAwait(true);
 
