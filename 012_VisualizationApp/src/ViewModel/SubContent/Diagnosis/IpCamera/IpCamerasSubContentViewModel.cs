@@ -434,7 +434,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.IpCamera
 				dialog.YesButtonText = localizer.TXT_APPEND;
 				dialog.NoButtonText = localizer.TXT_REPLACE;
 
-				if (await DialogController.ShowDialogAsync(dialog) == DialogResult.Yes)
+				if (await DialogController.ShowDialogAsync(dialog) == DialogResult.No)
 				{
 					replace = true;
 				}
