@@ -11,6 +11,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Data;
 using System.Windows.Threading;
@@ -32,6 +33,8 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
         public override string PageId { get; } = nameof(DashboardPageViewModel);
         
         private readonly object _componentViewModelsLock = new object();
+        private readonly SemaphoreSlim _reloadSemaphore = new SemaphoreSlim(1, 1);
+        private volatile bool _isActive;
         public RangedObservableCollection<DashboardPageComponentItemViewModel> ComponentViewModels { get; } = new RangedObservableCollection<DashboardPageComponentItemViewModel>();
 
         public DashboardPageViewModel(INavigationController navigationController, IBusyController busyController, Bundle savedInstance, string connectionId)
@@ -63,6 +66,7 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
             LogOnResume();
             // Components are loaded before the change events are subscribed, so a reload cannot
             // run against an unloaded page.
+            _isActive = true;
             await ReloadComponentsAsync().ConfigureAwait(true);
             SubscribeForVisibilityChanges(_connectionId, true);
         }
@@ -71,15 +75,24 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
         {
             LogOnSuspend();
             // Unsubscribing first keeps reloads from starting while the tiles are being suspended.
+            _isActive = false;
             SubscribeForVisibilityChanges(_connectionId, false);
-            List<DashboardPageComponentItemViewModel> componentViewModels;
-            lock (_componentViewModelsLock)
+            await _reloadSemaphore.WaitAsync().ConfigureAwait(true);
+            try
             {
-                // A snapshot is taken so the tiles can be suspended outside the lock.
-                componentViewModels = ComponentViewModels.ToList();
-            }
+                List<DashboardPageComponentItemViewModel> componentViewModels;
+                lock (_componentViewModelsLock)
+                {
+                    // A snapshot is taken so the tiles can be suspended outside the lock.
+                    componentViewModels = ComponentViewModels.ToList();
+                }
 
-            await Task.WhenAll(componentViewModels.Select(x => x.OnSuspendAsync())).ConfigureAwait(true);
+                await Task.WhenAll(componentViewModels.Select(x => x.OnSuspendAsync())).ConfigureAwait(true);
+            }
+            finally
+            {
+                _reloadSemaphore.Release();
+            }
         }
 
         public override PageType PageType => PageType.Dashboard;
@@ -93,28 +106,41 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
         /// </summary>
         private async Task ReloadComponentsAsync()
         {
-            IReadOnlyList<Component> visibleComponents = await GetVisibleComponentsAsync().ConfigureAwait(false);
-            List<DashboardPageComponentItemViewModel> componentViewModels =
-                visibleComponents?.Select(c => new DashboardPageComponentItemViewModel(_connectionId, c, _cacheKey)).ToList() ??
-                new List<DashboardPageComponentItemViewModel>(0);
-
-            List<DashboardPageComponentItemViewModel> currentlyVisible;
-            lock (_componentViewModelsLock)
+            await _reloadSemaphore.WaitAsync().ConfigureAwait(true);
+            try
             {
-                currentlyVisible = ComponentViewModels.ToList();
-                ComponentViewModels.ReplaceRange(componentViewModels);
+                if (!_isActive)
+                {
+                    return;
+                }
+
+                IReadOnlyList<Component> visibleComponents = await GetVisibleComponentsAsync().ConfigureAwait(false);
+                List<DashboardPageComponentItemViewModel> componentViewModels =
+                    visibleComponents?.Select(c => new DashboardPageComponentItemViewModel(_connectionId, c, _cacheKey)).ToList() ??
+                    new List<DashboardPageComponentItemViewModel>(0);
+
+                List<DashboardPageComponentItemViewModel> currentlyVisible;
+                lock (_componentViewModelsLock)
+                {
+                    currentlyVisible = ComponentViewModels.ToList();
+                    ComponentViewModels.ReplaceRange(componentViewModels);
+                }
+
+                // Stop events for vanished components.
+                foreach (DashboardPageComponentItemViewModel c in currentlyVisible)
+                {
+                    await c.OnSuspendAsync().ConfigureAwait(true);
+                }
+
+                // Start events for new components.
+                foreach (DashboardPageComponentItemViewModel c in componentViewModels)
+                {
+                    await c.OnResumeAsync().ConfigureAwait(true);
+                }
             }
-
-            // Stop events for vanished components.
-            foreach (DashboardPageComponentItemViewModel c in currentlyVisible)
+            finally
             {
-                await c.OnSuspendAsync().ConfigureAwait(true);
-            }
-
-            // Start events for new components.
-            foreach (DashboardPageComponentItemViewModel c in componentViewModels)
-            {
-                await c.OnResumeAsync().ConfigureAwait(true);
+                _reloadSemaphore.Release();
             }
         }
 
