@@ -76,10 +76,12 @@ internal class SchemaSelectionItemViewModel : AbstractComponentValueViewModel
 
         switch (this.ValueDescriptor.DescriptorType)
         {
-            // Extracted bits get threshold settings but keep the Unknown value type.
+            // Extracted bits get threshold settings and the Integer value type.
             case DescriptorType.ExtractedBit:
                 formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.AboveThreshold));
                 formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.BelowThreshold));
+
+                valueType = ValueType.Integer;
                 break;
 
             case DescriptorType.BitField8:
