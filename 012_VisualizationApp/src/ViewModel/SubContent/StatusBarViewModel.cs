@@ -304,10 +304,11 @@ internal class StatusBarViewModel :
 
         var cacheKey = conn.CacheKey;
         // Each wrap gets a new ValueAndDescriptor, so BoilerStatusValue always raises a change,
-        // while BoilerPlantStatusValue raises none here.
+        // while BoilerPlantStatusValue's change is raised by hand.
         BoilerPlantStatusValue = statusInfo?.BoilerPlantStatusValue is null
             ? null
             : new ValueAndDescriptor(statusInfo.BoilerPlantStatusValue, cacheKey);
+        RaisePropertyChanged(nameof(BoilerPlantStatusValue));
         BoilerStatusValue = statusInfo?.BoilerStatusValue is null
             ? null
             : new ValueAndDescriptor(statusInfo.BoilerStatusValue, cacheKey);
@@ -353,6 +354,12 @@ internal class StatusBarViewModel :
     {
         // Perform an initial update of the connection UpTime...
         UpdateConnectionUpDaysAndUpTime(ts);
+
+        if (_upTimeTimer is not null)
+        {
+            _upTimeTimer.Elapsed -= UpTimeTimerOnElapsed;
+            _upTimeTimer.Dispose();
+        }
 
         // Initialize timer object...
         _upTimeTimer = new Timer(TimeSpan.FromSeconds(1).TotalMilliseconds);
