@@ -374,11 +374,9 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem.OxyPlot
 
             lock (this.OxyPlotModel.SyncRoot)
             {
-                // If the id is already present, the existing entry is kept but the new series is
-                // still added to the model, so both end up in Series while only the old one is in
-                // the dictionary.
-                if (!this._trendLines.ContainsKey(lineSeries.LineId) &&
-                    !this._trendLines.TryAdd(lineSeries.LineId, lineSeries))
+                // If the id is already present, the existing entry is kept and the new series is
+                // not added to the model.
+                if (!this._trendLines.TryAdd(lineSeries.LineId, lineSeries))
                 {
                     _logger.Error("Failed to add trend line configuration to current used configurations!");
                     return;
