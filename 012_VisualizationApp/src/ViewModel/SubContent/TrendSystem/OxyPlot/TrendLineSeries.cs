@@ -367,9 +367,8 @@ internal sealed class TrendLineSeries : LineSeries
 
     private int UpdateDataPointModeInclined(ref ReadOnlySpan<TrendLineValue> update, int lastValidPointIndexBefore, bool doFillStringBuffer = false)
     {
-        // Returns 0 and not -1 for an empty update, so a later read treats slot 0 (Undefined) as
-        // valid.
-        int lastValidPointIndex = 0;
+        // Returns -1 for an empty update, so a later read treats no slot as valid.
+        int lastValidPointIndex = -1;
 
         for (int i = 0; i < _points.Length; i++)
         {
@@ -414,7 +413,7 @@ internal sealed class TrendLineSeries : LineSeries
 
     private int UpdateDataPointsModePerpendicular(ref ReadOnlySpan<TrendLineValue> update, int lastValidPointIndexBefore, bool doFillStringBuffer = false)
     {
-        int lastValidPointIndex = 0;
+        int lastValidPointIndex = -1;
 
         // sink walks the update, source counts the extra corner points inserted so far; sink +
         // source is the buffer slot. Example: values 1,1,5 at t0,t1,t2 become
