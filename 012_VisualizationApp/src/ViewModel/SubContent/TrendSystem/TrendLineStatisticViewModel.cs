@@ -275,10 +275,10 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
             // Each field is compared before the item is replaced, so only the texts that changed
             // raise notifications. The object cast compares boxed values; when there is no
             // previous item, the result is true and everything is notified.
-            bool notifyMin = _overallStatisticItem?.Minimum.Equals((object)overallStatistic?.Minimum) ?? true;
-            bool notifyMax = _overallStatisticItem?.Maximum.Equals((object)overallStatistic?.Maximum) ?? true;
-            bool notifyAverage = _overallStatisticItem?.Average.Equals((object)overallStatistic?.Average) ?? true;
-            bool notifyLatestValue = _overallStatisticItem?.LatestValue.Equals((object)overallStatistic?.LatestValue) ?? true;
+            bool notifyMin = !(_overallStatisticItem?.Minimum.Equals((object)overallStatistic?.Minimum) ?? false);
+            bool notifyMax = !(_overallStatisticItem?.Maximum.Equals((object)overallStatistic?.Maximum) ?? false);
+            bool notifyAverage = !(_overallStatisticItem?.Average.Equals((object)overallStatistic?.Average) ?? false);
+            bool notifyLatestValue = !(_overallStatisticItem?.LatestValue.Equals((object)overallStatistic?.LatestValue) ?? false);
             _overallStatisticItem = overallStatistic;
 
             if (notifyAverage) RaisePropertyChanged(nameof(TotalAverageString));
