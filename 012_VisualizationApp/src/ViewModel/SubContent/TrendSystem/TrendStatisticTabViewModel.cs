@@ -946,7 +946,7 @@ internal sealed class TrendStatisticTabViewModel : BaseViewModel, IDisposable, I
                 Logger.Warn("Available trend values list was null.");
                 result = new Dictionary<string, IReadOnlyList<Component>>(0);
             }
-            else if (IsMultiSourceEnabled)
+            else if (IsMultiSourceAvailable && IsMultiSourceEnabled)
             {
                 // An immutable copy is returned so the rebuild works on a stable snapshot if the
                 // values are replaced meanwhile.
