@@ -622,8 +622,8 @@ internal class TrendSystemSubContentViewModel
             {
                 int removedIndex = StatisticTabViewModels.IndexOf(removeTabViewModel);
                 // IndexOf is taken while the removed tab is still in the list; at index 0
-                // FirstOrDefault may return the removed tab itself, whose removal follows below.
-                SelectedStatisticTab = removedIndex >= 1 ? StatisticTabViewModels[removedIndex - 1] : StatisticTabViewModels.FirstOrDefault();
+                // the first other tab is selected, and the removal follows below.
+                SelectedStatisticTab = removedIndex >= 1 ? StatisticTabViewModels[removedIndex - 1] : StatisticTabViewModels.FirstOrDefault(x => x != removeTabViewModel);
             }
         }
         else
