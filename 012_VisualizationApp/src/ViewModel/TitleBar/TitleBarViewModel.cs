@@ -158,6 +158,12 @@ namespace Visualization.App.ViewModel.TitleBar
             IAutoTrendExportManager trendExportManager = SimpleIoc.Default.GetInstance<IAutoTrendExportManager>();
             trendExportManager.OnAutoExportStateChanged -= AutoExportManagerOnAutoExportStateChanged;
 
+            lock (_internalExportStatesLock)
+            {
+                _internalExportStates.Clear();
+                UpdateOverallAutoExportState();
+            }
+
             // The items are copied under the lock and suspended outside it, because awaiting
             // inside a lock statement is not allowed.
             await ExecuteOnUiThreadAsync(async () =>
@@ -167,6 +173,7 @@ namespace Visualization.App.ViewModel.TitleBar
                 lock (_autoExportStatesLock)
                 {
                     modelsToSuspend = AutoExportStates.ToList();
+                    AutoExportStates.Clear();
                 }
 
                 foreach (var viewModel in modelsToSuspend)
