@@ -53,7 +53,7 @@ public class PointOfTimeValue : AbstractValue<int>, IEquatable<PointOfTimeValue>
       return true;
     }
 
-    return Value.Equals(other.Value);
+    return this.Timestamp == other.Timestamp && EqualsValueMembers(other);
   }
 
   [MethodImpl(MethodImplOptions.AggressiveInlining)]
