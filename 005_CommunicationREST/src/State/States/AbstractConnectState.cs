@@ -1189,7 +1189,7 @@ namespace Communication.REST.State.States
 				if ((currentModelApiDataParser != null) && (currentModelApiDataParser != modelApiDtoConverter))
 				{
 					Logger.Info(
-						$"[{GetType().Name}.{nameof(InitializeModelApiProtocol)}] Switching data parser version from {currentModelApiDataParser.Version.ToString(3) ?? "-"} to {modelApiDtoConverter.Version.ToString(3)}"
+						$"[{GetType().Name}.{nameof(InitializeModelApiProtocol)}] Switching data parser version from {currentModelApiDataParser.Version.ToString(currentModelApiDataParser.Version.Build >= 0 ? 3 : 2) ?? "-"} to {modelApiDtoConverter.Version.ToString(modelApiDtoConverter.Version.Build >= 0 ? 3 : 2)}"
 					);
 
 					currentModelApi.DtoConverter = modelApiDtoConverter;
@@ -1234,7 +1234,7 @@ namespace Communication.REST.State.States
 			if (currentModelApiDataParser != null)
 			{
 				Logger.Info(
-					$"[{GetType().Name}.{nameof(InitializeModelApiDtoConverterAsync)}] Switching from version {currentModelApiDataParser.Version.ToString(3) ?? "-"} to {version.ToString(3)}"
+					$"[{GetType().Name}.{nameof(InitializeModelApiDtoConverterAsync)}] Switching from version {currentModelApiDataParser.Version.ToString(currentModelApiDataParser.Version.Build >= 0 ? 3 : 2) ?? "-"} to {version.ToString(version.Build >= 0 ? 3 : 2)}"
 				);
 			}
 
