@@ -28,7 +28,6 @@ namespace Communication.REST.ModelApi.Data.v1_1_2.Generated.UiStructure {
         /// </summary>
         [Newtonsoft.Json.JsonProperty("Severity", Required = Newtonsoft.Json.Required.Always)]
         [System.ComponentModel.DataAnnotations.Required(AllowEmptyStrings = true)]
-        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public FacilityErrorItemSeverity Severity { get; set; }
         
         /// <summary>
@@ -36,7 +35,6 @@ namespace Communication.REST.ModelApi.Data.v1_1_2.Generated.UiStructure {
         /// </summary>
         [Newtonsoft.Json.JsonProperty("State", Required = Newtonsoft.Json.Required.Always)]
         [System.ComponentModel.DataAnnotations.Required(AllowEmptyStrings = true)]
-        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public FacilityErrorItemState State { get; set; }
         
         /// <summary>
