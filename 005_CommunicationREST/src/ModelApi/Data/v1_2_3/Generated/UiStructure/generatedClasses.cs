@@ -74,12 +74,10 @@ namespace Communication.REST.ModelApi.Data.v1_2_3.Generated.UiStructure {
         
         [Newtonsoft.Json.JsonPropertyAttribute("Severity", Required=Newtonsoft.Json.Required.Always)]
         [System.ComponentModel.DataAnnotations.Required(AllowEmptyStrings=true)]
-        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public FacilityErrorItemSeverity Severity { get; set; }
         
         [Newtonsoft.Json.JsonPropertyAttribute("State", Required=Newtonsoft.Json.Required.Always)]
         [System.ComponentModel.DataAnnotations.Required(AllowEmptyStrings=true)]
-        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public FacilityErrorItemState State { get; set; }
         
         [Newtonsoft.Json.JsonPropertyAttribute("Acknowledged", Required=Newtonsoft.Json.Required.Always)]
