@@ -152,6 +152,7 @@ internal class SystemConfigurationModel : AbstractMultiSourceModel, ISystemConfi
             importer = fileEnding switch
             {
                 ".IBN" => new IbnFileImporter(),
+                ".CFG" => new IbnFileImporter(),
                 ".IBNZ" => new IbnZipArchiveImporter(filePath),
                 _ => throw new NotSupportedException($"File type {fileEnding} is not supported!"),
             };
