@@ -454,9 +454,10 @@ namespace Visualization.App.View.Controls
         {
             if (!(sender is TextBox textBox)) return;
 
-            // Focus jumps to the next element once the box is full and the caret is at its end.
+            // Focus jumps to the next element once a digit key fills the box and the caret is at its end.
             // For example, after typing "09" in the hours box, focus moves on to the minutes.
-            if (textBox.MaxLength == textBox.Text.Length && textBox.CaretIndex == textBox.Text.Length)
+            bool isDigitKey = (e.Key >= Key.D0 && e.Key <= Key.D9) || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9);
+            if (isDigitKey && textBox.MaxLength == textBox.Text.Length && textBox.CaretIndex == textBox.Text.Length)
             {
                 var keyboardFocusedElement = e.OriginalSource as FrameworkElement;
                 e.Handled = true;
