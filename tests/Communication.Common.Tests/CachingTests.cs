@@ -83,5 +83,19 @@ namespace Communication.Common.Tests
             Assert.False(reader.Exists("items"));
             Assert.False(reader.Get("items", out List<IValueDescriptor> _));
         }
+
+        [Fact]
+        public void TreeNodeWithNullValueRoundTrips()
+        {
+            var tree = new TreeNode<IValueDescriptor>(null);
+            tree.AddChild(new BooleanValueDescriptor("on", true));
+            var options = JsonCacheFileHandler.CreateSerializerOptionsForComponentMenuTrees(out var context, 2048);
+            var handler = new JsonCacheFileHandler(options, context);
+
+            Assert.True(handler.TrySerialize(_directory, "tree.jcache", tree));
+            Assert.True(handler.TryDeserialize(_directory, "tree.jcache", out TreeNode<IValueDescriptor> read));
+            Assert.Null(read.Value);
+            Assert.IsType<BooleanValueDescriptor>(Assert.Single(read.Children).Value);
+        }
     }
 }
