@@ -97,5 +97,13 @@ namespace Communication.Common.Tests
             Assert.Null(read.Value);
             Assert.IsType<BooleanValueDescriptor>(Assert.Single(read.Children).Value);
         }
+
+        [Fact]
+        public void CacheManagerSetWithNullValueReturnsFalse()
+        {
+            using var cache = new CacheManager("nulls", new CacheItemPolicy());
+
+            Assert.False(cache.Set("key", null));
+        }
     }
 }
