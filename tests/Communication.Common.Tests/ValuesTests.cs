@@ -31,5 +31,14 @@ namespace Communication.Common.Tests
             Assert.Equal(5, ((FloatValue)min).Value);
             Assert.Equal(70, ((FloatValue)max).Value);
         }
+
+        [Fact]
+        public void EqualPointArrayValuesAreFoundInASet()
+        {
+            var now = DateTime.Now;
+            var set = new HashSet<PointArrayValue> { new("curve", now, new[] { new Point(1, 2) }, false) };
+
+            Assert.True(set.Contains(new PointArrayValue("curve", now, new[] { new Point(1, 2) }, false)));
+        }
     }
 }
