@@ -87,5 +87,22 @@ namespace Communicator.Tests
             running.Release.Set();
             Assert.True(ActionManager.Instance.RemoveAction(tag));
         }
+
+        [Fact]
+        public void SameCommandExecutedTwiceIsAnsweredTwice()
+        {
+            var tag = Guid.NewGuid().ToString();
+            var request = new GatedRequest();
+            request.Release.Set();
+            var answers = 0;
+            var command = new RequestCommand(RequestCommand.RunType.NonBlocking, request, _ => Interlocked.Increment(ref answers), tag);
+
+            command.Execute();
+            WaitFor(() => answers == 1);
+            command.Execute();
+
+            WaitFor(() => answers == 2);
+            Assert.True(ActionManager.Instance.RemoveAction(tag));
+        }
     }
 }
