@@ -74,4 +74,10 @@ public class UiStructureTests
 
         Assert.Throws<Communication.REST.Exceptions.TemplateParserException>(() => parser!.ParseUiStructureJson(twin, DateTime.UtcNow, new Dictionary<TextId, string>()));
     }
+
+    [Fact]
+    public async Task TwoPartVersion_GetsItsConverter()
+    {
+        Assert.NotNull(await new ModelApiDtoConverterFactory().GetTemplateParserAsync(new Version(1, 1)));
+    }
 }
