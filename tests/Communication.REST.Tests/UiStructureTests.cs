@@ -80,4 +80,15 @@ public class UiStructureTests
     {
         Assert.NotNull(await new ModelApiDtoConverterFactory().GetTemplateParserAsync(new Version(1, 1)));
     }
+
+    [Fact]
+    public void ErrorItem_WithUnknownSeverityAndState_ReadsAsInvalid()
+    {
+        var item = ModelApi.Data.v1_0_1.Generated.UiStructure.FacilityErrorItem.FromJson("""
+            { "OccurredTimestamp": "2024-05-01T10:00:00Z", "Severity": "NEW", "State": "NEW", "Acknowledged": false, "TextId": "e", "FullQualifiedTextId": "e" }
+            """);
+
+        Assert.Equal(ModelApi.Data.v1_0_1.Generated.UiStructure.FacilityErrorItemSeverity.INVALID, item.Severity);
+        Assert.Equal(ModelApi.Data.v1_0_1.Generated.UiStructure.FacilityErrorItemState.INVALID, item.State);
+    }
 }
