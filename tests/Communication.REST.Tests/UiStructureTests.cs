@@ -91,4 +91,14 @@ public class UiStructureTests
         Assert.Equal(ModelApi.Data.v1_0_1.Generated.UiStructure.FacilityErrorItemSeverity.INVALID, item.Severity);
         Assert.Equal(ModelApi.Data.v1_0_1.Generated.UiStructure.FacilityErrorItemState.INVALID, item.State);
     }
+
+    [Fact]
+    public void Component_WithNullComponentIndex_Loads()
+    {
+        var component = ModelApi.Data.v1_1_2.Generated.UiStructure.Component.FromJson("""
+            { "_Id": "c0", "Type": "System", "ComponentIndex": null, "Configurations": [], "ValuesMetadata": [] }
+            """);
+
+        Assert.Equal("c0", component._Id);
+    }
 }
