@@ -122,6 +122,22 @@ public class TrendDaoTests
         Assert.Single(decorator.GetErrorEntries(T0, T0 + 10_000));
     }
 
+    [Fact]
+    public void Dispose_WritesTheCachedEntries()
+    {
+        var file = LiteDbConnectionString.GetTemporaryFilePath();
+        var dao = new TrendDao(false);
+        dao.Initialize(new LiteDbConnectionString(file, false), DbFileMode.CreateNew, createIndex: true);
+        dao.EnsureIdMapping(Ids);
+        dao.AddValueEntries(Entries(0, 10));
+        dao.Dispose();
+
+        using var reopened = new TrendDao(false);
+        reopened.Initialize(new LiteDbConnectionString(file, false), DbFileMode.Open, createIndex: true);
+        reopened.DeleteOnDispose = true;
+        Assert.Equal(10, reopened.GetTrendData(T0, T0 + 9_000, false, false, Ids).Entries.Count);
+    }
+
     /// <summary>Frees space up to the middle of the recorded range, on the first call only.</summary>
     private sealed class FreeOnceHandler : ISizeLimitReachedHandler
     {
