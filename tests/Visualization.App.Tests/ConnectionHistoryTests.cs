@@ -33,4 +33,19 @@ public class ConnectionHistoryTests
         Assert.True(model.DeleteEntry(listed));
         Assert.DoesNotContain(model.GetHistoryEntries(), x => x.DeviceName == name);
     }
+
+    [Fact]
+    public void AddOrUpdateEntry_ReportsAnUpdateOfAStoredEntryAsSuccess()
+    {
+        var model = AppServices.Get<IConnectionEntriesModel>();
+        string name = "Plant " + Guid.NewGuid();
+        var entry = new ConnectionEntry(new ConnectionSettings(ConnectionType.IpDirect, IPAddress.Loopback, 8080),
+            new DeviceSettings(BoilerControllerType.LTC3200) { DeviceName = name }, null) { LastUsed = DateTime.Now };
+        Assert.True(model.AddOrUpdateEntry(entry));
+
+        var stored = Assert.Single(model.GetHistoryEntries(), x => x.DeviceName == name);
+        stored.LastUsed = DateTime.Now;
+        Assert.True(model.AddOrUpdateEntry(stored));
+        Assert.True(model.DeleteEntry(stored));
+    }
 }
