@@ -1,6 +1,9 @@
 using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Localization;
+using Common.Util;
 using Visualization.App.Model.TrendSystem;
+using Visualization.App.Model.TrendSystem.Service.Data;
+using Visualization.App.Model.TrendSystem.Statistics;
 using LegacyController;
 using Xunit;
 
@@ -43,5 +46,17 @@ public class TrendTests : IDisposable
         {
             await manager.CloseDataSourceAsync(sourceId, true, true);
         }
+    }
+
+    [Fact]
+    public void Statistic_StartedWithAnUndefinedValue_AveragesTheLaterValues()
+    {
+        long start = DateTimeEx.ToUnixMs(DateTime.Now);
+        var statistic = new TrendValueStatisticItemUpdatable("value-1", new TrendLineValue(start, float.NaN, false));
+
+        statistic.Update(new TrendLineValue(start + 1000, 4, false));
+        statistic.Update(new TrendLineValue(start + 2000, 4, false));
+
+        Assert.Equal((4.0, 4f, 4f), (statistic.Average, statistic.Minimum.Value, statistic.Maximum.Value));
     }
 }
