@@ -1,6 +1,7 @@
 using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.SystemSchema;
+using Visualization.App.Model.SystemSchema.IO;
 using Visualization.App.Model.SystemSchema.PageData;
 using LegacyController;
 using Xunit;
@@ -43,5 +44,23 @@ public class SystemSchemaTests : IDisposable
         {
             await manager.CloseDataSourceAsync(result.DataSourceInfo.SourceId, true, true);
         }
+    }
+
+    [Fact]
+    public async Task UnversionedSchemaFile_IsSavedMigrated_SoTheNextLoadMakesNoOtherBackup()
+    {
+        string directory = Directory.CreateTempSubdirectory("schema-tests").FullName;
+        string file = Path.Combine(directory, "Schema.csch");
+        File.WriteAllText(file, "<SystemSchema><Pages><SchemaPage /></Pages></SystemSchema>");
+        var deserializer = new SystemSchemaXmlDeserializer();
+
+        await deserializer.DeserializeSchemaAsync(file, true, true);
+        var (result, schema) = await deserializer.DeserializeSchemaAsync(file, true, true);
+
+        string[] files = Directory.GetFiles(directory);
+        Directory.Delete(directory, true);
+        Assert.True(result.WasSuccessful, result.ResultCode.ToString());
+        Assert.Single(schema.GetPages());
+        Assert.Equal(new[] { file, file + ".backup" }, files.Order());
     }
 }
