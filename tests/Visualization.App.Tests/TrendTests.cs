@@ -1,9 +1,11 @@
 using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Localization;
 using Common.Util;
+using Communication.Common.Values.Descriptor;
 using Visualization.App.Model.TrendSystem;
 using Visualization.App.Model.TrendSystem.Service.Data;
 using Visualization.App.Model.TrendSystem.Statistics;
+using Visualization.App.ViewModel.SubContent.TrendSystem;
 using LegacyController;
 using Xunit;
 
@@ -58,5 +60,21 @@ public class TrendTests : IDisposable
         statistic.Update(new TrendLineValue(start + 2000, 4, false));
 
         Assert.Equal((4.0, 4f, 4f), (statistic.Average, statistic.Minimum.Value, statistic.Maximum.Value));
+    }
+
+    [Fact]
+    public void StatisticsUpdate_WithANewMinimum_NotifiesTheMinimum()
+    {
+        _ = AppServices.Get<ILanguageManager>();
+        var statistic = new TrendLineStatisticViewModel(null, null, null, new TrendLine("source", new FloatValueDescriptor("flow", 1), default));
+        var maximum = new TrendLineValue(2000, 9f, false);
+        statistic.UpdateStatistics(new TrendValueStatisticItem("flow", 5f, maximum, new TrendLineValue(1000, 1f, false)));
+        var changed = new List<string>();
+        statistic.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        statistic.UpdateStatistics(new TrendValueStatisticItem("flow", 5f, maximum, new TrendLineValue(3000, 2f, false)));
+
+        Assert.Contains(nameof(TrendLineStatisticViewModel.MinValueString), changed);
+        Assert.DoesNotContain(nameof(TrendLineStatisticViewModel.MaxValueString), changed);
     }
 }
