@@ -19,7 +19,7 @@ using Version = Communication.Common.Data.Version;
 namespace Communication.Legacy.Client;
 
 /// <summary>
-/// The steps of the connect procedure that ApiClient.6.cs runs in order: version, features,
+/// The steps of the connect procedure that ApiClient.ConnectAsync.cs runs in order: version, features,
 /// boiler type, ids, cache check, text language, time, login, list downloads and initial values.
 /// </summary>
 internal sealed partial class ApiClient

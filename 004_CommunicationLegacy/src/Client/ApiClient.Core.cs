@@ -25,7 +25,7 @@ namespace Communication.Legacy.Client;
 /// <summary>
 /// Core of the legacy client: construction, state, the <see cref="IApiClient"/> properties and
 /// events, closing, and the routing of connection status changes. The connect steps are in
-/// ApiClient.Connect.cs; the request handling in the numbered partial files.
+/// ApiClient.Connect.cs; the request handling in ApiClient.Requests.cs and the other partial files.
 /// </summary>
 internal sealed partial class ApiClient
 {
