@@ -1,5 +1,5 @@
 // Names the view-model files use without a using of their own, or that two imported namespaces both carry
-// (the gap note on the view models, sections 3b and 5). An alias here wins over the files' namespace imports.
+// (an ambiguous name). An alias here wins over the files' namespace imports.
 
 // Communication's component, not System.ComponentModel.Component.
 global using Component = Communication.Common.Api.Requests.Components.Component;
