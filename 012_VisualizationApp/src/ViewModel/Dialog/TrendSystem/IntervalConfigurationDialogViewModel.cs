@@ -112,7 +112,7 @@ internal class IntervalConfigurationDialogViewModel : AbstractDialogViewModel
     {
         // Negative intervals are rejected; the request interval is capped at 60 s, matching
         // MAX_REQUEST_INTERVAL_SEC.
-        return _backingFieldUpdateInterval.TotalMilliseconds >= 0 && _backingFieldRequestInterval.TotalMilliseconds >= 0 && _backingFieldRequestInterval.TotalSeconds <= 60; // Max. 1 minute interval from the communication.
+        return _backingFieldUpdateInterval.TotalMilliseconds >= 0 && _backingFieldRequestInterval.TotalMilliseconds >= 0 && _backingFieldRequestInterval.TotalSeconds <= MAX_REQUEST_INTERVAL_SEC; // Max. 1 minute interval from the communication.
     }
 
     #endregion
