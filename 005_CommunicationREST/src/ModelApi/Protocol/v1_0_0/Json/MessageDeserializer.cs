@@ -202,8 +202,8 @@ namespace Communication.REST.ModelApi.Protocol.v1_0_0.Json
 				modelIdsWithResults.Add((modelId, result));
 			}
 
-			var accessorsWithResultsMessage = new ModelIdsWithResultsMessage(messageDto, modelIdsWithResults);
-			return accessorsWithResultsMessage;
+			var modelIdsWithResultsMessage = new ModelIdsWithResultsMessage(messageDto, modelIdsWithResults);
+			return modelIdsWithResultsMessage;
 		}
 
 		private ModelsWithResultsMessage DeserializeModelsWithResultsMessage(JsonMessageDto messageDto)
@@ -233,8 +233,8 @@ namespace Communication.REST.ModelApi.Protocol.v1_0_0.Json
 				modelsWithResults.Add((model, result));
 			}
 
-			var proroperiesWithResultsMessage = new ModelsWithResultsMessage(messageDto, modelsWithResults);
-			return proroperiesWithResultsMessage;
+			var modelsWithResultsMessage = new ModelsWithResultsMessage(messageDto, modelsWithResults);
+			return modelsWithResultsMessage;
 		}
 
 		/// <summary>
