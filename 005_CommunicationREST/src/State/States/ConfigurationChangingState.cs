@@ -215,7 +215,7 @@ namespace Communication.REST.State.States
             {
                 // RestApiImpl is assumed non-null here. If it is null, the NullReferenceException
                 // is caught below and reported as a failure.
-                var structResponse = (GetUiStructureResponse)Context.RestApiImpl!.ProcessRequest(new GetUiStructureRequest(cancellationToken));
+                var structResponse = Context.RestApiImpl!.ProcessRequest(new GetUiStructureRequest(cancellationToken));
                 if (!structResponse.WasSuccessful)
                 {
                     Logger.Error($"[{nameof(ConfigurationChangingState)}.{nameof(ReloadUiStructure)}] Failed to reload UI structure. Response code: {structResponse.StatusCode}");

@@ -732,7 +732,7 @@ namespace Communication.REST.ModelApi.Data.v1_2_3
                 var error = ConvertToBo(historyEntry.Error);
                 // The timestamp is read as seconds since the Unix epoch in UTC; a negative value
                 // wraps when cast to ulong.
-                var timeStamp = ((ulong) historyEntry.TimeStamp).DateTimeFromUtcSeconds();
+                var timeStamp = historyEntry.TimeStamp.DateTimeFromUtcSeconds();
                 // Unknown event values map to ErrorLogEventFlags.None rather than failing.
                 var errorLogEventFlags = ConvertToBo(historyEntry.ErrorEvent);
 
@@ -2968,7 +2968,7 @@ namespace Communication.REST.ModelApi.Data.v1_2_3
             }
 
             // The timestamp is in UTC seconds, like the history entries.
-            var timeStamp = ((ulong) errorDto.TimeStamp).DateTimeFromUtcSeconds();
+            var timeStamp = errorDto.TimeStamp.DateTimeFromUtcSeconds();
 
             return new Common.Api.Requests.Errors.Error
             (

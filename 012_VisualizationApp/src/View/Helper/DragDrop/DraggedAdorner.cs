@@ -38,7 +38,7 @@ namespace Visualization.App.View.Helper.DragDrop
         {
             // The position comes relative to the window; the adorner is placed relative to the
             // adorned element, so the element's own offset is taken off.
-            Point elementOffset = AdornedElement.TranslatePoint(new Point(0, 0), Window.GetWindow(AdornedElement) ?? (UIElement)AdornedElement);
+            Point elementOffset = AdornedElement.TranslatePoint(new Point(0, 0), Window.GetWindow(AdornedElement) ?? AdornedElement);
             _left = left - elementOffset.X;
             _top = top - elementOffset.Y;
             _adornerLayer?.Update(AdornedElement);

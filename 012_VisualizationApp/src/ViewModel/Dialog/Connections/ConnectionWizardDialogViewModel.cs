@@ -143,7 +143,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
                 {
                     if (currentDialogStage is BaseViewModel currentViewModel)
                     {
-                        await this.ExecuteOnUiThreadAsync((Func<Task>)(async () => await currentViewModel.OnSuspendAsync().ConfigureAwait(true))).ConfigureAwait(true);
+                        await this.ExecuteOnUiThreadAsync(async () => await currentViewModel.OnSuspendAsync().ConfigureAwait(true)).ConfigureAwait(true);
                     }
                 }
                 else if (this._dialogWizardNavigationStack.Count > 0)
@@ -157,7 +157,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
 
                 if (nextDialog is BaseViewModel viewModel)
                 {
-                    await this.ExecuteOnUiThreadAsync((Func<Task>)(async () => await viewModel.OnResumeAsync().ConfigureAwait(true))).ConfigureAwait(true);
+                    await this.ExecuteOnUiThreadAsync(async () => await viewModel.OnResumeAsync().ConfigureAwait(true)).ConfigureAwait(true);
                 }
 
                 // Waits until the pushed stage completes, then removes it and resumes the stage
@@ -193,7 +193,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             {
                 if (poppedDialogStage is BaseViewModel viewModel)
                 {
-                    await this.ExecuteOnUiThreadAsync((Func<Task>)(async () => await viewModel.OnSuspendAsync().ConfigureAwait(true))).ConfigureAwait(true);
+                    await this.ExecuteOnUiThreadAsync(async () => await viewModel.OnSuspendAsync().ConfigureAwait(true)).ConfigureAwait(true);
                 }
 
                 (poppedDialogStage as IDisposable)?.Dispose();
@@ -210,7 +210,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             {
                 if (currentDialogStage is BaseViewModel viewModel)
                 {
-                    await this.ExecuteOnUiThreadAsync((Func<Task>)(async () => await viewModel.OnResumeAsync().ConfigureAwait(true))).ConfigureAwait(true);
+                    await this.ExecuteOnUiThreadAsync(async () => await viewModel.OnResumeAsync().ConfigureAwait(true)).ConfigureAwait(true);
                 }
 
                 this.CurrentWizardStageViewModel = currentDialogStage;
