@@ -343,10 +343,10 @@ internal sealed partial class ApiClient : IApiClient
                              $"\nError-Text: {errorListEntry.ErrorText}");
             }
 
-            bool isActive = errorListEntry.Status == ErrorEvent.Gone;
+            bool isSolved = errorListEntry.Status == ErrorEvent.Gone;
             bool isAcknowledged = errorListEntry.Status == ErrorEvent.Ack;
             Error error = new Error(new ErrorEntryKey { Group = group, Id = (int)errorListEntry.ErrorNr }, severity,
-                errorListEntry.ErrorTimeStamp, isActive, isAcknowledged);
+                errorListEntry.ErrorTimeStamp, isSolved, isAcknowledged);
             ErrorLogEntry responseEntry = new ErrorLogEntry(error, errorListEntry.ErrorTimeStamp,
                 eventFlags, errorListEntry.ErrorText);
 
