@@ -1,4 +1,4 @@
-// Stand-in for a controller with a REST API and WebSocket push channel (part 005's counterpart).
+// Stand-in for a controller with a REST API and WebSocket push channel (the counterpart of Communication.REST).
 // Usage: dotnet run --project stubs/RestController -- --port N   (0 or no port: a free one)
 
 using System.Runtime.InteropServices;

@@ -17,7 +17,7 @@ namespace Stubs.RestController;
 
 /// <summary>
 /// Stands in for a controller with a REST API (HTTPS, JSON under /api/v1) and a WebSocket push
-/// channel, as part 005 talks to it: versions, device id, pairing, login (JWT and WebSocket port),
+/// channel, as Communication.REST talks to it: versions, device id, pairing, login (JWT and WebSocket port),
 /// date/time, ModelApi messages. It serves on 127.0.0.1 with a self-signed certificate made at
 /// start; the WebSocket is served on the same port. Answers come from <see cref="State"/>.
 /// </summary>
