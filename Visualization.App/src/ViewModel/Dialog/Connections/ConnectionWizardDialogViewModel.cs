@@ -79,7 +79,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             // Runs the whole root stage in the background so this method returns at once; the
             // wizard's own completion is set after the root stage completes and has been
             // popped, or with the exception if a stage fails.
-            TaskUtilities.FireAndForgetSafeAsync(Task.Run((Func<Task>)(async () => 
+            TaskUtilities.FireAndForgetSafeAsync(Task.Run(async () => 
                             {
                                 try
                                 {
@@ -91,7 +91,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
                                 {
                                     this.Completion.TrySetException(exc);
                                 }
-                            })));
+                            }));
 
             return Task.CompletedTask;
         }
