@@ -308,8 +308,7 @@ public class ValueAndDescriptor : ICloneable
             lock (_referencedValuesMapLock)
             {
                 // Check whether no value is cached (null) or timestamp is newer
-                var current = Value;
-                if (current == null || current.Timestamp <= value.Timestamp)
+                if (Value == null || Value.Timestamp <= value.Timestamp)
                 {
                     Value = value;
                     return true;

@@ -160,22 +160,21 @@ namespace Communicator.Action
                 // Taking the entry out here keeps Cancel from answering this request as well.
                 inCall = mRequestsInCall.TryGetValue(request, out requestState) && mRequestsInCall.Remove(request);
             }
+
+            if (inCall)
             {
-                if (inCall)
-                {
-                    response.State.Completion = ResponseState.CompletionType.Executed;
-                    requestState.callback?.Invoke(response);
-                    requestState.blockingExecutionResetEvent.Set();
-                    // Waits for the consumer to pass its blocking stage before returning.
-                    requestState.waitCompletedResetEvent.WaitOne();
-                }
-                else
-                {
-                    // No entry means Cancel already answered the caller, so the callback is not
-                    // called twice.
-                    response.State.Completion = ResponseState.CompletionType.CancelledWhileExecutionInProgressResponse;
-                    response.State.RaiseCancelledRequestCompletedEvent(response);
-                }
+                response.State.Completion = ResponseState.CompletionType.Executed;
+                requestState.callback?.Invoke(response);
+                requestState.blockingExecutionResetEvent.Set();
+                // Waits for the consumer to pass its blocking stage before returning.
+                requestState.waitCompletedResetEvent.WaitOne();
+            }
+            else
+            {
+                // No entry means Cancel already answered the caller, so the callback is not
+                // called twice.
+                response.State.Completion = ResponseState.CompletionType.CancelledWhileExecutionInProgressResponse;
+                response.State.RaiseCancelledRequestCompletedEvent(response);
             }
         }
     }
