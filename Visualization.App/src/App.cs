@@ -229,7 +229,9 @@ namespace Visualization.App
                     TaskUtilities.FireAndForgetSafeAsync(mainViewModel.HandleErrorAsync(ex));
                 }
 
-                mainWindowLoadedEvent.Wait();
+                // Waited on a pool thread: Loaded is raised by this dispatcher, so blocking it here
+                // would never let Loaded arrive.
+                await Task.Run(() => mainWindowLoadedEvent.Wait()).ConfigureAwait(true);
             }
             catch
             {
