@@ -165,8 +165,13 @@ namespace Visualization.App.View.Controls
         /// </summary>
         /// <param name="sender">Sender of this event.</param>
         /// <param name="e">Event arguments.</param>
-        private void ComponentsCollectionScrollViewer_Loaded(object sender, RoutedEventArgs e) =>
-                InnerComponentsCollectionListView.AddHandler(MouseWheelEvent, new RoutedEventHandler(MyMouseWheelH), true);
+        private void ComponentsCollectionScrollViewer_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Loaded fires again each time the view is loaded anew, for example on a tab switch.
+            // The handler from an earlier Loaded is removed first, so it is registered only once.
+            InnerComponentsCollectionListView.RemoveHandler(MouseWheelEvent, new RoutedEventHandler(MyMouseWheelH));
+            InnerComponentsCollectionListView.AddHandler(MouseWheelEvent, new RoutedEventHandler(MyMouseWheelH), true);
+        }
         /// <summary>
         /// Will be informed when mouse wheel has been rolled inside the ComponentsListView.
         /// This callback will not be called if wheel has been rolled over list items.
