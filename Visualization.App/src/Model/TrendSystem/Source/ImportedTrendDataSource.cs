@@ -232,10 +232,17 @@ internal class ImportedTrendDataSource : ITrendDataSource, IImportedDataSource
             return null;
         }
         
+        if (mode is TrendLineFilter.None)
+        {
+            return _trendLinesLookupTable.Values.ToList();
+        }
+
+        var visibilityEvaluator = GetComponentVisibilityEvaluator();
+
         return mode switch
         {
-            TrendLineFilter.OnlyVisibleBinary => _trendLinesLookupTable.Values.Where(x => x.IsBinary).ToList(),
-            _ => _trendLinesLookupTable.Values.ToList()
+            TrendLineFilter.OnlyVisibleBinary => _trendLinesLookupTable.Values.Where(x => x.IsBinary && visibilityEvaluator.IsValueVisible(x.ValueDescriptor)).ToList(),
+            _ => _trendLinesLookupTable.Values.Where(x => visibilityEvaluator.IsValueVisible(x.ValueDescriptor)).ToList()
         };
     }
 
