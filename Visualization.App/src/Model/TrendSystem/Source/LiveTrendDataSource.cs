@@ -1277,6 +1277,7 @@ internal class LiveTrendDataSource : ITrendDataSource, ILiveDataSource, IValueOb
     }
 
     /// <inheritdoc />
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void OnValuesReceived(object? sender, ValueChangedEventArgs args)
     {
         if (_isDisposed)
