@@ -239,8 +239,8 @@ internal sealed class TrendLineSeries : LineSeries
     }
 
     /// <summary>
-    /// Returns a snapshot in unscaled-to-timestamp form, but Y is copied as stored, so the value is
-    /// the percentage value and not converted back.
+    /// Returns a snapshot in unscaled-to-timestamp form, with Y converted back from the stored
+    /// percentage to the value.
     /// </summary>
     public TrendLineValue[] CopyCurrentBuffer()
     {
@@ -257,7 +257,7 @@ internal sealed class TrendLineSeries : LineSeries
             {
                 DataPoint point = _points[i];
                 long unixTimestamp = DateTimeAxis.ToDateTime(point.X).ToUnixMs();
-                float unscaledValue = Convert.ToSingle(point.Y);
+                float unscaledValue = (float)ValueConversionUtil.ToAbsoluteValue(point.Y, _currentValueAt0, _currentValueAt100, in _currentOffset);
                 string? stringValue = _pointStringValues?[i];
 
                 result[i] = new TrendLineValue(unixTimestamp, unscaledValue, false, stringValue);
