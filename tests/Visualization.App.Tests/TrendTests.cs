@@ -1,8 +1,16 @@
 using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Localization;
 using Common.Util;
+using Communication.Common.Api.Requests;
+using Communication.Common.Values;
 using Communication.Common.Values.Descriptor;
+using Communication.REST.ModelApi.Protocol.Shared.Dto;
+using Trend.Db.Dao;
+using Trend.Db.Dao.Core;
+using Visualization.App.Model.Common.DataSources.Info;
 using Visualization.App.Model.TrendSystem;
+using Visualization.App.Model.TrendSystem.IO.Import;
+using Visualization.App.Model.TrendSystem.Source;
 using Visualization.App.Model.TrendSystem.Service.Data;
 using Visualization.App.Model.TrendSystem.Statistics;
 using Visualization.App.ViewModel.SubContent.TrendSystem;
@@ -48,6 +56,20 @@ public class TrendTests : IDisposable
         {
             await manager.CloseDataSourceAsync(sourceId, true, true);
         }
+    }
+
+    [Fact]
+    public void ImportedSource_VisibleTrendLines_LeaveOutTheValuesItsEvaluatorHides()
+    {
+        var hidden = new FloatValueDescriptor("hidden", 1);
+        ((IValueDescriptorWritable)hidden).ReadPermission = Permission.Service;
+        var lines = new List<ITrendLine> { new TrendLine("import", new FloatValueDescriptor("shown", 1), default), new TrendLine("import", hidden, default) };
+        var dao = TrendDaoFactory.CreateForImport(new LiteDbConnectionString { IsTemporary = true }, DbFileMode.Temporary);
+        var info = new ImportedDataSourceInfo("import", ImportedDataSourceInfo.Category.TrendRecording, DateTime.Now, DateTime.Now, "trend.csv", null);
+        var statistics = new TrendValueStatistics(new Dictionary<string, TrendValueStatisticItem>());
+        using var source = new ImportedTrendDataSource(TrendImportResult.FromSuccess(info, dao, new UiStructure("", [], null, "", null, DateTime.Now), lines, statistics, null));
+
+        Assert.Equal(["shown"], source.GetTrendLines(TrendLineFilter.OnlyVisible).Select(x => x.ValueId));
     }
 
     [Fact]
