@@ -227,12 +227,6 @@ public class RequestQueueHelper : Api.IFdbApi, IDisposable
     {
         cancellation.ThrowIfCancellationRequested();
 
-        // The request is queued before the abandon check and before the handler is attached. Once
-        // queued, the request stays in the queue even if abandonment then throws here, and a
-        // request finished before the handler is attached gives no result to this wait.
-        _requestQueue.Enqueue(request);
-
-        RequestAbandonedException.ThrowIfRequested(_abandonCancellationToken.IsCancellationRequested);
         var tcs = new TaskCompletionSource<TResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         // Listens for the queue's processed event and ignores every request but this one, matching
@@ -264,6 +258,14 @@ public class RequestQueueHelper : Api.IFdbApi, IDisposable
 
         try
         {
+            // The handler is attached before the request is queued, so a request finished at once
+            // still gives its result to this wait. The request is queued before the abandon check:
+            // once queued, it stays in the queue even if abandonment then throws here.
+            _requestQueue.OnRequestProcessed += OnRequestProcessed;
+            _requestQueue.Enqueue(request);
+
+            RequestAbandonedException.ThrowIfRequested(_abandonCancellationToken.IsCancellationRequested);
+
             // Each completion path uses TrySet, so whichever of response, abandonment,
             // cancellation or the network check comes first decides the result and later ones are
             // ignored.
@@ -272,8 +274,6 @@ public class RequestQueueHelper : Api.IFdbApi, IDisposable
             // check and the registration would otherwise be missed and the wait could run until
             // the queue answers.
             RequestAbandonedException.ThrowIfRequested(_abandonCancellationToken.IsCancellationRequested);
-
-            _requestQueue.OnRequestProcessed += OnRequestProcessed;
 
             // Cancelling by the caller takes the request out of the queue as well as ending the
             // wait, so a cancelled upload is not sent later.
