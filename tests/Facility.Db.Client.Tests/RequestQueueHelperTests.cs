@@ -126,6 +126,29 @@ public sealed class RequestQueueHelperTests : IDisposable
     }
 
     [Fact]
+    public async Task ARequestProcessedBeforeEnqueueReturnsStillEndsTheWait()
+    {
+        // The queue is started from the queue-changed event of the Enqueue itself and finishes the request
+        // before Enqueue returns to the helper.
+        var processed = new TaskCompletionSource();
+        int started = 0;
+        _queue.OnRequestProcessed += (_, _) => processed.TrySetResult();
+        _queue.OnRequestQueueChanged += (_, _) =>
+        {
+            if (Interlocked.Exchange(ref started, 1) == 0)
+            {
+                _queue.StartProcessing();
+                processed.Task.Wait(TIMEOUT);
+            }
+        };
+        using var helper = new RequestQueueHelper(CONNECTION_ID);
+
+        FdbApiUploadResponse ibn = await helper.PutLegacyIbnAsync("plant.ibn", [1, 2, 3]).WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(UploadResultCode.Success, ibn.ResultCode);
+    }
+
+    [Fact]
     public async Task DequeueRemovesAPendingRequestAndCancelsAFinishedOne()
     {
         using var helper = new RequestQueueHelper(CONNECTION_ID);
