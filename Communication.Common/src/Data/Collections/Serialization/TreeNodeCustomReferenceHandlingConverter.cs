@@ -351,12 +351,13 @@ namespace Communication.Common.Data.Collections.Serialization
             }
             
             /// <summary>
-            /// Primitives, enums and strings are written inline without ids. Every other type goes
-            /// through the $id/$ref path and must serialize as a JSON object.
+            /// Value types (primitives, enums, decimal, DateTime, Guid, nullables...), strings and
+            /// collections are written inline without ids. Every other type goes through the
+            /// $id/$ref path and must serialize as a JSON object.
             /// </summary>
             private static bool IsSimpleType(Type type)
             {
-                if (type.IsPrimitive)
+                if (type.IsValueType)
                 {
                     return true;
                 }
@@ -366,7 +367,7 @@ namespace Communication.Common.Data.Collections.Serialization
                     return true;
                 }
                 
-                if (type == typeof(string))
+                if (type == typeof(string) || typeof(System.Collections.IEnumerable).IsAssignableFrom(type))
                 {
                     return true;
                 }
