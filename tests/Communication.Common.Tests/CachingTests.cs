@@ -99,6 +99,27 @@ namespace Communication.Common.Tests
         }
 
         [Fact]
+        public void TreeNodesWithValueTypesAndListsRoundTrip()
+        {
+            var options = JsonCacheFileHandler.CreateSerializerOptionsForComponentMenuTrees(out var context, 2048);
+            var handler = new JsonCacheFileHandler(options, context);
+            var decimals = new TreeNode<decimal>(1.5m);
+            decimals.AddChild(2.25m);
+            var times = new TreeNode<DateTime?>(new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc));
+            var lists = new TreeNode<List<int>>([1, 2]);
+
+            Assert.True(handler.TrySerialize(_directory, "decimals.jcache", decimals));
+            Assert.True(handler.TrySerialize(_directory, "times.jcache", times));
+            Assert.True(handler.TrySerialize(_directory, "lists.jcache", lists));
+            Assert.True(handler.TryDeserialize(_directory, "decimals.jcache", out TreeNode<decimal> readDecimals));
+            Assert.True(handler.TryDeserialize(_directory, "times.jcache", out TreeNode<DateTime?> readTimes));
+            Assert.True(handler.TryDeserialize(_directory, "lists.jcache", out TreeNode<List<int>> readLists));
+            Assert.Equal((1.5m, 2.25m), (readDecimals.Value, Assert.Single(readDecimals.Children).Value));
+            Assert.Equal(times.Value, readTimes.Value);
+            Assert.Equal([1, 2], readLists.Value);
+        }
+
+        [Fact]
         public void CacheManagerSetWithNullValueReturnsFalse()
         {
             using var cache = new CacheManager("nulls", new CacheItemPolicy());
