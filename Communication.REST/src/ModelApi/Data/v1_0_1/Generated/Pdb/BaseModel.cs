@@ -113,6 +113,7 @@ namespace Communication.REST.ModelApi.Data.v1_0_1.Generated.Pdb
                 "PointOfTime" => typeof(Generated.Pdb.PointOfTime),
                 "LicenseFileData" => typeof(Generated.Pdb.LicenseFileData),
                 "FileExportMetaData" => typeof(Generated.Pdb.FileExportMetaData),
+                "CustomerData" => typeof(Generated.Pdb.CustomerData),
                 "LiveDataLogMetaData" => typeof(Generated.Pdb.LiveDataLogMetaData),
                 "LiveDataLogBackupReason" => typeof(Generated.Pdb.LiveDataLogBackupReason),
                 "ConfigChangeReason" => typeof(Generated.Pdb.ConfigChangeReason),

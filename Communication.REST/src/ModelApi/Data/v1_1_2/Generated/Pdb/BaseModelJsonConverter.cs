@@ -46,6 +46,7 @@ namespace Communication.REST.ModelApi.Data.v1_1_2.Generated.Pdb
                 nameof(PointOfTime) => new PointOfTime(),
                 nameof(LicenseFileData) => new LicenseFileData(),
                 nameof(FileExportMetaData) => new FileExportMetaData(),
+                nameof(CustomerData) => new CustomerData(),
                 nameof(LiveDataLogMetaData) => new LiveDataLogMetaData(),
                 nameof(LiveDataLogBackupReason) => new LiveDataLogBackupReason(),
                 nameof(LiveDataLogKeyMappingItem) => new LiveDataLogKeyMappingItem(),

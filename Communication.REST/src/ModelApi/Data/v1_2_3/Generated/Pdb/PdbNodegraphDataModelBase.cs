@@ -62,6 +62,7 @@ namespace Communication.REST.ModelApi.Data.v1_2_3.Generated.Pdb
                 "UiPointOfTime" => new UiPointOfTime(),
                 "LicenseFileData" => new LicenseFileData(),
                 "FileExportMetaData" => new FileExportMetaData(),
+                "CustomerData" => new CustomerData(),
                 "LiveDataLogMetaData" => new LiveDataLogMetaData(),
                 "LiveDataLogBackupReason" => new LiveDataLogBackupReason(),
                 "LiveDataLogKeyMappingItem" => new LiveDataLogKeyMappingItem(),
