@@ -379,7 +379,7 @@ namespace Communication.REST.ModelApi.Data.v1_2_3.Generated.Pdb
 
         S2Dual_15 = 129,
 
-        S2Dual_20 = 128,
+        S2Dual_20 = 130,
     }
 
     internal enum UserRole
