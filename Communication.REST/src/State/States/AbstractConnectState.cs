@@ -541,9 +541,12 @@ namespace Communication.REST.State.States
 				new SetSystemDateTimeRequest(localDateTime, cancellationToken)
 			);
 
-			// Update time diff
+			// Update time diff; a failed or cancelled set carries no server time
 			var serverTime = response.DateTime;
-			Context.TimeDifference = serverTime.Subtract(localDateTime);
+			if (response.StatusCode == ResponseState.StatusCode.Ok)
+			{
+				Context.TimeDifference = serverTime.Subtract(localDateTime);
+			}
 
 			if (response.StatusCode == ResponseState.StatusCode.Cancelled)
 			{
