@@ -75,6 +75,21 @@ public class UiStructureTests
         Assert.Throws<Communication.REST.Exceptions.TemplateParserException>(() => parser!.ParseUiStructureJson(twin, DateTime.UtcNow, new Dictionary<TextId, string>()));
     }
 
+    [Theory]
+    [InlineData("1.0.1")]
+    [InlineData("1.1.2")]
+    [InlineData("1.2.3")]
+    public async Task ExportMetaData_ReadsTheCustomer(string version)
+    {
+        var parser = await new ModelApiDtoConverterFactory().GetTemplateParserAsync(Version.Parse(version));
+
+        var metaData = parser!.ParseExportMetaData(JObject.Parse("""
+            { "_Type": "FileExportMetaData", "ExportTimeStamp": "2024-05-01T10:00:00Z", "CustomerData": { "_Type": "CustomerData", "CustomerId": "123" } }
+            """));
+
+        Assert.Equal(123, metaData.Customer.CustomerNumber);
+    }
+
     [Fact]
     public async Task TwoPartVersion_GetsItsConverter()
     {
