@@ -11,6 +11,7 @@ using Communication.REST.ModelApi.Protocol.v1_0_0.Messages.Def;
 using Communication.REST.State;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using BoilerType = Communication.Common.Data.BoilerType;
 using Language = Communication.Common.Data.Language;
 using Pdb = Communication.REST.ModelApi.Data.v1_2_3.Generated.Pdb;
 
@@ -116,6 +117,17 @@ public class ModelApiProtocolTests
         var reply = protocol.DeserializeMessage(Reply(1, """{ "_ModelIdsWithResults": [ { "_ModelId": "d9", "_Result": { "_ResultCode": 0 } } ] }"""));
 
         Assert.Equal(ResultCode.Success, protocol.MessageInterpreter.VerifySetValuesResponse(reply, request).ResultCode);
+    }
+
+    [Theory]
+    [InlineData(128, BoilerType.S5_Dual_48)]
+    [InlineData(129, BoilerType.S2_Dual_15)]
+    [InlineData(130, BoilerType.S2_Dual_20)]
+    public async Task ProductCode_GivesItsBoilerType(int productCode, BoilerType expected)
+    {
+        var protocol = await CreateProtocolAsync();
+
+        Assert.Equal(expected, protocol.DtoConverter.GetBoilerType(productCode));
     }
 
     [Fact]
