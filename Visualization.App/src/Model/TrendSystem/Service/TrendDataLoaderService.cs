@@ -748,7 +748,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 		if (newZoomLevel == _zoomLevel)
 		{
 			// The check uses the line range from before any shift, and HandleEqualZoomLevel is
-			// also given that earlier range.
+			// given the line range after it.
 			if (ShouldShiftBins(
 				    currentLineRange: currentLineRange,
 				    visibleRange: requestedVisibleRange))
@@ -757,7 +757,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 			}
 
 			HandleEqualZoomLevel(
-				requestRange: currentLineRange,
+				requestRange: _trendLinesRange,
 				hasAvailableRangeChanged: availableRangeChanged,
 				totalRange: totalRange,
 				loadingTimestamp: ref nextLoadTimestamp);
