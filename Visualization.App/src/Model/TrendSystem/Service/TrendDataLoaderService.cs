@@ -1917,6 +1917,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 
 		lock (_dataSourcesLock)
 		{
+			foreach (var source in _dataSources.Values) source.OnNewTrendData -= SourceOnNewTrendData;
 			_dataSources.Clear();
 			// Any later access to the sources after disposal is not expected.
 			_dataSources = null!;
