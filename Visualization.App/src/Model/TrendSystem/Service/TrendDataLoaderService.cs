@@ -334,11 +334,13 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 		         && source is not null)
 		{
 			// On unsubscribe, the lines of the removed IDs are dropped at once, so later updates
-			// and notifications skip them.
+			// and notifications skip them. They are dropped from a copy, since the service thread
+			// goes on reading the set it took without the lock.
 			lock (_trendLinesLock)
 			{
 				if (_trendLines.TryGetValue(key: source, out var tl))
 				{
+					_trendLines[key: source] = tl = new Dictionary<string, SegmentedTrendLine>(dictionary: tl);
 					foreach (var id in changeInfo.ValueIds)
 					{
 						tl.Remove(key: id);
@@ -954,8 +956,11 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 						valueId: valueId);
 					newLine.UpdateRange(lineRange: _trendLinesRange);
 					// TryAdd keeps an existing line, so an ID that is already subscribed keeps its
-					// data.
-					currentTrendLinesForSource.TryAdd(key: valueId, value: newLine);
+					// data. The set is looked up again under the lock, as an unsubscribe replaces it.
+					lock (_trendLinesLock)
+					{
+						_trendLines.GetValueOrDefault(key: source)?.TryAdd(key: valueId, value: newLine);
+					}
 				}
 
 				continue;
