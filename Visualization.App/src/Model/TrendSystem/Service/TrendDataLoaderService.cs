@@ -1105,7 +1105,7 @@ internal sealed class TrendDataLoaderService : ITrendDataLoaderService, IDisposa
 				loadingState: LoadingEventArgs.LoadingState.Loading,
 				range: range));
 		
-		var subRange = range; // Track sub-loading range, starting with the total first
+		var subRange = new TimeStampRange(start: range.StartMs, end: range.EndMs); // Track sub-loading range, starting with the total first
 		
 		// Flags for break-out on error or final load.
 		var wasFinalChunkLoad = false;
