@@ -1,6 +1,6 @@
 using System;
 
-namespace Visualization.App.Model.TrendSystem.Service;
+namespace Visualization.App.Model.TrendSystem.Service.Unused;
 
 /// <summary>
 /// Globally available static defined elements for the trend data loader service:
