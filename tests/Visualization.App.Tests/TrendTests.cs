@@ -10,8 +10,16 @@ using Trend.Db.Dao.Core;
 using Visualization.App.Model.Common.DataSources.Info;
 using Visualization.App.Model.TrendSystem;
 using Visualization.App.Model.TrendSystem.IO.Import;
-using Visualization.App.Model.TrendSystem.Source;
+using Common.Data;
+using Communication.Common.Api.Requests.Components;
+using Communication.Common.Caching;
+using Communication.Common.Values.Service;
+using Visualization.App.Model.Components;
+using Visualization.App.Model.TrendSystem.Service;
+using Visualization.App.Model.TrendSystem.Service.Callbacks;
 using Visualization.App.Model.TrendSystem.Service.Data;
+using Visualization.App.Model.TrendSystem.Service.Subscription;
+using Visualization.App.Model.TrendSystem.Source;
 using Visualization.App.Model.TrendSystem.Statistics;
 using Visualization.App.ViewModel.SubContent.TrendSystem;
 using LegacyController;
@@ -98,5 +106,79 @@ public class TrendTests : IDisposable
 
         Assert.Contains(nameof(TrendLineStatisticViewModel.MinValueString), changed);
         Assert.DoesNotContain(nameof(TrendLineStatisticViewModel.MaxValueString), changed);
+    }
+
+    [Fact]
+    public async Task LoaderService_PannedAtTheSameZoom_LoadsTheNewlyVisibleRange()
+    {
+        var start = new DateTime(2024, 1, 1, 12, 0, 0);
+        var source = new Source(new TimeStampRange(start.AddMinutes(-5), start.AddHours(1)));
+        using var service = new TrendDataLoaderService(source, new[] { source }, new TimeStampRange(start, start.AddMinutes(10)));
+        service.SetObserver(new Observer());
+        service.UpdateSubscription(new TrendSubscriptionChangeInfo(source.ConstantSourceId, TrendSubscriptionChangeInfo.SubscriptionMode.Subscribe, new[] { "v1" }));
+
+        service.RequestData(new TimeStampRange(start, start.AddMinutes(10)));
+        Assert.True(await AppServices.WaitUntilAsync(() => source.LoadedEnds.Any(x => x >= start.AddMinutes(10))));
+        service.RequestData(new TimeStampRange(start.AddMinutes(5), start.AddMinutes(15)));
+
+        Assert.True(await AppServices.WaitUntilAsync(() => source.LoadedEnds.Any(x => x >= start.AddMinutes(15))));
+    }
+
+    private sealed class Observer : ITrendUpdatesObserver
+    {
+        public void OnTrendData(TrendDataEventArgs e) { }
+
+        public void OnTrendStateChanged(TrendServiceStateChangedEventArgs args) { }
+
+        public void OnTrendLoadingStateChanged(LoadingEventArgs args) { }
+    }
+
+    /// <summary>
+    /// An imported source holding no values over the given range; it notes the end of each range read from it.
+    /// </summary>
+    private sealed class Source(TimeStampRange range) : ITrendDataSource
+    {
+        public EventHandler<NewTrendDataEventArgs>? NewTrendDataHandler;
+
+        public System.Collections.Concurrent.ConcurrentQueue<DateTime> LoadedEnds { get; } = new();
+
+        public AbstractDataSourceInfo DataSourceInfo { get; } =
+            new ImportedDataSourceInfo("file", ImportedDataSourceInfo.Category.TrendRecording, DateTime.Now, DateTime.Now, "file.trend", null);
+
+        public event EventHandler<NewTrendDataEventArgs> OnNewTrendData
+        {
+            add => NewTrendDataHandler += value;
+            remove => NewTrendDataHandler -= value;
+        }
+
+        public event EventHandler<AvailableValuesChangedEventArgs>? OnAvailableValuesChanged;
+
+        public TimeStampRange AvailableDataRange => new(range.StartMs, range.EndMs);
+
+        public string ConstantSourceId => "file";
+
+        public CacheKey CacheKey => throw new NotSupportedException();
+
+        public TrendDataBlock GetData(DateTime startTimestamp, DateTime endTimestamp, IReadOnlyList<string> valueIds, bool fetchBefore, bool fetchAfter)
+        {
+            LoadedEnds.Enqueue(endTimestamp);
+            return new TrendDataBlock(null, null, null);
+        }
+
+        public TrendValueStatistics GetStatisticsForAllData(IReadOnlyList<string> valueIds, in DateTime availableRangeEnd) => null;
+
+        public IReadOnlyList<Component> GetComponents(TrendLineFilter mode) => throw new NotSupportedException();
+
+        public IValueDataService GetValueDataService() => throw new NotSupportedException();
+
+        public IReadOnlyList<ITrendLine> GetTrendLines(TrendLineFilter mode) => throw new NotSupportedException();
+
+        public ITrendLine GetTrendline(string valueId) => throw new NotSupportedException();
+
+        public IReadOnlyTrendDao GetDataAccessObject() => throw new NotSupportedException();
+
+        public IValueVisibilityEvaluator GetComponentVisibilityEvaluator() => throw new NotSupportedException();
+
+        public void Dispose() { }
     }
 }
