@@ -124,6 +124,20 @@ public class TrendTests : IDisposable
         Assert.True(await AppServices.WaitUntilAsync(() => source.LoadedEnds.Any(x => x >= start.AddMinutes(15))));
     }
 
+    [Fact]
+    public void LoaderService_Disposed_DetachesFromItsSources()
+    {
+        var source = new Source(new TimeStampRange(DateTime.Now.AddHours(-1), DateTime.Now));
+        var service = new TrendDataLoaderService(source, new[] { source }, source.AvailableDataRange);
+        service.SetObserver(new Observer());
+        service.UpdateSubscription(new TrendSubscriptionChangeInfo(source.ConstantSourceId, TrendSubscriptionChangeInfo.SubscriptionMode.Subscribe, new[] { "v1" }));
+        Assert.NotNull(source.NewTrendDataHandler);
+
+        service.Dispose();
+
+        Assert.Null(source.NewTrendDataHandler);
+    }
+
     private sealed class Observer : ITrendUpdatesObserver
     {
         public void OnTrendData(TrendDataEventArgs e) { }
