@@ -125,6 +125,20 @@ public class TrendTests : IDisposable
     }
 
     [Fact]
+    public async Task LoaderService_SourceRecordedForHours_IsLoadedUpToTheVisibleEnd()
+    {
+        var start = new DateTime(2024, 1, 1, 12, 0, 0);
+        var source = new Source(new TimeStampRange(start.AddHours(-3), start.AddMinutes(10)));
+        using var service = new TrendDataLoaderService(source, new[] { source }, new TimeStampRange(start, start.AddMinutes(10)));
+        service.SetObserver(new Observer());
+        service.UpdateSubscription(new TrendSubscriptionChangeInfo(source.ConstantSourceId, TrendSubscriptionChangeInfo.SubscriptionMode.Subscribe, new[] { "v1" }));
+
+        service.RequestData(new TimeStampRange(start, start.AddMinutes(10)));
+
+        Assert.True(await AppServices.WaitUntilAsync(() => source.LoadedEnds.Any(x => x >= start.AddMinutes(10))));
+    }
+
+    [Fact]
     public void LoaderService_Disposed_DetachesFromItsSources()
     {
         var source = new Source(new TimeStampRange(DateTime.Now.AddHours(-1), DateTime.Now));
