@@ -113,9 +113,7 @@ public class TrendTests : IDisposable
     {
         var start = new DateTime(2024, 1, 1, 12, 0, 0);
         var source = new Source(new TimeStampRange(start.AddMinutes(-5), start.AddHours(1)));
-        using var service = new TrendDataLoaderService(source, new[] { source }, new TimeStampRange(start, start.AddMinutes(10)));
-        service.SetObserver(new Observer());
-        service.UpdateSubscription(new TrendSubscriptionChangeInfo(source.ConstantSourceId, TrendSubscriptionChangeInfo.SubscriptionMode.Subscribe, new[] { "v1" }));
+        using var service = StartLoaderSubscribedToV1(source, new TimeStampRange(start, start.AddMinutes(10)));
 
         service.RequestData(new TimeStampRange(start, start.AddMinutes(10)));
         Assert.True(await AppServices.WaitUntilAsync(() => source.LoadedEnds.Any(x => x >= start.AddMinutes(10))));
@@ -129,9 +127,7 @@ public class TrendTests : IDisposable
     {
         var start = new DateTime(2024, 1, 1, 12, 0, 0);
         var source = new Source(new TimeStampRange(start.AddHours(-3), start.AddMinutes(10)));
-        using var service = new TrendDataLoaderService(source, new[] { source }, new TimeStampRange(start, start.AddMinutes(10)));
-        service.SetObserver(new Observer());
-        service.UpdateSubscription(new TrendSubscriptionChangeInfo(source.ConstantSourceId, TrendSubscriptionChangeInfo.SubscriptionMode.Subscribe, new[] { "v1" }));
+        using var service = StartLoaderSubscribedToV1(source, new TimeStampRange(start, start.AddMinutes(10)));
 
         service.RequestData(new TimeStampRange(start, start.AddMinutes(10)));
 
@@ -142,14 +138,20 @@ public class TrendTests : IDisposable
     public void LoaderService_Disposed_DetachesFromItsSources()
     {
         var source = new Source(new TimeStampRange(DateTime.Now.AddHours(-1), DateTime.Now));
-        var service = new TrendDataLoaderService(source, new[] { source }, source.AvailableDataRange);
-        service.SetObserver(new Observer());
-        service.UpdateSubscription(new TrendSubscriptionChangeInfo(source.ConstantSourceId, TrendSubscriptionChangeInfo.SubscriptionMode.Subscribe, new[] { "v1" }));
+        var service = StartLoaderSubscribedToV1(source, source.AvailableDataRange);
         Assert.NotNull(source.NewTrendDataHandler);
 
         service.Dispose();
 
         Assert.Null(source.NewTrendDataHandler);
+    }
+
+    private static TrendDataLoaderService StartLoaderSubscribedToV1(Source source, TimeStampRange visibleRange)
+    {
+        var service = new TrendDataLoaderService(source, new[] { source }, visibleRange);
+        service.SetObserver(new Observer());
+        service.UpdateSubscription(new TrendSubscriptionChangeInfo(source.ConstantSourceId, TrendSubscriptionChangeInfo.SubscriptionMode.Subscribe, new[] { "v1" }));
+        return service;
     }
 
     private sealed class Observer : ITrendUpdatesObserver
